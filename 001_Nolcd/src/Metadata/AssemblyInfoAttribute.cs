@@ -1,0 +1,9 @@
+using System;
+
+namespace Metadata
+{
+    internal class AssemblyInfoAttribute : Attribute
+    {
+        public AssemblyInfoAttribute(String str) { }
+    }
+}

@@ -1,0 +1,232 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using IDTechSDK;
+
+namespace Renvonix
+{
+    partial class IDTech_ctls
+    {
+        public static RETURN_CODE ctls_retrieveApplicationData(byte[] AID, ref byte[] tlv)
+        {
+            byte[] result = new byte[259];
+            byte[] cmd = new byte[37];
+            cmd = Common.grsiP2Command(0xDF, 0x7A);
+            if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
+            RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
+            if (result.Length == 2 && result[0] == (byte)0x00) return RETURN_CODE.RETURN_CODE_DID;
+            int offset = 0;
+            if (result.Length > 10)
+            {
+                if (result[9] == (byte)0x69 || result[9] == (byte)0x09) offset = 4;
+            }
+            if (result != null && result.Length > 9 && result[9 + offset] != 0) return Common.getIDGError(result[8], result[9 + offset]);
+            byte[] temp = new byte[result.Length - (10 + offset)];
+            Array.Copy(result, 9 + offset, temp, 0, temp.Length);
+
+            Dictionary<string, Dictionary<string, string>>[] grsi = Common.processTLVByFFE4(temp);
+
+            if (grsi.Count() > 0)
+            {
+                foreach (Dictionary<string, Dictionary<string, string>> dict in grsi)
+                {
+                    if (dict.TryGetValue("E1", out Dictionary<string, string> inner_dict1))
+                    {
+                        string FF78 = null;
+                        if (inner_dict1.TryGetValue("FF78", out FF78))
+                        {
+                            if (FF78 == null) FF78 = "0";
+                            if (Convert.ToInt32(FF78, 16) != 2)
+                            {
+                                string DF01 = null;
+                                if (inner_dict1.TryGetValue("DF01", out DF01))
+                                {
+                                    if (DF01.ToUpper().Equals(Common.getHexStringFromBytes(AID).ToUpper()))
+                                    {
+                                        tlv = Common.encodeTags(inner_dict1);
+                                        return rt;
+                                    }
+                                }
+                            }
+                        }
+                        else
+                        {
+                            string DF01 = null;
+                            if (inner_dict1.TryGetValue("DF01", out DF01))
+                            {
+                                if (DF01.ToUpper().Equals(Common.getHexStringFromBytes(AID).ToUpper()))
+                                {
+                                    tlv = Common.encodeTags(inner_dict1);
+                                    return rt;
+                                }
+                            }
+
+                        }
+                    }
+                }
+            }
+            return rt;
+        }
+
+
+
+
+        public static RETURN_CODE ctls_retrieveAIDList(ref byte[][] response)
+        {
+            byte[] result = new byte[259];
+            byte[] cmd = new byte[37];
+            cmd = Common.grsiP2Command(0xDF, 0x7B);
+            if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
+            RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
+            if (result.Length == 2 && result[0] == (byte)0x00) return RETURN_CODE.RETURN_CODE_DID;
+            int offset = 0;
+            if (result.Length > 10)
+            {
+                if (result[9] == (byte)0x69 || result[9] == (byte)0x09) offset = 4;
+            }
+            if (result != null && result.Length > 9 && result[9 + offset] != 0) return Common.getIDGError(result[8], result[9 + offset]);
+            byte[] temp = new byte[result.Length - (10 + offset)];
+            Array.Copy(result, 9 + offset, temp, 0, temp.Length);
+            Dictionary<string, Dictionary<string, string>>[] grsi = Common.processTLVByFFE4(temp);
+            if (grsi.Count() > 0)
+            {
+                response = new byte[grsi.Count()][];
+                int count = 0;
+                foreach (Dictionary<string, Dictionary<string, string>> dict in grsi)
+                {
+
+                    if (dict.TryGetValue("E1", out Dictionary<string, string> inner_dict1))
+                    {
+
+                        string DFEE15 = null;
+                        string DFEE17 = ("0");
+                        inner_dict1.TryGetValue("DFEE17", out DFEE17);
+                        if (inner_dict1.TryGetValue("FF78", out DFEE15))
+                        {
+                            if (DFEE15 == null) DFEE15 = "0";
+
+                            int DFEE15val = Convert.ToInt32(DFEE15, 16);
+
+                            if (DFEE17 == null) DFEE17 = ("0");
+                            int DFEEval = Convert.ToInt32(DFEE17, 16);
+
+                            if (DFEE15val == 2   && DFEEval != (0))
+                            {
+                                string DF01 = null;
+                                if (inner_dict1.TryGetValue("DF01", out DF01))
+                                {
+                                    bool hasAID = inner_dict1.TryGetValue("9F06", out DFEE15);
+                                    byte[] temp1 = Common.getByteArray("320000000000" + DFEE15 + "80" + DF01);
+                                    temp1[11] = (byte)((DF01.Length / 2));
+                                    response[count++] = temp1;
+                                }
+
+                            }
+
+                        }
+                        else
+                        {
+                            string DF01 = null;
+                            if (DFEE17 == null) DFEE17 = ("0");
+                            int DFEEval = Convert.ToInt32(DFEE17, 16);
+
+                            if (inner_dict1.TryGetValue("DF01", out DF01) && DFEEval != (0))
+                            {
+                                bool hasAID = inner_dict1.TryGetValue("9F06", out DFEE15);
+                                byte[] temp1 = Common.getByteArray("320000000000" + DFEE15 + "80" + DF01);
+                                temp1[11] = (byte)((DF01.Length / 2));
+                                response[count++] = temp1;
+
+                            }
+                        }
+                    }
+                }
+                byte[][] temparray = new byte[count][];
+                for (int i = 0; i < count; i += 1)
+                {
+                    temparray[i] = response[i];
+                }
+                response = new byte[count][];
+                for (int i = 0; i < count; i += 1)
+                {
+                    response[i] = temparray[i];
+                }
+
+            }
+            return rt;
+        }
+
+
+        public static RETURN_CODE ctls_setApplicationData(byte[] tlv)
+        {
+            if (tlv == null) return RETURN_CODE.RETURN_CODE_INPUT_PARAMS_ERR;
+            if (tlv.Length == 0) return RETURN_CODE.RETURN_CODE_INPUT_PARAMS_ERR;
+
+            byte[] result = new byte[259];
+            byte[] cmd = new byte[517];
+
+            cmd = Common.grsiP2Command(0xDF, 0x7B, Common.getByteArray(Common.getHexStringFromBytes(tlv)));
+
+            if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
+            RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
+
+            if (result.Length == 2 && result[0] == (byte)0x00) return RETURN_CODE.RETURN_CODE_DID;
+            int offset = 0;
+            if (result.Length > 10)
+            {
+                if (result[9] == (byte)0x69 || result[9] == (byte)0x09) offset = 4;
+            }
+            if (result != null && result.Length > 9 && result[9 + offset] != 0) return Common.getIDGError(result[8], result[9 + offset]);
+            return rt;
+
+        }
+
+
+
+        public static RETURN_CODE ctls_setConfigurationGroup(byte[] tlv)
+        {
+            if (tlv == null) return RETURN_CODE.RETURN_CODE_INPUT_PARAMS_ERR;
+            if (tlv.Length == 0) return RETURN_CODE.RETURN_CODE_INPUT_PARAMS_ERR;
+
+            byte[] result = new byte[259];
+            byte[] cmd = new byte[55];
+
+            cmd = Common.grsiP2Command(0xDF, 0x7B, Common.getByteArray(Common.getHexStringFromBytes(tlv)));
+
+            if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
+            RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
+
+            if (result.Length == 2 && result[0] == (byte)0x00) return RETURN_CODE.RETURN_CODE_DID;
+            int offset = 0;
+            if (result.Length > 10)
+            {
+                if (result[9] == (byte)0x69 || result[9] == (byte)0x09) offset = 4;
+            }
+            if (result != null && result.Length > 9 && result[9 + offset] != 0) return Common.getIDGError(result[8], result[9 + offset]);
+            return rt;
+
+        }
+
+        public static RETURN_CODE ctls_setDefaultConfiguration()
+        {
+            byte[] result = new byte[259];
+            byte[] cmd = new byte[37];
+            cmd = Common.grsiP2Command(0xDF, 0x7C);
+            if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
+            RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
+            if (result.Length == 2 && result[0] == (byte)0x00) return RETURN_CODE.RETURN_CODE_DID;
+            int offset = 0;
+            if (result.Length > 10)
+            {
+                if (result[9] == (byte)0x69 || result[9] == (byte)0x09) offset = 4;
+            }
+            if (result != null && result.Length > 9 && result[9 + offset] != 0) return Common.getIDGError(result[8], result[9 + offset]);
+            return rt;
+        }
+    }
+}

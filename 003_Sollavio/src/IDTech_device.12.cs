@@ -1,0 +1,304 @@
+/*
+ * Wraps reader commands in static helpers that send a fixed-size buffer through
+ * IDTechComm.sendCommand into a 255-byte reply buffer and turn the reply into a RETURN_CODE plus
+ * any out data. KSN and nonce replies share one validation pattern: a 0xFF lead byte marks
+ * success, and short error frames carry a big-endian code. The AID list reply is parsed as TLV
+ * data into per-AID byte arrays. Remote key injection resolves an IDTechComm from the device type,
+ * connection type and IP, then hands off to the per-IP instance from classDict, which works in a
+ * background task and reports failures through IDT_Device.sendRKICallback.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using IDTechSDK;
+
+namespace Sollavio
+{
+	internal partial class IDTech_device
+	{
+		public static RETURN_CODE device_getSpectrumProKSN(int type, ref byte[] KSN)
+		{
+			byte[] array = new byte[255];
+			byte[] array2 = new byte[4];
+			if (array2.Length < 4)
+			{
+				return (RETURN_CODE)2;
+			}
+			RETURN_CODE return_CODE = IDTechSDK.IDTechComm.sendCommand(array2, ref array, BitConverter.IsLittleEndian, "");
+			if (return_CODE != 0)
+			{
+				return return_CODE;
+			}
+			// A success reply must start with 0xFF and hold at least three bytes. Otherwise a 9-
+			// or 11-byte frame whose byte 2 is zero yields its code from bytes 4 and 5, high byte
+			// first (0x01, 0x02 gives 258), and anything else gives code 5.
+			if (array[0] != byte.MaxValue || array.Length < 3)
+			{
+				if (array.Length == 9 || array.Length == 11)
+				{
+					if (array[2] == 0)
+					{
+						return (RETURN_CODE)((int)(array[4] << 8) + array[5]);
+					}
+				}
+				return (RETURN_CODE)5;
+			}
+			// Byte 1 holds the KSN length and the KSN starts at byte 2; a zero length leaves an
+			// empty array.
+			KSN = new byte[(int)array[1]];
+			if (KSN.Length != 0)
+			{
+				Array.Copy(array, 2, KSN, 0, KSN.Length);
+				if (type == 1)
+				{
+					// The low 5 bits of byte 0 and all of bytes 1 and 2 form a 21-bit value that
+					// is written back while the top 3 bits of byte 0 stay as they were. For 0xE5
+					// 0x12 0x34, num is 0x051234 and byte 0 becomes 0xE0 | 0x05 = 0xE5.
+					int num = (int)KSN[2] | (int)KSN[1] << 8 | (int)((KSN[0] & 31) << 16);
+					KSN[0] = (byte)(224 & KSN[0]);
+					KSN[0] = (byte)(KSN[0] | (byte)(num >> 16 & 31));
+					KSN[1] = (byte)(num >> 8 & 255);
+					KSN[2] = (byte)(num & 255);
+				}
+			}
+			return return_CODE;
+		}
+
+		public static RETURN_CODE device_getMAC_KSN(int type, int slot, ref byte[] KSN)
+		{
+			bool flag = BitConverter.IsLittleEndian;
+			byte[] array = new byte[255];
+			byte[] array2 = new byte[7];
+			if (array2.Length < 7)
+			{
+				return (RETURN_CODE)2;
+			}
+			RETURN_CODE return_CODE = IDTechSDK.IDTechComm.sendCommand(array2, ref array, flag, "");
+			return return_CODE;
+		}
+
+		public static RETURN_CODE device_getDRS(ref byte[] codeDRS)
+		{
+			bool flag = BitConverter.IsLittleEndian;
+			byte[] array = new byte[255];
+			byte[] array2 = new byte[3];
+			if (array2.Length < 3)
+			{
+				return (RETURN_CODE)2;
+			}
+			RETURN_CODE return_CODE = IDTechSDK.IDTechComm.sendCommand(array2, ref array, flag, "");
+			return return_CODE;
+		}
+
+		public static RETURN_CODE device_retrieveAIDList(ref byte[][] response)
+		{
+			byte[] array = new byte[255];
+			byte[] array2 = new byte[]
+			{
+				0
+			};
+			array2 = IDTechSDK.Common.grsiP2Command(239, 250);
+			if (array2.Length < 2)
+			{
+				return (RETURN_CODE)2;
+			}
+			RETURN_CODE return_CODE = IDTechSDK.IDTechComm.sendCommand(array2, ref array, BitConverter.IsLittleEndian, 0, "");
+			if (return_CODE != 0)
+			{
+				return return_CODE;
+			}
+			// A two-byte reply with a zero second byte means the reader holds no AIDs.
+			if (array.Length == 2 && array[1] == 0)
+			{
+				return RETURN_CODE.AID_EMPTY;
+			}
+			// The header grows by one byte when byte 6 is 1 or 2, so every later offset depends on
+			// num.
+			int num = 5;
+			if (array.Length > 6 && (array[6] == 1 || array[6] == 2))
+			{
+				num = 6;
+			}
+			if (array != null && array.Length > 5 && array[1 + num] != 0)
+			{
+				return IDTechSDK.Common.getIDGError(array[5], array[5 + num]);
+			}
+			// The TLV payload starts at 8 + num and leaves out one trailing byte; with num 5 and a
+			// 30-byte reply it is bytes 13 to 28.
+			byte[] array3 = new byte[array.Length - (9 + num)];
+			Array.Copy(array, 8 + num, array3, 0, array3.Length);
+			Dictionary<string, Dictionary<string, string>>[] array4 = IDTechSDK.Common.processTLVByFFE4(array3);
+			if (array4.Count<Dictionary<string, Dictionary<string, string>>>() > 0)
+			{
+				response = new byte[array4.Count<Dictionary<string, Dictionary<string, string>>>()][];
+				int num2 = 0;
+				foreach (Dictionary<string, Dictionary<string, string>> dictionary in array4)
+				{
+					Dictionary<string, string> dictionary2 = null;
+					if (dictionary.TryGetValue("AID_LIST", out dictionary2))
+					{
+						string text = null;
+						string text2 = null;
+						if (dictionary2.TryGetValue("AID", out text2))
+						{
+							dictionary2.TryGetValue("AIDLength", out text);
+							// Builds a length byte, the AIDLength text, two zero bytes and the
+							// AID, then overwrites byte 0 with the AID byte count
+							// ("A0000000031010" has 14 hex digits, giving 7).
+							byte[] byteArray = IDTechSDK.Common.getByteArray(string.Concat(new string[]
+							{
+								"0 ",
+								text,
+								" 00 00 ",
+								text2
+							}));
+							byteArray[0] = (byte)(text2.Length / 2);
+							response[num2++] = byteArray;
+						}
+					}
+				}
+				// Entries without AID_LIST or AID leave trailing null slots, so the array is
+				// rebuilt to hold exactly num2 entries. If the TLV parse finds nothing, response
+				// is left as the caller passed it.
+				byte[][] array5 = new byte[num2][];
+				for (int j = 0; j < num2; j++)
+				{
+					array5[j] = response[j];
+				}
+				response = new byte[num2][];
+				for (int k = 0; k < num2; k++)
+				{
+					response[k] = array5[k];
+				}
+			}
+			return return_CODE;
+		}
+
+		public static RETURN_CODE device_selfCheck()
+		{
+			byte[] array = new byte[255];
+			byte[] array2 = new byte[3];
+			if (array2.Length < 3)
+			{
+				return (RETURN_CODE)2;
+			}
+			RETURN_CODE return_CODE = IDTechSDK.IDTechComm.sendCommand(array2, ref array, BitConverter.IsLittleEndian, 0, "");
+			return return_CODE;
+		}
+
+		public static RETURN_CODE device_verifyBackdoorKey()
+		{
+			byte[] array = new byte[255];
+			byte[] array2 = new byte[9];
+			if (array2.Length < 9)
+			{
+				return (RETURN_CODE)2;
+			}
+			RETURN_CODE return_CODE = IDTechSDK.IDTechComm.sendCommand(array2, ref array, BitConverter.IsLittleEndian, "");
+			return return_CODE;
+		}
+
+		public static RETURN_CODE device_getNonce(byte[] hostnonce, ref byte[] devicenonce)
+		{
+			byte[] array = new byte[255];
+			byte[] array2 = new byte[21];
+			if (array2.Length < 21)
+			{
+				return (RETURN_CODE)2;
+			}
+			RETURN_CODE return_CODE = IDTechSDK.IDTechComm.sendCommand(array2, ref array, BitConverter.IsLittleEndian, "");
+			if (return_CODE != 0)
+			{
+				return return_CODE;
+			}
+			if (array[0] != byte.MaxValue || array.Length < 3)
+			{
+				if (array.Length == 9 || array.Length == 11)
+				{
+					if (array[2] == 0)
+					{
+						return (RETURN_CODE)((int)(array[4] << 8) + array[5]);
+					}
+				}
+				return (RETURN_CODE)5;
+			}
+			devicenonce = new byte[16];
+			// The 16-byte device nonce begins at byte 4 of the reply.
+			Array.Copy(array, 4, devicenonce, 0, 16);
+			return return_CODE;
+		}
+
+		private static string postURL(string url)
+		{
+			// Sends an HTTP GET and returns the response body as a string; network errors
+			// propagate as exceptions.
+			WebClient webClient = new WebClient();
+			return webClient.DownloadString(url);
+		}
+
+		public static RETURN_CODE device_SymmetricRKI(int type, string ip)
+		{
+			try
+			{
+				// Any of the four assemblies failing to load ends the call with code 3 before any
+				// device work.
+				IDTech_device.aRKIUtility = Assembly.Load("RKIUtility");
+				IDTech_device.aRKIWeb = Assembly.Load("RKIWeb");
+				IDTech_device.aIDTechPKI2 = Assembly.Load("IDTechPKI");
+				IDTech_device.aPKIWeb = Assembly.Load("PKIWeb");
+			}
+			catch (Exception)
+			{
+				return (RETURN_CODE)3;
+			}
+			// An empty IP falls back to IDT_Device._ip, while a null IP is passed on unchanged.
+			if (ip != null && ip.Length == 0)
+			{
+				ip = IDT_Device._ip;
+			}
+			IDTechComm comm = Profile.getComm(IDT_Device.getDeviceType(), IDT_Device.getConnectionType(), ip);
+			if (comm == null)
+			{
+				return (RETURN_CODE)5;
+			}
+			return IDTech_device.classDict(ip).device_SymmetricRKI(type, ip, comm);
+		}
+
+		private RETURN_CODE device_SymmetricRKI(int type, string ip, IDTechComm comm)
+		{
+			// Returns 0 as soon as the task is queued, so success here only means the work
+			// started; nonzero results reach the caller through sendRKICallback with null data.
+			Task.Factory.StartNew(delegate()
+			{
+				RETURN_CODE result = IDTech_device.classDict(ip).device_SymmetricRKI(type, ip, comm);
+				if ((int)result != 0)
+				{
+					IDT_Device.sendRKICallback(IDT_Device.getDeviceType(), null, result, ip);
+				}
+			}, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+			return 0;
+		}
+
+		public static void device_startRKI_PKI_Task(bool isTest, string ip = "")
+		{
+			if (ip != null && ip.Length == 0)
+			{
+				ip = IDT_Device._ip;
+			}
+			IDTechComm comm = Profile.getComm(IDT_Device.getDeviceType(), IDT_Device.getConnectionType(), ip);
+			// The method returns nothing, so a missing connection is reported as code 5 through
+			// the callback instead.
+			if (comm == null)
+			{
+				IDT_Device.sendRKICallback(IDT_Device._deviceType, null, (RETURN_CODE)5, ip);
+				return;
+			}
+			IDTech_device.classDict(ip).device_startRKI_PKI_Task(isTest, ip, comm);
+		}
+	}
+}

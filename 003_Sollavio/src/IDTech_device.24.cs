@@ -1,0 +1,465 @@
+/*
+ * Runs the key-loading exchanges with the connected reader. Each method asks the SDK for the
+ * current protocol, and sometimes the device type, on every call, then picks between two paths.
+ * The IDGPro path sends a byte payload through device_sendVivoCommandP2_ext. The other path hands
+ * a hex command string from RKI to RunCommand or the SDK, then cuts the reply into fields using
+ * two-byte length prefixes. Results come back through ref parameters, and operator text goes into
+ * responselog and outputlog.
+ */
+using System;
+using System.Linq;
+using System.Text;
+using IDTechSDK;
+using System.Timers;
+using RKIUtility;
+
+namespace Sollavio
+{
+    partial class IDTech_device
+    {
+        /// <summary>
+        /// certCSK and certCEK are only replaced on the paths that reach them; when command is 2,
+        /// both keep the caller's arrays and the result is DEVICE_BUSY_ERR.
+        /// </summary>
+        public static IDTechSDK.RETURN_CODE GetDeviceCert2(ref byte[] certCSK, ref byte[] certCEK)
+        {
+            byte[] tmpbytes = null;
+
+            // 20 seconds by default; the UniPayII branch of case 1 lowers this to 2000 ms.
+            int timeoutInMilliseconds = 20000;
+            // Preset to busy so that a path that sends nothing, such as case 2, still returns a
+            // failure status.
+            IDTechSDK.RETURN_CODE igpsStatus = RETURN_CODE.DEVICE_BUSY_ERR;
+            // Lengths below are taken from szResponse after the send call, so they depend on what
+            // that call leaves in the buffer passed by ref.
+            Byte[] szResponse = new Byte[0x1000];
+
+            IDTechSDK.DEVICE_PROTOCOL_Types eProtocol = IDTechSDK.IDT_Device.getProtocolType();
+            IDTechSDK.IDT_DEVICE_Types eDeviceType = IDTechSDK.IDT_Device.getDeviceType();
+            // Only VP3300 selects 1, and only IDGPro together with an IDG device selects 2; IDGPro
+            // with any other device type stays at 0.
+            int command = 0;
+
+            if (eProtocol == IDTechSDK.DEVICE_PROTOCOL_Types.VP3300) //P2 Protocol
+            {
+                command = 1;
+            }
+            else if ((eProtocol == IDTechSDK.DEVICE_PROTOCOL_Types.IDGPro) & (eDeviceType == IDTechSDK.IDT_DEVICE_Types.IDT_Device_IDG))
+            {
+                command = 2;
+            }
+
+            switch (command)
+            {
+                case 0:
+                    // A null payload is sent, so only the two header bytes identify the request.
+                    igpsStatus = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(IDTechSDK.Common.getByteArray("27")[0],  //02 Byte Sub Class
+                    IDTechSDK.Common.getByteArray("42")[0], //Revision of RKI Bridge 42 =B
+                    tmpbytes, ref szResponse, timeoutInMilliseconds, false, "");
+
+
+                    string szResponseAscii = IDTechSDK.Common.getHexStringFromBytes(szResponse).ToUpper();
+
+                    int szResponseLen = szResponse.Length;
+                    // certCSK starts as a full copy of the response, so when neither branch below
+                    // matches the caller receives the raw reply.
+                    certCSK = new byte[szResponseLen];
+                    System.Array.Copy(szResponse, 0, certCSK, 0, szResponse.Length);
+
+                    //Tsys Cert, in Ascii, need to convert to hex and remove the first 4 bytes
+                    if (szResponseAscii.Contains("14200020"))
+                    {
+                        // The length is little-endian at bytes 4–5, and the copy also starts at
+                        // byte 4, so certCSK includes its own length bytes; bytes 0x10,0x01 give
+                        // 16 + 256 = 272 bytes.
+                        certCSK = new byte[szResponse[4] + szResponse[5] * 256];
+                        System.Array.Copy(szResponse, 4, certCSK, 0, certCSK.Length);
+                    }
+                    else if (szResponseLen > 34)
+                    {
+                        string test1 = IDTechSDK.Common.getHexStringFromBytes(szResponse);
+                        int len = szResponse.Length;
+                        // The length is little-endian at bytes 2–3, and the copy starts at byte 2,
+                        // so it includes the prefix; bytes 0x20,0x00 give a 32-byte certCSK
+                        // spanning bytes 2–33.
+                        certCSK = new byte[szResponse[2] + szResponse[3] * 256];
+
+                        int certCSKlen = certCSK.Length;
+                        System.Array.Copy(szResponse, 2, certCSK, 0, certCSK.Length);
+
+                        string test2 = IDTechSDK.Common.getHexStringFromBytes(certCSK);
+
+                        // There Could be a second cert CEK:
+                        int iCSKend = certCSKlen + 2;
+
+                        if (len > iCSKend)
+                        {
+
+                            string CSKend1 = szResponse[iCSKend].ToString();
+                            string CSKend2 = szResponse[iCSKend + 1].ToString();
+                            // This length is read high byte first, unlike the CSK length; bytes
+                            // 0x01,0x08 give 256 + 8 = 264, copied from iCSKend + 2.
+                            certCEK = new byte[szResponse[iCSKend + 1] + szResponse[iCSKend] * 256];
+
+                            System.Array.Copy(szResponse, iCSKend + 2, certCEK, 0, certCEK.Length);
+
+                            string test3 = IDTechSDK.Common.getHexStringFromBytes(certCEK);
+
+                        }
+
+                    }
+                    break;
+
+                case 1:  //X-Pad sends IDTech VP3300 or VP6300 devices
+                    igpsStatus = RETURN_CODE.DEVICE_BUSY_ERR;
+
+                    RKI rki = new RKI();
+                    string sCommand = "";
+
+                    string[] scommand = new string[2];
+                    if (eDeviceType == IDT_DEVICE_Types.IDT_Device_UniPayII)
+                    {
+                        // UniPayII uses the "02" command with a 2-second timeout; every other
+                        // device in this case uses "9C" with the 20-second default.
+                        rki.createCommandString(scommand, "02", "B", ref sCommand);
+                        timeoutInMilliseconds = 2000;
+                    }
+                    else
+                    {
+                        bool bres = rki.createCommandString(scommand, "9C", "B", ref sCommand);
+                    }
+                    // The RKI-built hex string is converted to bytes and sent as a raw command.
+                    igpsStatus = IDTechSDK.IDTechComm.sendCommand(IDTechSDK.Common.getByteArray(sCommand), ref szResponse, false, timeoutInMilliseconds, "");
+                    // A status code is taken from the reply only when it does not start with 0x90,
+                    // is 8, 19 or 23 bytes long and byte 2 is zero; bytes 3–4 are read big-endian,
+                    // so 0x01,0x02 gives 258.
+                    if (szResponse[0] != 0x90 || szResponse.Length < 0x4)
+                    {
+                        if (szResponse.Length == 8 || szResponse.Length == 19 || szResponse.Length == 23)
+                        {
+                            if (szResponse[2] == 0x00)
+                            {
+                                igpsStatus = (RETURN_CODE)((szResponse[3] << 8) + (szResponse[4]));
+                            }
+                        }
+                    }
+                    // Both branches read the certificate lengths from the same positions and are
+                    // parsed even after an error status; only the start of the copied data
+                    // differs, offset 9 for UniPayIII and offset 1 otherwise.
+                    if (eDeviceType == IDT_DEVICE_Types.IDT_Device_UniPayIII)
+                    {
+                        // The CEK length is little-endian at bytes 5–6, and the CSK length follows
+                        // the CEK; a 300-byte CEK puts the CSK length at bytes 307–308.
+                        certCEK = new byte[(szResponse[5] + (szResponse[6] * 256))];
+                        certCSK = new byte[(szResponse[7 + certCEK.Length] + (szResponse[8 + certCEK.Length] * 256))];
+                        System.Array.Copy(szResponse, 9, certCEK, 0, certCEK.Length);
+                        System.Array.Copy(szResponse, 9 + certCEK.Length, certCSK, 0, certCSK.Length);
+                    }
+                    else
+                    {
+                        certCEK = new byte[(szResponse[5] + (szResponse[6] * 256))];
+                        certCSK = new byte[(szResponse[7 + certCEK.Length] + (szResponse[8 + certCEK.Length] * 256))];
+                        System.Array.Copy(szResponse, 1, certCEK, 0, certCEK.Length);
+                        System.Array.Copy(szResponse, 1 + certCEK.Length, certCSK, 0, certCSK.Length);
+                    }
+                    break;
+
+                // Nothing is sent, so the preset busy status is returned.
+                case 2:  //X-IDG Devices
+                    break;
+
+
+            }
+
+            return igpsStatus;
+
+        }
+
+        //RKI
+        public static IDTechSDK.RETURN_CODE RKI_SetKeysPKI(string rkmsKN, string rkmsAP, string rkmsKB, string rkmsKA, string rmksNonce, string rkmsSC,
+                                                    ref string commandstring, ref string responselog)
+        {
+
+            // 0x1024 is 4132 bytes, not 4 KB.
+            Byte[] szResponse = new Byte[0x1024];
+            byte[] InputString = new byte[0x1024];
+
+            // Used only on the IDGPro path; the P2 path passes its own timeout as the text
+            // "25000".
+            int timeoutInMilliseconds = 40000;
+            RKI MyRKI = new RKI();
+            // Returned unchanged when the P2 command string is empty, when RunCommand fails, or
+            // when parseSetKeys rejects the reply.
+            IDTechSDK.RETURN_CODE igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
+
+            IDTechSDK.DEVICE_PROTOCOL_Types protocolType = IDTechSDK.IDT_Device.getProtocolType();
+
+            responselog = "";
+            // iDG
+            if (protocolType == DEVICE_PROTOCOL_Types.IDGPro)
+            {
+                // When the builder returns false, nothing is sent and responselog holds only what
+                // the builder wrote.
+                if (MyRKI.cmdStringSetKeyIDG(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rmksNonce, rkmsSC, ref commandstring, ref responselog))
+                {
+                    InputString = IDTechSDK.Common.getByteArray(commandstring);
+                    // On this path the SDK status is returned exactly as received.
+                    igpsStatus = device_sendVivoCommandP2_ext(IDTechSDK.Common.getByteArray("27")[0],    //02 Byte Sub Class
+                        Common.getByteArray("B2")[0],   //Revision of RKI Bridge
+                        InputString, ref szResponse,                                        //User Input and Device Ouput 
+                        timeoutInMilliseconds, false, "");
+
+                    if (igpsStatus == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                    {
+                        responselog = "SetKeys successful\n";
+                    }
+                    else
+                    {
+                        responselog = "ERROR: SetKeys failure\n";
+                        // The numeric code and the SDK's text for it are both logged, so the
+                        // operator can match the code to its meaning.
+                        responselog = responselog + "     Command FAILED. Return Code =" + (ushort)igpsStatus + ":" + IDTechSDK.errorCode.getErrorString(igpsStatus) + "\n";
+                    }
+                }
+            }
+            //P2
+            else
+            {
+                // The P2 builder writes no log, so this method supplies the error text.
+                if (!MyRKI.cmdStringSetKey(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rmksNonce, rkmsSC, ref commandstring))
+                {
+                    responselog = "ERROR:Command String Build FAILED\n";
+                    return IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
+                }
+                else
+                {
+                    // An empty command skips sending and returns busy with responselog still
+                    // empty.
+                    if (!string.IsNullOrEmpty(commandstring))
+                    {
+
+                        // When RunCommand fails, responselog holds whatever RunCommand wrote, and
+                        // busy is returned.
+                        if (RunCommand(commandstring, ref szResponse, "25000", ref responselog))
+                        {
+                            if (MyRKI.parseSetKeys(szResponse))
+                            {
+                                responselog = "SetKeys successful\n";
+                                // Success is returned here explicitly because igpsStatus is never
+                                // updated on the P2 path.
+                                return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+                            }
+                            else
+                            {
+                                responselog = "ERROR: Failed to parse SetKeys\n";
+                            }
+
+                        }
+
+                    }
+                }
+            }
+
+            return igpsStatus;
+        }
+
+        //RKI
+        public static IDTechSDK.RETURN_CODE RKI_KeyVerification(string rmksNonce, ref string pedkKV, ref string pedkKA, ref string pedknonce,
+                                                            ref string responselog, ref string outputlog)
+        {
+            Byte[] szResponse = new Byte[0x1024];
+            // On the P2 path InputString receives the KA field from parseKeyVerification, while
+            // nonce1 receives KV and nonce2 receives the device nonce.
+            byte[] InputString = null;
+            byte[] nonce1 = null;
+            byte[] nonce2 = null;
+
+            // 40 seconds on the IDGPro path; the P2 path passes "10000" to RunCommand.
+            int timeoutInMilliseconds = 40000;
+
+            string sCommand = "";
+            RKI MyRKI = new RKI();
+            IDTechSDK.RETURN_CODE igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
+            IDTechSDK.DEVICE_PROTOCOL_Types protocolType = IDTechSDK.IDT_Device.getProtocolType();
+
+            responselog = "";
+            // iDG
+            if (protocolType == DEVICE_PROTOCOL_Types.IDGPro)
+            {
+                
+                // When the builder fails, responselog keeps only what the builder wrote.
+                if (!MyRKI.cmdStringKeyVerificationIDG(rmksNonce, ref sCommand, ref responselog))
+                {
+                    return IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
+                }
+                else
+                {
+                    InputString = IDTechSDK.Common.getByteArray(sCommand);
+
+                    igpsStatus = device_sendVivoCommandP2_ext(IDTechSDK.Common.getByteArray("27")[0],   //02 Byte Sub Class
+                    Common.getByteArray("C8")[0],   //Revision of RKI Bridge
+                    InputString, ref szResponse,                                        //User Input and Device Ouput
+                    timeoutInMilliseconds, false, "");
+
+
+                    string testhex = Common.getHexStringFromBytes(szResponse).ToUpper();
+                    // The raw reply is logged first; most later outcomes overwrite this line, and
+                    // only the empty-KV case appends to it.
+                    responselog = "{c8}" + testhex + "\n";
+                    //Response Back from Device
+                    if (igpsStatus == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                    {
+                        if (szResponse.Length == 0)
+                        {
+                            // A zero-length reply is treated as busy even though the device
+                            // reported success.
+                            responselog = "{Key Verification response length is zero}" + "\n";
+                            igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
+                        }
+                        else
+                        {
+                            try
+                            {
+                                int Ndx;
+                                int numBytes;
+
+                                Ndx = 0;
+
+                                // Three little-endian lengths are read, each located after the
+                                // field before it; a 16-byte KV puts the nonce length at bytes
+                                // 18–19, and an 8-byte nonce then puts the KA length at bytes
+                                // 28–29.
+                                numBytes = szResponse[Ndx + 0x0] + szResponse[Ndx + 0x1] * 256;
+                                byte[] bkpedKV = new byte[numBytes];
+
+                                Ndx = Ndx + 2;
+                                numBytes = szResponse[Ndx + numBytes] + szResponse[Ndx + numBytes + 1] * 256;
+                                byte[] bnonce = new byte[numBytes];
+
+                                Ndx = Ndx + 2 + bkpedKV.Length;
+                                numBytes = szResponse[Ndx + bnonce.Length] + szResponse[Ndx + 1 + bnonce.Length] * 256;
+                                byte[] bkpedKA = new byte[numBytes];
+
+                                // An empty KV field is rejected before any copy, and busy is
+                                // returned.
+                                if (bkpedKV.Count() == 0)
+                                {
+                                    responselog = responselog + "{Invalid Device Response}";
+
+                                    igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
+
+                                    return igpsStatus;
+                                }
+
+                                // The three fields are then copied back to back from offset 4:
+                                // with the sizes above, KV is bytes 4–19, the nonce 20–27 and KA
+                                // 28 onward.
+                                Ndx = 0x4;
+                                Array.Copy(szResponse, Ndx + 0x0, bkpedKV, 0, bkpedKV.Length);
+                                Array.Copy(szResponse, Ndx + bkpedKV.Length, bnonce, 0, bnonce.Length);
+                                Array.Copy(szResponse, Ndx + bkpedKV.Length + bnonce.Length, bkpedKA, 0, bkpedKA.Length);
+
+                                // outputlog is written only on this success path, so on failures
+                                // it keeps the caller's value.
+                                pedkKV = Common.getHexStringFromBytes(bkpedKV);
+                                outputlog = "pedkKV:" + pedkKV.ToUpper() + "\n";
+
+                                pedkKA = Common.getHexStringFromBytes(bkpedKA);
+                                outputlog = outputlog + "pedkKA:" + pedkKA.ToUpper() + "\n";
+
+                                pedknonce = Common.getHexStringFromBytes(bnonce);
+                                outputlog = outputlog + "pedNonce:" + pedknonce.ToUpper() + "\n";
+
+                                responselog = "Key verification successful";
+                            }
+                            catch (Exception)
+                            {
+                                // Lengths that point past the end of the reply make the indexing
+                                // or Array.Copy throw, which lands here and returns busy.
+                                responselog = "Invalid Device Response\n";
+                                responselog = responselog + "Ensure test device is connected and try again";
+                                return IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
+                            }
+
+                        }
+                    }
+                    else
+                    {
+                        // The failing SDK status is returned as is.
+                        responselog = "Invalid Device Response\n";
+                    }
+                }
+            }
+            //P2
+            else
+            {
+                
+                if (!MyRKI.cmdStringKeyVerification(rmksNonce, ref sCommand))
+                {
+                    responselog = "RKI Failure during KeyVerification\n";
+                    return IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
+                }
+                else
+                {
+                    if (!string.IsNullOrEmpty(sCommand))
+                    {
+                        // On the P2 path outputlog is reset before sending, so it shows the
+                        // command even when the exchange fails.
+                        outputlog = "commStringKeyVerification:" + sCommand.ToUpper() + "\n";
+                        outputlog = outputlog + "Key Verification:\n";
+                        
+                        if (RunCommand(sCommand, ref szResponse, "10000", ref responselog))
+                        {
+                            // Once RunCommand succeeds, this is the status returned whatever the
+                            // parse yields; the parse outcome shows only in responselog and the
+                            // ref outputs.
+                            igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_RESPONSE_ERR;
+
+                            string testhex = Common.getHexStringFromBytes(szResponse);
+                            outputlog = outputlog + testhex + "\n";
+
+                            //Response Back from Device
+                            if (MyRKI.parseKeyVerification(szResponse, ref nonce1, ref nonce2, ref InputString))
+                            {
+
+                                pedkKV = Common.getHexStringFromBytes(nonce1);
+                                outputlog = outputlog + "pedkKV:" + pedkKV.ToUpper() + "\n";
+
+                                pedkKA = Common.getHexStringFromBytes(InputString);
+                                outputlog = outputlog + "pedkKA:" + pedkKA.ToUpper() + "\n";
+
+                                pedknonce = Common.getHexStringFromBytes(nonce2);
+                                outputlog = outputlog + "pedNonce:" + pedknonce.ToUpper() + "\n";
+
+                                responselog = "Key verification successful\n";
+                            }
+                            else
+                            {
+                                testhex = Common.getHexStringFromBytes(szResponse);
+                                responselog = "Key verification failed\n";
+                                // The raw reply is appended so the operator can inspect what
+                                // failed to parse.
+                                responselog = responselog + testhex + "\n";
+                            }
+                        }
+                    }
+                }
+            }
+
+            return igpsStatus;
+        }
+
+
+
+        /// <summary>
+        /// strResponse is never written; the reply goes into the local szResponse and is discarded,
+        /// and the result is only the status of the fixed data command.
+        /// </summary>
+        public static IDTechSDK.RETURN_CODE StartSecureTask(ref string strResponse)
+        {
+            Byte[] szResponse = null;
+
+            return device_sendDataCommand_ext("5A0E301230080F10" + "5F3C020000", true, ref szResponse, 0, true, "");
+        }
+    }
+}
