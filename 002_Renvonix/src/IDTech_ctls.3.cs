@@ -14,6 +14,8 @@ namespace Renvonix
 {
 	partial class IDTech_ctls
 	{
+		// The link to the current reader, as a COM_CHANNEL number (HID is the USB link).
+		private static int DEVICE_LINK_TYPE { get { return (int)IDT_Device.getConnectionType(); } }
 
 		#region ctls
 

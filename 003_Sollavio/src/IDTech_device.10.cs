@@ -15,6 +15,9 @@ namespace Sollavio
 {
     internal partial class IDTech_device
     {
+        private static bool enablePassthrough = false, useListenWorker = true;
+        private static int firmwareUpdateCommandTimeoutInSeconds = 30;
+
         /// <summary>
         /// Returns nothing and never throws a result back to the caller; success, progress and
         /// every error are reported only through sendFirmwareUpdateCallback. Before calling,

@@ -13,6 +13,7 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Timers;
+using Sollavio.Properties;
 
 namespace Sollavio
 {
@@ -47,8 +48,8 @@ namespace Sollavio
 
             // If the connection is not in alternate mode it is switched with
             // changeInterface(false), and the check below lets the update go on only when the same
-            // object then reports 1.
-            if (comm.isAlternate != 1)
+            // object then reports alternate mode.
+            if (!comm.isAlternate)
             {
                 if (comm.changeInterface(false) != IDTechSDK.RETURN_CODE.noERROR)
                 {
@@ -57,7 +58,7 @@ namespace Sollavio
                 }
             }
 
-            if (comm == null || ((comm != null) && (comm.isAlternate != 1)))
+            if (comm == null || ((comm != null) && (!comm.isAlternate)))
             {
                 IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_UNIMAG_ANDROID, null, IDTechSDK.RETURN_CODE.ERR_UPDATE_FIRMWARE, localIP);
                 return;

@@ -15,6 +15,17 @@ namespace Sollavio
 {
     partial class IDTech_device
     {
+        // Key-injection server steps (HTTP GET); the server address is the RKI_SERVER_URL environment variable.
+        private static string REQUEST_DEVICECERTIFICATE_URL { get { return RkiServer + "?step=1&serial="; } }
+        private static string REQUEST_DEVICECERTIFICATE_STEP2 { get { return RkiServer + "?step=2&data="; } }
+        private static string REQUEST_DEVICECERTIFICATE_STEP3 { get { return RkiServer + "?step=3&serial="; } }
+        private static string REQUEST_DEVICECERTIFICATE_STEP4 { get { return RkiServer + "?step=4&serial="; } }
+        private static string RkiServer { get { return Environment.GetEnvironmentVariable("RKI_SERVER_URL") ?? ""; } }
+        private const string REQUEST_DEVICECERTIFICATE_URL2 = "&data=";
+        // Server replies are comma-separated names and values, read by getJsonValue.
+        private const string JSON_ERROR_NAME = "Error", RESPONSE_NO_ERROR_VALUE = "NO ERROR", JSON_RESPONSE_CODE_NAME = "ResponseCode",
+            JSON_SEND_NAME = "Send", JSON_RESPONSE_TO_APPEND_HEX = "Step2Command", JSON_RESPONSE_TO_APPEND_HEX_STEP3 = "Step3Command", COMMAND_PREFIX = "0x";
+
         /// <summary>
         /// Performs RKI/PKI (Assumes transactional port is closed prior)
         /// </summary>

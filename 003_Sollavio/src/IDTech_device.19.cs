@@ -6,6 +6,9 @@ namespace Sollavio
 {
     partial class IDTech_device
     {
+        private const int DEVICE_RESPONSE_DEFAULT = 5000; // ms
+        private static int RKI_ENABLED = 0;
+
         private RETURN_CODE device_rebootDevice(String ip, IDTechComm comm)
         {
             byte[] response = new byte[0];

@@ -12,7 +12,7 @@ using IDTechSDK;
 
 namespace Sollavio
 {
-    class IDTech_device
+    partial class IDTech_device
     {
         /// <summary>
         /// The caller sizes type beforehand. Exactly type.Length bytes are copied from offset 7, so

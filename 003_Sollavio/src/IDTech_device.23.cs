@@ -6,6 +6,9 @@ namespace Sollavio
 {
     internal partial class IDTech_device
     {
+        private int _byte_StatusBuffer_index = 0;
+        private static int enumIndex = (int)IDT_VP3300_DEVICE_SECURE_COMMANDS.GET_DEVICE_CERTIFICATE - IDTechComm.e2eStartIndex;
+
         #region START PUBLIC EXTENSION FUNCTION DECLARATIONS
 
         /// <summary>
@@ -237,7 +240,7 @@ namespace Sollavio
             string param1 = "";
             string[] commandString = new string[100];
             bool tv = rki.createCommandString(commandString, EnumHelper.GetDescription((DEVICE_KEY_OPERATIONS)3), EnumHelper.GetDescription((IDT_RKI_COMMAND_OPERATION)3), ref param1);
-            rtx = IDTechComm.sendCommand(Common.getByteArray(param1), ref resp, Common.isSecureTransport(), IDTech_device._guiSleep);
+            rtx = IDTechComm.sendCommand(Common.getByteArray(param1), ref resp, Common.isSecureTransport(), IDT_Device._guiSleep);
             if (resp == null || resp.Length < 9 || resp[0] != 0)
             {
                 if (resp != null && (resp.Length == 5 || resp.Length == 6 || resp.Length == 8))

@@ -17,6 +17,15 @@ namespace Sollavio
 {
     partial class IDTech_device
     {
+        // Sends a key-injection command given as hex text, waits timeout (ms, as text) for the reply and logs the exchange.
+        private static bool RunCommand(string command, ref byte[] response, string timeout, ref string log)
+        {
+            RETURN_CODE rt = IDTechComm.sendCommand(Common.getByteArray(command), ref response, false, int.Parse(timeout), "");
+            log += "{" + command + "} " + (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS ? Common.getHexStringFromBytes(response)
+                : "Command FAILED. Return Code =" + (ushort)rt + ":" + IDTechSDK.errorCode.getErrorString(rt)) + "\n";
+            return rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+        }
+
         /// <summary>
         /// certCSK and certCEK are only replaced on the paths that reach them; when command is 2,
         /// both keep the caller's arrays and the result is DEVICE_BUSY_ERR.

@@ -8,7 +8,6 @@
  * passed with every send, and on success each method returns the code the send itself produced.
  */
 using IDTechSDK;
-using RKI.RKIUtil;
 using RKIWeb;
 using System;
 using System.Text;
@@ -90,7 +89,7 @@ namespace Sollavio
             {
                 // Any copy that falls outside rdata or the new buffer throws, and the catch turns
                 // that into RETURN_CODE_INVALID_RESPONSE, leaving version untouched.
-                Array.Copy(rdata, Constants.G90_RET_CMDDATA_P2 + modOffset, CallbakReply, Constants.G90_RET_CMDDATA_P1, CallbakReply.Length);
+                Array.Copy(rdata, Constants.G90_RET_CMDDATA_P2 + modOffset, CallbakReply, 0, CallbakReply.Length);
 
                 version = Encoding.ASCII.GetString(CallbakReply);
             }

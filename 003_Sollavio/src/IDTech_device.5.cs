@@ -11,6 +11,8 @@ namespace Sollavio
 {
     partial class IDTech_device
     {
+        private static bool debug = false;
+
         #region Device Only
 
         /// <summary>

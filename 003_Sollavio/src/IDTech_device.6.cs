@@ -116,7 +116,7 @@ namespace Sollavio
 
     private static void updateFirmwareIDG()
     {
-      IDT_Device.deviceType_t deviceType = IDT_Device._deviceType;
+      IDT_DEVICE_Types deviceType = IDT_Device._deviceType;
       IDTechSDK.IDTechComm currentDev = IDTechComm.currentComm("");
       string ip = IDT_Device._ip;
       int lineNumOffset = 0;

@@ -11,7 +11,7 @@ namespace Sollavio
     {
         private void updateFirmwareNEOII1050(IDTechSDK.IDTechComm currentComm)
         {
-            bool flag = currentComm != null && (currentComm.getDeviceConnection() == 3 || currentComm.getDeviceConnection() == 4) && currentComm.getDeviceProtocol() == 2;
+            bool flag = currentComm != null && (currentComm.getDeviceConnection() == IDTechSDK.DEVICE_INTERFACE_Types.INTERFACE_ETHERNET || currentComm.getDeviceConnection() == IDTechSDK.DEVICE_INTERFACE_Types.INTERFACE_WIFI) && currentComm.getDeviceProtocol() == IDTechSDK.DEVICE_PROTOCOL_Types.PROTOCOL_P2;
             bool flag2 = false;
             if (this.fwFile.Length > 7)
             {

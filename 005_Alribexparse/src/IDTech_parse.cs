@@ -226,7 +226,7 @@ namespace Alribex_parse {
 
         private static void threadAuthenticate() {
             IDTechSDK.IDT_Device.resetSDKStatus();
-            IDTechSDK.IDT_Device.sharedController.emv_authenticateTransaction(null);
+            IDTechSDK.IDT_Device.SharedController.emv_authenticateTransaction(null);
         }
 
         private static bool isIdgSender(IDTechSDK.IDT_DEVICE_Types sender) {
@@ -273,9 +273,9 @@ namespace Alribex_parse {
 
         private static void blinkAndWaitForRemoval() {
             IDTechSDK.IDT_Device.bypassCheck = true;
-            IDTechSDK.IDT_Device.sharedController.device_controlLED_ICC(2, 500);
+            IDTechSDK.IDT_Device.SharedController.device_controlLED_ICC(2, 500);
             IDTechSDK.IDT_Device._ledStatus = 2;
-            System.Threading.Tasks.Task.Factory.StartNew(() => IDTechSDK.IDT_Device.sharedController.device_listenForCardRemoval());
+            System.Threading.Tasks.Task.Factory.StartNew(() => IDTechSDK.IDT_Device.SharedController.device_listenForCardRemoval());
         }
 
         private static void applyInterfaceFromTags(byte[] tlv, byte status, IDTechSDK.IDTTransactionData cData) {
@@ -614,7 +614,7 @@ namespace Alribex_parse {
                 IDTechSDK.IDT_Device.resetSDKStatus();
                 if (IDTechSDK.IDT_Device._ledStatus > 0) {
                     IDTechSDK.IDT_Device.bypassCheck = true;
-                    IDTechSDK.IDT_Device.sharedController.device_controlLED_ICC(0, 0);
+                    IDTechSDK.IDT_Device.SharedController.device_controlLED_ICC(0, 0);
                     IDTechSDK.IDT_Device._ledStatus = 0;
                 }
                 isEmvData = IDTechSDK.IDT_Device.emvEvent;
@@ -627,7 +627,7 @@ namespace Alribex_parse {
                     IDTechSDK.IDTTransactionData tagResult = null;
                     string tags = DefaultResultTags;
                     if (IDTechSDK.Profile.getComm(DeviceUniPayIII, InterfaceUsb).isAlternate) tags = "DF4ADF4BDF4CDF34";
-                    IDTechSDK.IDT_Device.sharedController.emv_retrieveTransactionResult(IDTechSDK.Common.getByteArray(tags), ref tagResult);
+                    IDTechSDK.IDT_Device.SharedController.emv_retrieveTransactionResult(IDTechSDK.Common.getByteArray(tags), ref tagResult);
                     if (tagResult != null && tagResult.emv_unencryptedTags != null) {
                         cardData.emv_unencryptedTags = new byte[resData.Length - 9 + tagResult.emv_unencryptedTags.Length];
                         System.Array.Copy(resData, 6, cardData.emv_unencryptedTags, 0, resData.Length - 9);
@@ -656,7 +656,7 @@ namespace Alribex_parse {
                     IDTechSDK.IDTTransactionData tagResult = null;
                     string tags = DefaultResultTags;
                     if (IDTechSDK.Profile.getComm(DeviceUniPayIII, InterfaceUsb).isAlternate) tags = "DF4ADF4BDF4CDF34DF4F";
-                    IDTechSDK.IDT_Device.sharedController.emv_retrieveTransactionResult(IDTechSDK.Common.getByteArray(tags), ref tagResult);
+                    IDTechSDK.IDT_Device.SharedController.emv_retrieveTransactionResult(IDTechSDK.Common.getByteArray(tags), ref tagResult);
                     if (tagResult != null && tagResult.emv_unencryptedTags != null) {
                         cardData.emv_unencryptedTags = new byte[tagResult.emv_unencryptedTags.Length];
                         System.Array.Copy(tagResult.emv_unencryptedTags, cardData.emv_unencryptedTags, cardData.emv_unencryptedTags.Length);
@@ -677,19 +677,19 @@ namespace Alribex_parse {
                     IDTechSDK.IDT_Device.resetSDKStatus();
                     blinkAndWaitForRemoval();
                     IDTechSDK.IDT_Device.sendCallback(StateEmvTimeout, null, null, null, ReturnSuccess);
-                    IDTechSDK.IDT_Device.sharedController.emv_cancelTransaction();
+                    IDTechSDK.IDT_Device.SharedController.emv_cancelTransaction();
                 }
                 if (IDTechSDK.IDT_Device.cardSwiped) {
                     IDTechSDK.IDT_Device.resetSDKStatus();
                     IDTechSDK.IDT_Device.sendCallback(StateMsrTimeout, null, null, null, ReturnSuccess);
-                    IDTechSDK.IDT_Device.sharedController.msr_cancelMSRSwipe();
+                    IDTechSDK.IDT_Device.SharedController.msr_cancelMSRSwipe();
                     return;
                 }
                 if (IDTechSDK.IDT_Device.emvEvent) {
                     System.Diagnostics.Debug.WriteLine("processReceivedData step3");
                     IDTechSDK.IDT_Device.resetSDKStatus();
                     IDTechSDK.IDT_Device.sendCallback(StateEmvTimeout, null, null, null, ReturnSuccess);
-                    IDTechSDK.IDT_Device.sharedController.emv_cancelTransaction();
+                    IDTechSDK.IDT_Device.SharedController.emv_cancelTransaction();
                     return;
                 }
             }
@@ -698,7 +698,7 @@ namespace Alribex_parse {
                 if (IDTechSDK.IDT_Device._deviceType == DeviceUniPayIII && IDTechSDK.IDT_Device._ledStatus > 0) {
                     blinkAndWaitForRemoval();
                 }
-                IDTechSDK.IDT_Device.sharedController.msr_cancelMSRSwipe();
+                IDTechSDK.IDT_Device.SharedController.msr_cancelMSRSwipe();
                 IDTechSDK.IDT_Device.sendCallback(StateMsrCancelled, null, null, null, ReturnSuccess);
                 return;
             }
@@ -751,7 +751,7 @@ namespace Alribex_parse {
                     IDTechSDK.IDT_Device.emvEvent = false;
                     cardData.Event = EventEmvData;
                     byte[] response = null;
-                    IDTechSDK.RETURN_CODE status = IDTechSDK.IDT_Device.sharedController.device_sendDataCommand("7E26", true, ref response);
+                    IDTechSDK.RETURN_CODE status = IDTechSDK.IDT_Device.SharedController.device_sendDataCommand("7E26", true, ref response);
                     if (status == ReturnSuccess && response != null) {
                         if (response.Length == 2) {
                             if (response[1] == 129) response[1] = 3;
@@ -957,7 +957,7 @@ namespace Alribex_parse {
                         IDTechSDK.IDT_Device.emvEvent = false;
                         IDTechSDK.IDT_Device.sendCallback(StateTransactionFailed, null, null, null, returnCode);
                         IDTechSDK.IDT_Device.resetSDKStatus();
-                        IDTechSDK.IDT_Device.sharedController.emv_cancelTransaction();
+                        IDTechSDK.IDT_Device.SharedController.emv_cancelTransaction();
                         return;
                     }
                     int offset = 0;
@@ -1043,7 +1043,7 @@ namespace Alribex_parse {
                     if (result == ResultUseMagstripe) {
                         IDTechSDK.IDTechComm comm = IDTechSDK.Profile.getComm(DeviceAugustaKb, InterfaceUsb);
                         if (comm != null && comm.isAlternate) {
-                            IDTechSDK.IDT_Device.sharedController.emv_retrieveTransactionResult(IDTechSDK.Common.getByteArray("DF4ADF4BDF4CDF34"), ref cardData);
+                            IDTechSDK.IDT_Device.SharedController.emv_retrieveTransactionResult(IDTechSDK.Common.getByteArray("DF4ADF4BDF4CDF34"), ref cardData);
                             cardData.Event = EventEmvData;
                             cardData.emv_resultCode = ResultUseMagstripe;
                             checkTTK(ref cardData);
@@ -1086,7 +1086,7 @@ namespace Alribex_parse {
                     IDTechSDK.IDT_Device.resetSDKStatus();
                     if (IDTechSDK.IDT_Device._deviceType == DeviceUniPayIII && IDTechSDK.IDT_Device._ledStatus > 0) {
                         IDTechSDK.IDT_Device.bypassCheck = true;
-                        IDTechSDK.IDT_Device.sharedController.device_controlLED_ICC(0, 0);
+                        IDTechSDK.IDT_Device.SharedController.device_controlLED_ICC(0, 0);
                         IDTechSDK.IDT_Device._ledStatus = 0;
                     }
                     if (resData.Length == 9) {
@@ -1344,7 +1344,7 @@ namespace Alribex_parse {
                 return;
             }
             string firmware = "";
-            IDTechSDK.IDT_Device.sharedController.device_getFirmwareVersion(ref firmware);
+            IDTechSDK.IDT_Device.SharedController.device_getFirmwareVersion(ref firmware);
             if (firmware != null && firmware.Length > 0) {
                 target.Add("DF34", IDTechSDK.Common.stringToHexString(firmware));
             }

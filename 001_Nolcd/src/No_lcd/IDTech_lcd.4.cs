@@ -5,6 +5,7 @@ namespace No_lcd
 {
     partial class IDTech_lcd
     {
+        private const int U_INT8_BYTE_LEN = 1, U_INT16_BYTE_LEN = 2;
         public static RETURN_CODE lcd_updateLabel
           (string screenName, string objectName
           , string label

@@ -144,12 +144,12 @@ namespace No_lcd
                 int length = pReceive[5 + rIndex] * 256 + pReceive[6 + rIndex];
                 if (length > pReceive.Length - 7 - rIndex)
                     length = pReceive.Length - 7 - rIndex;
-                for (int i = length, j = 7 + rIndex; j < 6 + rIndex + i; j++)
+                for (int i = length, j = 7 + rIndex; j < 7 + rIndex + i; j++)
                 {
 
                     ushort screenId = (ushort)(pReceive[j++] * 256 + pReceive[j++]);
                     int start = j;
-                    while (j < 5 + rIndex + i && pReceive[j] != 0)
+                    while (j < 7 + rIndex + i && pReceive[j] != 0)
                         j++;
 
                     byte[] textBytes = new byte[j - start];
@@ -408,6 +408,40 @@ namespace No_lcd
                 return RETURN_CODE.UNSUPPORTED_DEVICE_CONNECTION_ERR;
 
             return IDTech_lcd.classDict(ip).lcd_queryScreenbyID(screenID, ref result, ref screenName, ip, comm);
+        }
+
+        private RETURN_CODE lcd_queryScreenbyID(ushort screenID, ref byte result, ref string screenName, string ip, IDTechComm comm)
+        {
+            byte[] pReceive = new byte[30];
+            byte[] pSend = new byte[3];
+
+            RETURN_CODE ret = comm.executeCommand(pSend, ref pReceive, (IDT_Device.getDebugLevel() > 0), 1000);
+            if (ret != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                return ret;
+            }
+
+            int rIndex = 0;
+            if (pReceive.Length > 1 && (pReceive[0] == 0x03 || pReceive[1] == 0x04))
+            {
+                rIndex = 5;
+            }
+            if (pReceive.Length > 4 + rIndex && pReceive[2 + rIndex] != 0)
+            {
+                return Common.getIDGError(pReceive[3 + rIndex], pReceive[4 + rIndex]);
+            }
+
+            if (pReceive.Length > 4 + rIndex)
+            {
+                result = pReceive[4 + rIndex];
+            }
+            // The screen's NUL-terminated name follows the result byte.
+            int start = 5 + rIndex, end = start;
+            while (end < pReceive.Length && pReceive[end] != 0)
+                end++;
+            screenName = start < end ? Encoding.UTF8.GetString(pReceive, start, end - start) : "";
+
+            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
     }//end of class
 }//end of namespace

@@ -2,11 +2,8 @@ namespace No_lcd{
 	using IDTechSDK;
      using System;
 
-    internal class IDTech_lcd
+    internal partial class IDTech_lcd
     {
-        public IDTech_lcd()
-        {
-        }
         public static RETURN_CODE lcd_setDisplayImage(string file, int posX, int posY, int posMode, bool touchEnable, bool clearScreen)
         {
             byte[] sendBuffer = new byte[668];

@@ -134,7 +134,7 @@ namespace No_lcd
             {
                 IDTechComm.cancelWaitForAdditionalData("");
                 if (comm != null)
-                    comm.parse.processReceivedData(IDT_Device.getDeviceType(), response, comm);
+                    Alribex_parse.IDTech_parse.processReceivedData(IDT_Device.getDeviceType(), response);
             }
 
             return rt;

@@ -233,7 +233,7 @@ namespace Torrirel
 				{
 					// On success the reply is handed to the SDK parser as VP3000 data and the
 					// buffer is then wiped, so no PIN-related reply data stays in memory.
-					new IDTechSDK.IDTech_parse().processReceivedData(IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_VP3000, inData, IDTechComm.currentComm());
+					Alribex_parse.IDTech_parse.processReceivedData(IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_VP3000, inData);
 
 					Array.Clear(inData, 0, inData.Length);
 				}
