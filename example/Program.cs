@@ -6,12 +6,19 @@ using System.Text;
 using System.Threading;
 using IDTechSDK;
 using No_lcd;
+using Sollavio;
 
 static class Program
 {
     static int Main(string[] args)
     {
         string address = args.Length > 0 ? args[0] : "127.0.0.1:10000";
+        ManualResetEventSlim swiped = new ManualResetEventSlim();
+        IDT_Device.setCallback((state, data, card, emv, code, ip) =>
+        {
+            Console.WriteLine("callback: " + state + ", " + code + (card == null ? "" : ", track1 " + card.msr_track1 + ", track2 " + card.msr_track2));
+            swiped.Set();
+        });
         if (!IDT_Device.SharedController.ip_connectToSocket(address, false, 5000, IDT_DEVICE_Types.IDT_DEVICE_NEO2, DEVICE_PROTOCOL_Types.PROTOCOL_P2))
         {
             Console.WriteLine("cannot connect to " + address);
@@ -31,6 +38,17 @@ static class Program
         Console.WriteLine("lcd_getAllScreens: " + rt + ", " + count + " screens");
         if (screens != null)
             foreach (KeyValuePair<ushort, string> screen in screens) Console.WriteLine("  screen " + screen.Key + ": " + screen.Value);
+
+        string version = null;
+        Console.WriteLine("device_getFirmwareVersion: " + IDTech_device.device_getFirmwareVersion(ref version) + ", " + version);
+        byte[] clock = null;
+        rt = IDTech_device.device_getDateTime(ref clock);
+        Console.WriteLine("device_getDateTime: " + rt + (clock == null ? "" : ", " + Encoding.ASCII.GetString(clock).TrimEnd('\0')));
+        Console.WriteLine("device_setDateTime: " + IDTech_device.device_setDateTime());
+        Console.WriteLine("device_pingDevice: " + IDTech_device.device_pingDevice());
+
+        Console.WriteLine("waiting for a card swipe...");
+        if (!swiped.Wait(10000)) Console.WriteLine("no swipe");
         return 0;
     }
 }

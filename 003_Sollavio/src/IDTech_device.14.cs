@@ -49,7 +49,7 @@ namespace Sollavio
 
       //send the time
       cmdString = DateTime.Now.ToString("HH:mm:ss");
-      cmdPckt = Common.grsiP2Command((byte)'H', (byte)0x00, Common.getByteArray(cmdString));
+      cmdPckt = Common.grsiP2Command((byte)'H', (byte)0x00, Common.EncodeStringToBytes(cmdString));
       if (cmdPckt.Length < 2)
         return IDTechSDK.RETURN_CODE.RETURN_CODE_BUILD_PACKET_ERROR;
       rc = IDTechComm.sendCommand(cmdPckt, ref respPckt, (IDTechSDK.IDT_Device._debugMessageStatus != 0), "");
@@ -59,7 +59,7 @@ namespace Sollavio
 
       //send the date
       cmdString = DateTime.Now.ToString("yyyy/MM/dd");
-      cmdPckt = Common.grsiP2Command((byte)'D', (byte)0x00, Common.getByteArray(cmdString));
+      cmdPckt = Common.grsiP2Command((byte)'D', (byte)0x00, Common.EncodeStringToBytes(cmdString));
       rc = IDTechComm.sendCommand(cmdPckt, ref respPckt, (IDTechSDK.IDT_Device._debugMessageStatus != 0), "");
 
       if (respPckt.Length == 1 && respPckt[0] == 0x00)
