@@ -324,8 +324,9 @@ namespace Torrirel
         }
 
         /// <summary>
-        /// Tells a null AID apart from an empty one, then returns sendCommand's code without
-        /// parsing a reply, so tlv is never assigned.
+        /// Tells a null AID apart from an empty one, then reads the reply by the status readers'
+        /// rules and hands its payload back through tlv. (emv_retrieveApplicationDataVP8800 reads
+        /// a hidden constant, so it is not called.)
         /// </summary>
         public static RETURN_CODE emv_retrieveApplicationData(byte[] AID, ref byte[] tlv)
         {
@@ -344,6 +345,10 @@ namespace Torrirel
                 return RETURN_CODE.RETURN_CODE_INPUT_PARAMETER_ERR;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(buffer_in, ref buffer_out, false, "");
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS || (buffer_out.Length == 2 && buffer_out[0] == 0)) return rt;
+            int offset = buffer_out.Length > 2 && (buffer_out[2] == Enums.TAG.TAG_E0 || buffer_out[2] == Enums.TAG.TAG_E1) ? 2 : 0;
+            if (buffer_out.Length > Common.MIN_RSPONSE_PACKAGE_SIZE && buffer_out[2 + offset] != (byte)Enums.SDKERROR.SDKERROR_OK) return IDTechSDK.Common.getIDGError(buffer_out[0], buffer_out[3 + offset]);
+            tlv = Common.subBytes(buffer_out, 3 + offset, buffer_out.Length - (Common.MIN_RSPONSE_PACKAGE_SIZE + offset));
             return rt;
         }
 
@@ -401,8 +406,8 @@ namespace Torrirel
         }
 
         /// <summary>
-        /// Validates capk exactly as emv_retrieveCAPKIDG does, but returns sendCommand's code
-        /// directly. Key is never assigned and no byte swap takes place.
+        /// Validates capk exactly as emv_retrieveCAPKIDG does, then has that helper send the
+        /// request and hand the key back through key, with its byte swap.
         /// </summary>
         public static RETURN_CODE emv_retrieveCAPK(byte[] capk, ref byte[] key)
         {
@@ -420,7 +425,7 @@ namespace Torrirel
             {
                 return RETURN_CODE.RETURN_CODE_INPUT_PARAMETER_ERR;
             }
-            RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(buffer_in, ref buffer_out, false, "");
+            RETURN_CODE rt = emv_retrieveCAPKIDG(capk, ref key);
             return rt;
         }
     }

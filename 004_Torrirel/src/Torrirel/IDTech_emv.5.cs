@@ -46,7 +46,6 @@ namespace Torrirel
 			// A nonzero status byte is translated together with byte 3 of the reply into an SDK
 			// error code.
 			if (inData != null && inData.Length > 5 + offset && inData[5 + offset] != 0) return Common.getIDGError(inData[3], inData[5 + offset]);
-            if (inData[5] != includes.IDTP_SUCCESS) return Common.getIDGError(inData[3], inData[5]);
 
 			if (inData.Length > 7 + offset)
 			{
@@ -109,7 +108,7 @@ namespace Torrirel
             
             RETURN_CODE returnCode;
 
-            byte[] RIDlist = null;
+            byte[] RIDlist = new byte[0];
             returnCode = ctls_retrieveCAPKRIDList(ref RIDlist);
             if (returnCode != RETURN_CODE.RETURN_CODE_OK) return returnCode;
 
@@ -128,14 +127,13 @@ namespace Torrirel
                 RID[3] = RIDlist[i + 3];
                 RID[4] = RIDlist[i + 4];
 
-                byte[] capkIndexes = null;
+                byte[] capkIndexes = new byte[0];
                 IDTechSDK.Common.pause(50); //IDTECH: Prevent the IDGBUSY problem.
                 returnCode = ctls_retrieveCAPKRIDIndexes(RID, ref capkIndexes);
                 if (returnCode != RETURN_CODE.RETURN_CODE_OK) return returnCode;
 
-                // Steps by two, so index bytes at even positions become entries; a four-byte index
-                // list yields two six-byte entries for this RID.
-                for (int j = 0; j < capkIndexes.Length; j += 2)
+                // Each one-byte index becomes a six-byte entry for this RID.
+                for (int j = 0; j < capkIndexes.Length; j++)
                 {
                     // Stops with BAD_PARAM rather than writing past the fixed IDTP_BUFLEN work
                     // buffer.
@@ -168,8 +166,8 @@ namespace Torrirel
 
 			if (inData.Length < 110) return RETURN_CODE.RETURN_CODE_BAD_PARAM;
 
-			// The result is only the status returned by sendCommand.
-			RETURN_CODE returnCode = IDTechSDK.IDTechComm.sendCommand(outData, ref inData, sendAmbientData > 0);
+			// emv_retrieveCAPKListIDG sends the requests and builds keys.
+			RETURN_CODE returnCode = emv_retrieveCAPKListIDG(ref keys);
 			return returnCode;
 		}
 
@@ -181,7 +179,7 @@ namespace Torrirel
 
 			if (inData.Length < 132) return RETURN_CODE.RETURN_CODE_BAD_PARAM;
 
-			RETURN_CODE returnCode = IDTechSDK.IDTechComm.sendCommand(outData, ref inData, sendAmbientData > 0);
+			RETURN_CODE returnCode = emv_retrieveCRLListIDG(ref list);
 			return returnCode;
 		}
 
@@ -195,6 +193,11 @@ namespace Torrirel
 			if (inData.Length < 100) return RETURN_CODE.RETURN_CODE_BAD_PARAM;
 
 			RETURN_CODE returnCode = IDTechSDK.IDTechComm.sendCommand(outData, ref inData, sendAmbientData > 0);
+			if (returnCode != RETURN_CODE.RETURN_CODE_OK) return returnCode;
+			// Status and data as ctls_retrieveCAPKRIDIndexes reads them: the TLV follows the two length bytes.
+			int offset = inData.Length > 4 && inData[2] == (byte)includes.IDTP_WR && inData[0] == (byte)includes.IDTP_COMMAND_TYPE_EMV ? 2 : 0;
+			if (inData.Length > 5 + offset && inData[5 + offset] != 0) return Common.getIDGError(inData[3], inData[5 + offset]);
+			tlv = inData.Skip(8 + offset).ToArray();
 			return returnCode;
 		}
 

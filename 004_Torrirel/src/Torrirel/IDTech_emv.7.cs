@@ -35,7 +35,7 @@ namespace Torrirel
             IDTechComm.waitForAdditionalData(true, "");
             string mode = IDT_Device._forceOnline ? "80034101105" : "80034101428";
             string timeout = Common.getTimeout(IDT_Device._timeout);
-            Common.getByteArray("800303" + mode + timeout + Common.getHexStringFromBytes(updatedTLV));
+            command = Common.getByteArray("800303" + mode + timeout + Common.getHexStringFromBytes(updatedTLV));
             if (command.Length < 6)
             {
                 return RETURN_CODE.RETURN_CODE_BAD_PARAMS;
