@@ -32,6 +32,8 @@ namespace IDTechSDK
         internal bool waitingForData, fastEMV, setEMV;
         readonly Dictionary<string, buttonCallback> buttons = new Dictionary<string, buttonCallback>();
         readonly Dictionary<string, tenKeyCallback> tenKeys = new Dictionary<string, tenKeyCallback>();
+        internal readonly ReceivedDataParser parse = new ReceivedDataParser();
+        DateTime lastHeard = DateTime.UtcNow;
 
         internal string IP;
         internal IDT_DEVICE_Types deviceType;
@@ -128,7 +130,8 @@ namespace IDTechSDK
         }
 
         // Unasked data: a message that nobody waits for is handed to the parser once the listen
-        // window after the last exchange has passed, unless listening is paused.
+        // window after the last exchange has passed, unless listening is paused. While data is awaited
+        // (waitForAdditionalData) and none comes for the listen timeout, the wait ends as timed out.
         void listenLoop()
         {
             while (true)
@@ -142,10 +145,14 @@ namespace IDTechSDK
                         if (inbox.Count > 0 && waiters == 0 && !paused && !emvPaused
                             && (DateTime.UtcNow - inbox.Peek().Key).TotalMilliseconds >= LISTEN_GRACE_MS)
                         { msg = inbox.Dequeue().Value; break; }
+                        if (inbox.Count == 0 && waiters == 0 && waitingForData && listenTimeoutMs > 0
+                            && (DateTime.UtcNow - lastHeard).TotalMilliseconds >= listenTimeoutMs)
+                        { msg = null; waitingForData = false; break; }
                         Monitor.Wait(inbox, 50);
                     }
                 }
-                try { Alribex_parse.IDTech_parse.processReceivedData(IDT_Device.getDeviceType(), msg); }
+                lastHeard = DateTime.UtcNow;
+                try { if (msg == null) parse.listenTimedOut(this); else parse.processReceivedData(IDT_Device.getDeviceType(), msg, this); }
                 catch (Exception) { }
             }
         }
@@ -197,6 +204,7 @@ namespace IDTechSDK
             if (reply == null) return RETURN_CODE.RETURN_CODE_DO_TIMEOUT;
             response = reply;
             _lastResponse = reply;
+            lastHeard = DateTime.UtcNow;
             return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
@@ -302,6 +310,19 @@ namespace IDTechSDK
         internal void addTenKeyToDict(string key, tenKeyCallback callback) { lock (tenKeys) { tenKeys[key] = callback; } }
         internal void removeTenKeyFromDict(string key) { lock (tenKeys) { tenKeys.Remove(key); } }
 
+        // An LCD input event: the button registered as screen + object name, else the ten-key entry
+        // registered for the screen (the text is then the keys).
+        internal void inputEvent(string screenName, string text, bool longPress)
+        {
+            buttonCallback button;
+            tenKeyCallback tenKey = null;
+            bool found;
+            lock (buttons) { found = buttons.TryGetValue(screenName + text, out button); }
+            if (!found) lock (tenKeys) { found = tenKeys.TryGetValue(screenName, out tenKey); }
+            if (button != null) button(screenName, text, longPress);
+            if (tenKey != null) tenKey(screenName, text);
+        }
+
         internal void resetStatus() { cameraEvent = false; getEvent = false; waitingForData = false; }
         internal void clearAllCallbacks() { msrCallback = msrDecodeErrorCallback = msrTimeoutCallback = null; }
         internal void c_cancelWaitForAdditionalData() { waitingForData = false; }
@@ -325,7 +346,7 @@ namespace IDTechSDK
         internal static void cancelWaitForAdditionalDataKIII() { cancelWaitForAdditionalData(""); }
         internal static void possibleResponse(string ip) { forEach(ip, c => c.waitingForData = true); }
         internal static void noResponse(string ip) { forEach(ip, c => c.waitingForData = false); }
-        internal static void setListenTimeout(int ms, string ip = "") { forEach(ip, c => c.listenTimeoutMs = ms); }
+        internal static void setListenTimeout(int ms, string ip = "") { forEach(ip, c => { c.listenTimeoutMs = ms; c.lastHeard = DateTime.UtcNow; }); }
         internal static void setFastEMV(bool fast, string ip = "") { forEach(ip, c => c.fastEMV = fast); }
         internal static void setSetEMV(bool set, string ip) { forEach(ip, c => c.setEMV = set); }
         internal static void transactionCancel() { forEach("", c => { c.processingEMV = false; c.waitingForData = false; }); }

@@ -290,8 +290,8 @@ namespace No_lcd
                     return IDTechSDK.Common.getIDGError(resp[4], resp[5 + offset]);
             }
 
-            if (resp.Length > 7)
-                screenID = (ushort)((resp[5] << 8) + resp[6]);
+            if (resp.Length > 7 + offset)
+                screenID = (ushort)((resp[6 + offset] << 8) + resp[7 + offset]);
 
             returnCode = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             return returnCode;
@@ -414,10 +414,10 @@ namespace No_lcd
                     return IDTechSDK.Common.getIDGError(resp[4], resp[5 + offset]);
             }
 
-            if (resp.Length > 7)
+            if (resp.Length > 7 + offset)
             {
-                byte[] nameByte = new byte[resp.Length - 7];
-                Array.Copy(resp, 5, nameByte, 0, nameByte.Length);
+                byte[] nameByte = new byte[resp.Length - 8 - offset];
+                Array.Copy(resp, 6 + offset, nameByte, 0, nameByte.Length);
                 screenName = Encoding.UTF8.GetString(nameByte);
             }
             returnCode = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;

@@ -385,7 +385,7 @@ namespace No_lcd {
                 return IDTechSDK.RETURN_CODE.DEV_COMM_TYPE_NULL;
             }
 
-            return classDict(ip).lcd_showScreen(screenName, ip, comm);
+            return classDict(ip).lcd_addItem(screenName, objectName, type, alignment, xCord, yCord, width, height, fontID, color, label, ref returnItem, callback, ip, callback2, LED, comm);
         }
 
         /**
@@ -450,6 +450,9 @@ namespace No_lcd {
 
             if (type == (int)IDTechSDK.LCD_ITEM_TYPE.TEXT || type == (int)IDTechSDK.LCD_ITEM_TYPE.BUTTON || type == (int)IDTechSDK.LCD_ITEM_TYPE.PICTURE) {
                 IDTechSDK.IDTechComm.currentComm(ip).addButtonToDict(screenName + objectName, callback);
+            }
+            if (callback2 != null) {
+                comm.addTenKeyToDict(screenName, callback2);
             }
             retVal = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             return retVal;

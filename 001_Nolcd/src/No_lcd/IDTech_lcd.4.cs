@@ -328,6 +328,7 @@ namespace No_lcd
             {//(Data[0] << 8 | Data[1]) == Length
                 return Common.getIDGError(outBytes[0 + offset], outBytes[1 + offset]); // Device Errors
             }
+            offset++; // the event's data follows the status byte
 
             if (outBytes.Length > 2 + offset + (2 * U_INT16_BYTE_LEN) + U_INT8_BYTE_LEN)
             {

@@ -232,7 +232,7 @@ namespace No_lcd
                 total = pReceive[5 + rIndex] * 256 + pReceive[6 + rIndex];
                 if (total > pReceive.Length - 9 - rIndex)
                     total = pReceive.Length - 9 - rIndex;
-                for (int i = 7 + rIndex; i < 8 + rIndex + total; i++)
+                for (int i = 7 + rIndex; i < 7 + rIndex + total; i++)
                 {
                     ushort OjbectID = (ushort)(pReceive[i++] * 256 + pReceive[i++]);
                     int start = i;
@@ -377,7 +377,7 @@ namespace No_lcd
                 total = pReceive[5 + rIndex] * 256 + pReceive[6 + rIndex];
                 if (total > pReceive.Length - 7 - rIndex)
                     total = pReceive.Length - 7 - rIndex;
-                for (int i = 7 + rIndex; i < 8 + rIndex + total; i++)
+                for (int i = 7 + rIndex; i < 7 + rIndex + total; i++)
                 {
 
                     int start = i;

@@ -115,16 +115,16 @@ namespace No_lcd
             retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
 
             if (retValue != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS && clearFlag)
-                retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(null, ref responseData, (true), "");
+                retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
 
             if (retValue != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS && clearFlag)
-                retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(null, ref responseData, (true), "");
+                retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
 
             if (retValue != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS && clearFlag)
-                retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(null, ref responseData, (true), "");
+                retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
 
             if (retValue == IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS && responseData[4] != 0x00 && clearFlag)
-                retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(null, ref responseData, (true), "");
+                retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
             clearFlag = false;
 
             return retValue;
@@ -154,7 +154,7 @@ namespace No_lcd
 
             if (responseData[3] != 0x00)
             {
-                if (responseData.Length == 6 || responseData.Length == 7)
+                if (responseData.Length == 7)
                 {
                     if (responseData[4] == 0x57)
                     {
@@ -181,7 +181,7 @@ namespace No_lcd
             Byte[] responseData = new byte[1024];
             Byte[] commandData = new byte[256];
 
-            if (commandData.Length < (260 + 1))
+            if (commandData.Length < 256)
             {
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SIZE_ERR;
             }
@@ -196,7 +196,7 @@ namespace No_lcd
 
             if (responseData[3] != 0x00)
             {
-                if ((responseData.Length == 6) || (responseData.Length == 7))
+                if (responseData.Length == 7)
                 {
                     if (responseData[4] == 0x57)
                     {
@@ -235,7 +235,7 @@ namespace No_lcd
             }
             if (responseData[4] != 0x00)
             {
-                if ((responseData.Length == 6) || (responseData.Length == 7))
+                if (responseData.Length == 8)
                 {
                     if (responseData[5] == 0x57)
                     {
@@ -272,7 +272,7 @@ namespace No_lcd
             }
             if (responseData[3] != 0x00)
             {
-                if ((responseData.Length == 6) || (responseData.Length == 7))
+                if (responseData.Length == 7)
                 {
                     if (responseData[4] == 0x57)
                     {
@@ -312,7 +312,7 @@ namespace No_lcd
             // Good response only contains status and response code
             if (responseData[3] != 0x00)
             {
-                if (responseData.Length == 6 || responseData.Length == 7)
+                if (responseData.Length == 7)
                 {
                     if (responseData[4] == 0x57)
                     {
@@ -350,7 +350,7 @@ namespace No_lcd
             // Good response contains status, data and response code
             if (responseData[3] != 0x00)
             {
-                if (responseData.Length == 6 || responseData.Length == 7)
+                if (responseData.Length == 7)
                 {
                     if (responseData[4] == 0x57)
                     {

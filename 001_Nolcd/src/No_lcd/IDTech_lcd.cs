@@ -88,7 +88,7 @@ namespace No_lcd
             if (response.Length > 7 && response[7] != 0x00)
             {
                 byte cstat = response[8];
-                byte x = 0;
+                return Common.getIDGError(response[5], cstat);
             }
             return rt;
         }
@@ -134,7 +134,7 @@ namespace No_lcd
             {
                 IDTechComm.cancelWaitForAdditionalData("");
                 if (comm != null)
-                    Alribex_parse.IDTech_parse.processReceivedData(IDT_Device.getDeviceType(), response);
+                    comm.parse.processReceivedData(IDT_Device.getDeviceType(), response, comm);
             }
 
             return rt;
@@ -192,7 +192,7 @@ namespace No_lcd
             }
             if (response != null && response.Length > (7 + offset) && response[7 + offset] != 0x00) { return Common.getIDGError(response[5], response[8 + offset]); }
 
-            if (response.Length > 10) { cloneID = (UInt16)(response[9]*256 + response[10]); }
+            if (response.Length > 10 + offset) { cloneID = (UInt16)(response[9 + offset]*256 + response[10 + offset]); }
 
             rt = RETURN_CODE.SV_OK;
             return rt;
