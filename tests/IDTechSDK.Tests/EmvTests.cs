@@ -104,8 +104,8 @@ public class EmvTests : ReaderTest
         Assert.Equal(OK, IDTech_emv.emv_completeTransaction(false, H("3030"), null, null, H("8A023030")));
         Assert.Equal(OK, IDTech_emv.emv_cancelTransaction());
         Assert.Equal(OK, IDTech_emv.emv_continueTransactionForCV(0, H("1122334455667788")));
-        // "800303" + "80034101428" + timeout "00" is an odd number of digits: getByteArray adds a leading 0.
-        Assert.Equal("08003038003410142800" + "9F0206000000001000", Hex(Command(0)));
+        // "800303" + "80034101428" + the timeout byte is an odd number of digits: getByteArray adds a leading 0.
+        Assert.Equal("080030380034101428" + IDT_Device._timeout.ToString("X2") + "9F0206000000001000", Hex(Command(0)));
         Assert.Equal("8003010428DF0230308A023030", Hex(Command(1)));
         Assert.Equal("5669564F74656368320020100000", Hex(Command(2)[0..14]));
         Assert.Equal("450741240000090011223344556677 88".Replace(" ", ""), Hex(Command(3)));
