@@ -20,16 +20,16 @@ namespace Renvonix
 		#region ctls
 
 		/// <summary>
-		/// Sends command 0x97/0x93 with data built from "340" followed by the group number in
-		/// decimal, so group 5 gives the string "3405" for Common.getByteArray.
+		/// Sends command 0x97/0x93 with data built from "34" followed by the group number as one
+		/// hex byte, so group 5 gives the string "3405" and group 12 "340C" for Common.getByteArray.
 		/// </summary>
 		public static RETURN_CODE ctls_removeConfigurationGroup(int group)
 		{
 			byte[] recData = new byte[2404];
 			byte[] ba = new byte[2408];
-			ba = Common.grsiP2Command(0x97, 0x93, Common.getByteArray("340" + group.ToString()));
+			ba = Common.grsiP2Command(0x97, 0x93, Common.getByteArray("34" + group.ToString("X2")));
 
-			if (ba.Length < 2420)
+			if (ba.Length > 2420)
 			{
 				return RETURN_CODE.RETURN_CODE_BUFFER_OVERFLOW;
 			}
@@ -79,7 +79,7 @@ namespace Renvonix
 		{
 			byte[] recData = new byte[2404];
 			byte[] ba = new byte[2408];
-			if (ba.Length < 2420)
+			if (ba.Length > 2420)
 			{
 				return RETURN_CODE.RETURN_CODE_BUFFER_OVERFLOW;
 			}
@@ -121,7 +121,7 @@ namespace Renvonix
 				return RETURN_CODE.RETURN_CODE_INVALID_PARA;
 			}
 
-			if (ba.Length < 2420)
+			if (ba.Length > 2420)
 			{
 				return RETURN_CODE.RETURN_CODE_BUFFER_OVERFLOW;
 			}
@@ -163,7 +163,7 @@ namespace Renvonix
 			// be null.
 			byte[] recData = new byte[2404 + blockList.Length];
 			byte[] ba = new byte[2408];
-			if (ba.Length < 2420)
+			if (ba.Length > 2420)
 			{
 				return RETURN_CODE.RETURN_CODE_BUFFER_OVERFLOW;
 			}
@@ -202,7 +202,7 @@ namespace Renvonix
 		{
 			byte[] recData = new byte[2404];
 			byte[] ba = new byte[2408];
-			if (ba.Length < 2420)
+			if (ba.Length > 2420)
 			{
 				return RETURN_CODE.RETURN_CODE_BUFFER_OVERFLOW;
 			}
@@ -243,7 +243,7 @@ namespace Renvonix
 		{
 			byte[] recData = new byte[2404];
 			byte[] ba = new byte[2408];
-			if (ba.Length < 2420)
+			if (ba.Length > 2420)
 			{
 				return RETURN_CODE.RETURN_CODE_BUFFER_OVERFLOW;
 			}
@@ -282,7 +282,7 @@ namespace Renvonix
 		{
 			byte[] recData = new byte[2404];
 			byte[] ba = new byte[2408];
-			if (ba.Length < 2420)
+			if (ba.Length > 2420)
 			{
 				return RETURN_CODE.RETURN_CODE_BUFFER_OVERFLOW;
 			}
@@ -323,9 +323,9 @@ namespace Renvonix
 		{
 			byte[] recData = new byte[2404];
 			byte[] ba = new byte[2408];
-			ba = Common.grsiP2Command(0x97, 0x95, Common.getByteArray("340" + group.ToString()));
+			ba = Common.grsiP2Command(0x97, 0x95, Common.getByteArray("34" + group.ToString("X2")));
 
-			if (ba.Length < 2420)
+			if (ba.Length > 2420)
 			{
 				return RETURN_CODE.RETURN_CODE_BUFFER_OVERFLOW;
 			}
@@ -364,9 +364,9 @@ namespace Renvonix
 			// The length is little-endian, low byte first: bytes 0x34 and 0x01 give 0x0134, which
 			// is 308.
 			int tlvLength = recData[10 + offset] + (recData[11 + offset] << 8);
-			// The stated length must fit in the bytes after the 12 + offset header, so a short
-			// reply returns an error code instead of making Array.Copy throw.
-			if (tlvLength > recData.Length - 12 - offset)
+			// The payload follows the status bytes (16 + offset), so the stated length must fit in
+			// the bytes after the 17 + offset header; a short reply returns an error code.
+			if (tlvLength > recData.Length - 17 - offset)
 			{
 				return RETURN_CODE.RETURN_CODE_BUFFER_OVERFLOW;
 			}
@@ -374,7 +374,7 @@ namespace Renvonix
 			// tlv is replaced only on this path; every earlier return leaves the caller's array as
 			// it was.
 			tlv = new byte[tlvLength];
-			Array.Copy(recData, 12 + offset, tlv, 0, tlv.Length);
+			Array.Copy(recData, 17 + offset, tlv, 0, tlv.Length);
 
 			return ret;
 		}

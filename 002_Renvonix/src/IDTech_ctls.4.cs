@@ -13,7 +13,7 @@ namespace Renvonix
 
 			query = Common.grsiP2Command(0x2B, 0x14);
 
-			if (query.Length < 36)
+			if (query.Length < Common.MIN_BUFFER_SIZE_CMD)
 			{
 				return RETURN_CODE.RETURN_CODE_DO_FAIL;
 			}
@@ -129,11 +129,11 @@ namespace Renvonix
 			}
 
 			IDTechComm.possibleResponse("");
-			query = Common.grsiP2Command(0xB2, 0x47, Common.getByteArray(timeout.ToString("D2") + Common.getHexStringFromBytes(Common.encodeTags(dict))));
+			query = Common.grsiP2Command(0xB2, 0x47, Common.getByteArray(timeout.ToString("X2") + Common.getHexStringFromBytes(Common.encodeTags(dict))));
 
 			RETURN_CODE ret = RETURN_CODE.RETURN_CODE_DO_FAIL;
 
-			if (query.Length < 42)
+			if (query.Length < Common.MIN_BUFFER_SIZE_CMD)
 			{
 				return RETURN_CODE.RETURN_CODE_DO_FAIL;
 			}
@@ -171,7 +171,7 @@ namespace Renvonix
 		public static IDTechSDK.RETURN_CODE ctls_activateTransactionKIII(int timeout, byte[] tags, bool forceOnline)
 		{
 			byte[] recBuf = new byte[2048];
-			byte[] query = new byte[0];
+			byte[] query = Common.grsiP2Command(0xB2, 0x47, Common.getByteArray(timeout.ToString("X2") + Common.getHexStringFromBytes(tags ?? new byte[0])));
 
 			bool waitForAdditionalData = true;
 			timeout = 5;

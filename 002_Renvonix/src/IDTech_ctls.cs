@@ -176,14 +176,14 @@ namespace Renvonix
             System.Array.Copy(buf12, 0, responseDataTotal, offset, buf12.Length);
 
             Dictionary<string, Dictionary<string, string>>[] processedTLVData = Common.processTLVByFFE4(responseDataTotal);
-            if (processedTLVData.Count() > 1)
+            if (processedTLVData.Count() > 0)
             {
                 response = new byte[processedTLVData.Count()][];
                 int ij = 0;
                 foreach (Dictionary<string, Dictionary<string, string>> d in processedTLVData)
                 {
                     Dictionary<string, string> temp = null;
-                    if (d.TryGetValue("98D1", out temp))
+                    if (d.TryGetValue("unencrypted", out temp))
                     {
                         response[ij++] = Common.encodeTags(temp);
                     }
@@ -221,7 +221,7 @@ namespace Renvonix
             if(retBuffer.Length < 4)
                 return RETURN_CODE.IPC_UNKNOWN_ERROR; //must contain at least 4 bytes
 
-            RETURN_CODE rt = IDTechComm.sendCommand(retBuffer, ref cmdBuffer, true, 60, "");
+            RETURN_CODE rt = IDTechComm.sendCommand(cmdBuffer, ref cmdBuffer, true, 60, "");
                 if(rt != RETURN_CODE.SUCCESS)
                 {
                     return rt;

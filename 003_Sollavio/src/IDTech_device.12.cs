@@ -140,11 +140,11 @@ namespace Sollavio
 				foreach (Dictionary<string, Dictionary<string, string>> dictionary in array4)
 				{
 					Dictionary<string, string> dictionary2 = null;
-					if (dictionary.TryGetValue("AID_LIST", out dictionary2))
+					if (dictionary.TryGetValue("E1", out dictionary2))
 					{
 						string text = null;
 						string text2 = null;
-						if (dictionary2.TryGetValue("AID", out text2))
+						if (dictionary2.TryGetValue("9F06", out text2))
 						{
 							dictionary2.TryGetValue("AIDLength", out text);
 							// Builds a length byte, the AIDLength text, two zero bytes and the
@@ -162,7 +162,7 @@ namespace Sollavio
 						}
 					}
 				}
-				// Entries without AID_LIST or AID leave trailing null slots, so the array is
+				// Entries without E1 or 9F06 leave trailing null slots, so the array is
 				// rebuilt to hold exactly num2 entries. If the TLV parse finds nothing, response
 				// is left as the caller passed it.
 				byte[][] array5 = new byte[num2][];
