@@ -11,9 +11,9 @@ public class CtlsTests : ReaderTest
     static byte[] H(string hex) => ReaderStandIn.Hex(hex);
     static string X(byte[] data) => Convert.ToHexString(data);
 
-    // Two AID groups (E1): the first (FF78 1) is read back by its AID, the second is the one the AID list takes
-    // (FF78 2, DFEE17 set).
-    const string GroupA = "E1 13 DF01 07 A0000000031010 FF78 01 01 DFEE17 01 01";
+    // Two AID groups (E1), both enabled (DFEE17 set): the AID list takes a group without FF78 or with FF78 2,
+    // the application data a group without FF78 or with another FF78.
+    const string GroupA = "E1 17 DF01 07 A0000000031010 9F06 05 A000000003 DFEE17 01 01";
     const string GroupB = "E1 1B DF01 07 A0000000041010 9F06 05 A000000004 FF78 01 02 DFEE17 01 01";
     // C-B reply: 9 header bytes, status at [9], TLV, one trailing byte.
     const string CbHead = "000000000000000000 00 ";
@@ -24,11 +24,11 @@ public class CtlsTests : ReaderTest
         Reader.Reply(CbHead + GroupA + GroupB + "00", CbHead + GroupA + GroupB + "00", CbHead + "00");
         byte[][] aids = null;
         Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_ctls.ctls_retrieveAIDList(ref aids));
-        Assert.Equal(new[] { "320000000000A00000000407A0000000041010" }, Array.ConvertAll(aids, X));
+        Assert.Equal(new[] { "320000000000A00000000307A0000000031010", "320000000000A00000000407A0000000041010" }, Array.ConvertAll(aids, X));
 
         byte[] tlv = null;
         Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_ctls.ctls_retrieveApplicationData(H("A0000000031010"), ref tlv));
-        Assert.Equal("DF0107A0000000031010DFEE170101FF780101", X(tlv));
+        Assert.Equal("9F0605A000000003DF0107A0000000031010DFEE170101", X(tlv));
 
         Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_ctls.ctls_setApplicationData(H("DF0107A0000000031010")));
         Assert.Equal(Common.grsiP2Command(0xDF, 0x7A), Command(1));
