@@ -46,11 +46,11 @@ public class CtlsTests : ReaderTest
         Assert.Equal(new[] { "9F1A020840FFE40101", "9C0100FFE40102" }, Array.ConvertAll(groups, X));
 
         // One group: length (low byte first) at [10..11], status [14], payload after the status bytes from [17].
-        Reader.Reply("000000000000000000 00 0600 00 00 00 00 00 FFE4 01 0C 9C 01 00", "0000000000000000000000000000000000",
+        Reader.Reply("000000000000000000 00 0700 00 00 00 00 00 FFE4 01 0C 9C 01 00", "0000000000000000000000000000000000",
             "0000000000000000000000000000000000", CbHead + "00", CbHead + "00", CbHead + "00");
         byte[] tlv = null;
         Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_ctls.ctls_getConfigurationGroup(12, ref tlv));
-        Assert.Equal("FFE4010C9C01", X(tlv));
+        Assert.Equal("FFE4010C9C0100", X(tlv));
         Assert.Equal(Common.grsiP2Command(0x97, 0x95, H("340C")), Command(1));
         Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_ctls.ctls_removeConfigurationGroup(5));
         Assert.Equal(Common.grsiP2Command(0x97, 0x93, H("3405")), Command(2));
