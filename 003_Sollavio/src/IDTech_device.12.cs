@@ -275,7 +275,7 @@ namespace Sollavio
 			// started; nonzero results reach the caller through sendRKICallback with null data.
 			Task.Factory.StartNew(delegate()
 			{
-				RETURN_CODE result = IDTech_device.classDict(ip).device_SymmetricRKI(type, ip, comm);
+				RETURN_CODE result = IDTech_device.device_startRKI(false, ip);
 				if ((int)result != 0)
 				{
 					IDT_Device.sendRKICallback(IDT_Device.getDeviceType(), null, result, ip);
@@ -298,7 +298,7 @@ namespace Sollavio
 				IDT_Device.sendRKICallback(IDT_Device._deviceType, null, (RETURN_CODE)5, ip);
 				return;
 			}
-			IDTech_device.classDict(ip).device_startRKI_PKI_Task(isTest, ip, comm);
+			Task.Factory.StartNew(delegate() { IDTech_device.classDict(ip).device_startRKI_PKI_Task(isTest, ip, comm); }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 		}
 	}
 }

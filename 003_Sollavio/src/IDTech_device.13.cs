@@ -200,7 +200,7 @@ namespace Sollavio
             String postresult = postURL(REQUEST_DEVICECERTIFICATE_URL + deviceserialnumber + REQUEST_DEVICECERTIFICATE_URL2 + deviceFWRevision);
 
             String errno = getJsonValue(postresult, JSON_ERROR_NAME);
-            if (errno.ToUpper().StartsWith(RESPONSE_NO_ERROR_VALUE))
+            if (!errno.ToUpper().StartsWith(RESPONSE_NO_ERROR_VALUE))
             {
                 return (RETURN_CODE)Convert.ToInt32(getJsonValue(postresult, JSON_RESPONSE_CODE_NAME), 16);
             }
@@ -229,7 +229,7 @@ namespace Sollavio
             postresult = postURL(REQUEST_DEVICECERTIFICATE_STEP2 + deviceresponse);
 
             errno = getJsonValue(postresult, JSON_ERROR_NAME);
-            if (errno.ToUpper().StartsWith(RESPONSE_NO_ERROR_VALUE))
+            if (!errno.ToUpper().StartsWith(RESPONSE_NO_ERROR_VALUE))
             {
                 return (RETURN_CODE)Convert.ToInt32(getJsonValue(postresult, JSON_RESPONSE_CODE_NAME), 16);
             }
@@ -258,7 +258,7 @@ namespace Sollavio
             postresult = postURL(REQUEST_DEVICECERTIFICATE_STEP3 + deviceserialnumber + REQUEST_DEVICECERTIFICATE_URL2 + deviceresponse2);
 
             errno = getJsonValue(postresult, JSON_ERROR_NAME);
-            if (errno.ToUpper().StartsWith(RESPONSE_NO_ERROR_VALUE))
+            if (!errno.ToUpper().StartsWith(RESPONSE_NO_ERROR_VALUE))
             {
                 return (RETURN_CODE)Convert.ToInt32(getJsonValue(postresult, JSON_RESPONSE_CODE_NAME), 16);
             }
@@ -287,7 +287,7 @@ namespace Sollavio
             postresult = postURL(REQUEST_DEVICECERTIFICATE_STEP4 + deviceserialnumber + REQUEST_DEVICECERTIFICATE_URL2 + deviceresponse3);
 
             errno = getJsonValue(postresult, JSON_ERROR_NAME);
-            if (errno.ToUpper().StartsWith(RESPONSE_NO_ERROR_VALUE))
+            if (!errno.ToUpper().StartsWith(RESPONSE_NO_ERROR_VALUE))
             {
                 return (RETURN_CODE)Convert.ToInt32(getJsonValue(postresult, JSON_RESPONSE_CODE_NAME), 16);
             }

@@ -27,8 +27,8 @@ namespace Sollavio
         }
 
         /// <summary>
-        /// certCSK and certCEK are only replaced on the paths that reach them; when command is 2,
-        /// both keep the caller's arrays and the result is DEVICE_BUSY_ERR.
+        /// certCSK and certCEK are only replaced on the paths that reach them; command 2 (IDG devices)
+        /// asks the way command 0 does.
         /// </summary>
         public static IDTechSDK.RETURN_CODE GetDeviceCert2(ref byte[] certCSK, ref byte[] certCEK)
         {
@@ -36,8 +36,7 @@ namespace Sollavio
 
             // 20 seconds by default; the UniPayII branch of case 1 lowers this to 2000 ms.
             int timeoutInMilliseconds = 20000;
-            // Preset to busy so that a path that sends nothing, such as case 2, still returns a
-            // failure status.
+            // Preset to busy; every case replaces it with the status of its send.
             IDTechSDK.RETURN_CODE igpsStatus = RETURN_CODE.DEVICE_BUSY_ERR;
             // Lengths below are taken from szResponse after the send call, so they depend on what
             // that call leaves in the buffer passed by ref.
@@ -78,28 +77,26 @@ namespace Sollavio
                     //Tsys Cert, in Ascii, need to convert to hex and remove the first 4 bytes
                     if (szResponseAscii.Contains("14200020"))
                     {
-                        // The length is little-endian at bytes 4–5, and the copy also starts at
-                        // byte 4, so certCSK includes its own length bytes; bytes 0x10,0x01 give
-                        // 16 + 256 = 272 bytes.
+                        // The length is little-endian at bytes 4–5 and the certificate follows it
+                        // at byte 6; bytes 0x10,0x01 give 16 + 256 = 272 bytes.
                         certCSK = new byte[szResponse[4] + szResponse[5] * 256];
-                        System.Array.Copy(szResponse, 4, certCSK, 0, certCSK.Length);
+                        System.Array.Copy(szResponse, 6, certCSK, 0, certCSK.Length);
                     }
                     else if (szResponseLen > 34)
                     {
                         string test1 = IDTechSDK.Common.getHexStringFromBytes(szResponse);
                         int len = szResponse.Length;
-                        // The length is little-endian at bytes 2–3, and the copy starts at byte 2,
-                        // so it includes the prefix; bytes 0x20,0x00 give a 32-byte certCSK
-                        // spanning bytes 2–33.
+                        // The length is little-endian at bytes 2–3 and the certificate follows it
+                        // at byte 4; bytes 0x20,0x00 give a 32-byte certCSK spanning bytes 4–35.
                         certCSK = new byte[szResponse[2] + szResponse[3] * 256];
 
                         int certCSKlen = certCSK.Length;
-                        System.Array.Copy(szResponse, 2, certCSK, 0, certCSK.Length);
+                        System.Array.Copy(szResponse, 4, certCSK, 0, certCSK.Length);
 
                         string test2 = IDTechSDK.Common.getHexStringFromBytes(certCSK);
 
                         // There Could be a second cert CEK:
-                        int iCSKend = certCSKlen + 2;
+                        int iCSKend = certCSKlen + 4;
 
                         if (len > iCSKend)
                         {
@@ -153,29 +150,28 @@ namespace Sollavio
                         }
                     }
                     // Both branches read the certificate lengths from the same positions and are
-                    // parsed even after an error status; only the start of the copied data
-                    // differs, offset 9 for UniPayIII and offset 1 otherwise.
+                    // parsed even after an error status; each certificate follows its length.
                     if (eDeviceType == IDT_DEVICE_Types.IDT_Device_UniPayIII)
                     {
                         // The CEK length is little-endian at bytes 5–6, and the CSK length follows
                         // the CEK; a 300-byte CEK puts the CSK length at bytes 307–308.
                         certCEK = new byte[(szResponse[5] + (szResponse[6] * 256))];
                         certCSK = new byte[(szResponse[7 + certCEK.Length] + (szResponse[8 + certCEK.Length] * 256))];
-                        System.Array.Copy(szResponse, 9, certCEK, 0, certCEK.Length);
+                        System.Array.Copy(szResponse, 7, certCEK, 0, certCEK.Length);
                         System.Array.Copy(szResponse, 9 + certCEK.Length, certCSK, 0, certCSK.Length);
                     }
                     else
                     {
                         certCEK = new byte[(szResponse[5] + (szResponse[6] * 256))];
                         certCSK = new byte[(szResponse[7 + certCEK.Length] + (szResponse[8 + certCEK.Length] * 256))];
-                        System.Array.Copy(szResponse, 1, certCEK, 0, certCEK.Length);
-                        System.Array.Copy(szResponse, 1 + certCEK.Length, certCSK, 0, certCSK.Length);
+                        System.Array.Copy(szResponse, 7, certCEK, 0, certCEK.Length);
+                        System.Array.Copy(szResponse, 9 + certCEK.Length, certCSK, 0, certCSK.Length);
                     }
                     break;
 
-                // Nothing is sent, so the preset busy status is returned.
+                // IDG devices ask for their certificates the way the other IDGPro readers do.
                 case 2:  //X-IDG Devices
-                    break;
+                    goto case 0;
 
 
             }
@@ -360,13 +356,12 @@ namespace Sollavio
                                     return igpsStatus;
                                 }
 
-                                // The three fields are then copied back to back from offset 4:
-                                // with the sizes above, KV is bytes 4–19, the nonce 20–27 and KA
-                                // 28 onward.
-                                Ndx = 0x4;
+                                // Each field is then copied from just after its length: with the
+                                // sizes above, KV is bytes 2–17, the nonce 20–27 and KA 30 onward.
+                                Ndx = 0x2;
                                 Array.Copy(szResponse, Ndx + 0x0, bkpedKV, 0, bkpedKV.Length);
-                                Array.Copy(szResponse, Ndx + bkpedKV.Length, bnonce, 0, bnonce.Length);
-                                Array.Copy(szResponse, Ndx + bkpedKV.Length + bnonce.Length, bkpedKA, 0, bkpedKA.Length);
+                                Array.Copy(szResponse, Ndx + 2 + bkpedKV.Length, bnonce, 0, bnonce.Length);
+                                Array.Copy(szResponse, Ndx + 4 + bkpedKV.Length + bnonce.Length, bkpedKA, 0, bkpedKA.Length);
 
                                 // outputlog is written only on this success path, so on failures
                                 // it keeps the caller's value.
@@ -419,9 +414,8 @@ namespace Sollavio
                         
                         if (RunCommand(sCommand, ref szResponse, "10000", ref responselog))
                         {
-                            // Once RunCommand succeeds, this is the status returned whatever the
-                            // parse yields; the parse outcome shows only in responselog and the
-                            // ref outputs.
+                            // Once RunCommand succeeds, this is the status returned unless the
+                            // reply parses.
                             igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_RESPONSE_ERR;
 
                             string testhex = Common.getHexStringFromBytes(szResponse);
@@ -441,6 +435,7 @@ namespace Sollavio
                                 outputlog = outputlog + "pedNonce:" + pedknonce.ToUpper() + "\n";
 
                                 responselog = "Key verification successful\n";
+                                igpsStatus = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
                             }
                             else
                             {
@@ -461,14 +456,15 @@ namespace Sollavio
 
 
         /// <summary>
-        /// strResponse is never written; the reply goes into the local szResponse and is discarded,
-        /// and the result is only the status of the fixed data command.
+        /// strResponse receives the reader's reply to the fixed data command, as hex.
         /// </summary>
         public static IDTechSDK.RETURN_CODE StartSecureTask(ref string strResponse)
         {
             Byte[] szResponse = null;
 
-            return device_sendDataCommand_ext("5A0E301230080F10" + "5F3C020000", true, ref szResponse, 0, true, "");
+            IDTechSDK.RETURN_CODE rt = device_sendDataCommand_ext("5A0E301230080F10" + "5F3C020000", true, ref szResponse, 0, false, "");
+            strResponse = szResponse == null ? "" : Common.getHexStringFromBytes(szResponse);
+            return rt;
         }
     }
 }
