@@ -49,6 +49,10 @@ static class Program
 
         Console.WriteLine("waiting for a card swipe...");
         if (!swiped.Wait(10000)) Console.WriteLine("no swipe");
+
+        // Key injection through the server found at RKI_SERVER_URL (set it to run this job).
+        if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("RKI_SERVER_URL")))
+            Console.WriteLine("device_startRKI: " + IDTech_device.device_startRKI(false, ""));
         return 0;
     }
 }
