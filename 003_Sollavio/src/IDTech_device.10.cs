@@ -365,17 +365,16 @@ namespace Sollavio
                     return;
                 }
             }
-            // Block size is image byte 7 times 256; for example, 4 gives 1024. The loop counter
-            // always steps by 1024, while the offset and address step by size1. The number of
-            // blocks is therefore ceil(dataSize/1024); a dataSize of 2500 runs for i = 0, 1024 and
-            // 2048, which is three blocks.
+            // Block size is image byte 7 times 256; for example, 4 gives 1024. The loop counter,
+            // the offset and the address all step by size1, so ceil(dataSize/size1) blocks go out;
+            // a dataSize of 2500 with size1 1024 runs for i = 0, 1024 and 2048, three blocks.
             int size1 = (firmwareFile[7]) * 256;
 
             // The start address is read big-endian from image bytes 8 to 11 and written
             // little-endian into the block header. For example, 00 01 20 00 gives 73728, which
             // goes out as 00 20 01 00.
             int address = firmwareFile[11] + firmwareFile[10] * 256 + firmwareFile[9] * 256 * 256 + firmwareFile[8] * 256 * 256 * 256;
-            for (int i = 0; i < dataSize; i += 1024)
+            for (int i = 0; i < dataSize; i += size1)
             {
                 cmd1[2] = firmwareFile[12];
                 cmd1[3] = firmwareFile[13];
@@ -505,13 +504,13 @@ namespace Sollavio
                     }
                 }
 
-                // The progress value is the end of the counter span, i+1024, sent big-endian. For
-                // i = 1024 it is 2048, sent as 0x08,0x00. On the last block it can exceed
-                // dataSize; for example, 2500 ends at 3072.
+                // The progress value is the end of the counter span, i+size1, sent big-endian. For
+                // i = 1024 and size1 1024 it is 2048, sent as 0x08,0x00. On the last block it can
+                // exceed dataSize; for example, 2500 ends at 3072.
                 dataOffset += size1;
                 address += size1;
-                cmd1[4] = (byte)(((i + 1024) >> 8) & 0xff);
-                cmd1[5] = (byte)((i + 1024) & 0xff);
+                cmd1[4] = (byte)(((i + size1) >> 8) & 0xff);
+                cmd1[5] = (byte)((i + size1) & 0xff);
 
                 // One DO_SUCCESS callback is sent for each block the reader accepts.
                 IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(type, cmd1, IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS, "");
@@ -618,6 +617,7 @@ namespace Sollavio
             if (comm != null)
             {
                 comm.firmwareUpdate = false;
+                comm.resumeListen();
             }
             IDTechSDK.IDTechComm.commandTimeoutValue = oldCommTimeout;
         }

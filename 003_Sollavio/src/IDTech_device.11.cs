@@ -134,14 +134,12 @@ namespace Sollavio
             IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_VP8800, parseOutData, IDTechSDK.RETURN_CODE.noERROR, localIP);
 
 
-            // counter jumps by 256 after the first packet, and the loop runs while counter <
-            // fwCount - 512. With fwCount 1562 it sends 794 packets (counter 256 to 1050); with
-            // fwCount 156 it sends none.
-            counter += 256;
+            // The loop sends fwCount - 2 middle packets (bNum 2 to fwCount - 1), the total the
+            // progress bytes 0–1 count, so the closing packet reads from fwCount * 64 - 2.
             updateCmd[63] = (byte)0xF1;
             int loopBlk = 0;
 
-            while (counter < fwCount - 2*256)
+            while (counter < fwCount - 2)
             {
                 
                 // Each middle packet reads from bNum * 64 - 2, keeping the first packet's 2-byte
@@ -188,17 +186,25 @@ namespace Sollavio
             bool done = comm.usbDevice.ReadUSB(ref cmdByteArray, 12000, false || true);
             IDTechSDK.RETURN_CODE retCode = device_sendVivoCommandP2(0x06, 0x03, null, ref outStatus, "");
 
-            IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_VP8800, parseOutData, IDTechSDK.RETURN_CODE.noERROR, localIP);
+            IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_VP8800, parseOutData, retCode, localIP);
             device_sendVivoCommandP2(0x06, 0x01, null, ref outStatus, "");
         }
 
         /// <summary>
-        /// Runs on the background task and hands the update to updateFirmwareIDG.
+        /// Runs on the background task and hands the update to the engine of the connected reader type.
         /// </summary>
         private void updateFirmware()
         {
             IDTechSDK.IDTechComm comm = this.fwComm;
-            updateFirmwareIDG();
+            switch (IDTechSDK.IDT_Device.getDeviceType())
+            {
+                case IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_NEO2:
+                case IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_NEO2_PRO: updateFirmwareNEOII(comm); break;
+                case IDTechSDK.IDT_DEVICE_Types.idtUniPayII1050: fwFile = firmwareFile; updateFirmware1050(); break;
+                case IDTechSDK.IDT_DEVICE_Types.NGA: updateFirmwareNGA(); break;
+                case IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_VP8800: updateFirmwareVP8800(); break;
+                default: updateFirmwareIDG(); break;
+            }
         }
 
         #region device_updateFirmware
@@ -244,6 +250,7 @@ namespace Sollavio
             firmwareFile = new byte[firmwareData.Length];
             Array.Copy(firmwareData, firmwareFile, firmwareFile.Length);
             fwComm = comm;
+            fwType = IDTechSDK.FIRMWARE_TYPE.DEVICE_FW;
 
             // LongRunning hints that the transfer should get its own thread. A return of noERROR
             // means only that the task started.
@@ -265,6 +272,11 @@ namespace Sollavio
                 return IDTechSDK.RETURN_CODE.err_INVALID_PARAMETERS;
             }
 
+            firmwareFile = new byte[firmwareData.Length];
+            Array.Copy(firmwareData, firmwareFile, firmwareFile.Length);
+            fwComm = comm;
+            fwType = type;
+            Task.Factory.StartNew(() => updateFirmware(), CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
             return IDTechSDK.RETURN_CODE.noERROR;
 
         }
@@ -323,6 +335,7 @@ namespace Sollavio
             firmwareFile = new byte[firmwareData.Length];
             Array.Copy(firmwareData, firmwareFile, firmwareFile.Length);
             fwComm = comm;
+            fwType = IDTechSDK.FIRMWARE_TYPE.DEVICE_FW;
 
             var t = Task.Factory.StartNew(() =>
             {

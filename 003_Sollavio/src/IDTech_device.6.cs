@@ -271,6 +271,11 @@ namespace Sollavio
           IDTechSDK.Profile.discoverDevice();
         }
       }
+      else
+      {
+        IDT_Device.sendFirmwareUpdateCallback(IDT_Device._deviceType, null, returnCode, ip);
+        return;
+      }
       BackgroundWorker flashRespawn = new BackgroundWorker();
       flashRespawn.DoWork += (object e, DoWorkEventArgs x) =>
       {

@@ -79,7 +79,7 @@ namespace Sollavio
                     comm.infirmwareUpdate = true;
                     comm.c_cancelWaitForAdditionalData();
                 }
-                for (int i = 0; i < send.Length; i += 0x100)
+                for (int i = 0; i < send.Length; i++)
                 {
                     sendBytes[0] = (byte)((i >> 8) & 0xff);
                     sendBytes[1] = (byte)(i & 0xff);

@@ -234,7 +234,7 @@ namespace Sollavio
                 if (needDisconnect)
                 {
                     dataToSend = Common.grsiP2Command(0x21, 0x03, firmwareDataChunk);
-                    bool result = currentComm.serial_Write(dataToSend, 512 + 8);
+                    bool result = currentComm.serial_Write(dataToSend, dataToSend.Length);
                     if (!result)
                     {
                         IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, RETURN_CODE.RETURN_CODE_DO_FAIL, setOption);
@@ -298,7 +298,7 @@ namespace Sollavio
 
                         if (bufferRead == null || bufferRead.Length < 7 || bufferRead[6] != 0)
                         {
-                            bool result2 = currentComm.serial_Write(dataToSend, 512 + 8);
+                            bool result2 = currentComm.serial_Write(dataToSend, dataToSend.Length);
                             if (!result2)
                             {
                                 IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, RETURN_CODE.RETURN_CODE_DO_FAIL, setOption);

@@ -74,7 +74,7 @@ namespace Sollavio
             int num4 = 64;
             if (this.fwType == IDTechSDK.FIRMWARE_TYPE.FIRMWARE_TYPE_BOOT || this.fwType == IDTechSDK.FIRMWARE_TYPE.FIRMWARE_TYPE_BOOT_BOOTLOADER)
             {
-                num3 = 1024;
+                num3 = 256;
                 num4 = 8192;
             }
             byte[] array6 = new byte[num2 + 4];
@@ -112,8 +112,8 @@ namespace Sollavio
                 }
                 num7 += 128;
                 IDTechSDK.Common.pause(500);
-                array7[4] = 8;
-                Array.Copy(this.fwFile, num7, array7, 5, 128);
+                array7[1] = 8;
+                Array.Copy(this.fwFile, num7, array7, 4, 128);
                 array4 = IDTechSDK.Common.grsiP2Command(238, 2, array7);
                 rETURN_CODE = currentComm.executeCommand(array4, ref array3, false, IDTechSDK.IDTechComm.commandTimeoutValue);
                 if (rETURN_CODE != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
@@ -163,7 +163,7 @@ namespace Sollavio
                 if (flag)
                 {
                     array4 = IDTechSDK.Common.grsiP2Command(238, 2, array6);
-                    if (!currentComm.serial_Write(array4, 16))
+                    if (!currentComm.serial_Write(array4, array4.Length))
                     {
                         IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, array2, IDTechSDK.RETURN_CODE.RETURN_CODE_ERROR, iP);
                         if (currentComm != null)
@@ -277,14 +277,14 @@ namespace Sollavio
                         }
                         array2[0] = 1;
                         array2[1] = (byte)(num12 & 255);
-                        IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, array2, IDTechSDK.RETURN_CODE.RETURN_CODE_ERROR, "");
+                        IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, array2, IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS, "");
                     }
                 }
                 else
                 {
                     array2[0] = (byte)((i + 1 & 65280) >> 8 & 255);
                     array2[1] = (byte)((i + 1 & 255) >> 0 & 255);
-                    IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, array2, IDTechSDK.RETURN_CODE.RETURN_CODE_ERROR, "");
+                    IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, array2, IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS, "");
                 }
             }
             byte[] array11 = new byte[num6 + 1];

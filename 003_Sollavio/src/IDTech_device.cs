@@ -206,7 +206,7 @@ namespace Sollavio
                 if (IDTechSDK.Common.version1Earlier2(version, "05.10.003") &&
                         ip != null && ip.Length > 0)
                 {
-                    return IDTechSDK.RETURN_CODE.OK;
+                    return IDTechSDK.RETURN_CODE.UNSUPPORTED_DEVICE_CONNECTION_ERR;
                 }
             }
 
