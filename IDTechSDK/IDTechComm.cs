@@ -316,7 +316,8 @@ namespace IDTechSDK
 
         // Data that reached the library by another way than the listener, handed to the parser as if read.
         internal void parseData(byte[] data) { Alribex_parse.IDTech_parse.processReceivedData(IDT_Device.getDeviceType(), data); }
-        internal bool parserEMVCallback(byte[] data) { if (data == null || data.Length == 0) return false; parseData(data); return true; }
+        // An EMV kernel callback frame (command 0x61) the parser hands on: it goes to the application as it came.
+        internal bool parserEMVCallback(byte[] data) { if (data == null || data.Length == 0) return false; IDT_Device.sendCallback(DeviceState.EMV_CALLBACK, data, null, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS); return true; }
         internal void writeARResponsePacket() { byte[] ignored = new byte[0]; }
 
         static void forEach(string ip, Action<IDTechComm> act) { IDTechComm c = currentComm(ip); if (c != null) act(c); }

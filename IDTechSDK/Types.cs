@@ -50,7 +50,8 @@ namespace IDTechSDK
     internal enum DeviceState
     {
         TRANSACTION_DATA = 0, MSR_TIMEOUT = 9, EMV_TIMEOUT = 10, TRANSACTION_FAILED = 13, MSR_CANCELLED = 14, NOTIFICATION = 16,
-        PIN_CANCELLED = 18, PIN_TIMEOUT = 19, TAG_DATA = 21, CREDIT_DEBIT = 25, ICC = 26, ERROR = 27
+        PIN_CANCELLED = 18, PIN_TIMEOUT = 19, TAG_DATA = 21, CREDIT_DEBIT = 25, ICC = 26, ERROR = 27,
+        EMV_CALLBACK = 28 // an EMV kernel callback frame, handed on whole (the value is this library's)
     }
 
     internal enum EVENT_TRANSACTION_DATA_Types { DATA = 1, EMV_DATA = 2, NOT_ELIGIBLE = 6, PIN_DATA = 7 }

@@ -196,6 +196,7 @@ namespace Sollavio
                 return RETURN_CODE.FAIL;
             }
 
+            IDT_Device.pinpadEvent = true;
             return ret;
         }
 

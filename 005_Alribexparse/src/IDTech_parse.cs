@@ -109,7 +109,7 @@ namespace Alribex_parse {
 
         private static void markIccFromTrack2(string track2, IDTechSDK.IDTTransactionData cData) {
             string[] fields = track2.Split('=');
-            if (fields.Length > 1) {
+            if (fields.Length > 1 && fields[1].Length >= 5) {
                 char serviceCode = fields[1][4];
                 if (serviceCode == '2' || serviceCode == '6') cData.iccPresent = 1;
                 if (cData.iccPresent == 0) cData.iccPresent = 2;
@@ -340,6 +340,7 @@ namespace Alribex_parse {
 
         public static void processReceivedData(IDTechSDK.IDT_DEVICE_Types sender, byte[] resData) {
             System.Diagnostics.Debug.WriteLine("Process Received Data>>>>>>>>>>>>>>>>>>>>>>>>");
+            attributeByte = 0;
             if (sender == DeviceSpectrumPro && resData != null && resData.Length > 11 && resData[10] == 2) {
                 if (resData[11] == 8) {
                     IDTechSDK.IDT_Device.sendCallback(StateEmvTimeout, null, null, null, ReturnSuccess);
@@ -352,6 +353,7 @@ namespace Alribex_parse {
                 return;
             }
             IDTechSDK.IDT_Device.sigEvent = false;
+            if (resData == null || resData.Length == 0) return;
             if (resData.Length == 99 && resData[0] == 204 && resData[62] == 204) return;
             if (isIdgSender(sender) && resData.Length > 12 && resData[10] == 97) {
                 IDTechSDK.IDTechComm comm = IDTechSDK.Profile.getComm(IDTechSDK.IDT_Device._deviceType, IDTechSDK.IDT_Device._connectionType);
@@ -474,7 +476,6 @@ namespace Alribex_parse {
                 return;
             }
             bool isEmvData = false;
-            if (resData == null || resData.Length == 0) return;
             System.Diagnostics.Debug.WriteLine("processReceivedData step1");
             if (resData.Length == 7 && IDTechSDK.Common.getHexStringFromBytes(resData).ToUpper().Equals("02010006060603")) return;
 
@@ -649,7 +650,7 @@ namespace Alribex_parse {
                         parserPlaintextNGAMSRFormat(cardData, resData);
                     }
                     cardData.emv_resultCode = ResultUseMagstripe;
-                    if (resData[5] == 17) cardData.emv_resultCode = ResultMsrSuccess;
+                    if (offset == 1) cardData.emv_resultCode = ResultMsrSuccess;
                     cardData.Event = EventEmvData;
                     System.Diagnostics.Debug.WriteLine("Fallback Data");
                     IDTechSDK.IDT_Device.resetSDKStatus();
@@ -779,6 +780,7 @@ namespace Alribex_parse {
                     }
                     if (resData.Length > 13) returnCode = (IDTechSDK.RETURN_CODE)(3328 + resData[11]);
                     byte status = resData[11];
+                    if (status == 0) returnCode = ReturnSuccess;
                     if (resData[12] == 0 && resData[13] == 0 && status != 49 && status != 50) {
                         if (!IDTechSDK.IDT_Device._bypassCompletion) IDTechSDK.IDT_Device.sendCallback(StateTransactionFailed, null, null, null, returnCode);
                         IDTechSDK.IDT_Device.resetSDKStatus();
@@ -802,9 +804,8 @@ namespace Alribex_parse {
                             IDTechSDK.Common.processTLVStream(tlv, ref cardData);
                         }
                         if (!IDTechSDK.IDT_Device._bypassCompletion) IDTechSDK.IDT_Device.sendCallback(StateTransactionData, null, cardData, null, returnCode);
-                        if (!cancelActiveDevice(sender)) {
+                        if (!cancelActiveDevice(sender) && IDTechSDK.IDT_Device._bypassCompletion) {
                             sendSummary(cardData, returnCode);
-                            cancelActiveDevice(sender);
                         }
                         IDTechSDK.IDT_Device._bypassCompletion = false;
                         IDTechSDK.IDT_Device.resetSDKStatus();
@@ -838,7 +839,7 @@ namespace Alribex_parse {
                         System.Array.Copy(cardData.msr_rawData, tlv, tlv.Length);
                         IDTechSDK.Common.processTLVStream(tlv, ref cardData);
                         if (!IDTechSDK.IDT_Device._bypassCompletion) IDTechSDK.IDT_Device.sendCallback(StateTransactionData, null, cardData, null, returnCode);
-                        if (!cancelActiveDevice(sender)) {
+                        if (!cancelActiveDevice(sender) && IDTechSDK.IDT_Device._bypassCompletion) {
                             sendSummary(cardData, returnCode);
                         }
                         IDTechSDK.IDT_Device._bypassCompletion = false;
@@ -877,7 +878,7 @@ namespace Alribex_parse {
                             applyInterfaceFromTags(tlv, status, cardData);
                         }
                         if (!IDTechSDK.IDT_Device._bypassCompletion) IDTechSDK.IDT_Device.sendCallback(StateTransactionData, null, cardData, null, returnCode);
-                        if (!cancelActiveDevice(sender)) {
+                        if (!cancelActiveDevice(sender) && IDTechSDK.IDT_Device._bypassCompletion) {
                             sendSummary(cardData, returnCode);
                         }
                         IDTechSDK.IDT_Device._bypassCompletion = false;
@@ -939,7 +940,7 @@ namespace Alribex_parse {
                         }
                     }
                     if (!IDTechSDK.IDT_Device._bypassCompletion) IDTechSDK.IDT_Device.sendCallback(StateTransactionData, null, cardData, null, returnCode);
-                    if (!cancelActiveDevice(sender)) {
+                    if (!cancelActiveDevice(sender) && IDTechSDK.IDT_Device._bypassCompletion) {
                         sendSummary(cardData, returnCode);
                     }
                     IDTechSDK.IDT_Device._bypassCompletion = false;
@@ -1061,7 +1062,7 @@ namespace Alribex_parse {
                         blinkAndWaitForRemoval();
                     }
                     if (!IDTechSDK.IDT_Device._bypassCompletion) IDTechSDK.IDT_Device.sendCallback(StateTransactionData, null, cardData, null, ReturnSuccess);
-                    if (!cancelActiveDevice(sender)) {
+                    if (!cancelActiveDevice(sender) && IDTechSDK.IDT_Device._bypassCompletion) {
                         sendSummary(cardData, ReturnSuccess);
                     }
                     IDTechSDK.IDT_Device._bypassCompletion = false;
