@@ -30,7 +30,7 @@ namespace IDTechSDK
         internal static byte[] _autoAuthenticateTags, _tagQueue;
         internal static int _timeout, _ledStatus, _debugMessageStatus, _guiSleep = 100;
         internal static DateTime lastCancel = DateTime.MinValue;
-        internal static IDictionary<string, bool> StandbyDictionary;
+        internal static IDictionary<string, bool> StandbyDictionary = new Dictionary<string, bool>();
 
         static DeviceCallback callback;
         static FirmwareUpdateCallback fwCallback;
@@ -66,6 +66,16 @@ namespace IDTechSDK
         internal static void sendRKICallback(IDT_DEVICE_Types type, byte[] data, RETURN_CODE code, string serialOrIp) { RKICallback cb = rkiCallback; if (cb != null) cb(type, data, code, serialOrIp); }
         internal static void sendDataSentCallback(IDT_DEVICE_Types type, byte[] data, string ip) { DataSentCallback cb = dataSentCallback; if (cb != null) cb(type, data, ip); }
         internal static void sendFileTransferCallback(IDT_DEVICE_Types type, byte[] data, RETURN_CODE code, string ip) { FileTransferCallback cb = fileTransferCallback; if (cb != null) cb(type, data, code, ip); }
+
+        // The log the reader sends after a log read (device_logRead sets the callback): its text lines go to
+        // that callback, once; false when no log read waits.
+        internal static bool sendDeviceLog(byte[] data)
+        {
+            DeviceLogCallback cb = System.Threading.Interlocked.Exchange(ref deviceLogCallback, null);
+            if (cb == null) return false;
+            foreach (string line in System.Text.Encoding.ASCII.GetString(data).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)) cb(line);
+            return true;
+        }
 
         internal static bool ip_closeSocket(string ip, IDT_DEVICE_Types type, DEVICE_PROTOCOL_Types protocol)
         {

@@ -145,7 +145,7 @@ namespace IDTechSDK
                         Monitor.Wait(inbox, 50);
                     }
                 }
-                try { Alribex_parse.IDTech_parse.processReceivedData(IDT_Device.getDeviceType(), msg); }
+                try { if (!IDT_Device.sendDeviceLog(msg)) Alribex_parse.IDTech_parse.processReceivedData(IDT_Device.getDeviceType(), msg); }
                 catch (Exception) { }
             }
         }

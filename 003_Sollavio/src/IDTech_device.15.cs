@@ -26,7 +26,7 @@ namespace Sollavio
             if (recDataBuf.Length < CONSTANTS.RECEIVE_BUFFER_MIN)
                 return RETURN_CODE.RECEIVE_BUFFER_TOO_SMALL;
 
-            RETURN_CODE status = comm.executeCommand(recDataBuf, ref command, false, (UInt32)0);
+            RETURN_CODE status = comm.executeCommand(command, ref command, false, (UInt32)0);
             if (RETURN_CODE.NO_ERROR != status)
                 return status;
 
@@ -118,7 +118,7 @@ namespace Sollavio
             if (recDataBuf.Length < CONSTANTS.RECEIVE_BUFFER_MIN)
                 return RETURN_CODE.RECEIVE_BUFFER_TOO_SMALL;
 
-            RETURN_CODE status = comm.executeCommand(recDataBuf, ref command, false, (UInt32)0);
+            RETURN_CODE status = comm.executeCommand(command, ref command, false, (UInt32)0);
             if (RETURN_CODE.NO_ERROR != status)
                 return status;
 
@@ -277,7 +277,7 @@ namespace Sollavio
 
             Array.Copy(response, 4 + status_byte_offset, dirBuf, 0, dirBuf.Length);
 
-            for (int i = 0; i < dirBuf.Length; i+=4)
+            for (int i = 0; i < dirBuf.Length; i++)
             {
                 if (dirBuf[i] == 0)
                     dirBuf[i] = (byte)'\\';

@@ -11,7 +11,7 @@ namespace Sollavio
 			byte[] buffer = new byte[9745];
 			byte[] command = new byte[9749];
 			int fileOffset = 0;
-			int position = 9749;
+			int position = 8;
 			byte[] pData = null, pFinal = null;
 			String fileNameOffsetFilesize = null;
 
@@ -217,6 +217,8 @@ namespace Sollavio
 			{
 				return IDTechSDK.RETURN_CODE.SDK_PRAM_ERR;
 			}
+			_fileName = fileName; _file = file;
+			System.Threading.Tasks.Task.Factory.StartNew(() => transferFile(comm));
 			return IDTechSDK.RETURN_CODE.OK;
 		}
 

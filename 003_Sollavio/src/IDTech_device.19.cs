@@ -49,7 +49,7 @@ namespace Sollavio
                 IDT_Device.ip_closeSocket(ip, IDT_DEVICE_Types.IDT_DEVICE_UNIPAY_III, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_FSV2);
                 Common.pause(5000);
                 Common.pause(5000);
-                if (!IDT_Device.SharedController.ip_connectToSocket(ip, isSecure, 5000, IDT_DEVICE_Types.IDT_DEVICE_UNIPAY_III, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_FSV2))
+                if (!IDT_Device.SharedController.ip_connectToSocket(ip, comm.isSecure, 5000, IDT_DEVICE_Types.IDT_DEVICE_UNIPAY_III, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_FSV2))
                 {
                     return RETURN_CODE.RETURN_CODE_DO_FAIL;
                 }
@@ -117,12 +117,12 @@ namespace Sollavio
 
             if (protocol == (int)ProtocolConstants.PROTOCOL_GENERIC_HID)
             {
-                byte[] command = Common.makeCommand(cmd);
+                cmd = Common.getHexStringFromBytes(Common.makeCommand(cmd));
 
             }
             if (protocol == (int)ProtocolConstants.PROTOCOL_ITP)
             {
-                byte[] command = Common.makeCommandITP(cmd);
+                cmd = Common.getHexStringFromBytes(Common.makeCommandITP(cmd));
             }
 
             return device_sendDataCommand_ext(cmd, RKI_ENABLED != 0, ref response, timeout, noResponse, "");
@@ -247,6 +247,7 @@ namespace Sollavio
                         return Common.getIDGError(flipResponse[(int)RESPONSE_INDEXES.TASK_INDEX], flipResponse[(int)RESPONSE_INDEXES.CMD_INDEX + errorIndex]);
                     }
 
+                    response = flipResponse;
                     rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
                 }

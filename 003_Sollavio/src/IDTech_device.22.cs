@@ -276,7 +276,7 @@ namespace Sollavio {
                 IDTechSDK.Common.pause(1000);
                 IDTechSDK.Common.pause(2000);
 				// A failed reconnect returns SC_DEVICE_ERROR even if the command itself succeeded.
-				if (IDTechSDK.IDT_Device.SharedController.ip_connectToSocket(ip, this.isSecure, (int)IDTechSDK.DEVICE_INTERFACE_Types.INTERFACE_AUTO, IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_AUGUSTA_SA, IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_TINYTLV) == false) {
+				if (IDTechSDK.IDT_Device.SharedController.ip_connectToSocket(ip, isSecure, (int)IDTechSDK.DEVICE_INTERFACE_Types.INTERFACE_AUTO, IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_AUGUSTA_SA, IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_TINYTLV) == false) {
 					return IDTechSDK.RETURN_CODE.SC_DEVICE_ERROR;
 				} else {
 					// Restores the type, connection and protocol read from comm before the
@@ -329,10 +329,10 @@ namespace Sollavio {
 					return IDTechSDK.Common.getIDGError(device_rsp[3], device_rsp[11 + parseOffset]);
 				}
 			}
-			// Hours and minutes are read from the fixed bytes 13 and 14 through BcdToDec, which
-			// undoes the conversion used when setting.
-			hours = IDTechSDK.Common.BcdToDec(device_rsp[13]);
-			minutes = IDTechSDK.Common.BcdToDec(device_rsp[14]);
+			// Hours and minutes are read from bytes 13 and 14 (shifted like the status) through
+			// BcdToDec, which undoes the conversion used when setting.
+			hours = IDTechSDK.Common.BcdToDec(device_rsp[13 + parseOffset]);
+			minutes = IDTechSDK.Common.BcdToDec(device_rsp[14 + parseOffset]);
 			return (device_return);
 		}
 	}

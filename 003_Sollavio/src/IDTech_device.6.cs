@@ -22,7 +22,7 @@ namespace Sollavio
 
       if (response[2] != 0)
       {
-        if ((response.Length == 4 || response.Length == 5) && response[3] == (byte)33)
+        if ((response.Length == 6 || response.Length == 7) && response[3] == (byte)33)
         {
           return (RETURN_CODE)((response[4] << 8) + response[5]);
         }
