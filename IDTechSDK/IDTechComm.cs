@@ -152,7 +152,7 @@ namespace IDTechSDK
                     }
                 }
                 lastHeard = DateTime.UtcNow;
-                try { if (msg == null) parse.listenTimedOut(this); else parse.processReceivedData(IDT_Device.getDeviceType(), msg, this); }
+                try { if (msg == null) parse.listenTimedOut(this); else if (!IDT_Device.sendDeviceLog(msg)) parse.processReceivedData(IDT_Device.getDeviceType(), msg, this); }
                 catch (Exception) { }
             }
         }
