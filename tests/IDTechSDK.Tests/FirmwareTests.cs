@@ -29,8 +29,11 @@ public class FirmwareTests : ReaderTest
     {
         for (DateTime end = DateTime.UtcNow.AddSeconds(seconds); ; Thread.Sleep(20))
         {
-            lock (calls) if (done(calls)) return calls.ToList();
-            Assert.True(DateTime.UtcNow < end, "callbacks so far: " + string.Join(", ", calls.Select(c => c.code)));
+            lock (calls)
+            {
+                if (done(calls)) return calls.ToList();
+                Assert.True(DateTime.UtcNow < end, "callbacks so far: " + string.Join(", ", calls.Select(c => c.code)));
+            }
         }
     }
 
@@ -249,6 +252,7 @@ public class FirmwareTests : ReaderTest
 
     public override void Dispose()
     {
+        Thread.Sleep(500);   // an engine's last step (resetting the SDK status) runs just after its final callback
         IDT_Device.setFWUpdateCallback(null, "");
         IDTechComm.commandTimeoutValue = 0;   // the NEO II and 1050 engines leave their own command timeout behind
         base.Dispose();
