@@ -196,6 +196,7 @@ namespace Sollavio
                 return RETURN_CODE.FAIL;
             }
 
+            IDT_Device.pinpadEvent = true; // the PIN the customer enters comes unasked, to the listener
             return ret;
         }
 

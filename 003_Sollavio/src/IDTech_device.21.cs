@@ -171,7 +171,7 @@ namespace Sollavio
       {
         return IDTechSDK.RETURN_CODE.RETURN_CODE_INCORRECT_PARAM_LEN;
       }
-      if (amtOther < 0.005 || amtOther > 10000000.0)
+      if (amtOther < 0 || amtOther > 10000000.0)
       {
         return IDTechSDK.RETURN_CODE.RETURN_CODE_INCORRECT_PARAM_LEN;
       }
@@ -185,6 +185,7 @@ namespace Sollavio
       bool calledFromInternal = 0 != 0;
       IDTechSDK.IDTechComm.setFastEMV(isFastEMV, "");
       IDTechSDK.IDTechComm.setSetEMV(1 != 0, "");
+      IDTechSDK.IDT_Device._cancelEMV = false;
       comm.clearAllCallbacks();
       if (comm != null)
       {

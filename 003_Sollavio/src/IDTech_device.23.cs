@@ -46,6 +46,7 @@ namespace Sollavio
             int timeOut = (seconds + 3) * 1000;
             RETURN_CODE rt = IDTechComm.sendCommand(packet, ref sRespBuf, Common.isSecureTransport(), timeOut);
 
+            // Reply: [3] length from the status on, [4] status, [5] card type, [6..] serial number; two lead bytes E1/E0 02 shift it by 2.
             int responseOffset = 0;
             if (sRespBuf.Length > 2)
             {
@@ -56,21 +57,21 @@ namespace Sollavio
 
             }
 
-            if (sRespBuf.Length > 4 + responseOffset && sRespBuf.Length > sRespBuf[3] + responseOffset && sRespBuf[4 + responseOffset] != 0)
+            if (sRespBuf.Length > 4 + responseOffset && sRespBuf.Length > sRespBuf[3 + responseOffset] + responseOffset && sRespBuf[4 + responseOffset] != 0)
             {
                 return Common.getIDGError(sRespBuf[2], sRespBuf[4 + responseOffset]);
             }
-            if (sRespBuf.Length > 4)
+            if (sRespBuf.Length > 5 + responseOffset)
             {
-                card = sRespBuf[4];
+                card = sRespBuf[5 + responseOffset];
             }
-            if (sRespBuf.Length > 6)
+            if (sRespBuf.Length > 6 + responseOffset)
             {
-                int serialLength = sRespBuf[5] - 2;
-                if (serialLength >= 0 && serialLength <= sRespBuf.Length - 6)
+                int serialLength = sRespBuf[3 + responseOffset] - 2;
+                if (serialLength >= 0 && serialLength <= sRespBuf.Length - 6 - responseOffset)
                 {
                     serialNumber = new byte[serialLength];
-                    Array.Copy(sRespBuf, 6, serialNumber, 0, serialLength);
+                    Array.Copy(sRespBuf, 6 + responseOffset, serialNumber, 0, serialLength);
                 }
             }
             return rt;
@@ -176,7 +177,7 @@ namespace Sollavio
 
             }
             
-            if (sRespBuf.Length > 4 + responseOffset && sRespBuf.Length > sRespBuf[3] + responseOffset && sRespBuf[4+ responseOffset] != 0)
+            if (sRespBuf.Length > 4 + responseOffset && sRespBuf.Length > sRespBuf[3 + responseOffset] + responseOffset && sRespBuf[4+ responseOffset] != 0)
             {
                 IDTechSDK.IDTechComm.cancelWaitForAdditionalData();
                 IDTechSDK.Common.pause(IDTechSDK.IDT_Device._guiSleep);

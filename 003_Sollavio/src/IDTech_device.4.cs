@@ -36,7 +36,7 @@ namespace Sollavio
 			if (data.Length > 4)
 			{
 				//FF 01 00 00 48 30 30 30 30 30 30 30 31 33 30 30 D3
-				if (data[0] == 0xFF || data[1] == 0x01)//BMM+ - Archer
+				if (data[0] == 0xFF && data[1] == 0x01)//BMM+ - Archer
 				{
 					offset = 5;
 				}
