@@ -196,7 +196,7 @@ namespace Sollavio
                 return RETURN_CODE.FAIL;
             }
 
-            IDT_Device.pinpadEvent = true; // the PIN the customer enters comes unasked, to the listener
+            IDT_Device.pinpadEvent = true;
             return ret;
         }
 
