@@ -94,6 +94,11 @@ namespace IDTechSDK
         // Card data is eligible when it carries something other than fill bytes.
         internal static bool IsEligible(byte[] data) { return data != null && Array.Exists(data, b => b != 0 && b != 0xFF); }
 
-        internal static void processSpectrum(byte[] data, ref SpectrumInfoExt info) { if (info == null) info = new SpectrumInfoExt(); }
+        // A versions reply: the lead byte (0xB0), then the version texts, each ended by a NUL byte.
+        internal static void processSpectrum(byte[] data, ref SpectrumInfoExt info)
+        {
+            if (info == null) info = new SpectrumInfoExt();
+            info.versions = System.Text.Encoding.ASCII.GetString(data, 1, data.Length - 1).Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
+        }
     }
 }

@@ -89,7 +89,8 @@ namespace IDTechSDK
 
     internal class SpectrumInfo { }
 
-    internal class SpectrumInfoExt { }
+    // The versions the reader reports in one reply (device_getVersions), one text each.
+    internal class SpectrumInfoExt { internal string[] versions = new string[0]; }
 
     // LCD items: button types are 1 (text push button) and 2 (picture push button), alignment 0 left .. 2 right.
     internal enum LCD_ITEM_TYPE { TEXT = 1, PICTURE = 2, BUTTON = 3 }

@@ -79,7 +79,7 @@ namespace Sollavio
 				return (RETURN_CODE)2;
 			}
 			RETURN_CODE return_CODE = IDTechSDK.IDTechComm.sendCommand(array2, ref array, flag, "");
-			return return_CODE;
+			return return_CODE != 0 ? return_CODE : readKeyReply(array, ref KSN);
 		}
 
 		public static RETURN_CODE device_getDRS(ref byte[] codeDRS)
@@ -92,7 +92,17 @@ namespace Sollavio
 				return (RETURN_CODE)2;
 			}
 			RETURN_CODE return_CODE = IDTechSDK.IDTechComm.sendCommand(array2, ref array, flag, "");
-			return return_CODE;
+			return return_CODE != 0 ? return_CODE : readKeyReply(array, ref codeDRS);
+		}
+
+		// The reply rule of device_getSpectrumProKSN: 0xFF, a length byte and the data from byte 2; a
+		// 9- or 11-byte frame whose byte 2 is zero carries its code in bytes 4 and 5; anything else is 5.
+		private static RETURN_CODE readKeyReply(byte[] array, ref byte[] data)
+		{
+			if (array[0] != byte.MaxValue || array.Length < 3)
+				return (array.Length == 9 || array.Length == 11) && array[2] == 0 ? (RETURN_CODE)((array[4] << 8) + array[5]) : (RETURN_CODE)5;
+			data = Common.subBytes(array, 2, array[1]);
+			return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 		}
 
 		public static RETURN_CODE device_retrieveAIDList(ref byte[][] response)

@@ -367,7 +367,7 @@ namespace Sollavio
             byte[] voltageArr = new byte[response.Length - 5];
             for (int i = 5; i < response.Length - 1; i += 2)
             {
-                voltageArr[i] = response[i + 1];
+                voltageArr[i - 5] = response[i + 1];
             }
             if (voltageArr.Length == 10)
             {

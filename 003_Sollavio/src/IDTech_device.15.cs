@@ -72,7 +72,7 @@ namespace Sollavio
             if (recDataBuf.Length < CONSTANTS.RECEIVE_BUFFER_MIN)
                 return RETURN_CODE.RECEIVE_BUFFER_TOO_SMALL;
 
-            RETURN_CODE status = comm.executeCommand(recDataBuf, ref command, false, (UInt32)0);
+            RETURN_CODE status = comm.executeCommand(command, ref command, false, (UInt32)0);
             if (RETURN_CODE.NO_ERROR != status)
                 return status;
 

@@ -156,9 +156,11 @@ namespace Sollavio
             }
 
             RETURN_CODE rt;
-            // The raw result from sendCommand is returned unchanged, with no check of the reply
-            // bytes.
+            // The result from sendCommand is returned unchanged; a reply whose first byte is zero
+            // gives tlv every byte after its 4-byte header, as device_getKeyStatus_new reads it.
             rt = IDTechComm.sendCommand(cmd, ref response, false, "");
+            if (RETURN_CODE.RETURN_CODE_OK == rt && response[0] == 0x00)
+                tlv = Common.subBytes(response, 4, response.Length - 4);
 
             return rt;
         }
@@ -257,17 +259,17 @@ namespace Sollavio
                 count = (short)(count & 0xFF00 | status[1]);
 
                 // i takes the values 0, 9, 18 and so on while below count, and each pass reads the
-                // record starting at status[2 + i*9]. With count 18, the records at offsets 2 and
-                // 83 are examined.
+                // 9-byte record starting at status[2 + i]. With count 18, the records at offsets 2
+                // and 11 are examined.
                 for (int i = 0; i < count; i += 0x09)
                 {
-                    if (status[2 + i * 0x9] == (byte)0x01)
+                    if (status[2 + i] == (byte)0x01)
                     {
                         // A record is used only when its first byte is 0x01 and its bytes 4 and 5
                         // form 0x9000 big-endian.
-                        if ((((status[6 + i * 0x9]) << 8 & 0xFF00) | status[7 + i * 0x9]) == 0x9000)
+                        if ((((status[6 + i]) << 8 & 0xFF00) | status[7 + i]) == 0x9000)
                         {
-                            if (status[8 + i * 0x9] == (byte)0xFF)
+                            if (status[8 + i] == (byte)0xFF)
                             {
                                 // Every record that qualifies overwrites the flag, so the last one
                                 // decides its value. If no record qualifies, the flag keeps its

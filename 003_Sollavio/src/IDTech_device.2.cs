@@ -205,11 +205,6 @@ namespace Sollavio
             byte[] outData1 = new byte[128];
             byte[] sendP1 = new byte[8];
 
-            if (sendP1.Length < 16)
-            {
-                return RETURN_CODE.FAIL;
-            }
-
             RETURN_CODE return_code = comm.executeCommand(sendP1, ref outData1, isCheckCommandResponseStatus, (int)RESPONSE_TIMEOUTS.BOOTLOADER_P3);
             if (return_code != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {

@@ -239,11 +239,18 @@ namespace Sollavio
 
             RETURN_CODE retStatus = IDTechComm.sendCommand(cmd, ref rsp, 0 != 0, "");
             // The method returns success for a 258-byte reply whose byte 7 is zero, and otherwise
-            // returns the code that sendCommand gave.
+            // reads the reply the way the getters above do and returns the code that sendCommand gave.
             if ((258 == rsp.Length) && (0 == rsp[7]))
             {
                 return RETURN_CODE.RETURN_CODE_SUCCESS;
             }
+            int nOffset = (rsp.Length > 4 && (rsp[3] == 0xE1 || rsp[3] == 0xE0)) ? 1 : 0;
+            if (rsp[4 + nOffset] != 0x00)
+                return Common.getIDGError(rsp[5], rsp[6 + nOffset]);
+            // The payload is the timeout, low byte first like the length field before it.
+            timeout = 0;
+            for (int i = rsp[5] + rsp[6] * 256 - 1; i >= 0; i--)
+                timeout = timeout << 8 | rsp[7 + i];
             return retStatus;
 
         }

@@ -196,10 +196,10 @@ namespace Sollavio {
 					return IDTechSDK.Common.getIDGError(device_rsp[3], device_rsp[31 + parseOffset]);
 				}
 			}
-			if (device_rsp.Length > 32) {
-				// Reads a big-endian value from the fixed bytes 31 and 32, which do not move with
-				// parseOffset. For example, 0x01 and 0x2C give 1*256 + 44 = 300.
-				lightVal = (UInt16)((device_rsp[31] * 256) + device_rsp[32]);
+			if (device_rsp.Length > (33 + parseOffset)) {
+				// Reads a big-endian value from the two bytes after the status byte. For example,
+				// 0x01 and 0x2C give 1*256 + 44 = 300.
+				lightVal = (UInt16)((device_rsp[32 + parseOffset] * 256) + device_rsp[33 + parseOffset]);
 			}
 			return (device_return);
 		}

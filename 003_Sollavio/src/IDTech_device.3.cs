@@ -272,7 +272,7 @@ namespace Sollavio
             {
                 return RETURN_CODE.RETURN_CODE_ERROR;
             }
-            RETURN_CODE rtCode = IDTechComm.sendCommand(cmd, ref rdata, Utility.AppConfigSettings.ctlsRules != 0, Utility.dukptKeyFilePath);
+            RETURN_CODE rtCode = IDTechComm.sendCommand(cmd, ref rdata, Utility.AppConfigSettings.ctlsRules != 0, Devices_List.deviceIP);
 
 
             if ((rdata.Length == 1) && (rdata[0] == 0x00))
@@ -326,7 +326,7 @@ namespace Sollavio
                 return RETURN_CODE.RETURN_CODE_ERROR;
             }
 
-            RETURN_CODE rtCode = IDTechComm.sendCommand(cmd, ref rdata, Utility.AppConfigSettings.ctlsRules != 0, Utility.dukptKeyFilePath);
+            RETURN_CODE rtCode = IDTechComm.sendCommand(cmd, ref rdata, Utility.AppConfigSettings.ctlsRules != 0, Devices_List.deviceIP);
             if ((rdata.Length == 1) && (rdata[0] == 0x00))
             {
                 return RETURN_CODE.RETURN_CODE_EXE_EXE_TIMEOUT;
@@ -348,12 +348,11 @@ namespace Sollavio
             }
 
 
-            // The record length is the byte at MERCHRC_SIZE, read without modOffset, and copying
-            // starts at that same position, so the length byte becomes the first byte of record. A
-            // length of 0 gives an empty array.
+            // The record length is the byte at MERCHRC_SIZE, read without modOffset, and the record
+            // follows it. A length of 0 gives an empty array.
             record = new byte[rdata[Constants.MERCHRC_SIZE]];
 
-            Array.Copy(rdata, Constants.MERCHRC_SIZE, record, 0, record.Length);
+            Array.Copy(rdata, Constants.MERCHRC_SIZE + 1, record, 0, record.Length);
 
             return rtCode;
         }
