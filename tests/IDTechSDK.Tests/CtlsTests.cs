@@ -112,7 +112,7 @@ public class CtlsTests : ReaderTest
     }
 
     [Fact]
-    public void GroupsFollowFfe4AndE1AcrossFrames()
+    public void GroupsFollowFfe4AcrossFrames()
     {
         // Kernel layout ([6] E3): every head is two bytes longer. One FFE4 group split over two frames.
         Reader.Reply("0000 00 00 00 00 E3 0000000000 0000 FFE4 01 07 9F1A 0000|0000000000 02 0840 0000|");
@@ -120,11 +120,6 @@ public class CtlsTests : ReaderTest
         Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_ctls.ctls_getAllConfigurationGroups(ref groups));
         Assert.Equal(new[] { "9F1A020840FFE40107" }, Array.ConvertAll(groups, X));
 
-        // The device class reads the same E1 groups: each AID (9F06) behind its length and two zero bytes.
-        byte[][] aids = null;
-        Reader.Reply("0000000000 00 00000000000000 E1 0A 9F06 07 A0000000031010 E1 0A 9F06 07 A0000000041010 00");
-        Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, Sollavio.IDTech_device.device_retrieveAIDList(ref aids));
-        Assert.Equal(new[] { "070000A0000000031010", "070000A0000000041010" }, Array.ConvertAll(aids, X));
     }
 
     [Fact]

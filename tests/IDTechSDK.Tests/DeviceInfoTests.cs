@@ -78,7 +78,7 @@ public class DeviceInfoTests : ReaderTest
     [Fact]
     public void TerminalDataAndAidList()
     {
-        string tlv = "9F1A0208405F2A020840", group = "FFE401{0}9F0607A00000000{1}1010";
+        string tlv = "9F1A0208405F2A020840", group = "E10A9F0607A00000000{1}1010";   // the E1 groups the contactless class reads too
         Reader.Reply("000000000000", "00000000002B00000A" + tlv,
             "00000000000000000000000000" + string.Format(group, "01", "3") + string.Format(group, "02", "4") + "00");
         byte[] read = null;
