@@ -339,7 +339,8 @@ namespace IDTechSDK
         internal void parseData(byte[] data) { Alribex_parse.IDTech_parse.processReceivedData(IDT_Device.getDeviceType(), data); }
         // An EMV kernel callback frame (command 0x61) the parser hands on: it goes to the application as it came.
         internal bool parserEMVCallback(byte[] data) { if (data == null || data.Length == 0) return false; IDT_Device.sendCallback(DeviceState.EMV_CALLBACK, data, null, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS); return true; }
-        internal void writeARResponsePacket() { byte[] ignored = new byte[0]; }
+        // The host's answer to a reader prompt that it should return: an acknowledgement frame (data 06).
+        internal void writeARResponsePacket() { byte[] ack = Common.makeCommand(new byte[] { 0x06 }); write(ack, ack.Length); }
 
         static void forEach(string ip, Action<IDTechComm> act) { IDTechComm c = currentComm(ip); if (c != null) act(c); }
         internal static void waitForAdditionalData(bool wait, string ip = "") { forEach(ip, c => c.waitingForData = true); }
