@@ -76,12 +76,7 @@ namespace IDTechSDK
     }
     internal static class Devices_List { internal static string deviceIP = ""; }
 
-    // Device certificates and the secure task, read from the connected reader for the PKI key injection.
-    internal static class SMFG
-    {
-        internal static RETURN_CODE GetDeviceCert(ref byte[] cert, string tags) { return Sollavio.IDTech_device.GetDeviceCert(ref cert); }
-        internal static RETURN_CODE GetDeviceCert2(ref byte[] cert, ref byte[] intermediate, string tags) { return Sollavio.IDTech_device.GetDeviceCert2(ref cert, ref intermediate); }
-    }
+    // The secure task that IDTech_device.StartSecureTask opens, closed for the PKI key injection.
     internal static class UMFG
     {
         // Closes the task IDTech_device.StartSecureTask opens (same data command, last byte 01).

@@ -88,16 +88,16 @@ namespace Sollavio
                 if (deviceType == IDT_DEVICE_Types.IDT_DEVICE_UDYNAMO)
                 {
                     // No tags
-                    rt = SMFG.GetDeviceCert(ref rootCert, "");
+                    rt = GetDeviceCert(ref rootCert);
                 }
                 else if (deviceType == IDT_DEVICE_Types.IDT_DEVICE_SANTAINTERFACE)
                 {
-                    rt = SMFG.GetDeviceCert(ref rootCert, "<r>1</r><s>83502</s>");
+                    rt = GetDeviceCert(ref rootCert);
                 }
                 else
                 {
                     // New v5 address for Augusta and other UIDs
-                    rt = SMFG.GetDeviceCert2(ref rootCert, ref intCert, "<r>0</r><a>1</a>");
+                    rt = GetDeviceCert2(ref rootCert, ref intCert);
                 }
                 if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {

@@ -13,6 +13,7 @@ public abstract class ReaderTest : IDisposable
     private protected ReaderTest(IDT_DEVICE_Types type = IDT_DEVICE_Types.IDT_DEVICE_NEO2, DEVICE_PROTOCOL_Types protocol = DEVICE_PROTOCOL_Types.PROTOCOL_P2)
     {
         Assert.True(IDT_Device.SharedController.ip_connectToSocket(Reader.Address, false, 5000, type, protocol));
+        IDT_Device.resetSDKStatus();   // idle: no event of an earlier test pending
     }
 
     // The n-th command the reader received (0-based).
