@@ -193,6 +193,7 @@ public class CardDataTests : ReaderTest
     {
         Activate();
         Assert.Equal(1, Frame(Vivo("0200", "00 FFEE120A9F02020100DFEE260101")).Card.isCTLS);
+        System.Threading.Thread.Sleep(300);   // the parser resets the SDK status just after its callback
         Activate();
         Assert.Equal(2, Frame(Vivo("0200", "00 FFEE12059F02020100")).Card.isCTLS);
     }

@@ -1,6 +1,7 @@
 // Each test starts the reader stand-in in-process on a free port and connects the library to it the
 // way an application does; the library's state is static, so tests run one at a time.
 using System;
+using System.Threading;
 using IDTechSDK;
 using Xunit;
 
@@ -24,5 +25,6 @@ public abstract class ReaderTest : IDisposable
         IDT_Device.setCallback(null);
         Profile.closeAllDevices();
         Reader.Dispose();
+        Thread.Sleep(300);   // work the library still does for this test (a parser's reset after its callback) ends on the closed link
     }
 }
