@@ -10,10 +10,12 @@ namespace IDTechSDK
     {
         internal const byte SERIAL_NUMBER_COMMAND = 0x12, SERIAL_NUMBER_SUB_COMMAND = 0x01;
 
-        // Opens the network link to the reader at ip ("host" or "host:port") and makes it the current reader.
+        // Opens the network link to the reader at ip ("host" or "host:port") and makes it the current reader;
+        // asked for auto on the address of the reader it knows, it keeps that reader's type and protocol.
         internal bool ip_connectToSocket(string ip, bool isSecure, int timeout, IDT_DEVICE_Types type, DEVICE_PROTOCOL_Types protocol)
         {
             if (string.IsNullOrEmpty(ip)) return false;
+            if (type == IDT_DEVICE_Types.idtech_auto && ip == IDT_Device._ip) { type = IDT_Device._deviceType; protocol = IDT_Device._protocolType; }
             IDTechComm comm = IDTechComm.connect(ip, timeout > 100 ? timeout : 5000);
             if (comm == null) return false;
             comm.isSecure = isSecure;

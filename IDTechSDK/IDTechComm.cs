@@ -27,7 +27,7 @@ namespace IDTechSDK
         readonly object writeLock = new object();
         readonly Queue<KeyValuePair<DateTime, byte[]>> inbox = new Queue<KeyValuePair<DateTime, byte[]>>();
         int waiters;
-        bool closed, paused, emvPaused;
+        bool closed, paused, emvPaused, noReply;
         internal int listenTimeoutMs;
         internal bool waitingForData, fastEMV, setEMV;
         readonly Dictionary<string, buttonCallback> buttons = new Dictionary<string, buttonCallback>();
@@ -200,6 +200,7 @@ namespace IDTechSDK
         {
             if (closed) return RETURN_CODE.RETURN_CODE_DEVICE_NOT_CONNECTED;
             if (command != null && !write(command, command.Length)) return RETURN_CODE.LOST_COMMUNICATION_WITH_DEVICE;
+            if (noReply) { noReply = false; return RETURN_CODE.RETURN_CODE_DO_SUCCESS; }   // noResponse: no reply is awaited
             byte[] reply = take(toMs(timeout));
             if (reply == null) return RETURN_CODE.RETURN_CODE_DO_TIMEOUT;
             response = reply;
@@ -347,7 +348,7 @@ namespace IDTechSDK
         internal static void cancelWaitForAdditionalData(string ip = "") { forEach(ip, c => c.waitingForData = false); }
         internal static void cancelWaitForAdditionalDataKIII() { cancelWaitForAdditionalData(""); }
         internal static void possibleResponse(string ip) { forEach(ip, c => c.waitingForData = true); }
-        internal static void noResponse(string ip) { forEach(ip, c => c.waitingForData = false); }
+        internal static void noResponse(string ip) { forEach(ip, c => { c.waitingForData = false; c.noReply = true; }); }
         internal static void setListenTimeout(int ms, string ip = "") { forEach(ip, c => { c.listenTimeoutMs = ms; c.lastHeard = DateTime.UtcNow; }); }
         internal static void setFastEMV(bool fast, string ip = "") { forEach(ip, c => c.fastEMV = fast); }
         internal static void setSetEMV(bool set, string ip) { forEach(ip, c => c.setEMV = set); }

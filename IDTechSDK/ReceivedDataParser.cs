@@ -1,7 +1,8 @@
 // What a connection does with data from the reader that no command took as its reply (comm.parse):
-// an LCD input event awaited after lcd_getInputEvent goes to the button or ten-key callback registered
-// for it, a signature after lcd_captureSignature and the images of a camera capture to the
-// application's callback; anything else to the card-data parser.
+// the reader's status after a TFTP firmware upload goes to the update that waits for it, a signature
+// after lcd_captureSignature and the images of a camera capture to the application's callback, an
+// LCD input event awaited after lcd_getInputEvent to the button or ten-key callback registered for
+// it; anything else to the card-data parser.
 using System;
 using System.Text;
 
@@ -11,10 +12,10 @@ namespace IDTechSDK
     {
         internal void processReceivedData(IDT_DEVICE_Types type, byte[] data, IDTechComm comm)
         {
-            if (comm.getEvent)
+            // A TFTP firmware upload waits for the reader's status (fwResponseCode -1): byte 11 of its frame.
+            if (comm.fwResponseCode == -1 && data.Length > 0)
             {
-                comm.getEvent = false;
-                inputEvent(data, comm);
+                comm.fwResponseCode = data.Length > 11 ? data[11] : data[0];
                 return;
             }
             if (IDT_Device.sigEvent)
@@ -26,6 +27,12 @@ namespace IDTechSDK
             if (comm.cameraEvent)
             {
                 IDT_Device.sendCallback(DeviceState.CAMERA, data, null, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS, comm.IP);
+                return;
+            }
+            if (comm.getEvent)
+            {
+                comm.getEvent = false;
+                inputEvent(data, comm);
                 return;
             }
             Alribex_parse.IDTech_parse.processReceivedData(type, data);

@@ -367,11 +367,11 @@ namespace Sollavio
             byte[] voltageArr = new byte[response.Length - 5];
             for (int i = 5; i < response.Length - 1; i += 2)
             {
-                voltageArr[i - 5] = response[i + 1];
+                voltageArr[(i - 5) / 2] = response[i + 1];
             }
             if (voltageArr.Length == 10)
             {
-                voltage = Encoding.UTF8.GetString(voltageArr);
+                voltage = Encoding.UTF8.GetString(voltageArr).TrimEnd('\0');
             }
             else
             {

@@ -181,6 +181,7 @@ namespace Sollavio
             {
                 IDTechSDK.IDTechComm.cancelWaitForAdditionalData();
                 IDTechSDK.Common.pause(IDTechSDK.IDT_Device._guiSleep);
+                IDTechSDK.Profile.resumeListen(currentComm);
                 return IDTechSDK.Common.getIDGError(sRespBuf[2], sRespBuf[4 + responseOffset]);
             }
 

@@ -279,7 +279,7 @@ namespace Alribex_parse {
         }
 
         private static void applyInterfaceFromTags(byte[] tlv, byte status, IDTechSDK.IDTTransactionData cData) {
-            for (int i = 0; i < tlv.Length - 4; i++) {
+            for (int i = 0; i <= tlv.Length - 4; i++) {
                 if (tlv[i] == 223 && tlv[i + 1] == 48 && tlv[i + 2] == 1) {
                     if (tlv[i + 3] == 12) {
                         if (status == 35) cData.emv_resultCode = ResultGoOnline;

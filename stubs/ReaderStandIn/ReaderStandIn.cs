@@ -57,8 +57,9 @@ public class ReaderStandIn : IDisposable
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
-                stream = client.GetStream();
-                new Thread(() => readLoop(client.GetStream())) { IsBackground = true }.Start();
+                NetworkStream s = client.GetStream();
+                stream = s;
+                new Thread(() => readLoop(s)) { IsBackground = true }.Start();
             }
         }
         catch (Exception) { }

@@ -97,6 +97,8 @@ public class CardDataTests : ReaderTest
         Assert.Equal(1, card.isCTLS);
         Assert.Equal((CTLS_APPLICATION)5, card.ctlsApplication);
         NothingMore();
+        raw = raw.Replace("DF300101", "DF30010C");   // the interface tag, last, names the chip
+        Assert.Equal(2, Card("03 02 05" + L(raw).PadLeft(4, '0') + raw + "0000").isCTLS);
     }
 
     [Fact]

@@ -60,7 +60,7 @@ public class DeviceInfoTests : ReaderTest
         byte[] keys = null, keysNew = null;
         DateTime time = DateTime.MinValue;
         Assert.Equal(OK, IDTech_device.device_getBatteryVoltage(ref voltage));
-        Assert.Equal("3\0.\07\00\0V\0", voltage);
+        Assert.Equal("3.70V", voltage);
         Assert.Equal(OK, IDTech_device.device_getLightSensorVal(ref light, ""));
         Assert.Equal(300, light);
         Assert.Equal(OK, IDTech_device.device_getKeyStatus(ref keys));

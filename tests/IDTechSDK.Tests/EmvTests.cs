@@ -92,23 +92,25 @@ public class EmvTests : ReaderTest
         Assert.Equal(OK, IDTech_emv.emv_getTransactionLogRecord(ref record, ref remaining));
         Assert.Equal(("0105", "0002"), (Hex(txStatus), Hex(exStatus)));
         Assert.Equal(2, remaining);
-        Assert.Equal("000000" + "9F02060000000010009A03240101", Hex(record));
+        Assert.Equal("9F02060000000010009A03240101", Hex(record));
         Assert.Equal("FF17000000020000", Hex(Command(3)[0..8]));
     }
 
     [Fact]
     public void TransactionStepsAfterTheStartReachTheReader()
     {
-        Reader.Reply("00", "00", "5669564F746563683200200000000000", "45074124000000");
+        Reader.Reply("00", "5669564F746563683200200000000000", "45074124000000", "4507412400 0C");
         Assert.Equal(OK, IDTech_emv.emv_authenticateTransaction(H("9F0206000000001000")));
-        Assert.Equal(OK, IDTech_emv.emv_completeTransaction(false, H("3030"), null, null, H("8A023030")));
         Assert.Equal(OK, IDTech_emv.emv_cancelTransaction());
         Assert.Equal(OK, IDTech_emv.emv_continueTransactionForCV(0, H("1122334455667788")));
+        Assert.True(IDT_Device.emvEvent);   // the transaction's result that follows is EMV data
+        Assert.Equal((RETURN_CODE)0x030C, IDTech_emv.emv_continueTransactionForCV(0, null));
+        Assert.Equal(OK, IDTech_emv.emv_completeTransaction(false, H("3030"), null, null, H("8A023030")));   // no reply awaited
         // "800303" + "80034101428" + the timeout byte is an odd number of digits: getByteArray adds a leading 0.
         Assert.Equal("080030380034101428" + IDT_Device._timeout.ToString("X2") + "9F0206000000001000", Hex(Command(0)));
-        Assert.Equal("8003010428DF0230308A023030", Hex(Command(1)));
-        Assert.Equal("5669564F74656368320020100000", Hex(Command(2)[0..14]));
-        Assert.Equal("450741240000090011223344556677 88".Replace(" ", ""), Hex(Command(3)));
+        Assert.Equal("5669564F74656368320020100000", Hex(Command(1)[0..14]));
+        Assert.Equal("450741240000090011223344556677 88".Replace(" ", ""), Hex(Command(2)));
+        Assert.Equal("8003010428DF0230308A023030", Hex(Command(4)));
     }
 
     [Fact]

@@ -205,6 +205,16 @@ public class FirmwareTests : ReaderTest
             Replies(Version("RT1050 05.10.005"));
             Assert.Equal(OK, IDTech_device.device_getRT1050FirmwareVersion(ref version, ""));
             Assert.Equal("RT1050 05.10.005", version);
+            Assert.Equal(IDT_DEVICE_Types.idtUniPayII1050, IDT_Device.getDeviceType());   // reconnected as the reader it was
+
+            // Again, and the reader reports a failure (status 07) after the upload.
+            lock (calls) calls.Clear();
+            Replies(Version("RT1050 05.08.100"), "00");
+            Assert.Equal(RETURN_CODE.SDK_STILL_PROCESSING, IDTech_device.device_updateFirmwareType(path, FIRMWARE_TYPE.BOOT_FW, Record, Reader.Address));
+            WaitForCallbacks(c => c.Count(x => x.code == RETURN_CODE.DEVICE_FINISHED_FW_UPDATE) == 2, 60);
+            Reader.Push(Convert.ToHexString(Frame(0x11, 0x07)));
+            got = WaitForCallbacks(c => c.Any(x => x.code == RETURN_CODE.ERROR_FAILURE_BASE), 10);
+            Assert.Equal(new byte[] { 7 }, got.Last().data);
         }
         finally { server.Kill(); }
     }

@@ -122,12 +122,18 @@ public class LcdTests : ReaderTest
         Wait(keyed);
         Assert.Equal("MAIN:1234", keys);
 
-        Reader.Reply(AckA, "00");
+        Reader.Reply(AckA, AckA, "00");
+        Assert.Equal(RETURN_CODE.SV_OK, IDTech_lcd.lcd_getInputEvent(10));   // no press follows
         Assert.Equal(RETURN_CODE.SV_OK, IDTech_lcd.lcd_clearInputEvents());
         Assert.Equal(RETURN_CODE.SV_PENDING, IDTech_lcd.lcd_captureSignature(30, 1));
         Reader.Push("5349474E");
         Wait(signed);
         Assert.Equal(("5349474E", RETURN_CODE.RETURN_CODE_DO_SUCCESS), (Convert.ToHexString(signature), sigCode));
+        signed.Reset();
+        Reader.Reply("00");
+        Assert.Equal(RETURN_CODE.SV_PENDING, IDTech_lcd.lcd_captureSignature(1, 1));
+        Wait(signed);   // nothing signed: the wait ends a second past the time asked for
+        Assert.Equal(RETURN_CODE.SV_TIMEOUT, sigCode);
 
         ushort screenId = 0, objectId = 0;
         string screen = null, obj = null;

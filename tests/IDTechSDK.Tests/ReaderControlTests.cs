@@ -146,7 +146,7 @@ public class ReaderControlTests : ReaderTest
         byte[] r1 = null, r2 = null, r3 = null, r4 = null, p2 = null, p2x = null, p3 = null, p3x = null, p4 = null, p4x = null;
         string pae = null;
         Reader.Reply("0600010200AA", frame, "06000102", "0600010200", "0001AABB", "0001", "0001CC", "0001", "E0DDEE", "0001AB",
-            Ascii("OK\r"), frame, frame, frame);
+            Ascii("OK\r"), frame, frame);
         Assert.Equal(OK, IDTech_device.device_sendDataCommand("0102", false, ref r1));
         Assert.Equal("0600010200AA", Convert.ToHexString(r1));
         Assert.Equal(OK, IDTech_device.device_sendDataCommand_ext("0304", false, ref r2, 1000, false));
@@ -174,6 +174,8 @@ public class ReaderControlTests : ReaderTest
         Assert.Equal(OK, IDTech_device.device_enablePassThrough(true));
         Assert.Equal(P2(0x9A, 0x00, "01"), Sent(11));
         Assert.Equal(OK, IDTech_device.device_enableL100PassThrough(true));
+        DateTime start = DateTime.UtcNow;   // no response asked: the call returns once the command is written
+        Assert.True(IDTech_device.device_sendDataCommand_ext("0506", false, ref r2, 5000, true) == OK && DateTime.UtcNow - start < TimeSpan.FromSeconds(1));
     }
 
     [Fact]
@@ -194,7 +196,7 @@ public class ReaderControlTests : ReaderTest
     public void StatusByteGivesTheReaderError()
     {
         byte[] r = null;
-        Reader.Reply("02000A", "0000410B", Z(8) + "0C000C", "0D01", "0600010E01", Z(31) + "0F", Z(11) + "10");
+        Reader.Reply("02000A", "0000410B", Z(8) + "0C000C", "0D01", "0600010E01", Z(31) + "0F", Z(11) + "10", "000A0500");
         Assert.Equal((RETURN_CODE)0x030A, IDTech_device.device_controlLED(1, 1));
         Assert.Equal((RETURN_CODE)0x030B, IDTech_device.device_logClear(""));
         Assert.Equal((RETURN_CODE)0x030C, IDTech_device.device_buzzer());
@@ -202,6 +204,7 @@ public class ReaderControlTests : ReaderTest
         Assert.Equal((RETURN_CODE)0x030E, IDTech_device.device_sendDataCommand("0102", false, ref r));
         Assert.Equal((RETURN_CODE)0x030F, IDTech_device.device_onYellowLED());
         Assert.Equal((RETURN_CODE)0x0310, IDTech_device.device_setSelfCheckTime(1, 0, ""));
+        Assert.Equal((RETURN_CODE)0x0300, IDTech_device.device_controlLED(1, 1));   // a zero error byte after a failed status
     }
 
     // Lead bytes that move the status (and the data after it) further on.

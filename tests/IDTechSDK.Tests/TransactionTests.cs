@@ -71,7 +71,8 @@ public class TransactionTests : ReaderTest
         IDTTransactionData pin = null;
         ManualResetEventSlim got = new ManualResetEventSlim();
         IDT_Device.setCallback((state, data, cardData, emv, code, ip) => { if (state == DeviceState.TRANSACTION_DATA) { pin = cardData; got.Set(); } });
-        Reader.Reply("B0");
+        Reader.Reply("E102 20100001 0A", "B0");
+        Assert.Equal((RETURN_CODE)0x030A, IDTech_device.device_cancelTransaction(""));   // a refused cancel leaves the listener running
         Assert.Equal(OK, IDTech_device.device_capturePINFromLast12(4, 12, 30, "411111111111"));
         Reader.Push(Hex(Common.grsiP2Command(0x83, 0x00, Encoding.ASCII.GetBytes("0123456789ABCDEF" + "FFFF9876543210E0"))));
         Assert.True(got.Wait(5000));

@@ -146,7 +146,7 @@ namespace No_lcd
             byte[] response = new byte[] { };
             byte[] cmd = new byte[6];
 
-            IDTechComm.setListenTimeout((timeout+1000) * 1000, "");
+            IDTechComm.setListenTimeout((timeout+1) * 1000, "");
             IDT_Device._timeout = timeout;
 
             if (cmd.Length < 6) { return RETURN_CODE.SV_OUT_OF_MEMORY; }

@@ -621,15 +621,14 @@ namespace Torrirel
                     // Reset before parsing so that a reply without a record reports zero. record
                     // itself is left as passed in when no record arrives.
                     remaining = 0;
-                    if (dataOut.Length > expectedLength + 4)
+                    if (dataOut.Length > expectedLength + 6)
                     {
-                        // Record bytes start at index 11 (expectedLength + 4), so a 40-byte reply
-                        // gives a 29-byte record.
-                        record = new byte[dataOut.Length - (expectedLength + 4)];
-                        Array.Copy(dataOut, expectedLength + 4, record, 0, record.Length);
+                        // Record bytes start at index 14 (expectedLength + 7), after the count, so
+                        // a 40-byte reply gives a 26-byte record.
+                        record = new byte[dataOut.Length - (expectedLength + 7)];
+                        Array.Copy(dataOut, expectedLength + 7, record, 0, record.Length);
                         // Builds a little-endian 32-bit value from indexes 10–13. For example,
-                        // 0x2C, 0x01, 0x00, 0x00 gives 44 + 1 × 256 = 300. Indexes 11–13 are also
-                        // the first three bytes copied into record. A byte at index 13 of 0x80 or
+                        // 0x2C, 0x01, 0x00, 0x00 gives 44 + 1 × 256 = 300. A byte at index 13 of 0x80 or
                         // more pushes the sum past int.MaxValue, and in the default unchecked
                         // context it wraps to a negative number.
                         remaining = dataOut[10] + dataOut[11] * 0x100 + dataOut[12] * 0x10000 + dataOut[13] * 0x1000000;

@@ -230,6 +230,14 @@ namespace Torrirel
 				return RETURN_CODE.RETURN_CODE_BAD_PARAM;
 
 			returnCode = IDTechSDK.IDTechComm.sendCommand(outData, ref inData, sendAmbientData > 0, "");
+            int offset = 0;
+			if (inData.Length > 4)
+			{
+				if (inData[2] == (byte)includes.IDTP_WR && inData[0] == (byte)includes.IDTP_COMMAND_TYPE_EMV) offset = 2;
+			}
+            // If the reply carries a nonzero status byte, that device error is returned ahead of
+            // the communication result.
+            if (inData != null && inData.Length > 5 + offset && inData[5 + offset] != 0) return Common.getIDGError(inData[3], inData[5 + offset]);
 			if (returnCode == RETURN_CODE.RETURN_CODE_OK)
 			{
 				if (inData != null)
@@ -245,8 +253,6 @@ namespace Torrirel
 				{
 					Array.Clear(inData, 0, inData.Length);
 				}
-
-				return RETURN_CODE.RETURN_CODE_OK;
 			}
 			// A retry request is reported to the caller as no response from the device.
 			if (returnCode == RETURN_CODE.RETURN_CODE_DO_RETRY)
@@ -254,14 +260,6 @@ namespace Torrirel
 				returnCode = RETURN_CODE.RETURN_CODE_NO_RESPONSE_FROM_DEVICE;
 			}
 
-            int offset = 0;
-			if (inData.Length > 4)
-			{
-				if (inData[2] == (byte)includes.IDTP_WR && inData[0] == (byte)includes.IDTP_COMMAND_TYPE_EMV) offset = 2;
-			}
-            // If the reply carries a nonzero status byte, that device error is returned ahead of
-            // the communication result.
-            if (inData != null && inData.Length > 5 + offset && inData[5 + offset] != 0) return Common.getIDGError(inData[3], inData[5 + offset]);
             if (returnCode != RETURN_CODE.RETURN_CODE_OK) return returnCode;
 
 			//setEMVEvent should be enabled for continueTransaction
