@@ -199,8 +199,10 @@ namespace IDTechSDK
         RETURN_CODE exchange(byte[] command, ref byte[] response, long timeout)
         {
             if (closed) return RETURN_CODE.RETURN_CODE_DEVICE_NOT_CONNECTED;
+            bool awaitReply = !noReply;   // noResponse: this exchange awaits no reply
+            noReply = false;
             if (command != null && !write(command, command.Length)) return RETURN_CODE.LOST_COMMUNICATION_WITH_DEVICE;
-            if (noReply) { noReply = false; return RETURN_CODE.RETURN_CODE_DO_SUCCESS; }   // noResponse: no reply is awaited
+            if (!awaitReply) return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] reply = take(toMs(timeout));
             if (reply == null) return RETURN_CODE.RETURN_CODE_DO_TIMEOUT;
             response = reply;

@@ -12,7 +12,8 @@ namespace IDTechSDK
     {
         internal void processReceivedData(IDT_DEVICE_Types type, byte[] data, IDTechComm comm)
         {
-            // A TFTP firmware upload waits for the reader's status (fwResponseCode -1): byte 11 of its frame.
+            // A TFTP firmware upload waits for the reader's status (fwResponseCode -1): byte 11 of its frame,
+            // or the first byte of a message shorter than a frame.
             if (comm.fwResponseCode == -1 && data.Length > 0)
             {
                 comm.fwResponseCode = data.Length > 11 ? data[11] : data[0];
