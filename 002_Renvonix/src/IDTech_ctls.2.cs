@@ -66,7 +66,7 @@ namespace Renvonix
                     }
                 }
             }
-            return rt;
+            return RETURN_CODE.RETURN_CODE_DO_FAIL;
         }
 
 

@@ -67,7 +67,7 @@ namespace Renvonix
             if (ret != IDTechSDK.RETURN_CODE.RETURN_CODE_OK)
                 return ret;
 
-            if (recBuf[5] == 0x00)
+            if (recBuf.Length > 5 && recBuf[5] == 0x00)
                 return ret;
 
             if (recBuf.Length == 8 || recBuf.Length == 9)
@@ -147,14 +147,14 @@ namespace Renvonix
 				if (recBuf.Length > 24 && recBuf[20] != 0 && recBuf[21] == 0x00)
 				{
 					IDTechComm.cancelWaitForAdditionalData("");
-					return Common.getIDGError(recBuf[24], recBuf[25]);
+					return recBuf.Length > 25 ? Common.getIDGError(recBuf[24], recBuf[25]) : RETURN_CODE.RETURN_CODE_DO_FAIL;
 				}
 				else if (recBuf.Length > 24 && recBuf[20] != 0)
 				{
 					if (recBuf[22] == 0x27 || recBuf[23] == 0x04)
 					{
 						IDTechComm.cancelWaitForAdditionalData("");
-						return Common.getIDGError(recBuf[24], recBuf[25]);
+						return recBuf.Length > 25 ? Common.getIDGError(recBuf[24], recBuf[25]) : RETURN_CODE.RETURN_CODE_DO_FAIL;
 					}
 				}
 			}
@@ -193,14 +193,14 @@ namespace Renvonix
 				if (recBuf.Length > 24 && recBuf[20] != 0 && recBuf[21] == 0x00)
 				{
 					IDTechComm.cancelWaitForAdditionalDataKIII();
-					return Common.getIDGError(recBuf[24], recBuf[25]);
+					return recBuf.Length > 25 ? Common.getIDGError(recBuf[24], recBuf[25]) : RETURN_CODE.RETURN_CODE_DO_FAIL;
 				}
 				else if (recBuf.Length > 24 && recBuf[20] != 0)
 				{
 					if (recBuf[22] == 0x27 || recBuf[23] == 0x04)
 					{
 						IDTechComm.cancelWaitForAdditionalDataKIII();
-						return Common.getIDGError(recBuf[24], recBuf[25]);
+						return recBuf.Length > 25 ? Common.getIDGError(recBuf[24], recBuf[25]) : RETURN_CODE.RETURN_CODE_DO_FAIL;
 					}
 				}
 			}

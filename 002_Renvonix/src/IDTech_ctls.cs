@@ -253,12 +253,12 @@ namespace Renvonix
             }
 
             byte[] cmdBuffer = Common.getByteArray("90 21 00 " + Common.getHexStringFromBytes(AID) + " 00");
-            cmdBuffer[3] = (byte)AID.Length;
+            cmdBuffer[2] = (byte)AID.Length;
             byte[] responseData = new byte[32];
             if (responseData.Length < 4)
                 return RETURN_CODE.IPC_UNKNOWN_ERROR; //must contain at least 4 bytes
 
-            RETURN_CODE rt = IDTechComm.sendCommand(responseData, ref cmdBuffer, true, 60, "");
+            RETURN_CODE rt = IDTechComm.sendCommand(cmdBuffer, ref cmdBuffer, true, 60, "");
             if (rt != RETURN_CODE.SUCCESS)
             {
                 return rt;

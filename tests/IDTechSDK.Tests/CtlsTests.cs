@@ -33,6 +33,9 @@ public class CtlsTests : ReaderTest
         Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_ctls.ctls_setApplicationData(H("DF0107A0000000031010")));
         Assert.Equal(Common.grsiP2Command(0xDF, 0x7A), Command(1));
         Assert.Equal(Common.grsiP2Command(0xDF, 0x7B, H("DF0107A0000000031010")), Command(2));
+
+        Reader.Reply(CbHead + GroupA + GroupB + "00");   // the reader holds no data for this AID
+        Assert.Equal(RETURN_CODE.RETURN_CODE_DO_FAIL, IDTech_ctls.ctls_retrieveApplicationData(H("A0000000991010"), ref tlv));
     }
 
     [Fact]
@@ -71,6 +74,8 @@ public class CtlsTests : ReaderTest
         Assert.Equal("9F1A0208405F2A020840", X(tlv));
         Assert.Equal(Common.grsiP2Command(0x2B, 0x14), Command(0));
         Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_ctls.ctls_enableL2Application(true));
+        Reader.Reply("0000");   // a reply too short to hold the status
+        Assert.Equal(RETURN_CODE.RETURN_CODE_DO_FAIL, IDTech_ctls.ctls_enableL2Application(true));
     }
 
     [Fact]
@@ -129,7 +134,7 @@ public class CtlsTests : ReaderTest
         byte[] tlv = null;
         Reader.Reply("000000", "0000 00 00 01 05 E3 00", "0000", "000000000000000000 69 000000 07 00", "0000",
             "0000 6D 00000000000000000000000000 01 00 0B", "000000000000000000000000000000000000000000000000",
-            "0000000000000000000000000000000000000000 0C 00 0000 11 22");
+            "0000000000000000000000000000000000000000 0C 00 0000 11 22", "0000000000000000000000000000000000000000 0C 00 0000 11");
         Assert.Equal(RETURN_CODE.IPC_KERNEL_APPLICATION_NOT_FOUND, IDTech_ctls.ctls_getAllConfigurationGroups(ref groups));
         Assert.Equal((RETURN_CODE)0x0305, IDTech_ctls.ctls_getAllConfigurationGroups(ref groups));
         Assert.Equal(RETURN_CODE.RETURN_CODE_DID, IDTech_ctls.ctls_setDefaultConfiguration());
@@ -138,6 +143,7 @@ public class CtlsTests : ReaderTest
         Assert.Equal((RETURN_CODE)0x030B, IDTech_ctls.ctls_getConfigurationGroup(1, ref tlv));
         Assert.Equal(RETURN_CODE.RETURN_NO_TAGS, IDTech_ctls.ctls_retrieveTerminalData(ref tlv));
         Assert.Equal((RETURN_CODE)0x0322, IDTech_ctls.ctls_activateTransaction(30, null, false));
+        Assert.Equal(RETURN_CODE.RETURN_CODE_DO_FAIL, IDTech_ctls.ctls_activateTransaction(30, null, false));   // status set, no error code after it
         Assert.Null(tlv);
     }
 
