@@ -1032,7 +1032,7 @@ namespace Alribex_parse {
                             result = (IDTechSDK.EMV_RESULT_CODE)((resData[4] & 240) * 256 + resData[5]);
                             if (resData[4] > 0) {
                                 cardData.emv_hasAdvise = (resData[4] & 1) == 1;
-                                cardData.emv_hasReversal = (resData[5] & 2) == 2;
+                                cardData.emv_hasReversal = (resData[4] & 2) == 2;
                             }
                         } else if ((resData[14] & 1) == 1 || (resData[14] & 8) == 8) {
                             result = ResultCtlsOnline;
@@ -1115,7 +1115,7 @@ namespace Alribex_parse {
                             byte[] msr = new byte[resData.Length - 6];
                             System.Array.Copy(resData, 3, msr, 0, msr.Length);
                             IDTechSDK.Common.parserEnhancedEncryptionMSRFormat(cardData, msr);
-                        } else {
+                        } else if (resData.Length >= 16) {
                             cardData.msr_rawData = new byte[resData.Length - 16];
                             System.Array.Copy(resData, 13, cardData.msr_rawData, 0, cardData.msr_rawData.Length);
                             byte[] msr = new byte[resData.Length - 7];

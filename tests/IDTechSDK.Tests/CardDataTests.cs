@@ -114,6 +114,8 @@ public class CardDataTests : ReaderTest
         Assert.Equal(1, card.iccPresent);
         Assert.Equal(CAPTURE_ENCRYPT_TYPE.TDES, card.captureEncryptType);
         NothingMore();
+        card = Card("02 0A00 06 0102 00 9F270100 000003");   // no DFEE25: the status bytes carry result and flags
+        Assert.Equal((EMV_RESULT_CODE.APPROVED, true, false), (card.emv_resultCode, card.emv_hasAdvise, card.emv_hasReversal));
     }
 
     [Theory]
@@ -150,6 +152,14 @@ public class CardDataTests : ReaderTest
         Assert.Equal(EVENT_TRANSACTION_DATA_Types.PIN_DATA, card.Event);
         Assert.Equal("FFFF9876543210E00002", card.pin_KSN);
         Assert.Equal("1A2B3C4D5E6F7081", card.pin_pinblock);
+    }
+
+    [Fact]
+    public void ShortSwipeReplyStillReachesTheApplication()
+    {
+        Use(IDT_DEVICE_Types.IDT_DEVICE_UNIPAY_III);
+        Activate();
+        Assert.Equal("020C0006010203040506000003", Convert.ToHexString(Card("02 0C00 06 0102030405 06 00 0003").msr_rawData));
     }
 
     [Fact]
