@@ -48,7 +48,7 @@ namespace Sollavio
       int offset;
 
       //send the time
-      cmdString = DateTime.Now.ToString("HH:mm:ss");
+      cmdString = DateTime.Now.ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
       cmdPckt = Common.grsiP2Command((byte)'H', (byte)0x00, Common.EncodeStringToBytes(cmdString));
       if (cmdPckt.Length < 2)
         return IDTechSDK.RETURN_CODE.RETURN_CODE_BUILD_PACKET_ERROR;
@@ -58,12 +58,12 @@ namespace Sollavio
         return rc;
 
       //send the date
-      cmdString = DateTime.Now.ToString("yyyy/MM/dd");
+      cmdString = DateTime.Now.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture);
       cmdPckt = Common.grsiP2Command((byte)'D', (byte)0x00, Common.EncodeStringToBytes(cmdString));
       rc = IDTechComm.sendCommand(cmdPckt, ref respPckt, (IDTechSDK.IDT_Device._debugMessageStatus != 0), "");
 
       if (respPckt.Length == 1 && respPckt[0] == 0x00)
-        return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_FAILURE;
+        return rc;
 
       offset = 0;
       if (respPckt.Length > 1)

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using System.Threading;
 using IDTechSDK;
@@ -38,11 +39,16 @@ public class DeviceStartTests : ReaderTest
     [Fact]
     public void ClockIsSetAsTimeAndDateText()
     {
-        Reader.Reply("0000", "0000");
-        Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_device.device_setDateTime());
+        Reader.Reply("0000", "0000", "0000", "00");
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // the host writes dates as 18.12.2026
+        try { Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_device.device_setDateTime()); }
+        finally { CultureInfo.CurrentCulture = culture; }
         string time = Encoding.ASCII.GetString(Command(0), 14, 8), date = Encoding.ASCII.GetString(Command(1), 14, 10);
         Assert.True(TimeSpan.TryParse(time, out _), time);
-        Assert.Equal(DateTime.Now.ToString("yyyy/MM/dd"), date);
+        Assert.Equal(DateTime.Now.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture), date);
+        // A reader that answers the date with its one status byte 00 has taken it.
+        Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_device.device_setDateTime());
     }
 
     [Fact]
