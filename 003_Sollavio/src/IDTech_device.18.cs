@@ -36,16 +36,17 @@ namespace Sollavio
             if (RETURN_CODE.RETURN_CODE_OK == rt)
             {
                 // An OK result with a nonzero first byte counts as an error reply. For a reply of
-                // length 2 or 4 whose second byte is zero, bytes 2 and 3 form a big-endian device
-                // code. For example, {0x01,0x00,0x12,0x34} gives (0x12<<8)+0x34 = 0x1234. Any
-                // other nonzero-first-byte reply becomes RETURN_CODE__ERROR_RESPONSE_FORMAT.
+                // length 2 or 4 whose second byte is zero, its last two bytes form a big-endian
+                // device code. For example, {0x01,0x00,0x12,0x34} gives (0x12<<8)+0x34 = 0x1234 and
+                // {0x05,0x00} gives 0x0500. Any other nonzero-first-byte reply becomes
+                // RETURN_CODE__ERROR_RESPONSE_FORMAT.
                 if (response[0] != (byte)0x00)
                 {
                     if (response.Length == 2 || response.Length == 4)
                     {
                         if (response[1] == (byte)0x00)
                         {
-                            return (RETURN_CODE)((response[2] << 8) + response[3]);
+                            return (RETURN_CODE)((response[response.Length - 2] << 8) + response[response.Length - 1]);
                         }
                     }
                     return RETURN_CODE.RETURN_CODE__ERROR_RESPONSE_FORMAT;
@@ -94,7 +95,7 @@ namespace Sollavio
                     {
                         if (response[1] == (byte)0x00)
                         {
-                            return (RETURN_CODE)((response[2] << 8) + response[3]);
+                            return (RETURN_CODE)((response[response.Length - 2] << 8) + response[response.Length - 1]);
                         }
                     }
                     return RETURN_CODE.RETURN_CODE__ERROR_RESPONSE_FORMAT;
@@ -134,7 +135,7 @@ namespace Sollavio
                     {
                         if (response[1] == (byte)0x00)
                         {
-                            return (RETURN_CODE)((response[2] << 8) + response[3]);
+                            return (RETURN_CODE)((response[response.Length - 2] << 8) + response[response.Length - 1]);
                         }
                     }
                     return RETURN_CODE.RETURN_CODE__ERROR_RESPONSE_FORMAT;
@@ -188,7 +189,7 @@ namespace Sollavio
                     {
                         if (response[1] == (byte)0x00)
                         {
-                            return (RETURN_CODE)((response[2] << 8) + response[3]);
+                            return (RETURN_CODE)((response[response.Length - 2] << 8) + response[response.Length - 1]);
                         }
                     }
                     return RETURN_CODE.RETURN_CODE__ERROR_RESPONSE_FORMAT;
@@ -237,7 +238,7 @@ namespace Sollavio
                     {
                         if (response[1] == 0x00)
                         {
-                            return (RETURN_CODE)((response[2] << 8) + response[3]);
+                            return (RETURN_CODE)((response[response.Length - 2] << 8) + response[response.Length - 1]);
                         }
                     }
                     return RETURN_CODE.RETURN_CODE__ERROR_RESPONSE_FORMAT;
@@ -312,7 +313,7 @@ namespace Sollavio
                     {
                         if (response[1] == 0x00)
                         {
-                            return (RETURN_CODE)((response[2] << 8) + response[3]);
+                            return (RETURN_CODE)((response[response.Length - 2] << 8) + response[response.Length - 1]);
                         }
                     }
                     return RETURN_CODE.RETURN_CODE__ERROR_RESPONSE_FORMAT;
@@ -344,7 +345,7 @@ namespace Sollavio
                     {
                         if (response[1] == 0x00)
                         {
-                            return (RETURN_CODE)((response[2] << 8) + response[3]);
+                            return (RETURN_CODE)((response[response.Length - 2] << 8) + response[response.Length - 1]);
                         }
                     }
                     return RETURN_CODE.RETURN_CODE__ERROR_RESPONSE_FORMAT;

@@ -234,8 +234,10 @@ public class ReaderControlTests : ReaderTest
     public void DeviceCodesComeFromErrorReplies()
     {
         byte[] r = null;
-        Reader.Reply("01001234", "000001210456", "E0F01234", "E0F0ABCD", "123452", "520F0000");
+        Reader.Reply("01001234", "0500", "0600", "000001210456", "E0F01234", "E0F0ABCD", "123452", "520F0000");
         Assert.Equal((RETURN_CODE)0x1234, IDTech_device.device_enterStopMode());
+        Assert.Equal((RETURN_CODE)0x0500, IDTech_device.device_controlBeeperEnable(true));   // two bytes: status, then 00
+        Assert.Equal((RETURN_CODE)0x0600, IDTech_device.device_enterStopMode());
         Assert.Equal((RETURN_CODE)0x0456, IDTech_device.device_sendBeep(1));
         Assert.Equal((RETURN_CODE)0x1234, IDTech_device.device_sendVivoCommandP3(0x12, 0x01, null, ref r));
         Assert.Equal((RETURN_CODE)0xABCD, IDTech_device.device_sendVivoCommandP4(0x12, 0x01, null, ref r));
