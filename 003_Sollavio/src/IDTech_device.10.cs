@@ -227,6 +227,7 @@ namespace Sollavio
                     comm.firmwareUpdate = false;
                 }
                 IDTechSDK.IDTechComm.commandTimeoutValue = oldCommTimeout;
+                comm.resumeListen();
                 return;
             }
             if (comm != null)
@@ -322,6 +323,7 @@ namespace Sollavio
                     comm.firmwareUpdate = false;
                 }
                 IDTechSDK.IDTechComm.commandTimeoutValue = oldCommTimeout;
+                comm.resumeListen();
                 return;
             }
             if (reData[0] == 0x01)

@@ -183,10 +183,11 @@ namespace Sollavio
 
             byte[] cmdByteArray = null;
             // Waits up to 12000 for a USB reply, then sends the commands 0x06 0x03 and 0x06 0x01.
+            // A reply that never comes is reported as a timeout.
             bool done = comm.usbDevice.ReadUSB(ref cmdByteArray, 12000, false || true);
             IDTechSDK.RETURN_CODE retCode = device_sendVivoCommandP2(0x06, 0x03, null, ref outStatus, "");
 
-            IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_VP8800, parseOutData, retCode, localIP);
+            IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_VP8800, parseOutData, done ? retCode : IDTechSDK.RETURN_CODE.RETURN_CODE_DO_TIMEOUT, localIP);
             device_sendVivoCommandP2(0x06, 0x01, null, ref outStatus, "");
         }
 

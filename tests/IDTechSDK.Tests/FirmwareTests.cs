@@ -245,6 +245,16 @@ public class FirmwareTests : ReaderTest
         File.WriteAllBytes(Path.Combine(dir, "boot.bin"), Image(600));
         Replies(Version("RT1050 05.09.500"));
         Assert.Equal(RETURN_CODE.UNSUPPORTED_DEVICE_CONNECTION_ERR, IDTech_device.device_updateFirmwareType(Path.Combine(dir, "boot.bin"), FIRMWARE_TYPE.BOOT_FW, Record, Reader.Address));
+
+        // VP8800: the reader never says that the image is in (12 s), though it answers the commands after it.
+        lock (calls) calls.Clear();
+        Use(IDT_DEVICE_Types.IDT_DEVICE_VP8800);
+        int before = Reader.Received.Count;
+        Assert.Equal(RETURN_CODE.noERROR, IDTech_device.device_updateDeviceFirmware(Image(9 * 64 + 24), ""));
+        Assert.True(Reader.WaitForCommands(before + 10, 10000));
+        Replies("0000", "0000");
+        got = WaitForCallbacks(c => c.Count == 33, 20);
+        Assert.Equal(RETURN_CODE.RETURN_CODE_DO_TIMEOUT, got[32].code);
     }
 
     [Fact]
