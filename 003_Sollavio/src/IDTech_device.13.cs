@@ -149,6 +149,14 @@ namespace Sollavio
                         return;
                     }
 
+                    if (!rkistatus)
+                    {
+                        IDT_Device.sendRKICallback(IDT_Device._deviceType, Encoding.ASCII.GetBytes(transactionID), RETURN_CODE.RKI_CAPK_ERR_PROCESS_PKI, deviceSerial);
+                        if (null != currentComm) currentComm.rkiUpdate = true;
+
+                        return;
+                    }
+
                     numRetries = 0;
 
                     IDT_Device.sendRKICallback(IDT_Device._deviceType, Encoding.ASCII.GetBytes(output), RETURN_CODE.RKI_CAPK_DEVICE_OPERATION_UPDATE, deviceSerial);
