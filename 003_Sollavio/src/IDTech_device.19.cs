@@ -44,7 +44,7 @@ namespace Sollavio
                 return Common.getIDGError(response[(int)RESPONSE_INDEXES.TASK_INDEX], response[(int)RESPONSE_INDEXES.CMD_INDEX + errorIndex]);
             }
 
-            if (ip.Length > 0)
+            if (ip != null && ip.Length > 0)
             {
                 IDT_Device.ip_closeSocket(ip, IDT_DEVICE_Types.IDT_DEVICE_UNIPAY_III, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_FSV2);
                 Common.pause(5000);
@@ -102,7 +102,7 @@ namespace Sollavio
         private RETURN_CODE device_sendDataCommand(String cmd, bool calcLRC, ref byte[] response, string ip, IDTechComm comm)
         {
 
-            return device_sendDataCommand_ext(cmd, calcLRC, ref response, DEVICE_RESPONSE_DEFAULT, RKI_ENABLED != 0, ip, comm);
+            return device_sendDataCommand_ext(cmd, calcLRC, ref response, DEVICE_RESPONSE_DEFAULT, false, ip, comm);
 
         }
 
@@ -196,7 +196,7 @@ namespace Sollavio
 
             if (IDTechComm.inRKI)
             {
-                if (flipResponse.Length == 2 && flipResponse[(int)RESPONSE_INDEXES.DATA_INDEX] == (int)DEVICE_DATA_IDs.DATA_RETURNCODE)
+                if (flipResponse.Length == 3 && flipResponse[(int)RESPONSE_INDEXES.DATA_INDEX] == (int)DEVICE_DATA_IDs.DATA_RETURNCODE)
                 {
 
                     return (RETURN_CODE)((flipResponse[(int)RESPONSE_INDEXES.DATA_INDEX + 1] << 8) + flipResponse[(int)RESPONSE_INDEXES.DATA_INDEX + 2]);
@@ -289,6 +289,7 @@ namespace Sollavio
 
             bool lrc = true;
 
+            command = functionIDArrayWTaskID;
             if (command.Length < 0)
             {
                 return RETURN_CODE.RETURN_CODE_INCORRECT_COMMAND_FORMAT;
@@ -368,6 +369,10 @@ namespace Sollavio
             }
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref flipResponse, RKI_ENABLED != 0, "");
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                return rt;
+            }
             if (flipResponse.Length == 1 && flipResponse[(int)RESPONSE_INDEXES.DATA_INDEX] == 0)
             {
                 return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -382,6 +387,11 @@ namespace Sollavio
                     errorIndex = (int)IDG_STATUS_INDEXES.ERR_INDEX;
                 }
 
+            }
+
+            if (flipResponse.Length <= (int)RESPONSE_INDEXES.ERR_INDEX)
+            {
+                return RETURN_CODE.RETURN_CODE_PARSING_ERROR;
             }
 
             if (flipResponse[(int)RESPONSE_INDEXES.ERR_INDEX + errorIndex] != 0)

@@ -254,7 +254,7 @@ namespace Sollavio
       {
         return IDTechSDK.RETURN_CODE.RETURN_CODE_INCORRECT_PARAM_LEN;
       }
-      result = IDTechSDK.IDTechComm.sendCommand(array, ref tx_data, 0 != 0, "");
+      result = IDTechSDK.IDTechComm.sendCommand(dataCmd, ref tx_data, 0 != 0, "");
       int num = 0;
       if (tx_data.Length > 0 && (tx_data[0] == 117 || tx_data[0] == 118))
       {

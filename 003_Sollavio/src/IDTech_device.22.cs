@@ -268,7 +268,7 @@ namespace Sollavio {
 			// For a networked reader, the socket is closed and reopened as an Augusta SA using
 			// TinyTLV. The result then depends only on whether reconnecting succeeds, not on
 			// device_return.
-			if (ip.Length > 0) {
+			if (ip != null && ip.Length > 0) {
 				bool found2 = IDTechSDK.IDT_Device.ip_closeSocket(ip, IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_AUGUSTA_SA, IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_TINYTLV);
 
                 // The two pauses wait three seconds in total between closing the socket and

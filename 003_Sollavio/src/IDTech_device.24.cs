@@ -136,10 +136,10 @@ namespace Sollavio
                     }
                     // The RKI-built hex string is converted to bytes and sent as a raw command.
                     igpsStatus = IDTechSDK.IDTechComm.sendCommand(IDTechSDK.Common.getByteArray(sCommand), ref szResponse, false, timeoutInMilliseconds, "");
-                    // A status code is taken from the reply only when it does not start with 0x90,
-                    // is 8, 19 or 23 bytes long and byte 2 is zero; bytes 3–4 are read big-endian,
-                    // so 0x01,0x02 gives 258.
-                    if (szResponse[0] != 0x90 || szResponse.Length < 0x4)
+                    // A reply that does not start with 0x90 holds no certificates and its status is
+                    // returned: a code when it is 8, 19 or 23 bytes long and byte 2 is zero (bytes
+                    // 3–4 read big-endian, so 0x01,0x02 gives 258), else the status of the send.
+                    if (szResponse.Length < 0x4 || szResponse[0] != 0x90)
                     {
                         if (szResponse.Length == 8 || szResponse.Length == 19 || szResponse.Length == 23)
                         {
@@ -148,9 +148,10 @@ namespace Sollavio
                                 igpsStatus = (RETURN_CODE)((szResponse[3] << 8) + (szResponse[4]));
                             }
                         }
+                        return igpsStatus;
                     }
-                    // Both branches read the certificate lengths from the same positions and are
-                    // parsed even after an error status; each certificate follows its length.
+                    // Both branches read the certificate lengths from the same positions; each
+                    // certificate follows its length.
                     if (eDeviceType == IDT_DEVICE_Types.IDT_Device_UniPayIII)
                     {
                         // The CEK length is little-endian at bytes 5–6, and the CSK length follows

@@ -237,7 +237,7 @@ public class DeviceInfoTests : ReaderTest
     [Fact]
     public void ShortFramesCarryABigEndianCode()
     {
-        Reader.Reply("000000000102000000", "0000007900000000000000 0A0B", "01000A0B", "0700", "00", "000000000000000000000000");
+        Reader.Reply("000000000102000000", "0000007900000000000000 0A0B", "01000A0B", "0700", "00", "000000000000000000000000", "0600");
         byte[] nonce = null, keys = null, cash = null;
         SpectrumInfoExt info = null;
         bool on = false;
@@ -249,6 +249,7 @@ public class DeviceInfoTests : ReaderTest
         // A one-byte 00 reply is no answer; a 12-byte reply starting 00 is success with no data.
         Assert.Equal(RETURN_CODE.RETURN_CODE_EXE_EXE_TIMEOUT, IDTech_device.device_getMerchantRecord(1, ref keys));
         Assert.Equal(RETURN_CODE.RETURN_CODE_SUCCESS, IDTech_device.device_getCashTranRiskPara(ref cash));
+        Assert.Equal(RETURN_CODE.RETURN_CODE_PARSING_ERROR, IDTech_device.device_getProductType(ref keys));   // "0600": too short for a status
         Assert.Null(nonce);
         Assert.Null(cash);
     }

@@ -41,6 +41,7 @@ public class ReaderControlTests : ReaderTest
         Assert.Equal(14, Reader.Received.Count);
         Assert.Equal(P2(0xC5, 0x02, "0102"), Sent(0));
         Assert.Equal(P2(0x03, 0x0C), Sent(10));
+        Assert.Equal("01", Sent(12));
         Assert.Equal(P2(0x53, 0x00, "0064010003"), Sent(13));
     }
 
@@ -73,6 +74,8 @@ public class ReaderControlTests : ReaderTest
         Reader.Reply("00");
         Assert.Equal(OK, IDTech_device.device_controlLED(1, 1));
         Assert.Equal(IDT_DEVICE_Types.IDT_DEVICE_NEO2, IDT_Device.getDeviceType());
+        Reader.Reply(Z(12));   // no address given: no reconnect
+        Assert.Equal(OK, IDTech_device.device_rebootDevice(null));
     }
 
     [Fact]
@@ -81,10 +84,12 @@ public class ReaderControlTests : ReaderTest
         Reader.Reply(Z(12));
         Assert.Equal(RETURN_CODE.SC_OK, IDTech_device.device_setSelfCheckTime(2, 30, ""));
         Assert.Equal(P2(0x01, 0x09, "0230" + Z(14)), Sent(0));
+        Reader.Reply(Z(12));
+        Assert.Equal(RETURN_CODE.SC_OK, IDTech_device.device_setSelfCheckTime(2, 30, null));   // no address: no reconnect
         byte hours = 0, minutes = 0;
         Reader.Reply(Z(13) + "0745");
         Assert.Equal(OK, IDTech_device.device_getSelfCheckTime(ref hours, ref minutes, ""));
-        Assert.Equal(P2(0x01, 0x0A), Sent(1));
+        Assert.Equal(P2(0x01, 0x0A), Sent(2));
         Assert.Equal((7, 45), (hours, minutes));
     }
 
@@ -155,6 +160,7 @@ public class ReaderControlTests : ReaderTest
         Assert.Equal("0202000102030303", Sent(2));
         Assert.Equal(OK, IDTech_device.device_sendMacDataCommand(0x01, new byte[] { 0x02 }, new byte[] { 0x03 }, false, ref r4));
         Assert.Equal("0600010200", Convert.ToHexString(r4));
+        Assert.Equal("014D0200", Sent(3));
         Assert.Equal(OK, IDT_Device.SharedController.device_sendVivoCommandP2(0x12, 0x01, null, ref p2, ""));
         Assert.Equal(P2(0x12, 0x01), Sent(4));
         Assert.Equal("AABB", Convert.ToHexString(p2));
@@ -241,5 +247,12 @@ public class ReaderControlTests : ReaderTest
         Assert.Equal((RETURN_CODE)0xABCD, IDTech_device.device_sendVivoCommandP4(0x12, 0x01, null, ref r));
         Assert.Equal((RETURN_CODE)0x1234, IDTech_device.device_sendDataCommand("0102", false, ref r));
         Assert.Equal((RETURN_CODE)0x300F, IDTech_device.device_sendMacDataCommand(1, new byte[] { 2 }, new byte[0], false, ref r));
+        IDTechComm.inRKI = true;   // a key-injection step is under way
+        try
+        {
+            Reader.Reply("053005");
+            Assert.Equal((RETURN_CODE)0x3005, IDTech_device.device_sendDataCommand("0102", false, ref r));
+        }
+        finally { IDTechComm.inRKI = false; }
     }
 }

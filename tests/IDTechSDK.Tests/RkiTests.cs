@@ -179,13 +179,17 @@ public class RkiTests : ReaderTest
         Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_device.GetDeviceCert2(ref csk, ref cek));
         Assert.Equal(("ddee", "aabbcc"), (Hex(csk), Hex(cek)));
         Assert.Equal("9c42", Hex(Command(0)));
+        // a refusal (8 bytes, code 0x3005 at 3..4) is returned, not read as certificates
+        Reader.Reply("0500003005000000");
+        Assert.Equal((RETURN_CODE)0x3005, IDTech_device.GetDeviceCert2(ref csk, ref cek));
+        Assert.Equal("ddee", Hex(csk));
 
         // IDG devices: P2 frame 27 42, CSK after its length at 2, CEK after its (high byte first) length.
         Use(IDT_DEVICE_Types.IDT_Device_IDG, DEVICE_PROTOCOL_Types.IDGPro);
         Reader.Reply("0027" + "0000" + "2000" + Csk + "0003" + "c0c1c2");
         Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, IDTech_device.GetDeviceCert2(ref csk, ref cek));
         Assert.Equal((Csk, "c0c1c2"), (Hex(csk), Hex(cek)));
-        Assert.Equal("2742", Hex(Command(1).Skip(10).Take(2).ToArray()));
+        Assert.Equal("2742", Hex(Command(2).Skip(10).Take(2).ToArray()));
     }
 
     [Fact]
