@@ -111,6 +111,8 @@ public class EmvTests : ReaderTest
         Assert.Equal("5669564F74656368320020100000", Hex(Command(1)[0..14]));
         Assert.Equal("450741240000090011223344556677 88".Replace(" ", ""), Hex(Command(2)));
         Assert.Equal("8003010428DF0230308A023030", Hex(Command(4)));
+        IDT_Device.ip_closeSocket(Reader.Address, IDT_DEVICE_Types.IDT_DEVICE_NEO2, DEVICE_PROTOCOL_Types.PROTOCOL_P2);
+        Assert.Equal(RETURN_CODE.RETURN_CODE_DEVICE_NOT_CONNECTED, IDTech_emv.emv_callbackResponseLCD(EMV_LCD_DISPLAY_MODE.EMV_LCD_RETURN, 0));
     }
 
     [Fact]
@@ -130,11 +132,13 @@ public class EmvTests : ReaderTest
     public void FramedRepliesGiveTheErrorPairOrTheRetrievalStatus()
     {
         byte[] list = null;
-        Reader.Reply("0100000000000305", "01000000000000FF000306", "00000000000A000000");
+        Reader.Reply("0100000000000305", "01000000000000FF000306", "00000000000A000000", "0100000000030B00", "01000000000000FF0003");
         Assert.Equal((RETURN_CODE)0x305, IDTech_emv.emv_setException(H("A0000000039201000001")));
         Assert.Equal((RETURN_CODE)0x306, IDTech_emv.emv_removeAllExceptions());
         Assert.Equal((RETURN_CODE)0x30A, IDTech_emv.emv_retrieveExceptionList(ref list));
         Assert.Null(list);
+        Assert.Equal((RETURN_CODE)0x30B, IDTech_emv.emv_getCRLStatus(ref list));   // 8 bytes: no marker test at [8]
+        Assert.Equal(OK, IDTech_emv.emv_removeAllExceptions());   // shifted pair cut off: no error byte to read
     }
 
     // emv.4.cs replies: status at [2] (error code at [3]), both two later after an E0/E1 at [2]; a
@@ -143,7 +147,7 @@ public class EmvTests : ReaderTest
     public void StatusRepliesFollowTheTagShiftAndTheErrorForms()
     {
         byte[] status = null;
-        Reader.Reply("0100010A1234", "0000E00200AABBCC1234", "0000", "0100011234000000", "000001000000");
+        Reader.Reply("0100010A1234", "0000E00200AABBCC1234", "0000", "0100011234000000", "000001000000", "0000");
         Assert.Equal((RETURN_CODE)0x30A, IDTech_emv.emv_getTransactionLogStatus(ref status));
         Assert.Equal(OK, IDTech_emv.emv_getExemptionLogStatus(ref status));
         Assert.Equal("AABBCC", Hex(status));
@@ -152,6 +156,7 @@ public class EmvTests : ReaderTest
         Assert.Null(status);
         Assert.Equal((RETURN_CODE)0x1234, IDTech_emv.emv_clearTransactionLog());
         Assert.Equal(RETURN_CODE.RETURN_CODE_DEVICE_RESPONSE_INCORRECT, IDTech_emv.emv_clearTransactionLog());
+        Assert.Equal(OK, IDTech_emv.emv_clearTransactionLog());
     }
 
     // emv.5.cs replies: status at [5], or [7] when [2] is the WR marker; a lone success byte is OK.
@@ -160,7 +165,8 @@ public class EmvTests : ReaderTest
     {
         byte[] tlv = null, keys = null;
         Reader.Reply("4507410300 0A 0000", "4507570300000000 0005 9F1A020840",
-            "00", "0000000000000000 45324100 A00000000300", "4507570000010000 0001 05");
+            "00", "0000000000000000 45324100 A00000000300", "4507570000010000 0001 05",
+            "0000000000000000 45324100 A00000000300", "00");
         Assert.Equal((RETURN_CODE)0x30A, IDTech_emv.emv_retrieveTerminalData(ref tlv));
         Assert.Equal(OK, IDTech_emv.emv_retrieveTerminalData(ref tlv));
         Assert.Equal("9F1A020840", Hex(tlv));
@@ -168,5 +174,7 @@ public class EmvTests : ReaderTest
         Assert.Empty(keys);
         Assert.Equal(OK, IDTech_emv.emv_retrieveCAPKList(ref keys));
         Assert.Equal("A00000000305", Hex(keys));
+        Assert.Equal(OK, IDTech_emv.emv_retrieveCAPKList(ref keys));   // the lone success byte for a RID's indexes
+        Assert.Empty(keys);
     }
 }

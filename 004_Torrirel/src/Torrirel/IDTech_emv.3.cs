@@ -111,7 +111,7 @@ namespace Torrirel
 
                         if (dataOut != null)
                         {
-                            if (dataOut.Length > 6 + extraLength)
+                            if (dataOut.Length > expectedLength + extraLength - 1)
                             {
                                 // Only a nonzero second byte of the pair counts as an error. If
                                 // that byte is zero the method returns rc, which is still OK, even
@@ -204,7 +204,7 @@ namespace Torrirel
 
                         if (dataOut != null)
                         {
-                            if (dataOut.Length > 6 + extraLength)
+                            if (dataOut.Length > expectedLength + extraLength - 1)
                             {
                                 if (dataOut[expectedLength + extraLength - 1] != 0)
                                 {
@@ -269,7 +269,7 @@ namespace Torrirel
 
                         if (dataOut != null)
                         {
-                            if (dataOut.Length > 6 + extraLength)
+                            if (dataOut.Length > expectedLength + extraLength - 1)
                             {
                                 if (dataOut[expectedLength + extraLength - 1] != 0)
                                 {
@@ -368,7 +368,7 @@ namespace Torrirel
 
                         if (dataOut != null)
                         {
-                            if (dataOut.Length > 6 + extraLength)
+                            if (dataOut.Length > expectedLength + extraLength - 1)
                             {
                                 if (dataOut[expectedLength + extraLength - 1] != 0)
                                 {
@@ -433,7 +433,7 @@ namespace Torrirel
                     else
                     {
                         int extraLength = 0;
-                        if (dataOut.Length > expectedLength)
+                        if (dataOut.Length > 8)
                         {
                             if (dataOut[7] == (byte)0xff || dataOut[8] == (byte)0xff)
                             {
@@ -515,7 +515,7 @@ namespace Torrirel
                     {
 
                         int extraLength = 0;
-                        if (dataOut.Length > expectedLength)
+                        if (dataOut.Length > 8)
                         {
                             if (dataOut[7] == (byte)0xff || dataOut[8] == (byte)0xff)
                             {
@@ -597,7 +597,7 @@ namespace Torrirel
                     else
                     {
                         int extraLength = 0;
-                        if (dataOut.Length > expectedLength)
+                        if (dataOut.Length > 8)
                         {
                             if (dataOut[7] == (byte)0xff || dataOut[8] == (byte)0xff)
                             {
@@ -678,7 +678,7 @@ namespace Torrirel
                     else
                     {
                         int extraLength = 0;
-                        if (dataOut.Length > expectedLength)
+                        if (dataOut.Length > 8)
                         {
                             if (dataOut[7] == (byte)0xff || dataOut[8] == (byte)0xff)
                             {

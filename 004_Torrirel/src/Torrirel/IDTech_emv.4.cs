@@ -103,9 +103,9 @@ namespace Torrirel
         }
 
         /// <summary>
-        /// Checks the reply differently from the status readers. The status is read at a fixed
-        /// index 2 with no TAG_E0/TAG_E1 shift, and the error code is built here rather than by
-        /// getIDGError.
+        /// Takes the two-byte zero-led reply as success like the status readers, but checks any
+        /// other reply differently. The status is read at a fixed index 2 with no TAG_E0/TAG_E1
+        /// shift, and the error code is built here rather than by getIDGError.
         /// </summary>
         public static RETURN_CODE emv_clearTransactionLog()
         {
@@ -119,6 +119,10 @@ namespace Torrirel
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
+            }
+            if (buffer_out.Length == 2 && buffer_out[0] == 0)
+            {
+                return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             }
 
             if (buffer_out[2] != (byte)Enums.SDKERROR.SDKERROR_OK)

@@ -17,7 +17,7 @@ namespace Torrirel {
             }
             IDTechComm.setFastEMV(isFastEMV);
             IDTechComm IDtc = IDTechComm.currentComm();
-            IDtc.clearAllCallbacks();
+            IDtc?.clearAllCallbacks();
             if (IDtc != null) {
                 IDtc.emvEvent = true;
             }
@@ -124,7 +124,7 @@ namespace Torrirel {
             if (!tagsDic.TryGetValue(StringTable.GetString(163), out existing)) {
                 tagsDic.Add(StringTable.GetString(163), type.ToString("X2"));
             }
-            Common.encodeTags(tagsDic);
+            commandBuffer = Common.encodeTags(tagsDic);
 
             if (commandBuffer.Length < 12) {
                 return RETURN_CODE.RETURN_CODE_INPUT_INVALID;
@@ -154,7 +154,7 @@ namespace Torrirel {
         public static RETURN_CODE emv_activateTransaction(int timeout, byte[] tags, bool forceOnline, bool isFastEMV = false) {
             IDTechComm.setFastEMV(isFastEMV);
             IDTechComm IDtc = IDTechComm.currentComm();
-            IDtc.clearAllCallbacks();
+            IDtc?.clearAllCallbacks();
             if (IDtc != null) {
                 IDtc.emvEvent = true;
             }
@@ -208,6 +208,9 @@ namespace Torrirel {
         public static RETURN_CODE emv_callbackResponseLCD(EMV_LCD_DISPLAY_MODE type, byte selection) {
             // check for escape
             IDTechComm idTechComm = Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType);
+            if (idTechComm == null) {
+                return RETURN_CODE.RETURN_CODE_DEVICE_NOT_CONNECTED;
+            }
             if (type == EMV_LCD_DISPLAY_MODE.EMV_LCD_RETURN) {
                 // host is telling us that we should return
                 idTechComm.writeARResponsePacket();
@@ -292,6 +295,8 @@ namespace Torrirel {
                     if (myDevice.injectEMVCommand(commandBuffer)) {
                         return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
                     }
+                } else {
+                    return RETURN_CODE.RETURN_CODE_DEVICE_NOT_CONNECTED;
                 }
                 bool result = myDevice.pauseEMVListen();
 
