@@ -172,8 +172,8 @@ namespace Torrirel
                 return (IDTechSDK.RETURN_CODE)ConstantTable.GetInt32(1052);
 
             byte[] reply = new byte[ConstantTable.GetInt32(1056)];
-            reply[ConstantTable.GetInt32(1060)] = (byte)configuration;
             byte[] command = new byte[ConstantTable.GetInt32(1064)];
+            command[ConstantTable.GetInt32(1060)] = (byte)configuration;
             if (command.Length < ConstantTable.GetInt32(1068))
                 return (IDTechSDK.RETURN_CODE)ConstantTable.GetInt32(1072);
 

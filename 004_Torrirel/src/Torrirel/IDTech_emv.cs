@@ -139,7 +139,7 @@ namespace Torrirel
 			{
 				return (RETURN_CODE)ConstantTable.GetInt32(252);
 			}
-			return IDTechComm.sendCommand(array3, ref array, ConstantTable.GetInt32(256) != 0, "");
+			return ctls_removeApplicationData(AID);
 		}
 		public static RETURN_CODE emv_removeCAPKIDG(byte[] capk)
 		{
