@@ -25,7 +25,7 @@ namespace Sollavio
 
             if (response.Length == 1 && response[(int)RESPONSE_INDEXES.DATA_INDEX] == 0)
             {
-                return RETURN_CODE.RETURN_CODE_DO_FAIL;
+                rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;   // a lone 00 acknowledges the reset; the reconnect follows
             }
 
             int errorIndex = 0;

@@ -74,7 +74,7 @@ public class ReaderControlTests : ReaderTest
         Reader.Reply("00");
         Assert.Equal(OK, IDTech_device.device_controlLED(1, 1));
         Assert.Equal(IDT_DEVICE_Types.IDT_DEVICE_NEO2, IDT_Device.getDeviceType());
-        Reader.Reply(Z(12));   // no address given: no reconnect
+        Reader.Reply("00");   // a lone 00 acknowledges the reset; no address given: no reconnect
         Assert.Equal(OK, IDTech_device.device_rebootDevice(null));
     }
 
