@@ -22,8 +22,8 @@ namespace IDTechSDK
         // Merchant record: index, enabled flag, 2 reserved bytes, URL length and URL, SHA-256 of the merchant ID.
         internal const int MERCHANT_RECORD_SIZE = 128, MERCHRC_INDEX = 0, MERCHRC_ENABLED = 1, MERCHRC_RESERVED = 2,
             MERCHRC_URL_LEN = 4, MERCHRC_URL = 5, MERCHRC_HASH = 96;
-        // Reply position of the record length byte (the low length byte of a marked GRSI reply).
-        internal const int MERCHRC_SIZE = 13;
+        // Reply position of the record length byte (the low length byte of an unmarked GRSI reply).
+        internal const int MERCHRC_SIZE = 12;
     }
 
     internal enum GRSI_P1 : byte { OTHER = 0x09 }

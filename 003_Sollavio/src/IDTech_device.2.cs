@@ -252,7 +252,7 @@ namespace Sollavio
                 isCheckCommandResponseStatus = false;
             }
 
-            if (sendP1.Length < 16)
+            if (!comm.enablePassthrough && sendP1.Length < 16)
             {
                 return RETURN_CODE.FAIL;
             }

@@ -165,6 +165,13 @@ namespace Sollavio
             // accepts the change.
             IDTechComm comm = Profile.getComm(IDT_Device.getDeviceType(), IDT_Device.getConnectionType(), Devices_List.deviceIP);
 
+            byte[] parameters = new byte[Constants.SIZEOF_RT_P2];
+            if (enablePassThrough)
+            {
+                parameters[0] = 0x01;
+            }
+
+            cmd = Common.grsiP2Command((byte)GRSI.Command.PASSTHRU_ENABLE_9A, (byte)0x00, parameters);
             if (cmd.Length < Constants.SIZEOF_GRSI_COMMAND_DATA_P2)
             {
                 return RETURN_CODE.RETURN_CODE_ERROR;
@@ -341,6 +348,10 @@ namespace Sollavio
                     modOffset = 1;
                 }
             }
+            if (rdata.Length < Constants.G90_RET_CMDDATA_P1)
+            {
+                return RETURN_CODE.RETURN_CODE_FW_RESP_BAD;
+            }
             if (rdata[Constants.G90_RET_STATUS1 + modOffset] != 0x00)
             {
 
@@ -348,11 +359,11 @@ namespace Sollavio
             }
 
 
-            // The record length is the byte at MERCHRC_SIZE, read without modOffset, and the record
+            // The record length is the byte at MERCHRC_SIZE, shifted by modOffset, and the record
             // follows it. A length of 0 gives an empty array.
-            record = new byte[rdata[Constants.MERCHRC_SIZE]];
+            record = new byte[rdata[Constants.MERCHRC_SIZE + modOffset]];
 
-            Array.Copy(rdata, Constants.MERCHRC_SIZE + 1, record, 0, record.Length);
+            Array.Copy(rdata, Constants.MERCHRC_SIZE + modOffset + 1, record, 0, record.Length);
 
             return rtCode;
         }

@@ -223,21 +223,25 @@ public class DeviceInfoTests : ReaderTest
         // Light sensor: F0 at [9] moves status and value 9 on; TransArmor ID: a trailing line feed moves them 1 on;
         // RT1050 version: a P2 reply without the NUL at [9] keeps status, length and data one byte earlier.
         string unmarked = Hex("ViVOtech2") + "11" + "00" + "0003" + Hex("5.9") + "0000";
-        Reader.Reply("00".PadRight(18, '0') + "F0".PadRight(62, '0') + "00 0190", "00000000002C 00 00 00 0004" + Hex("ABCD") + "0A", unmarked);
+        Reader.Reply("00".PadRight(18, '0') + "F0".PadRight(62, '0') + "00 0190", "00000000002C 00 00 00 0004" + Hex("ABCD") + "0A", unmarked,
+            Hex("ViVOtech2") + "15" + "00" + "0004" + "02010000" + "0000");
         ushort light = 0;
         string tid = null, rt = null;
+        byte[] record = null;
         Assert.Equal(OK, IDTech_device.device_getLightSensorVal(ref light, ""));
         Assert.Equal(400, light);
         Assert.Equal(OK, IDTech_device.device_getTransArmorID(ref tid));
         Assert.Equal("ABCD", tid);
         Assert.Equal(OK, IDTech_device.device_getRT1050FirmwareVersion(ref rt, ""));
         Assert.Equal("5.9", rt);
+        Assert.Equal(OK, IDTech_device.device_getMerchantRecord(2, ref record));
+        Assert.Equal("02010000", Convert.ToHexString(record));
     }
 
     [Fact]
     public void ShortFramesCarryABigEndianCode()
     {
-        Reader.Reply("000000000102000000", "0000007900000000000000 0A0B", "01000A0B", "0700", "00", "000000000000000000000000");
+        Reader.Reply("000000000102000000", "0000007900000000000000 0A0B", "01000A0B", "0700", "00", "0A0B", "000000000000000000000000");
         byte[] nonce = null, keys = null, cash = null;
         SpectrumInfoExt info = null;
         bool on = false;
@@ -248,6 +252,7 @@ public class DeviceInfoTests : ReaderTest
         Assert.Equal((RETURN_CODE)0x0700, IDTech_device.device_getQuickChipMode(ref on));
         // A one-byte 00 reply is no answer; a 12-byte reply starting 00 is success with no data.
         Assert.Equal(RETURN_CODE.RETURN_CODE_EXE_EXE_TIMEOUT, IDTech_device.device_getMerchantRecord(1, ref keys));
+        Assert.Equal(RETURN_CODE.RETURN_CODE_FW_RESP_BAD, IDTech_device.device_getMerchantRecord(1, ref keys));   // too short to hold a status
         Assert.Equal(RETURN_CODE.RETURN_CODE_SUCCESS, IDTech_device.device_getCashTranRiskPara(ref cash));
         Assert.Null(nonce);
         Assert.Null(cash);

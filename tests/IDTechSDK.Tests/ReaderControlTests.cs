@@ -142,11 +142,11 @@ public class ReaderControlTests : ReaderTest
     [Fact]
     public void RawAndVivoCommandsReturnTheReply()
     {
-        string frame = "5669564F746563683200" + "9A00" + "0000" + "ABCD";
+        string frame = "5669564F746563683200" + "9A00" + "0000" + "ABCD", version = "00000000000B" + Ascii("NEO 1.2.3 A");
         byte[] r1 = null, r2 = null, r3 = null, r4 = null, p2 = null, p2x = null, p3 = null, p3x = null, p4 = null, p4x = null;
-        string pae = null;
+        string pae = null, fw = null;
         Reader.Reply("0600010200AA", frame, "06000102", "0600010200", "0001AABB", "0001", "0001CC", "0001", "E0DDEE", "0001AB",
-            Ascii("OK\r"), frame, frame);
+            Ascii("OK\r"), frame, frame, version, version);
         Assert.Equal(OK, IDTech_device.device_sendDataCommand("0102", false, ref r1));
         Assert.Equal("0600010200AA", Convert.ToHexString(r1));
         Assert.Equal(OK, IDTech_device.device_sendDataCommand_ext("0304", false, ref r2, 1000, false));
@@ -174,6 +174,9 @@ public class ReaderControlTests : ReaderTest
         Assert.Equal(OK, IDTech_device.device_enablePassThrough(true));
         Assert.Equal(P2(0x9A, 0x00, "01"), Sent(11));
         Assert.Equal(OK, IDTech_device.device_enableL100PassThrough(true));
+        Assert.Equal(P2(0x9A, 0x00, "01"), Sent(12));
+        Assert.Equal(OK, IDTech_device.device_getFirmwareVersion(ref fw));   // through the pass-through
+        Assert.Equal(("02010009000001A805", "NEO 1.2.3 A"), (Sent(14), fw));
         DateTime start = DateTime.UtcNow;   // no response asked: the call returns once the command is written
         Assert.True(IDTech_device.device_sendDataCommand_ext("0506", false, ref r2, 5000, true) == OK && DateTime.UtcNow - start < TimeSpan.FromSeconds(1));
     }
