@@ -59,7 +59,7 @@ namespace Sollavio
 			{
 				// Reached when both the byte at 2+offset and the byte at 3+offset are non-zero;
 				// the pair is mapped to an IDG error code.
-				return IDTechSDK.Common.getIDGError(data[2], data[3 + offset]);
+				return IDTechSDK.Common.getIDGError(data[2 + offset], data[3 + offset]);
 			}
 			else if (data[1 + offset] == 0 && data[2 + offset] == 0)//00 00
 			{
@@ -148,8 +148,8 @@ namespace Sollavio
 				Array.Copy(data, 4 + offset, transactBuffer, 0, transactBuffer.Length);
 				//Reading prior unmodified transactBuffer[] starting with data[0]
 
-				IDTechSDK.IDTTransactionData.setTransactionAttributes(data[3], ref results, 0x00);
-				// setTransactionAttributes reads data[3] from the reply, not from transactBuffer.
+				IDTechSDK.IDTTransactionData.setTransactionAttributes(data[3 + offset], ref results, 0x00);
+				// setTransactionAttributes reads data[3 + offset] from the reply, not from transactBuffer.
 				// The same even-byte inversion then runs before parsing.
 				if (IDT_Device.allowEncrypt)
 				{

@@ -296,7 +296,7 @@ namespace Sollavio
                             }
                         }
 
-                        if (bufferRead == null || bufferRead.Length < 7 || bufferRead[6] != 0)
+                        if (bufferRead == null || readLength + readLength2 < 7 || bufferRead[6] != 0)
                         {
                             bool result2 = currentComm.serial_Write(dataToSend, dataToSend.Length);
                             if (!result2)
@@ -362,7 +362,7 @@ namespace Sollavio
                                         }
                                     }
 
-                                    if (bufferRead == null || bufferRead.Length < 7 || bufferRead[6] != 0)
+                                    if (bufferRead == null || readLength + readLength2 < 7 || bufferRead[6] != 0)
                                     {
                                         IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, RETURN_CODE.RETURN_CODE_DO_FAIL, setOption);
                                         if (currentComm != null)

@@ -299,7 +299,6 @@ namespace Sollavio
                     proc.settings.ResponseTimeout = TimeSpan.FromSeconds(25);
                     proc.settings.Retries = 20;
                     proc.settings.Ttl = 128;
-                    tftpClock = DateTime.Now.AddSeconds(30);
 
                     task = Task.Factory
                         .StartNew(() => proc.run(), TaskCreationOptions.LongRunning)
@@ -334,6 +333,7 @@ namespace Sollavio
             if (e.TransferSize > 0 && e.Transferred == e.TransferSize)
             {
                 IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(transferType, null, IDTechSDK.RETURN_CODE.DEVICE_FINISHED_FW_UPDATE, transferIP);
+                tftpClock = DateTime.Now.AddSeconds(30);
                 while (DateTime.Now < tftpClock)
                 {
                     if (transferComm != null)

@@ -245,6 +245,13 @@ public class FirmwareTests : ReaderTest
         File.WriteAllBytes(Path.Combine(dir, "boot.bin"), Image(600));
         Replies(Version("RT1050 05.09.500"));
         Assert.Equal(RETURN_CODE.UNSUPPORTED_DEVICE_CONNECTION_ERR, IDTech_device.device_updateFirmwareType(Path.Combine(dir, "boot.bin"), FIRMWARE_TYPE.BOOT_FW, Record, Reader.Address));
+
+        // NEO II on the network: a chunk's acknowledgement comes in two parts of three bytes in all, twice.
+        lock (calls) calls.Clear();
+        Use(IDT_DEVICE_Types.IDT_DEVICE_NEO2, DEVICE_INTERFACE_Types.INTERFACE_WIFI);
+        Replies("0000" + "0000000C" + Convert.ToHexString(Encoding.ASCII.GetBytes("NEO2 SREDKEY")), Repeat("21030000000000", 2), Repeat("2103|00", 2));
+        Assert.Equal(RETURN_CODE.noERROR, IDTech_device.device_updateDeviceFirmware(Image(30 + 512 + 3, i => i[22] = 200), ""));
+        Assert.Equal(RETURN_CODE.RETURN_CODE_DO_FAIL, WaitForCallbacks(c => c.Count > 0, 10)[0].code);
     }
 
     [Fact]

@@ -130,9 +130,10 @@ public class TransactionTests : ReaderTest
     {
         byte card = 0;
         byte[] serial = null;
-        IDTTransactionData shifted = new IDTTransactionData(), tlvOnly = new IDTTransactionData();
+        IDTTransactionData shifted = new IDTTransactionData(), tlvOnly = new IDTTransactionData(), attributes = new IDTTransactionData();
         string tlv255 = "5F2081F7" + string.Concat(Enumerable.Repeat("41", 247)) + "9F390107";
-        Reader.Reply("E102 00050006 00 01 A1B2C3D4", "FF01000000" + Results(Track(T1) + Track(T2) + "00"), "00010100" + tlv255);
+        Reader.Reply("E102 00050006 00 01 A1B2C3D4", "FF01000000" + Results(Track(T1) + Track(T2) + "00"), "00010100" + tlv255,
+            "FF01000100" + "00020100" + tlv255 + "00");
         Assert.Equal(OK, IDTech_device.device_pollForToken(5, ref card, ref serial));
         Assert.Equal(1, card);
         Assert.Equal("A1B2C3D4", Hex(serial));
@@ -143,6 +144,9 @@ public class TransactionTests : ReaderTest
         // Length low byte 01 without the FF before it: the TLV-only layout, read where it stands.
         Assert.Equal(OK, IDTech_device.device_getTransactionResults(ref tlvOnly));
         Assert.Equal(tlv255, Hex(tlvOnly.emv_unencryptedTags));
+        // Behind the FF 01 lead bytes the attribute byte (00: not contactless) stands 5 further on.
+        Assert.Equal(OK, IDTech_device.device_getTransactionResults(ref attributes));
+        Assert.Equal(2, attributes.isCTLS);
     }
 
     [Fact]
