@@ -72,7 +72,6 @@ namespace IDTechSDK
     internal static class Utility
     {
         internal static class AppConfigSettings { internal static int ctlsRules { get { return IDTechSDK.AppConfigSettings.ctlsRules; } set { IDTechSDK.AppConfigSettings.ctlsRules = value; } } }
-        internal static string dukptKeyFilePath = "";
     }
     internal static class Devices_List { internal static string deviceIP = ""; }
 

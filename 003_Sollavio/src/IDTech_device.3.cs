@@ -121,7 +121,7 @@ namespace Sollavio
             {
                 return RETURN_CODE.RETURN_CODE_ERROR;
             }
-            RETURN_CODE rtCode = IDTechComm.sendCommand(cmd, ref rdata, Utility.AppConfigSettings.ctlsRules != 0, Utility.dukptKeyFilePath);
+            RETURN_CODE rtCode = IDTechComm.sendCommand(cmd, ref rdata, Utility.AppConfigSettings.ctlsRules != 0, Devices_List.deviceIP);
 
 
             if ((rdata.Length == 1) && (rdata[0] == 0x00))
