@@ -1,4 +1,4 @@
-// Constants, settings and helpers that the device class (003_Sollavio, Sollavio.IDTech_device) uses unqualified.
+// Constants, settings and helpers that the device class (Sollavio.IDTech_device) uses unqualified.
 using System;
 using System.ComponentModel;
 using System.Reflection;

@@ -1,4 +1,4 @@
-// The EMV jobs of 004_Torrirel that do not read the hidden tables, through Torrirel.IDTech_emv and the
+// The EMV jobs that do not read the hidden tables, through Torrirel.IDTech_emv and the
 // reader stand-in. Replies are laid out the way each method reads them.
 using System;
 using IDTechSDK;
