@@ -1,70 +1,70 @@
 namespace Alribex_parse {
     internal class IDTech_parse {
-        private const IDTechSDK.IDT_DEVICE_Types DeviceUniPay = (IDTechSDK.IDT_DEVICE_Types)2;
-        private const IDTechSDK.IDT_DEVICE_Types DeviceAugusta = (IDTechSDK.IDT_DEVICE_Types)3;
-        private const IDTechSDK.IDT_DEVICE_Types DeviceAugustaKb = (IDTechSDK.IDT_DEVICE_Types)4;
-        private const IDTechSDK.IDT_DEVICE_Types DeviceKioskIII = (IDTechSDK.IDT_DEVICE_Types)6;
-        private const IDTechSDK.IDT_DEVICE_Types DeviceMiniSmartII = (IDTechSDK.IDT_DEVICE_Types)7;
-        private const IDTechSDK.IDT_DEVICE_Types DeviceUniPayIII = (IDTechSDK.IDT_DEVICE_Types)8;
-        private const IDTechSDK.IDT_DEVICE_Types DeviceSpectrumPro = (IDTechSDK.IDT_DEVICE_Types)10;
-        private const IDTechSDK.IDT_DEVICE_Types DeviceAlribex = (IDTechSDK.IDT_DEVICE_Types)11;
-        private const IDTechSDK.IDT_DEVICE_Types DeviceNeo = (IDTechSDK.IDT_DEVICE_Types)12;
-        private const IDTechSDK.IDT_DEVICE_Types DeviceVp3300 = (IDTechSDK.IDT_DEVICE_Types)14;
-        private const IDTechSDK.IDT_DEVICE_Types DeviceAugustaS = (IDTechSDK.IDT_DEVICE_Types)15;
-        private const IDTechSDK.IDT_DEVICE_Types DeviceVp8800 = (IDTechSDK.IDT_DEVICE_Types)16;
-        private const IDTechSDK.IDT_DEVICE_Types DeviceNga = (IDTechSDK.IDT_DEVICE_Types)17;
+        private const IDTechSDK.IDT_DEVICE_Types DeviceUniPay = IDTechSDK.IDT_DEVICE_Types.UNIPAY;
+        private const IDTechSDK.IDT_DEVICE_Types DeviceAugusta = IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_AUGUSTA;
+        private const IDTechSDK.IDT_DEVICE_Types DeviceAugustaKb = IDTechSDK.IDT_DEVICE_Types.AUGUSTA_KB;
+        private const IDTechSDK.IDT_DEVICE_Types DeviceKioskIII = IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_KIOSK_III;
+        private const IDTechSDK.IDT_DEVICE_Types DeviceMiniSmartII = IDTechSDK.IDT_DEVICE_Types.MINISMART_II;
+        private const IDTechSDK.IDT_DEVICE_Types DeviceUniPayIII = IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_UNIPAY_III;
+        private const IDTechSDK.IDT_DEVICE_Types DeviceSpectrumPro = IDTechSDK.IDT_DEVICE_Types.SPECTRUM_PRO;
+        private const IDTechSDK.IDT_DEVICE_Types DeviceAlribex = IDTechSDK.IDT_DEVICE_Types.ALRIBEX;
+        private const IDTechSDK.IDT_DEVICE_Types DeviceNeo = IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_NEO2;
+        private const IDTechSDK.IDT_DEVICE_Types DeviceVp3300 = IDTechSDK.IDT_DEVICE_Types.VP3300;
+        private const IDTechSDK.IDT_DEVICE_Types DeviceAugustaS = IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_AUGUSTA_SA;
+        private const IDTechSDK.IDT_DEVICE_Types DeviceVp8800 = IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_VP8800;
+        private const IDTechSDK.IDT_DEVICE_Types DeviceNga = IDTechSDK.IDT_DEVICE_Types.NGA;
 
-        private const IDTechSDK.DeviceState StateTransactionData = (IDTechSDK.DeviceState)0;
-        private const IDTechSDK.DeviceState StateMsrTimeout = (IDTechSDK.DeviceState)9;
-        private const IDTechSDK.DeviceState StateEmvTimeout = (IDTechSDK.DeviceState)10;
-        private const IDTechSDK.DeviceState StateTransactionFailed = (IDTechSDK.DeviceState)13;
-        private const IDTechSDK.DeviceState StateMsrCancelled = (IDTechSDK.DeviceState)14;
-        private const IDTechSDK.DeviceState StateNotification = (IDTechSDK.DeviceState)16;
-        private const IDTechSDK.DeviceState StatePinCancelled = (IDTechSDK.DeviceState)18;
-        private const IDTechSDK.DeviceState StatePinTimeout = (IDTechSDK.DeviceState)19;
-        private const IDTechSDK.DeviceState StateTagData = (IDTechSDK.DeviceState)21;
-        private const IDTechSDK.DeviceState StateCreditDebit = (IDTechSDK.DeviceState)25;
+        private const IDTechSDK.DeviceState StateTransactionData = IDTechSDK.DeviceState.TRANSACTION_DATA;
+        private const IDTechSDK.DeviceState StateMsrTimeout = IDTechSDK.DeviceState.MSR_TIMEOUT;
+        private const IDTechSDK.DeviceState StateEmvTimeout = IDTechSDK.DeviceState.EMV_TIMEOUT;
+        private const IDTechSDK.DeviceState StateTransactionFailed = IDTechSDK.DeviceState.TRANSACTION_FAILED;
+        private const IDTechSDK.DeviceState StateMsrCancelled = IDTechSDK.DeviceState.MSR_CANCELLED;
+        private const IDTechSDK.DeviceState StateNotification = IDTechSDK.DeviceState.NOTIFICATION;
+        private const IDTechSDK.DeviceState StatePinCancelled = IDTechSDK.DeviceState.PIN_CANCELLED;
+        private const IDTechSDK.DeviceState StatePinTimeout = IDTechSDK.DeviceState.PIN_TIMEOUT;
+        private const IDTechSDK.DeviceState StateTagData = IDTechSDK.DeviceState.TAG_DATA;
+        private const IDTechSDK.DeviceState StateCreditDebit = IDTechSDK.DeviceState.CREDIT_DEBIT;
 
-        private const IDTechSDK.EVENT_TRANSACTION_DATA_Types EventCardData = (IDTechSDK.EVENT_TRANSACTION_DATA_Types)1;
-        private const IDTechSDK.EVENT_TRANSACTION_DATA_Types EventEmvData = (IDTechSDK.EVENT_TRANSACTION_DATA_Types)2;
-        private const IDTechSDK.EVENT_TRANSACTION_DATA_Types EventNotEligible = (IDTechSDK.EVENT_TRANSACTION_DATA_Types)6;
-        private const IDTechSDK.EVENT_TRANSACTION_DATA_Types EventPinData = (IDTechSDK.EVENT_TRANSACTION_DATA_Types)7;
+        private const IDTechSDK.EVENT_TRANSACTION_DATA_Types EventCardData = IDTechSDK.EVENT_TRANSACTION_DATA_Types.DATA;
+        private const IDTechSDK.EVENT_TRANSACTION_DATA_Types EventEmvData = IDTechSDK.EVENT_TRANSACTION_DATA_Types.EMV_DATA;
+        private const IDTechSDK.EVENT_TRANSACTION_DATA_Types EventNotEligible = IDTechSDK.EVENT_TRANSACTION_DATA_Types.NOT_ELIGIBLE;
+        private const IDTechSDK.EVENT_TRANSACTION_DATA_Types EventPinData = IDTechSDK.EVENT_TRANSACTION_DATA_Types.PIN_DATA;
 
-        private const IDTechSDK.EVENT_NOTIFICATION_Types NotificationNone = (IDTechSDK.EVENT_NOTIFICATION_Types)0;
-        private const IDTechSDK.EVENT_NOTIFICATION_Types NotificationTimeout = (IDTechSDK.EVENT_NOTIFICATION_Types)1;
-        private const IDTechSDK.EVENT_NOTIFICATION_Types NotificationCancelled = (IDTechSDK.EVENT_NOTIFICATION_Types)2;
-        private const IDTechSDK.EVENT_NOTIFICATION_Types NotificationFailure = (IDTechSDK.EVENT_NOTIFICATION_Types)3;
+        private const IDTechSDK.EVENT_NOTIFICATION_Types NotificationNone = IDTechSDK.EVENT_NOTIFICATION_Types.NONE;
+        private const IDTechSDK.EVENT_NOTIFICATION_Types NotificationTimeout = IDTechSDK.EVENT_NOTIFICATION_Types.TIMEOUT;
+        private const IDTechSDK.EVENT_NOTIFICATION_Types NotificationCancelled = IDTechSDK.EVENT_NOTIFICATION_Types.CANCELLED;
+        private const IDTechSDK.EVENT_NOTIFICATION_Types NotificationFailure = IDTechSDK.EVENT_NOTIFICATION_Types.FAILURE;
 
-        private const IDTechSDK.CAPTURE_ENCRYPT_TYPE EncryptTdes = (IDTechSDK.CAPTURE_ENCRYPT_TYPE)1;
-        private const IDTechSDK.CAPTURE_ENCRYPT_TYPE EncryptAes = (IDTechSDK.CAPTURE_ENCRYPT_TYPE)2;
-        private const IDTechSDK.CAPTURE_ENCRYPT_TYPE EncryptNone = (IDTechSDK.CAPTURE_ENCRYPT_TYPE)3;
-        private const IDTechSDK.CAPTURE_CARD_TYPE CardTypeMsr = (IDTechSDK.CAPTURE_CARD_TYPE)4;
-        private const IDTechSDK.CAPTURE_ENCODE_TYPE EncodeIso = (IDTechSDK.CAPTURE_ENCODE_TYPE)1;
-        private const IDTechSDK.CAPTURE_ENCODE_TYPE EncodeAamva = (IDTechSDK.CAPTURE_ENCODE_TYPE)2;
+        private const IDTechSDK.CAPTURE_ENCRYPT_TYPE EncryptTdes = IDTechSDK.CAPTURE_ENCRYPT_TYPE.TDES;
+        private const IDTechSDK.CAPTURE_ENCRYPT_TYPE EncryptAes = IDTechSDK.CAPTURE_ENCRYPT_TYPE.AES;
+        private const IDTechSDK.CAPTURE_ENCRYPT_TYPE EncryptNone = IDTechSDK.CAPTURE_ENCRYPT_TYPE.NONE;
+        private const IDTechSDK.CAPTURE_CARD_TYPE CardTypeMsr = IDTechSDK.CAPTURE_CARD_TYPE.MSR;
+        private const IDTechSDK.CAPTURE_ENCODE_TYPE EncodeIso = IDTechSDK.CAPTURE_ENCODE_TYPE.ISO;
+        private const IDTechSDK.CAPTURE_ENCODE_TYPE EncodeAamva = IDTechSDK.CAPTURE_ENCODE_TYPE.AAMVA;
 
-        private const IDTechSDK.RETURN_CODE ReturnSuccess = (IDTechSDK.RETURN_CODE)0;
+        private const IDTechSDK.RETURN_CODE ReturnSuccess = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         private const IDTechSDK.RETURN_CODE ReturnNotEligible = (IDTechSDK.RETURN_CODE)2;
 
-        private const IDTechSDK.DEVICE_PROTOCOL_Types ProtocolIdg = (IDTechSDK.DEVICE_PROTOCOL_Types)2;
-        private const IDTechSDK.DEVICE_PROTOCOL_Types ProtocolNga = (IDTechSDK.DEVICE_PROTOCOL_Types)3;
-        private const IDTechSDK.DEVICE_INTERFACE_Types InterfaceUsb = (IDTechSDK.DEVICE_INTERFACE_Types)2;
-        private const IDTechSDK.CTLS_APPLICATION CtlsNotContactless = (IDTechSDK.CTLS_APPLICATION)12;
-        private const IDTechSDK.TRANS_ERROR_CODE TransErrorExtendedStatus = (IDTechSDK.TRANS_ERROR_CODE)112;
+        private const IDTechSDK.DEVICE_PROTOCOL_Types ProtocolIdg = IDTechSDK.DEVICE_PROTOCOL_Types.PROTOCOL_P2;
+        private const IDTechSDK.DEVICE_PROTOCOL_Types ProtocolNga = IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_ENHANCED;
+        private const IDTechSDK.DEVICE_INTERFACE_Types InterfaceUsb = IDTechSDK.DEVICE_INTERFACE_Types.DEVICE_INTERFACE_USB;
+        private const IDTechSDK.CTLS_APPLICATION CtlsNotContactless = IDTechSDK.CTLS_APPLICATION.NOT_CONTACTLESS;
+        private const IDTechSDK.TRANS_ERROR_CODE TransErrorExtendedStatus = IDTechSDK.TRANS_ERROR_CODE.EXTENDED_STATUS;
 
-        private const IDTechSDK.EMV_RESULT_CODE ResultApproved = (IDTechSDK.EMV_RESULT_CODE)2;
-        private const IDTechSDK.EMV_RESULT_CODE ResultDeclined = (IDTechSDK.EMV_RESULT_CODE)3;
-        private const IDTechSDK.EMV_RESULT_CODE ResultGoOnline = (IDTechSDK.EMV_RESULT_CODE)4;
-        private const IDTechSDK.EMV_RESULT_CODE ResultNotAccepted = (IDTechSDK.EMV_RESULT_CODE)6;
-        private const IDTechSDK.EMV_RESULT_CODE ResultUseMagstripe = (IDTechSDK.EMV_RESULT_CODE)7;
-        private const IDTechSDK.EMV_RESULT_CODE ResultCtlsOnline = (IDTechSDK.EMV_RESULT_CODE)9;
-        private const IDTechSDK.EMV_RESULT_CODE ResultStartSuccess = (IDTechSDK.EMV_RESULT_CODE)16;
-        private const IDTechSDK.EMV_RESULT_CODE ResultMsrSuccess = (IDTechSDK.EMV_RESULT_CODE)17;
-        private const IDTechSDK.EMV_RESULT_CODE ResultOnlineApproved = (IDTechSDK.EMV_RESULT_CODE)129;
-        private const IDTechSDK.EMV_RESULT_CODE ResultOnlineDeclined = (IDTechSDK.EMV_RESULT_CODE)130;
-        private const IDTechSDK.EMV_RESULT_CODE ResultReversal = (IDTechSDK.EMV_RESULT_CODE)133;
-        private const IDTechSDK.EMV_RESULT_CODE ResultAdviseReversal = (IDTechSDK.EMV_RESULT_CODE)135;
-        private const IDTechSDK.EMV_RESULT_CODE ResultNoResponse = (IDTechSDK.EMV_RESULT_CODE)136;
-        private const IDTechSDK.EMV_RESULT_CODE ResultNoStatus = (IDTechSDK.EMV_RESULT_CODE)255;
+        private const IDTechSDK.EMV_RESULT_CODE ResultApproved = IDTechSDK.EMV_RESULT_CODE.APPROVED;
+        private const IDTechSDK.EMV_RESULT_CODE ResultDeclined = IDTechSDK.EMV_RESULT_CODE.DECLINED;
+        private const IDTechSDK.EMV_RESULT_CODE ResultGoOnline = IDTechSDK.EMV_RESULT_CODE.GO_ONLINE;
+        private const IDTechSDK.EMV_RESULT_CODE ResultNotAccepted = IDTechSDK.EMV_RESULT_CODE.NOT_ACCEPTED;
+        private const IDTechSDK.EMV_RESULT_CODE ResultUseMagstripe = IDTechSDK.EMV_RESULT_CODE.USE_MAGSTRIPE;
+        private const IDTechSDK.EMV_RESULT_CODE ResultCtlsOnline = IDTechSDK.EMV_RESULT_CODE.CTLS_ONLINE;
+        private const IDTechSDK.EMV_RESULT_CODE ResultStartSuccess = IDTechSDK.EMV_RESULT_CODE.START_SUCCESS;
+        private const IDTechSDK.EMV_RESULT_CODE ResultMsrSuccess = IDTechSDK.EMV_RESULT_CODE.MSR_SUCCESS;
+        private const IDTechSDK.EMV_RESULT_CODE ResultOnlineApproved = IDTechSDK.EMV_RESULT_CODE.ONLINE_APPROVED;
+        private const IDTechSDK.EMV_RESULT_CODE ResultOnlineDeclined = IDTechSDK.EMV_RESULT_CODE.ONLINE_DECLINED;
+        private const IDTechSDK.EMV_RESULT_CODE ResultReversal = IDTechSDK.EMV_RESULT_CODE.REVERSAL;
+        private const IDTechSDK.EMV_RESULT_CODE ResultAdviseReversal = IDTechSDK.EMV_RESULT_CODE.ADVISE_REVERSAL;
+        private const IDTechSDK.EMV_RESULT_CODE ResultNoResponse = IDTechSDK.EMV_RESULT_CODE.NO_RESPONSE;
+        private const IDTechSDK.EMV_RESULT_CODE ResultNoStatus = IDTechSDK.EMV_RESULT_CODE.NO_STATUS;
 
         private const string DefaultResultTags = "9F399F029F039F359F1E9A9C9F339F15";
 
