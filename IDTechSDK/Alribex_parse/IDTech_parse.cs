@@ -210,9 +210,9 @@ namespace Alribex_parse {
             }
         }
 
-        private static bool processNotification(byte[] respI) {
+        private static bool processNotification(byte[] resData) {
             IDTechSDK.EVENT_NOTIFICATION_Types notification = NotificationNone;
-            bool isNotification = IDTechSDK.Common.checkNotification(respI, ref notification);
+            bool isNotification = IDTechSDK.Common.checkNotification(resData, ref notification);
             if (isNotification) {
                 if (notification == NotificationTimeout || notification == NotificationCancelled || notification == NotificationFailure) {
                     IDTechSDK.IDTTransactionData cData = new IDTechSDK.IDTTransactionData();
