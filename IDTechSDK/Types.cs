@@ -162,7 +162,7 @@ namespace IDTechSDK
     // Slideshow mode byte: the low nibble as for one image, repeat and stop-on-touch above it.
     internal enum modeFlagsSlideShow { Singlepass = 0, ClearScreen = 1, EnableTouchVersion = 2, SpecificPosition = 4, Repeat = 0x10, TerminateWithTouch = 0x20 }
 
-    // Reply markers of the EMV commands in IDTech_emv.4.cs.
+    // Reply markers of the EMV commands in IDTech_emv.LogStatusCAPKAndApplicationData.cs.
     internal static class Enums
     {
         internal enum SDKERROR { SDKERROR_OK = 0, SDKERROR_IDG = 1 }
@@ -173,7 +173,7 @@ namespace IDTechSDK
         }
     }
 
-    // Frame bytes of the EMV commands in IDTech_emv.5.cs.
+    // Frame bytes of the EMV commands in IDTech_emv.CAPKListTerminalDataAndCV.cs.
     internal static class includes
     {
         public const byte IDTP_COMMAND_TYPE_EMV = 0x45, IDTP_ADMIN = 0x41, IDTP_WR = 0x57, IDTP_SUCCESS = 0;
