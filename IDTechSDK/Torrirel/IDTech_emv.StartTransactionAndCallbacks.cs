@@ -66,17 +66,17 @@ namespace Torrirel {
                     combinedArray[i] = '0';
                 }
                 int counter = 0;
-                int cents = 12 - amountWholePartValue.Length - amountCentsPadded.Length;
+                int wholePartIndex = 12 - amountWholePartValue.Length - amountCentsPadded.Length;
                 while (counter < amountWholePartValue.Length) {
-                    combinedArray[cents] = amountWholePartValue[counter];
-                    cents += +1;
+                    combinedArray[wholePartIndex] = amountWholePartValue[counter];
+                    wholePartIndex += 1;
                     counter += 1;
                 }
                 counter = 0;
-                int wholes = 12 - amountCentsPadded.Length;
+                int centsIndex = 12 - amountCentsPadded.Length;
                 while (counter < amountCentsPadded.Length) {
-                    combinedArray[wholes] = amountCentsPadded[counter];
-                    wholes += 1;
+                    combinedArray[centsIndex] = amountCentsPadded[counter];
+                    centsIndex += 1;
                     counter += 1;
                 }
                 tagsDic.Add(StringTable.GetString(145), new string(combinedArray));
@@ -106,17 +106,17 @@ namespace Torrirel {
                 }
 
                 int counter = 0;
-                int cents = 12 - amountWholePartValue.Length - amountCentsPadded.Length;
+                int wholePartIndex = 12 - amountWholePartValue.Length - amountCentsPadded.Length;
                 while (counter < amountWholePartValue.Length) {
-                    combinedArray[cents] = amountWholePartValue[counter];
-                    cents += +1;
+                    combinedArray[wholePartIndex] = amountWholePartValue[counter];
+                    wholePartIndex += 1;
                     counter += 1;
                 }
                 counter = 0;
-                int wholes = 12 - amountCentsPadded.Length;
+                int centsIndex = 12 - amountCentsPadded.Length;
                 while (counter < amountCentsPadded.Length) {
-                    combinedArray[wholes] = amountCentsPadded[counter];
-                    wholes += 1;
+                    combinedArray[centsIndex] = amountCentsPadded[counter];
+                    centsIndex += 1;
                     counter += 1;
                 }
                 tagsDic.Add(StringTable.GetString(154), new string(combinedArray));
@@ -267,21 +267,21 @@ namespace Torrirel {
             }
             StringBuilder stringBuilder = new StringBuilder();
             int length = 6;
-            int strType = (int)type;
+            int intType = (int)type;
             if (type == EMV_PIN_MODE.EMV_PIN_NONE) {
                 stringBuilder.Append(StringTable.GetString(263));
             }
             else if (type == EMV_PIN_MODE.EMV_PIN_STATUS || type == EMV_PIN_MODE.EMV_PIN_BYPASS || type == EMV_PIN_MODE.EMV_PIN_BAD_PARAM) {
                 length = 8 + PIN.Length;
                 stringBuilder.Append(length.ToString("X2") + StringTable.GetString(105));
-                stringBuilder.Append(strType.ToString("X2"));
+                stringBuilder.Append(intType.ToString("X2"));
                 stringBuilder.Append(StringTable.GetString(276));
                 stringBuilder.Append(PIN.Length.ToString("X2") + StringTable.GetString(105) + Common.getHexStringFromBytes(PIN));
             }
             else {
                 length = 2+1+1+1+2+KSN.Length+1+1+2+PIN.Length;
                 stringBuilder.Append(length.ToString("X2") + StringTable.GetString(105));
-                stringBuilder.Append(strType.ToString("X2"));
+                stringBuilder.Append(intType.ToString("X2"));
                 stringBuilder.Append(KSN.Length.ToString("X2") + StringTable.GetString(105) + Common.getHexStringFromBytes(KSN));
                 stringBuilder.Append(PIN.Length.ToString("X2") + StringTable.GetString(105) + Common.getHexStringFromBytes(PIN));
             }
@@ -315,11 +315,11 @@ namespace Torrirel {
             byte[] ack = new byte[1024];
             byte[] commandBuffer = new byte[1024];
             StringBuilder stringBuilder = new StringBuilder();
-            int interim = MSR.Length;
-            byte firstByte = (byte)(interim >> 8 & 0xFF);
-            byte secondByte = (byte)(interim & 0xFF);
-            stringBuilder.Append(secondByte.ToString("X2"));
-            stringBuilder.Append(firstByte.ToString("X2"));
+            int msrLength = MSR.Length;
+            byte highByte = (byte)(msrLength >> 8 & 0xFF);
+            byte lowByte = (byte)(msrLength & 0xFF);
+            stringBuilder.Append(lowByte.ToString("X2"));
+            stringBuilder.Append(highByte.ToString("X2"));
             stringBuilder.Append(Common.getHexStringFromBytes(MSR));
             commandBuffer = Common.getByteArray(StringTable.GetString(302) + stringBuilder.ToString());
             if (commandBuffer.Length < 12) {
