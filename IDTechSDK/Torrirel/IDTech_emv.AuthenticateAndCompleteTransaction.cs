@@ -101,9 +101,9 @@ namespace Torrirel
                 IDT_Device._bypassCompletion = true;
                 extraTlv = extraTlv.Replace("DFEF22", "").Replace("DFEE22", "");
             }
-            byte[] byteArray = Common.getByteArray("8003010" + responseCode + authCodeTag + iadTag + scripts + extraTlv);
+            byte[] command = Common.getByteArray("8003010" + responseCode + authCodeTag + iadTag + scripts + extraTlv);
             IDTechComm.noResponse("");
-            RETURN_CODE result = IDTechComm.sendCommand(byteArray, ref response, true, "");
+            RETURN_CODE result = IDTechComm.sendCommand(command, ref response, true, "");
             IDTechComm currentComm = IDTechComm.currentComm("");
             if (result != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {

@@ -167,8 +167,7 @@ namespace Torrirel
 			if (inData.Length < 110) return RETURN_CODE.RETURN_CODE_BAD_PARAM;
 
 			// emv_retrieveCAPKListIDG sends the requests and builds keys.
-			RETURN_CODE returnCode = emv_retrieveCAPKListIDG(ref keys);
-			return returnCode;
+			return emv_retrieveCAPKListIDG(ref keys);
 		}
 
 		public static RETURN_CODE emv_retrieveCRLList(ref byte[] list)
@@ -179,8 +178,7 @@ namespace Torrirel
 
 			if (inData.Length < 132) return RETURN_CODE.RETURN_CODE_BAD_PARAM;
 
-			RETURN_CODE returnCode = emv_retrieveCRLListIDG(ref list);
-			return returnCode;
+			return emv_retrieveCRLListIDG(ref list);
 		}
 
 		public static RETURN_CODE emv_retrieveTerminalData(ref byte[] tlv)

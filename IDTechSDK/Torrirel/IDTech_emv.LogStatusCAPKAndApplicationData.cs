@@ -176,8 +176,7 @@ namespace Torrirel
                 return RETURN_CODE.RETURN_CODE_INPUT_PARAMETER_ERR;
             }
             // The code from sendCommand is returned as is, and the reply bytes are not inspected.
-            RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(buffer_in, ref buffer_out, false, "");
-            return rt;
+            return IDTechSDK.IDTechComm.sendCommand(buffer_in, ref buffer_out, false, "");
         }
 
 
@@ -246,8 +245,7 @@ namespace Torrirel
             {
                 return RETURN_CODE.RETURN_CODE_INPUT_PARAMETER_ERR;
             }
-            RETURN_CODE rt =IDTechSDK.IDTechComm.sendCommand(buffer_in, ref buffer_out, false, "");
-            return rt;
+            return IDTechSDK.IDTechComm.sendCommand(buffer_in, ref buffer_out, false, "");
         }
 
         /// <summary>
@@ -270,8 +268,7 @@ namespace Torrirel
             {
                 return RETURN_CODE.RETURN_CODE_INPUT_PARAMETER_ERR;
             }
-            RETURN_CODE rt =  IDTechSDK.IDTechComm.sendCommand(buffer_in, ref buffer_out, false, "");
-            return rt;
+            return IDTechSDK.IDTechComm.sendCommand(buffer_in, ref buffer_out, false, "");
         }
 
         /// <summary>
@@ -429,8 +426,7 @@ namespace Torrirel
             {
                 return RETURN_CODE.RETURN_CODE_INPUT_PARAMETER_ERR;
             }
-            RETURN_CODE rt = emv_retrieveCAPKIDG(capk, ref key);
-            return rt;
+            return emv_retrieveCAPKIDG(capk, ref key);
         }
     }
 }
