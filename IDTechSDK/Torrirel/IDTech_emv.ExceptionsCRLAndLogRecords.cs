@@ -81,9 +81,8 @@ namespace Torrirel
             // The minimum reply length this method parses. Shorter replies fall through to return
             // rc unexamined.
             int expectedLength = 8;
-            string log = "";
             // Any result other than OK skips all reply parsing and is returned unchanged.
-            rc = IDTechSDK.IDTechComm.sendCommand(packet, ref dataOut, true, log);
+            rc = IDTechSDK.IDTechComm.sendCommand(packet, ref dataOut, true, "");
 
             if (rc == RETURN_CODE.RETURN_CODE_OK)
             {
@@ -180,8 +179,7 @@ namespace Torrirel
             IDTechSDK.Common.crc16out(packet, true, true, IDTechSDK.Common.CRCFlags.SETCRC);//CRC starts at 1
 
             int expectedLength = 8;
-            string log = "";
-            rc = IDTechSDK.IDTechComm.sendCommand(packet, ref dataOut, true, log);
+            rc = IDTechSDK.IDTechComm.sendCommand(packet, ref dataOut, true, "");
 
             if (rc == RETURN_CODE.RETURN_CODE_OK)
             {
@@ -245,8 +243,7 @@ namespace Torrirel
             IDTechSDK.Common.crc16out(packet, true, true, IDTechSDK.Common.CRCFlags.SETCRC);//CRC starts at 1
 
             int expectedLength = 8;
-            string log = "";
-            rc = IDTechSDK.IDTechComm.sendCommand(packet, ref dataOut, true, log);
+            rc = IDTechSDK.IDTechComm.sendCommand(packet, ref dataOut, true, "");
 
             if (rc == RETURN_CODE.RETURN_CODE_OK)
             {
@@ -344,8 +341,7 @@ namespace Torrirel
             IDTechSDK.Common.crc16out(packet, true, true, IDTechSDK.Common.CRCFlags.SETCRC);//CRC starts at 1
 
             int expectedLength = 8;
-            string log = "";
-            rc = IDTechSDK.IDTechComm.sendCommand(packet, ref dataOut, true, log);
+            rc = IDTechSDK.IDTechComm.sendCommand(packet, ref dataOut, true, "");
 
             if (rc == RETURN_CODE.RETURN_CODE_OK)
             {
@@ -417,8 +413,7 @@ namespace Torrirel
             // With seven as the base, the error pair is read from indexes 5 and 6, or from 8 and 9
             // when the 0xff marker shifts it.
             int expectedLength = 7;
-            string log = "";
-            rc = IDTechSDK.IDTechComm.sendCommand(packet, ref dataOut, true, log);
+            rc = IDTechSDK.IDTechComm.sendCommand(packet, ref dataOut, true, "");
 
             if (rc == RETURN_CODE.RETURN_CODE_OK)
             {
@@ -500,8 +495,7 @@ namespace Torrirel
             IDTechSDK.Common.crc16out(packet, true, true, IDTechSDK.Common.CRCFlags.SETCRC);//CRC starts at 1
 
             int expectedLength = 7;
-            string log = "";
-            rc = IDTechSDK.IDTechComm.sendCommand(packet, ref dataOut, true, log);
+            rc = IDTechSDK.IDTechComm.sendCommand(packet, ref dataOut, true, "");
 
             if (rc == RETURN_CODE.RETURN_CODE_OK)
             {
@@ -583,8 +577,7 @@ namespace Torrirel
             IDTechSDK.Common.crc16out(packet, true, true, IDTechSDK.Common.CRCFlags.SETCRC);//CRC starts at 1
 
             int expectedLength = 7;
-            string log = "";
-            rc = IDTechSDK.IDTechComm.sendCommand(packet, ref dataOut, true, log);
+            rc = IDTechSDK.IDTechComm.sendCommand(packet, ref dataOut, true, "");
 
             if (rc == RETURN_CODE.RETURN_CODE_OK)
             {
@@ -664,8 +657,7 @@ namespace Torrirel
             IDTechSDK.Common.crc16out(packet, true, true, IDTechSDK.Common.CRCFlags.SETCRC);//CRC starts at 1
 
             int expectedLength = 7;
-            string log = "";
-            rc = IDTechSDK.IDTechComm.sendCommand(packet, ref dataOut, true, log);
+            rc = IDTechSDK.IDTechComm.sendCommand(packet, ref dataOut, true, "");
 
             if (rc == RETURN_CODE.RETURN_CODE_OK)
             {
