@@ -9,9 +9,8 @@ namespace Renvonix
 		public static IDTechSDK.RETURN_CODE ctls_retrieveTerminalData(ref byte[] tlv)
 		{
 			byte[] recBuf = new byte[1024];
-			byte[] query = new byte[10];
 
-			query = Common.grsiP2Command(0x2B, 0x14);
+			byte[] query = Common.grsiP2Command(0x2B, 0x14);
 
 			if (query.Length < Common.MIN_BUFFER_SIZE_CMD)
 			{
@@ -26,27 +25,27 @@ namespace Renvonix
 			if (recBuf.Length == 24 && recBuf[20] == 0)  //EMPTY TAGS;
 				return RETURN_CODE.RETURN_NO_TAGS;
 
-			int len = 0;
+			int offset = 0;
 			if (recBuf.Length > 23) {
 				if (recBuf[20] == 0x00 || recBuf[20] == 0x0B)
-					len = 2;
+					offset = 2;
 			}
 
-			if (recBuf.Length < 25 + len)
+			if (recBuf.Length < 25 + offset)
 				return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
-			if (recBuf[20 + len] != 0)
-				return Common.getIDGError(recBuf[24], recBuf[24 + len]);
+			if (recBuf[20 + offset] != 0)
+				return Common.getIDGError(recBuf[24], recBuf[24 + offset]);
 
-			if (recBuf.Length < 27 + len)
+			if (recBuf.Length < 27 + offset)
 				return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
-			int tlvLen = recBuf[25 + len] + (recBuf[26 + len] * 256);
-			if (tlvLen > recBuf.Length - (27 + len))
+			int tlvLen = recBuf[25 + offset] + (recBuf[26 + offset] * 256);
+			if (tlvLen > recBuf.Length - (27 + offset))
 				return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
 			tlv = new byte[tlvLen];
-			Array.Copy(recBuf, 27 + len, tlv, 0, tlv.Length);
+			Array.Copy(recBuf, 27 + offset, tlv, 0, tlv.Length);
 
 			return ret;
 		}
@@ -112,19 +111,19 @@ namespace Renvonix
 
 			Dictionary<string,string> dict = Common.processTLVUnencrypted(tags, allowFallBack);
 
-			IDTechComm proper = Profile.getComm(IDT_Device.getDeviceType(), IDT_Device.getConnectionType(), "");
-			if (proper != null)
+			IDTechComm profileComm = Profile.getComm(IDT_Device.getDeviceType(), IDT_Device.getConnectionType(), "");
+			if (profileComm != null)
 			{
-				if (proper.burstMode)
+				if (profileComm.burstMode)
 				{
 					IDT_Device.setbypassCheck(true, "");
-					var burstRet = IDT_Device.SharedController.device_setBurstMode(0x31);
+					IDT_Device.SharedController.device_setBurstMode(0x31);
 				}
 
-				if (proper.autoPoll)
+				if (profileComm.autoPoll)
 				{
 					IDT_Device.setbypassCheck(true, "");
-					var pollRet = IDT_Device.SharedController.device_setPollMode(0x31);
+					IDT_Device.SharedController.device_setPollMode(0x31);
 				}
 			}
 
