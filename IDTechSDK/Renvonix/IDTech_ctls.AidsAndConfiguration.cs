@@ -10,8 +10,7 @@ namespace Renvonix
         public static RETURN_CODE ctls_retrieveApplicationData(byte[] AID, ref byte[] tlv)
         {
             byte[] result = new byte[259];
-            byte[] cmd = new byte[37];
-            cmd = Common.grsiP2Command(0xDF, 0x7A);
+            byte[] cmd = Common.grsiP2Command(0xDF, 0x7A);
             if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
             RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
@@ -22,14 +21,14 @@ namespace Renvonix
                 if (result[9] == (byte)0x69 || result[9] == (byte)0x09) offset = 4;
             }
             if (result != null && result.Length > 9 && result[9 + offset] != 0) return Common.getIDGError(result[8], result[9 + offset]);
-            byte[] temp = new byte[result.Length - (10 + offset)];
-            Array.Copy(result, 9 + offset, temp, 0, temp.Length);
+            byte[] tlvData = new byte[result.Length - (10 + offset)];
+            Array.Copy(result, 9 + offset, tlvData, 0, tlvData.Length);
 
-            Dictionary<string, Dictionary<string, string>>[] grsi = Common.processTLVByFFE4(temp);
+            Dictionary<string, Dictionary<string, string>>[] processedTLVData = Common.processTLVByFFE4(tlvData);
 
-            if (grsi.Count() > 0)
+            if (processedTLVData.Count() > 0)
             {
-                foreach (Dictionary<string, Dictionary<string, string>> dict in grsi)
+                foreach (Dictionary<string, Dictionary<string, string>> dict in processedTLVData)
                 {
                     if (dict.TryGetValue("E1", out Dictionary<string, string> inner_dict1))
                     {
@@ -75,8 +74,7 @@ namespace Renvonix
         public static RETURN_CODE ctls_retrieveAIDList(ref byte[][] response)
         {
             byte[] result = new byte[259];
-            byte[] cmd = new byte[37];
-            cmd = Common.grsiP2Command(0xDF, 0x7B);
+            byte[] cmd = Common.grsiP2Command(0xDF, 0x7B);
             if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
             RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
@@ -87,14 +85,14 @@ namespace Renvonix
                 if (result[9] == (byte)0x69 || result[9] == (byte)0x09) offset = 4;
             }
             if (result != null && result.Length > 9 && result[9 + offset] != 0) return Common.getIDGError(result[8], result[9 + offset]);
-            byte[] temp = new byte[result.Length - (10 + offset)];
-            Array.Copy(result, 9 + offset, temp, 0, temp.Length);
-            Dictionary<string, Dictionary<string, string>>[] grsi = Common.processTLVByFFE4(temp);
-            if (grsi.Count() > 0)
+            byte[] tlvData = new byte[result.Length - (10 + offset)];
+            Array.Copy(result, 9 + offset, tlvData, 0, tlvData.Length);
+            Dictionary<string, Dictionary<string, string>>[] processedTLVData = Common.processTLVByFFE4(tlvData);
+            if (processedTLVData.Count() > 0)
             {
-                response = new byte[grsi.Count()][];
+                response = new byte[processedTLVData.Count()][];
                 int count = 0;
-                foreach (Dictionary<string, Dictionary<string, string>> dict in grsi)
+                foreach (Dictionary<string, Dictionary<string, string>> dict in processedTLVData)
                 {
 
                     if (dict.TryGetValue("E1", out Dictionary<string, string> inner_dict1))
@@ -165,9 +163,8 @@ namespace Renvonix
             if (tlv.Length == 0) return RETURN_CODE.RETURN_CODE_INPUT_PARAMS_ERR;
 
             byte[] result = new byte[259];
-            byte[] cmd = new byte[517];
 
-            cmd = Common.grsiP2Command(0xDF, 0x7B, Common.getByteArray(Common.getHexStringFromBytes(tlv)));
+            byte[] cmd = Common.grsiP2Command(0xDF, 0x7B, Common.getByteArray(Common.getHexStringFromBytes(tlv)));
 
             if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
             RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
@@ -192,9 +189,8 @@ namespace Renvonix
             if (tlv.Length == 0) return RETURN_CODE.RETURN_CODE_INPUT_PARAMS_ERR;
 
             byte[] result = new byte[259];
-            byte[] cmd = new byte[55];
 
-            cmd = Common.grsiP2Command(0xDF, 0x7B, Common.getByteArray(Common.getHexStringFromBytes(tlv)));
+            byte[] cmd = Common.grsiP2Command(0xDF, 0x7B, Common.getByteArray(Common.getHexStringFromBytes(tlv)));
 
             if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
             RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
@@ -214,8 +210,7 @@ namespace Renvonix
         public static RETURN_CODE ctls_setDefaultConfiguration()
         {
             byte[] result = new byte[259];
-            byte[] cmd = new byte[37];
-            cmd = Common.grsiP2Command(0xDF, 0x7C);
+            byte[] cmd = Common.grsiP2Command(0xDF, 0x7C);
             if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
             RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
