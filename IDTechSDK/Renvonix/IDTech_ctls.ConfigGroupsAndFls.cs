@@ -26,8 +26,7 @@ namespace Renvonix
 		public static RETURN_CODE ctls_removeConfigurationGroup(int group)
 		{
 			byte[] recData = new byte[2404];
-			byte[] ba = new byte[2408];
-			ba = Common.grsiP2Command(0x97, 0x93, Common.getByteArray("34" + group.ToString("X2")));
+			byte[] ba = Common.grsiP2Command(0x97, 0x93, Common.getByteArray("34" + group.ToString("X2")));
 
 			if (ba.Length > 2420)
 			{
@@ -322,8 +321,7 @@ namespace Renvonix
 		public static RETURN_CODE ctls_getConfigurationGroup(int group, ref byte[] tlv)
 		{
 			byte[] recData = new byte[2404];
-			byte[] ba = new byte[2408];
-			ba = Common.grsiP2Command(0x97, 0x95, Common.getByteArray("34" + group.ToString("X2")));
+			byte[] ba = Common.grsiP2Command(0x97, 0x95, Common.getByteArray("34" + group.ToString("X2")));
 
 			if (ba.Length > 2420)
 			{

@@ -10,8 +10,7 @@ namespace Renvonix
         public static RETURN_CODE ctls_getAllConfigurationGroups(ref byte[][] response)
         {
             byte[] responseData = new byte[1024];
-            byte[] cmdBuffer = new byte[64];
-            cmdBuffer = Common.grsiP2Command((byte)0x90, (byte)0x23);
+            byte[] cmdBuffer = Common.grsiP2Command(0x90, 0x23);
             RETURN_CODE rt;
             if (cmdBuffer.Length < 0x08) return RETURN_CODE.IPC_UNKNOWN_ERROR; //must contain at least 8 bytes
 
