@@ -98,25 +98,25 @@ namespace Renvonix
                     if (dict.TryGetValue("E1", out Dictionary<string, string> inner_dict1))
                     {
 
-                        string DFEE15 = null;
+                        string tagValue = null;
                         string DFEE17 = ("0");
                         inner_dict1.TryGetValue("DFEE17", out DFEE17);
-                        if (inner_dict1.TryGetValue("FF78", out DFEE15))
+                        if (inner_dict1.TryGetValue("FF78", out tagValue))
                         {
-                            if (DFEE15 == null) DFEE15 = "0";
+                            if (tagValue == null) tagValue = "0";
 
-                            int DFEE15val = Convert.ToInt32(DFEE15, 16);
+                            int FF78val = Convert.ToInt32(tagValue, 16);
 
                             if (DFEE17 == null) DFEE17 = ("0");
-                            int DFEEval = Convert.ToInt32(DFEE17, 16);
+                            int DFEE17val = Convert.ToInt32(DFEE17, 16);
 
-                            if (DFEE15val == 2   && DFEEval != (0))
+                            if (FF78val == 2 && DFEE17val != 0)
                             {
                                 string DF01 = null;
                                 if (inner_dict1.TryGetValue("DF01", out DF01))
                                 {
-                                    bool hasAID = inner_dict1.TryGetValue("9F06", out DFEE15);
-                                    byte[] temp1 = Common.getByteArray("320000000000" + DFEE15 + "80" + DF01);
+                                    inner_dict1.TryGetValue("9F06", out tagValue);
+                                    byte[] temp1 = Common.getByteArray("320000000000" + tagValue + "80" + DF01);
                                     temp1[11] = (byte)((DF01.Length / 2));
                                     response[count++] = temp1;
                                 }
@@ -128,12 +128,12 @@ namespace Renvonix
                         {
                             string DF01 = null;
                             if (DFEE17 == null) DFEE17 = ("0");
-                            int DFEEval = Convert.ToInt32(DFEE17, 16);
+                            int DFEE17val = Convert.ToInt32(DFEE17, 16);
 
-                            if (inner_dict1.TryGetValue("DF01", out DF01) && DFEEval != (0))
+                            if (inner_dict1.TryGetValue("DF01", out DF01) && DFEE17val != 0)
                             {
-                                bool hasAID = inner_dict1.TryGetValue("9F06", out DFEE15);
-                                byte[] temp1 = Common.getByteArray("320000000000" + DFEE15 + "80" + DF01);
+                                inner_dict1.TryGetValue("9F06", out tagValue);
+                                byte[] temp1 = Common.getByteArray("320000000000" + tagValue + "80" + DF01);
                                 temp1[11] = (byte)((DF01.Length / 2));
                                 response[count++] = temp1;
 
