@@ -40,7 +40,7 @@ namespace Renvonix
 
             //get additional data
             responseData = new byte[1024];
-            RETURN_CODE rt1 = IDTechComm.readAdditionalData(ref responseData, 5000);
+            IDTechComm.readAdditionalData(ref responseData, 5000);
             byte[] buf2 = new byte[0];
             byte[] buf3 = new byte[0];
             byte[] buf4 = new byte[0];
@@ -59,7 +59,7 @@ namespace Renvonix
                 Array.Copy(responseData, 3 + kernelOffset, buf2, 0, buf2.Length);
 
                 responseData = new byte[1024];
-                RETURN_CODE rt2 = IDTechComm.readAdditionalData(ref responseData, 5000);
+                IDTechComm.readAdditionalData(ref responseData, 5000);
 
                 if (responseData.Length != 0)
                 {
@@ -75,7 +75,7 @@ namespace Renvonix
                         Array.Copy(responseData, 3 + kernelOffset, buf4, 0, buf4.Length);
 
                         responseData = new byte[1024];
-                        RETURN_CODE rt3 = IDTechComm.readAdditionalData(ref responseData, 5000);
+                        IDTechComm.readAdditionalData(ref responseData, 5000);
 
                         if (responseData.Length != 0)
                         {
@@ -99,7 +99,7 @@ namespace Renvonix
                                     Array.Copy(responseData, 3 + kernelOffset, buf7, 0, buf7.Length);
 
                                     responseData = new byte[1024];
-                                    RETURN_CODE rt4 = IDTechComm.readAdditionalData(ref responseData, 5000);
+                                    IDTechComm.readAdditionalData(ref responseData, 5000);
 
                                     if (responseData.Length != 0)
                                     {
@@ -107,7 +107,7 @@ namespace Renvonix
                                         Array.Copy(responseData, 3 + kernelOffset, buf8, 0, buf8.Length);
 
                                         responseData = new byte[1024];
-                                        RETURN_CODE rt5 = IDTechComm.readAdditionalData(ref responseData, 5000);
+                                        IDTechComm.readAdditionalData(ref responseData, 5000);
 
                                         if (responseData.Length != 0)
                                         {
@@ -115,7 +115,7 @@ namespace Renvonix
                                             Array.Copy(responseData, 3 + kernelOffset, buf9, 0, buf9.Length);
 
                                             responseData = new byte[1024];
-                                            RETURN_CODE rt6 = IDTechComm.readAdditionalData(ref responseData, 5000);
+                                            IDTechComm.readAdditionalData(ref responseData, 5000);
 
                                             if (responseData.Length != 0)
                                             {
@@ -123,7 +123,7 @@ namespace Renvonix
                                                 Array.Copy(responseData, 3 + kernelOffset, buf10, 0, buf10.Length);
 
                                                 responseData = new byte[1024];
-                                                RETURN_CODE rt8 = IDTechComm.readAdditionalData(ref responseData, 5000);
+                                                IDTechComm.readAdditionalData(ref responseData, 5000);
 
                                                 if (responseData.Length != 0)
                                                 {
@@ -131,7 +131,7 @@ namespace Renvonix
                                                     Array.Copy(responseData, 3 + kernelOffset, buf11, 0, buf11.Length);
 
                                                     responseData = new byte[1024];
-                                                    RETURN_CODE rt9 = IDTechComm.readAdditionalData(ref responseData, 5000);
+                                                    IDTechComm.readAdditionalData(ref responseData, 5000);
 
                                                     if (responseData.Length != 0)
                                                     {
