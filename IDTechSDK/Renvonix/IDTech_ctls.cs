@@ -178,13 +178,13 @@ namespace Renvonix
             if (processedTLVData.Count() > 0)
             {
                 response = new byte[processedTLVData.Count()][];
-                int ij = 0;
+                int count = 0;
                 foreach (Dictionary<string, Dictionary<string, string>> d in processedTLVData)
                 {
-                    Dictionary<string, string> temp = null;
-                    if (d.TryGetValue("unencrypted", out temp))
+                    Dictionary<string, string> unencrypted = null;
+                    if (d.TryGetValue("unencrypted", out unencrypted))
                     {
-                        response[ij++] = Common.encodeTags(temp);
+                        response[count++] = Common.encodeTags(unencrypted);
                     }
                 }
             }
