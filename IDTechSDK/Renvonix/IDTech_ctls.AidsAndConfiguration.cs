@@ -14,11 +14,11 @@ namespace Renvonix
             if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
             RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
-            if (result.Length == 2 && result[0] == (byte)0x00) return RETURN_CODE.RETURN_CODE_DID;
+            if (result.Length == 2 && result[0] == 0x00) return RETURN_CODE.RETURN_CODE_DID;
             int offset = 0;
             if (result.Length > 10)
             {
-                if (result[9] == (byte)0x69 || result[9] == (byte)0x09) offset = 4;
+                if (result[9] == 0x69 || result[9] == 0x09) offset = 4;
             }
             if (result != null && result.Length > 9 && result[9 + offset] != 0) return Common.getIDGError(result[8], result[9 + offset]);
             byte[] tlvData = new byte[result.Length - (10 + offset)];
@@ -78,11 +78,11 @@ namespace Renvonix
             if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
             RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
-            if (result.Length == 2 && result[0] == (byte)0x00) return RETURN_CODE.RETURN_CODE_DID;
+            if (result.Length == 2 && result[0] == 0x00) return RETURN_CODE.RETURN_CODE_DID;
             int offset = 0;
             if (result.Length > 10)
             {
-                if (result[9] == (byte)0x69 || result[9] == (byte)0x09) offset = 4;
+                if (result[9] == 0x69 || result[9] == 0x09) offset = 4;
             }
             if (result != null && result.Length > 9 && result[9 + offset] != 0) return Common.getIDGError(result[8], result[9 + offset]);
             byte[] tlvData = new byte[result.Length - (10 + offset)];
@@ -170,11 +170,11 @@ namespace Renvonix
             RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
 
-            if (result.Length == 2 && result[0] == (byte)0x00) return RETURN_CODE.RETURN_CODE_DID;
+            if (result.Length == 2 && result[0] == 0x00) return RETURN_CODE.RETURN_CODE_DID;
             int offset = 0;
             if (result.Length > 10)
             {
-                if (result[9] == (byte)0x69 || result[9] == (byte)0x09) offset = 4;
+                if (result[9] == 0x69 || result[9] == 0x09) offset = 4;
             }
             if (result != null && result.Length > 9 && result[9 + offset] != 0) return Common.getIDGError(result[8], result[9 + offset]);
             return rt;
@@ -196,11 +196,11 @@ namespace Renvonix
             RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
 
-            if (result.Length == 2 && result[0] == (byte)0x00) return RETURN_CODE.RETURN_CODE_DID;
+            if (result.Length == 2 && result[0] == 0x00) return RETURN_CODE.RETURN_CODE_DID;
             int offset = 0;
             if (result.Length > 10)
             {
-                if (result[9] == (byte)0x69 || result[9] == (byte)0x09) offset = 4;
+                if (result[9] == 0x69 || result[9] == 0x09) offset = 4;
             }
             if (result != null && result.Length > 9 && result[9 + offset] != 0) return Common.getIDGError(result[8], result[9 + offset]);
             return rt;
@@ -214,11 +214,11 @@ namespace Renvonix
             if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
             RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
-            if (result.Length == 2 && result[0] == (byte)0x00) return RETURN_CODE.RETURN_CODE_DID;
+            if (result.Length == 2 && result[0] == 0x00) return RETURN_CODE.RETURN_CODE_DID;
             int offset = 0;
             if (result.Length > 10)
             {
-                if (result[9] == (byte)0x69 || result[9] == (byte)0x09) offset = 4;
+                if (result[9] == 0x69 || result[9] == 0x09) offset = 4;
             }
             if (result != null && result.Length > 9 && result[9 + offset] != 0) return Common.getIDGError(result[8], result[9 + offset]);
             return rt;
