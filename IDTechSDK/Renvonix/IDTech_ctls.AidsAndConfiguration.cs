@@ -117,7 +117,7 @@ namespace Renvonix
                                 {
                                     inner_dict1.TryGetValue("9F06", out tagValue);
                                     byte[] temp1 = Common.getByteArray("320000000000" + tagValue + "80" + DF01);
-                                    temp1[11] = (byte)((DF01.Length / 2));
+                                    temp1[11] = (byte)(DF01.Length / 2);
                                     response[count++] = temp1;
                                 }
 
@@ -134,7 +134,7 @@ namespace Renvonix
                             {
                                 inner_dict1.TryGetValue("9F06", out tagValue);
                                 byte[] temp1 = Common.getByteArray("320000000000" + tagValue + "80" + DF01);
-                                temp1[11] = (byte)((DF01.Length / 2));
+                                temp1[11] = (byte)(DF01.Length / 2);
                                 response[count++] = temp1;
 
                             }
