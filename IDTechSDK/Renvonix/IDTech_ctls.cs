@@ -10,8 +10,7 @@ namespace Renvonix
         public static RETURN_CODE ctls_getAllConfigurationGroups(ref byte[][] response)
         {
             byte[] responseData = new byte[1024];
-            byte[] cmdBuffer = new byte[64];
-            cmdBuffer = Common.grsiP2Command((byte)0x90, (byte)0x23);
+            byte[] cmdBuffer = Common.grsiP2Command(0x90, 0x23);
             RETURN_CODE rt;
             if (cmdBuffer.Length < 0x08) return RETURN_CODE.IPC_UNKNOWN_ERROR; //must contain at least 8 bytes
 
@@ -41,7 +40,7 @@ namespace Renvonix
 
             //get additional data
             responseData = new byte[1024];
-            RETURN_CODE rt1 = IDTechComm.readAdditionalData(ref responseData, 5000);
+            IDTechComm.readAdditionalData(ref responseData, 5000);
             byte[] buf2 = new byte[0];
             byte[] buf3 = new byte[0];
             byte[] buf4 = new byte[0];
@@ -60,7 +59,7 @@ namespace Renvonix
                 Array.Copy(responseData, 3 + kernelOffset, buf2, 0, buf2.Length);
 
                 responseData = new byte[1024];
-                RETURN_CODE rt2 = IDTechComm.readAdditionalData(ref responseData, 5000);
+                IDTechComm.readAdditionalData(ref responseData, 5000);
 
                 if (responseData.Length != 0)
                 {
@@ -76,7 +75,7 @@ namespace Renvonix
                         Array.Copy(responseData, 3 + kernelOffset, buf4, 0, buf4.Length);
 
                         responseData = new byte[1024];
-                        RETURN_CODE rt3 = IDTechComm.readAdditionalData(ref responseData, 5000);
+                        IDTechComm.readAdditionalData(ref responseData, 5000);
 
                         if (responseData.Length != 0)
                         {
@@ -100,7 +99,7 @@ namespace Renvonix
                                     Array.Copy(responseData, 3 + kernelOffset, buf7, 0, buf7.Length);
 
                                     responseData = new byte[1024];
-                                    RETURN_CODE rt4 = IDTechComm.readAdditionalData(ref responseData, 5000);
+                                    IDTechComm.readAdditionalData(ref responseData, 5000);
 
                                     if (responseData.Length != 0)
                                     {
@@ -108,7 +107,7 @@ namespace Renvonix
                                         Array.Copy(responseData, 3 + kernelOffset, buf8, 0, buf8.Length);
 
                                         responseData = new byte[1024];
-                                        RETURN_CODE rt5 = IDTechComm.readAdditionalData(ref responseData, 5000);
+                                        IDTechComm.readAdditionalData(ref responseData, 5000);
 
                                         if (responseData.Length != 0)
                                         {
@@ -116,7 +115,7 @@ namespace Renvonix
                                             Array.Copy(responseData, 3 + kernelOffset, buf9, 0, buf9.Length);
 
                                             responseData = new byte[1024];
-                                            RETURN_CODE rt6 = IDTechComm.readAdditionalData(ref responseData, 5000);
+                                            IDTechComm.readAdditionalData(ref responseData, 5000);
 
                                             if (responseData.Length != 0)
                                             {
@@ -124,7 +123,7 @@ namespace Renvonix
                                                 Array.Copy(responseData, 3 + kernelOffset, buf10, 0, buf10.Length);
 
                                                 responseData = new byte[1024];
-                                                RETURN_CODE rt8 = IDTechComm.readAdditionalData(ref responseData, 5000);
+                                                IDTechComm.readAdditionalData(ref responseData, 5000);
 
                                                 if (responseData.Length != 0)
                                                 {
@@ -132,7 +131,7 @@ namespace Renvonix
                                                     Array.Copy(responseData, 3 + kernelOffset, buf11, 0, buf11.Length);
 
                                                     responseData = new byte[1024];
-                                                    RETURN_CODE rt9 = IDTechComm.readAdditionalData(ref responseData, 5000);
+                                                    IDTechComm.readAdditionalData(ref responseData, 5000);
 
                                                     if (responseData.Length != 0)
                                                     {
@@ -179,13 +178,13 @@ namespace Renvonix
             if (processedTLVData.Count() > 0)
             {
                 response = new byte[processedTLVData.Count()][];
-                int ij = 0;
+                int count = 0;
                 foreach (Dictionary<string, Dictionary<string, string>> d in processedTLVData)
                 {
-                    Dictionary<string, string> temp = null;
-                    if (d.TryGetValue("unencrypted", out temp))
+                    Dictionary<string, string> unencrypted = null;
+                    if (d.TryGetValue("unencrypted", out unencrypted))
                     {
-                        response[ij++] = Common.encodeTags(temp);
+                        response[count++] = Common.encodeTags(unencrypted);
                     }
                 }
             }

@@ -10,26 +10,25 @@ namespace Renvonix
         public static RETURN_CODE ctls_retrieveApplicationData(byte[] AID, ref byte[] tlv)
         {
             byte[] result = new byte[259];
-            byte[] cmd = new byte[37];
-            cmd = Common.grsiP2Command(0xDF, 0x7A);
+            byte[] cmd = Common.grsiP2Command(0xDF, 0x7A);
             if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
             RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
-            if (result.Length == 2 && result[0] == (byte)0x00) return RETURN_CODE.RETURN_CODE_DID;
+            if (result.Length == 2 && result[0] == 0x00) return RETURN_CODE.RETURN_CODE_DID;
             int offset = 0;
             if (result.Length > 10)
             {
-                if (result[9] == (byte)0x69 || result[9] == (byte)0x09) offset = 4;
+                if (result[9] == 0x69 || result[9] == 0x09) offset = 4;
             }
             if (result != null && result.Length > 9 && result[9 + offset] != 0) return Common.getIDGError(result[8], result[9 + offset]);
-            byte[] temp = new byte[result.Length - (10 + offset)];
-            Array.Copy(result, 9 + offset, temp, 0, temp.Length);
+            byte[] tlvData = new byte[result.Length - (10 + offset)];
+            Array.Copy(result, 9 + offset, tlvData, 0, tlvData.Length);
 
-            Dictionary<string, Dictionary<string, string>>[] grsi = Common.processTLVByFFE4(temp);
+            Dictionary<string, Dictionary<string, string>>[] processedTLVData = Common.processTLVByFFE4(tlvData);
 
-            if (grsi.Count() > 0)
+            if (processedTLVData.Count() > 0)
             {
-                foreach (Dictionary<string, Dictionary<string, string>> dict in grsi)
+                foreach (Dictionary<string, Dictionary<string, string>> dict in processedTLVData)
                 {
                     if (dict.TryGetValue("E1", out Dictionary<string, string> inner_dict1))
                     {
@@ -75,51 +74,50 @@ namespace Renvonix
         public static RETURN_CODE ctls_retrieveAIDList(ref byte[][] response)
         {
             byte[] result = new byte[259];
-            byte[] cmd = new byte[37];
-            cmd = Common.grsiP2Command(0xDF, 0x7B);
+            byte[] cmd = Common.grsiP2Command(0xDF, 0x7B);
             if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
             RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
-            if (result.Length == 2 && result[0] == (byte)0x00) return RETURN_CODE.RETURN_CODE_DID;
+            if (result.Length == 2 && result[0] == 0x00) return RETURN_CODE.RETURN_CODE_DID;
             int offset = 0;
             if (result.Length > 10)
             {
-                if (result[9] == (byte)0x69 || result[9] == (byte)0x09) offset = 4;
+                if (result[9] == 0x69 || result[9] == 0x09) offset = 4;
             }
             if (result != null && result.Length > 9 && result[9 + offset] != 0) return Common.getIDGError(result[8], result[9 + offset]);
-            byte[] temp = new byte[result.Length - (10 + offset)];
-            Array.Copy(result, 9 + offset, temp, 0, temp.Length);
-            Dictionary<string, Dictionary<string, string>>[] grsi = Common.processTLVByFFE4(temp);
-            if (grsi.Count() > 0)
+            byte[] tlvData = new byte[result.Length - (10 + offset)];
+            Array.Copy(result, 9 + offset, tlvData, 0, tlvData.Length);
+            Dictionary<string, Dictionary<string, string>>[] processedTLVData = Common.processTLVByFFE4(tlvData);
+            if (processedTLVData.Count() > 0)
             {
-                response = new byte[grsi.Count()][];
+                response = new byte[processedTLVData.Count()][];
                 int count = 0;
-                foreach (Dictionary<string, Dictionary<string, string>> dict in grsi)
+                foreach (Dictionary<string, Dictionary<string, string>> dict in processedTLVData)
                 {
 
                     if (dict.TryGetValue("E1", out Dictionary<string, string> inner_dict1))
                     {
 
-                        string DFEE15 = null;
+                        string tagValue = null;
                         string DFEE17 = ("0");
                         inner_dict1.TryGetValue("DFEE17", out DFEE17);
-                        if (inner_dict1.TryGetValue("FF78", out DFEE15))
+                        if (inner_dict1.TryGetValue("FF78", out tagValue))
                         {
-                            if (DFEE15 == null) DFEE15 = "0";
+                            if (tagValue == null) tagValue = "0";
 
-                            int DFEE15val = Convert.ToInt32(DFEE15, 16);
+                            int FF78val = Convert.ToInt32(tagValue, 16);
 
                             if (DFEE17 == null) DFEE17 = ("0");
-                            int DFEEval = Convert.ToInt32(DFEE17, 16);
+                            int DFEE17val = Convert.ToInt32(DFEE17, 16);
 
-                            if (DFEE15val == 2   && DFEEval != (0))
+                            if (FF78val == 2 && DFEE17val != 0)
                             {
                                 string DF01 = null;
                                 if (inner_dict1.TryGetValue("DF01", out DF01))
                                 {
-                                    bool hasAID = inner_dict1.TryGetValue("9F06", out DFEE15);
-                                    byte[] temp1 = Common.getByteArray("320000000000" + DFEE15 + "80" + DF01);
-                                    temp1[11] = (byte)((DF01.Length / 2));
+                                    inner_dict1.TryGetValue("9F06", out tagValue);
+                                    byte[] temp1 = Common.getByteArray("320000000000" + tagValue + "80" + DF01);
+                                    temp1[11] = (byte)(DF01.Length / 2);
                                     response[count++] = temp1;
                                 }
 
@@ -130,13 +128,13 @@ namespace Renvonix
                         {
                             string DF01 = null;
                             if (DFEE17 == null) DFEE17 = ("0");
-                            int DFEEval = Convert.ToInt32(DFEE17, 16);
+                            int DFEE17val = Convert.ToInt32(DFEE17, 16);
 
-                            if (inner_dict1.TryGetValue("DF01", out DF01) && DFEEval != (0))
+                            if (inner_dict1.TryGetValue("DF01", out DF01) && DFEE17val != 0)
                             {
-                                bool hasAID = inner_dict1.TryGetValue("9F06", out DFEE15);
-                                byte[] temp1 = Common.getByteArray("320000000000" + DFEE15 + "80" + DF01);
-                                temp1[11] = (byte)((DF01.Length / 2));
+                                inner_dict1.TryGetValue("9F06", out tagValue);
+                                byte[] temp1 = Common.getByteArray("320000000000" + tagValue + "80" + DF01);
+                                temp1[11] = (byte)(DF01.Length / 2);
                                 response[count++] = temp1;
 
                             }
@@ -165,19 +163,18 @@ namespace Renvonix
             if (tlv.Length == 0) return RETURN_CODE.RETURN_CODE_INPUT_PARAMS_ERR;
 
             byte[] result = new byte[259];
-            byte[] cmd = new byte[517];
 
-            cmd = Common.grsiP2Command(0xDF, 0x7B, Common.getByteArray(Common.getHexStringFromBytes(tlv)));
+            byte[] cmd = Common.grsiP2Command(0xDF, 0x7B, Common.getByteArray(Common.getHexStringFromBytes(tlv)));
 
             if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
             RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
 
-            if (result.Length == 2 && result[0] == (byte)0x00) return RETURN_CODE.RETURN_CODE_DID;
+            if (result.Length == 2 && result[0] == 0x00) return RETURN_CODE.RETURN_CODE_DID;
             int offset = 0;
             if (result.Length > 10)
             {
-                if (result[9] == (byte)0x69 || result[9] == (byte)0x09) offset = 4;
+                if (result[9] == 0x69 || result[9] == 0x09) offset = 4;
             }
             if (result != null && result.Length > 9 && result[9 + offset] != 0) return Common.getIDGError(result[8], result[9 + offset]);
             return rt;
@@ -192,19 +189,18 @@ namespace Renvonix
             if (tlv.Length == 0) return RETURN_CODE.RETURN_CODE_INPUT_PARAMS_ERR;
 
             byte[] result = new byte[259];
-            byte[] cmd = new byte[55];
 
-            cmd = Common.grsiP2Command(0xDF, 0x7B, Common.getByteArray(Common.getHexStringFromBytes(tlv)));
+            byte[] cmd = Common.grsiP2Command(0xDF, 0x7B, Common.getByteArray(Common.getHexStringFromBytes(tlv)));
 
             if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
             RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
 
-            if (result.Length == 2 && result[0] == (byte)0x00) return RETURN_CODE.RETURN_CODE_DID;
+            if (result.Length == 2 && result[0] == 0x00) return RETURN_CODE.RETURN_CODE_DID;
             int offset = 0;
             if (result.Length > 10)
             {
-                if (result[9] == (byte)0x69 || result[9] == (byte)0x09) offset = 4;
+                if (result[9] == 0x69 || result[9] == 0x09) offset = 4;
             }
             if (result != null && result.Length > 9 && result[9 + offset] != 0) return Common.getIDGError(result[8], result[9 + offset]);
             return rt;
@@ -214,16 +210,15 @@ namespace Renvonix
         public static RETURN_CODE ctls_setDefaultConfiguration()
         {
             byte[] result = new byte[259];
-            byte[] cmd = new byte[37];
-            cmd = Common.grsiP2Command(0xDF, 0x7C);
+            byte[] cmd = Common.grsiP2Command(0xDF, 0x7C);
             if (cmd.Length < 5) return RETURN_CODE.EMV_RF_PARAM;
             RETURN_CODE rt = IDTechComm.sendCommand(cmd, ref result, true, 5000, "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS) return rt;
-            if (result.Length == 2 && result[0] == (byte)0x00) return RETURN_CODE.RETURN_CODE_DID;
+            if (result.Length == 2 && result[0] == 0x00) return RETURN_CODE.RETURN_CODE_DID;
             int offset = 0;
             if (result.Length > 10)
             {
-                if (result[9] == (byte)0x69 || result[9] == (byte)0x09) offset = 4;
+                if (result[9] == 0x69 || result[9] == 0x09) offset = 4;
             }
             if (result != null && result.Length > 9 && result[9 + offset] != 0) return Common.getIDGError(result[8], result[9 + offset]);
             return rt;
