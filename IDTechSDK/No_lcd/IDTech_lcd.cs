@@ -50,9 +50,9 @@ namespace No_lcd
 
         public static string DLL_Version()
         {
-            string veriosn_n = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductName;
-            string veriosn = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
-            return string.Format("{0} .NET v{1}{2}", veriosn_n, veriosn, "");
+            string productName = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductName;
+            string fileVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
+            return string.Format("{0} .NET v{1}{2}", productName, fileVersion, "");
         }
 
 
@@ -100,14 +100,14 @@ namespace No_lcd
             byte[] cmd = new byte[] { 0x00, 0x00, 0x00, 0x00, timeout, 0x00 };
             byte[] pkt = new byte[6];
 
-            if (timeout < (byte)0x03) { timeout = 0x03; }
+            if (timeout < 0x03) { timeout = 0x03; }
 
             IDTechComm.possibleResponse("");
             IDTechComm.waitForAdditionalData((timeout == 0x00), "");
             if (pkt.Length < 6) { return RETURN_CODE.SV_OUT_OF_MEMORY; }
 
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(cmd, ref response, clearFlag, 1000, "");
-            if ((int)rt == 209)
+            if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
             {
                 rt = RETURN_CODE.SV_TIMEOUT;
             }
