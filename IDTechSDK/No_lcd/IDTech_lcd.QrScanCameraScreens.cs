@@ -266,13 +266,13 @@ namespace No_lcd
         }
         private IDTechSDK.RETURN_CODE lcd_createScreen(string screenName, ref ushort screenID, string ip, IDTechSDK.IDTechComm comm)
         {
-            byte[] screen_name = new byte[260];
+            byte[] command = new byte[260];
 
             byte[] resp = new byte[0];
-            if (screen_name.Length < 6)
+            if (command.Length < 6)
                 return (IDTechSDK.RETURN_CODE.RETURN_CODE_DO_FAIL);
 
-            IDTechSDK.RETURN_CODE returnCode = comm.executeCommand(screen_name, ref resp, (screen_name.Length > 1), (screen_name.Length));
+            IDTechSDK.RETURN_CODE returnCode = comm.executeCommand(command, ref resp, (command.Length > 1), (command.Length));
 
             if (returnCode != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return returnCode;
@@ -330,13 +330,13 @@ namespace No_lcd
 
         private IDTechSDK.RETURN_CODE lcd_destroyScreen(string screenName, string ip, IDTechSDK.IDTechComm comm)
         {
-            byte[] screen_name = new byte[260];
+            byte[] command = new byte[260];
 
             byte[] resp = new byte[0];
-            if (screen_name.Length < 6)
+            if (command.Length < 6)
                 return (IDTechSDK.RETURN_CODE.RETURN_CODE_DO_FAIL);
 
-            IDTechSDK.RETURN_CODE returnCode = comm.executeCommand(screen_name, ref resp, (screen_name.Length > 1), (screen_name.Length));
+            IDTechSDK.RETURN_CODE returnCode = comm.executeCommand(command, ref resp, (command.Length > 1), (command.Length));
 
             if (returnCode != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return returnCode;
@@ -390,13 +390,13 @@ namespace No_lcd
 
         private IDTechSDK.RETURN_CODE lcd_getActiveScreen(ref string screenName, string ip, IDTechSDK.IDTechComm comm)
         {
-            byte[] screen_name = new byte[260];
+            byte[] command = new byte[260];
 
             byte[] resp = new byte[0];
-            if (screen_name.Length < 6)
+            if (command.Length < 6)
                 return (IDTechSDK.RETURN_CODE.RETURN_CODE_DO_FAIL);
 
-            IDTechSDK.RETURN_CODE returnCode = comm.executeCommand(screen_name, ref resp, (screen_name.Length > 1), (screen_name.Length));
+            IDTechSDK.RETURN_CODE returnCode = comm.executeCommand(command, ref resp, (command.Length > 1), (command.Length));
 
             if (returnCode != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return returnCode;
