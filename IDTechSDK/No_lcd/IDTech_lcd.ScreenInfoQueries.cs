@@ -155,10 +155,10 @@ namespace No_lcd
                     byte[] textBytes = new byte[j - start];
                     Array.Copy(pReceive, start, textBytes, 0, textBytes.Length);
 
-                    string string1 = Encoding.UTF8.GetString(textBytes);
+                    string screenName = Encoding.UTF8.GetString(textBytes);
                     if (returnScreens.ContainsKey(screenId))
                         returnScreens.Remove(screenId);
-                    returnScreens.Add(screenId, string1);
+                    returnScreens.Add(screenId, screenName);
                 }
             }
             ret = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -234,17 +234,17 @@ namespace No_lcd
                     total = pReceive.Length - 9 - rIndex;
                 for (int i = 7 + rIndex; i < 7 + rIndex + total; i++)
                 {
-                    ushort OjbectID = (ushort)(pReceive[i++] * 256 + pReceive[i++]);
+                    ushort objectID = (ushort)(pReceive[i++] * 256 + pReceive[i++]);
                     int start = i;
                     while (i < 7 + rIndex + total && pReceive[i] != 0)
                         i++;
                     byte[] textBytes = new byte[i - start];
                     Array.Copy(pReceive, start, textBytes, 0, textBytes.Length);
 
-                    string string1 = Encoding.UTF8.GetString(textBytes);
-                    if (returnObjects.ContainsKey(OjbectID))
-                        returnObjects.Remove(OjbectID);
-                    returnObjects.Add(OjbectID, string1);
+                    string objectName = Encoding.UTF8.GetString(textBytes);
+                    if (returnObjects.ContainsKey(objectID))
+                        returnObjects.Remove(objectID);
+                    returnObjects.Add(objectID, objectName);
                 }
             }
             ret = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -386,8 +386,8 @@ namespace No_lcd
                     byte[] textBytes = new byte[i - start];
                     Array.Copy(pReceive, start, textBytes, 0, textBytes.Length);
 
-                    string string1 = Encoding.UTF8.GetString(textBytes);
-                    returnItems.Add(string1);
+                    string objectName = Encoding.UTF8.GetString(textBytes);
+                    returnItems.Add(objectName);
                 }
             }
             ret = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
