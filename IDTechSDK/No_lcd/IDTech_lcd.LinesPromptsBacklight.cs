@@ -18,10 +18,9 @@ namespace No_lcd
             {
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SIZE_ERR;
             }
-            IDTechSDK.RETURN_CODE retValue = new IDTechSDK.RETURN_CODE();
 
             // Send Command
-            retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandCmd, ref responseCmd, (true), 0, "");
+            IDTechSDK.RETURN_CODE retValue = IDTechSDK.IDTechComm.sendCommand(commandCmd, ref responseCmd, (true), 0, "");
             if (retValue != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return retValue;
@@ -44,7 +43,7 @@ namespace No_lcd
             
             // Clear line 1 of the LCD
             retValue = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            IDTechSDK.RETURN_CODE clearResult = lcd_clearDisplay(1);
+            lcd_clearDisplay(1);
             return retValue;
         }
         
@@ -62,10 +61,9 @@ namespace No_lcd
             {
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SIZE_ERR;
             }
-            IDTechSDK.RETURN_CODE retValue = new IDTechSDK.RETURN_CODE();
 
             // Send Command
-            retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandCmd, ref responseCmd, (true), 0, "");
+            IDTechSDK.RETURN_CODE retValue = IDTechSDK.IDTechComm.sendCommand(commandCmd, ref responseCmd, (true), 0, "");
             if (retValue != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return retValue;
@@ -110,21 +108,19 @@ namespace No_lcd
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SIZE_ERR;
             }
 
-            IDTechSDK.RETURN_CODE retValue = new IDTechSDK.RETURN_CODE();
-
-            retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
+            IDTechSDK.RETURN_CODE retValue = IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
 
             if (retValue != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS && clearFlag)
-                retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
+                retValue = IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
 
             if (retValue != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS && clearFlag)
-                retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
+                retValue = IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
 
             if (retValue != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS && clearFlag)
-                retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
+                retValue = IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
 
             if (retValue == IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS && responseData[4] != 0x00 && clearFlag)
-                retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
+                retValue = IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
             clearFlag = false;
 
             return retValue;
@@ -144,9 +140,8 @@ namespace No_lcd
             {
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SIZE_ERR;
             }
-            IDTechSDK.RETURN_CODE retValue = new IDTechSDK.RETURN_CODE();
 
-            retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
+            IDTechSDK.RETURN_CODE retValue = IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
             if (retValue != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return retValue;
@@ -186,10 +181,9 @@ namespace No_lcd
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SIZE_ERR;
             }
 
-            IDTechSDK.RETURN_CODE retValue = new IDTechSDK.RETURN_CODE();
-            retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
+            IDTechSDK.RETURN_CODE retValue = IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
 
-            if (retValue != (IDTechSDK.RETURN_CODE)0)
+            if (retValue != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return retValue;
             }
@@ -227,9 +221,8 @@ namespace No_lcd
             {
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SIZE_ERR;
             }
-            IDTechSDK.RETURN_CODE retValue = new IDTechSDK.RETURN_CODE();
-            retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
-            if (retValue != (IDTechSDK.RETURN_CODE)0)
+            IDTechSDK.RETURN_CODE retValue = IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
+            if (retValue != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return retValue;
             }
@@ -264,9 +257,8 @@ namespace No_lcd
             {
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SIZE_ERR;
             }
-            IDTechSDK.RETURN_CODE retValue = new IDTechSDK.RETURN_CODE();
-            retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
-            if (retValue != (IDTechSDK.RETURN_CODE)0)
+            IDTechSDK.RETURN_CODE retValue = IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
+            if (retValue != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return retValue;
             }
@@ -302,9 +294,8 @@ namespace No_lcd
             {
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SIZE_ERR;
             }
-            IDTechSDK.RETURN_CODE retValue = new IDTechSDK.RETURN_CODE();
 
-            retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
+            IDTechSDK.RETURN_CODE retValue = IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
             if (retValue != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return retValue;
@@ -339,9 +330,8 @@ namespace No_lcd
             {
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SIZE_ERR;
             }
-            IDTechSDK.RETURN_CODE retValue = new IDTechSDK.RETURN_CODE();
             // Send Get Backlight Status Command
-            retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
+            IDTechSDK.RETURN_CODE retValue = IDTechSDK.IDTechComm.sendCommand(commandData, ref responseData, (true), "");
             if (retValue != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return retValue;
@@ -418,10 +408,9 @@ namespace No_lcd
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SIZE_ERR;
             }
 
-            IDTechSDK.RETURN_CODE retValue = new IDTechSDK.RETURN_CODE();
-            retValue = (IDTechSDK.RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(commandCmd, ref responseCmd, (true), 0, "");
+            IDTechSDK.RETURN_CODE retValue = IDTechSDK.IDTechComm.sendCommand(commandCmd, ref responseCmd, (true), 0, "");
 
-            if (retValue != (IDTechSDK.RETURN_CODE)0)
+            if (retValue != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return retValue;
             }
