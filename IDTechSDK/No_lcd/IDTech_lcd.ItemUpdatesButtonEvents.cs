@@ -300,15 +300,15 @@ namespace No_lcd
         {
             Boolean useEnc = Crypto.useEncryption();
             byte[] outBytes = new byte[0];
-            byte[] emptyIn = new byte[LCDCommands.LCD_CMD_LEN
+            byte[] cmdBuffer = new byte[LCDCommands.LCD_CMD_LEN
                 + LCDCommands.TLV_BYTEARR_LEN_LEN
                 + 1];
 
-            if (emptyIn.Length < 4)
+            if (cmdBuffer.Length < 4)
             {
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             }
-            RETURN_CODE retCode = comm.executeCommand(emptyIn, ref outBytes, useEnc, ID_AUTOMATION_COMMAND.LCD_LAST_ID);
+            RETURN_CODE retCode = comm.executeCommand(cmdBuffer, ref outBytes, useEnc, ID_AUTOMATION_COMMAND.LCD_LAST_ID);
             if (retCode != RETURN_CODE.RETURN_CODE_OK)
                 return retCode;
             if (outBytes.Length == 3 && outBytes[2] == 0)
@@ -343,7 +343,7 @@ namespace No_lcd
                 }
                 else
                 {
-                    int offsetOne = outBytes[2 + offset + (2 * U_INT16_BYTE_LEN)] * 256
+                    int nameLength = outBytes[2 + offset + (2 * U_INT16_BYTE_LEN)] * 256
                         + outBytes[2 + offset + (2 * U_INT16_BYTE_LEN) + U_INT8_BYTE_LEN];
                     int indexOne = 2 + offset + 3 * U_INT16_BYTE_LEN;
                     if (indexOne >= outBytes.Length)
@@ -352,11 +352,11 @@ namespace No_lcd
                     }
                     for (; indexOne < outBytes.Length
                          && outBytes[indexOne] != 0
-                         && indexOne <= 2 + offset + 3 * U_INT16_BYTE_LEN + offsetOne;
+                         && indexOne <= 2 + offset + 3 * U_INT16_BYTE_LEN + nameLength;
                          indexOne += U_INT8_BYTE_LEN) ;
-                    byte[] bytesOne = new byte[indexOne - (2 + offset + 3 * U_INT16_BYTE_LEN)];
-                    System.Array.Copy(outBytes, 2 + offset + 3 * U_INT16_BYTE_LEN, bytesOne, 0, bytesOne.Length);
-                    screenName = System.Text.Encoding.UTF8.GetString(bytesOne);
+                    byte[] screenNameBytes = new byte[indexOne - (2 + offset + 3 * U_INT16_BYTE_LEN)];
+                    System.Array.Copy(outBytes, 2 + offset + 3 * U_INT16_BYTE_LEN, screenNameBytes, 0, screenNameBytes.Length);
+                    screenName = System.Text.Encoding.UTF8.GetString(screenNameBytes);
 
                     int indexTwo = indexOne += U_INT8_BYTE_LEN;
                     if (indexOne > outBytes.Length)
@@ -365,11 +365,11 @@ namespace No_lcd
                     }
                     for (; indexTwo < outBytes.Length
                          && outBytes[indexTwo] != 0
-                         && indexTwo <= indexOne + offsetOne;
+                         && indexTwo <= indexOne + nameLength;
                          indexTwo += U_INT8_BYTE_LEN) ;
-                    byte[] bytesTwo = new byte[indexTwo - indexOne];
-                    System.Array.Copy(outBytes, indexOne, bytesTwo, 0, bytesTwo.Length);
-                    objectName = System.Text.Encoding.UTF8.GetString(bytesTwo);
+                    byte[] objectNameBytes = new byte[indexTwo - indexOne];
+                    System.Array.Copy(outBytes, indexOne, objectNameBytes, 0, objectNameBytes.Length);
+                    objectName = System.Text.Encoding.UTF8.GetString(objectNameBytes);
                 }
                 isLongPress = outBytes[outBytes.Length - 1] == 0x01;//Has to be 0x00 or 0x01, so no boundary check.
             }
