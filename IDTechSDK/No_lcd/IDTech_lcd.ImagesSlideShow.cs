@@ -88,8 +88,7 @@ namespace No_lcd{
                     return Common.getIDGError(receiveBuffer[0], receiveBuffer[1 + respCodesOffset]);
                 }
             }
-            retCode = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return retCode;
+            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
         }
 
@@ -165,8 +164,7 @@ namespace No_lcd{
                     return Common.getIDGError(receiveBuffer[0], receiveBuffer[1 + respCodesOffset]);
                 }
             }
-            retCode = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return retCode;
+            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
         }
     }

@@ -63,9 +63,7 @@ namespace No_lcd
                 return Common.getIDGError(inTLVByteArr[0+ offset], inTLVByteArr[1+ offset]); // Device Errors
             }
 
-            retCode = RETURN_CODE.RETURN_CODE_OK;
-
-            return retCode;
+            return RETURN_CODE.RETURN_CODE_OK;
         }
 
         public static RETURN_CODE lcd_updateColor
@@ -128,10 +126,7 @@ namespace No_lcd
                 return Common.getIDGError(inTLVByteArr[0+ offset], inTLVByteArr[1+ offset]); // Device Errors
             }
 
-            retCode = RETURN_CODE.RETURN_CODE_OK;
-
-
-            return retCode;
+            return RETURN_CODE.RETURN_CODE_OK;
         }
 
 
@@ -206,9 +201,7 @@ namespace No_lcd
                 return Common.getIDGError(inTLVByteArr[0 + offset], inTLVByteArr[1 + offset]); // Device Errors
             }
 
-            retCode = RETURN_CODE.RETURN_CODE_OK;
-
-            return retCode;
+            return RETURN_CODE.RETURN_CODE_OK;
         }
 
         public static RETURN_CODE lcd_removeItem
@@ -264,9 +257,7 @@ namespace No_lcd
             comm.removeButtonFromDict(screenName + objectName);
             comm.removeTenKeyFromDict(screenName);
 
-            retCode = RETURN_CODE.RETURN_CODE_OK;
-
-            return retCode;
+            return RETURN_CODE.RETURN_CODE_OK;
         }
 
 
@@ -426,10 +417,7 @@ namespace No_lcd
                 return Common.getIDGError(inTLVByteArr[0 + offset], inTLVByteArr[1 + offset]); // Device Errors
             }
 
-            retCode = RETURN_CODE.RETURN_CODE_OK;
-
-
-            return retCode;
+            return RETURN_CODE.RETURN_CODE_OK;
         }
 
         public static RETURN_CODE lcd_loadScreenInfo

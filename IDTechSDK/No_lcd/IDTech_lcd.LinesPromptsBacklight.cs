@@ -87,8 +87,7 @@ namespace No_lcd
                 }
             }
 
-            retValue = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return retValue;
+            return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
         /// <summary>
@@ -432,8 +431,7 @@ namespace No_lcd
                                                   responseCmd[dataIndexStart + 2]);
                 }
             }
-            retValue = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return retValue;
+            return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
     }
 }

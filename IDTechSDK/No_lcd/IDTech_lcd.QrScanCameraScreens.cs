@@ -293,8 +293,7 @@ namespace No_lcd
             if (resp.Length > 7 + offset)
                 screenID = (ushort)((resp[6 + offset] << 8) + resp[7 + offset]);
 
-            returnCode = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return returnCode;
+            return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
         /// <summary>
@@ -353,8 +352,7 @@ namespace No_lcd
                 if (resp[5 + offset] != 0x00)
                     return IDTechSDK.Common.getIDGError(resp[4], resp[5 + offset]);
             }
-            returnCode = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return returnCode;
+            return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
         /// <summary>
@@ -420,8 +418,7 @@ namespace No_lcd
                 Array.Copy(resp, 6 + offset, nameByte, 0, nameByte.Length);
                 screenName = Encoding.UTF8.GetString(nameByte);
             }
-            returnCode = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return returnCode;
+            return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
         public static IDTechSDK.RETURN_CODE lcd_showScreen(string screenName, string ip)

@@ -40,8 +40,7 @@ namespace No_lcd
             }
 
 
-            ret = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return ret;
+            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
 
@@ -86,8 +85,7 @@ namespace No_lcd
                 return Common.getIDGError(pReceive[3 + rIndex], pReceive[4 + rIndex]);
             }
 
-            ret = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return ret;
+            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
 
@@ -161,8 +159,7 @@ namespace No_lcd
                     returnScreens.Add(screenId, screenName);
                 }
             }
-            ret = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return ret;
+            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
 
@@ -247,8 +244,7 @@ namespace No_lcd
                     returnObjects.Add(objectID, objectName);
                 }
             }
-            ret = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return ret;
+            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
 
@@ -308,8 +304,7 @@ namespace No_lcd
                 result = pReceive[4 + rIndex];
             }
 
-            ret = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return ret;
+            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
 
@@ -390,8 +385,7 @@ namespace No_lcd
                     returnItems.Add(objectName);
                 }
             }
-            ret = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return ret;
+            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
 

@@ -42,8 +42,7 @@ namespace No_lcd {
                 return IDTechSDK.Common.getIDGError(outResp[IDTechSDK.Common.DEVICE_RESP_ERROR_CODE], outResp[IDTechSDK.Common.DEVICE_RESP_ERROR_CODE_EXT + sbOffset]);
             }
 
-            retVal = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return retVal;
+            return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
         #endregion
         #region public methods
@@ -454,8 +453,7 @@ namespace No_lcd {
             if (callback2 != null) {
                 comm.addTenKeyToDict(screenName, callback2);
             }
-            retVal = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return retVal;
+            return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
         #endregion
     }

@@ -71,8 +71,7 @@ namespace No_lcd
             }
             if (response != null && response.Length > (7 + offset) && response[7 +offset] != 0x00) { return Common.getIDGError(response[5], response[8+ offset]); }
 
-            rt = RETURN_CODE.SV_OK;
-            return rt;
+            return RETURN_CODE.SV_OK;
         }
 
 
@@ -158,8 +157,7 @@ namespace No_lcd
             
             if (rt != RETURN_CODE.SV_OK) { return rt; }
 
-            rt = RETURN_CODE.SV_PENDING;
-            return rt;
+            return RETURN_CODE.SV_PENDING;
         }
 
         public static RETURN_CODE lcd_cloneScreen(string screenName, string cloneName, ref UInt16 cloneID, string ip)
@@ -194,8 +192,7 @@ namespace No_lcd
 
             if (response.Length > 10 + offset) { cloneID = (UInt16)(response[9 + offset]*256 + response[10 + offset]); }
 
-            rt = RETURN_CODE.SV_OK;
-            return rt;
+            return RETURN_CODE.SV_OK;
         }
 
         public static RETURN_CODE lcd_startScreenSaver(string name, string ip)
