@@ -226,7 +226,7 @@ namespace No_lcd
             // Convert c# string to null terminated c string
             byte[] data = new byte[c_string_data.Length + 1];
             System.Array.Copy(c_string_data, data, c_string_data.Length);
-            data[data.Length - 1] = (byte)0x00; // Null terminator ('\0') in hex format
+            data[data.Length - 1] = 0x00; // Null terminator ('\0') in hex format
 
             return data;
         }

@@ -34,7 +34,7 @@ namespace No_lcd {
 
             int sbOffset = 0;
             if (outResp.Length > 10) {
-                if (outResp[IDTechSDK.Profile.currentConfigurationProfile.addressByte] == (byte)IDTechSDK.Common.CMD_PROTOCOL_ENCRYPT || outResp[IDTechSDK.Profile.currentConfigurationProfile.addressByte] == (byte)IDTechSDK.Common.CMD_PROTOCOL_ENCRYPT_DUKPT) {
+                if (outResp[IDTechSDK.Profile.currentConfigurationProfile.addressByte] == IDTechSDK.Common.CMD_PROTOCOL_ENCRYPT || outResp[IDTechSDK.Profile.currentConfigurationProfile.addressByte] == IDTechSDK.Common.CMD_PROTOCOL_ENCRYPT_DUKPT) {
                     sbOffset = 80;
                 }
             }
@@ -411,7 +411,7 @@ namespace No_lcd {
 
             int sbOffset = 0;
             if (outResp.Length > 10) {
-                if (outResp[IDTechSDK.Profile.currentConfigurationProfile.addressByte] == (byte)IDTechSDK.Common.CMD_PROTOCOL_ENCRYPT || outResp[IDTechSDK.Profile.currentConfigurationProfile.addressByte] == (byte)IDTechSDK.Common.CMD_PROTOCOL_ENCRYPT_DUKPT) {
+                if (outResp[IDTechSDK.Profile.currentConfigurationProfile.addressByte] == IDTechSDK.Common.CMD_PROTOCOL_ENCRYPT || outResp[IDTechSDK.Profile.currentConfigurationProfile.addressByte] == IDTechSDK.Common.CMD_PROTOCOL_ENCRYPT_DUKPT) {
                     sbOffset = 80;
                 }
             }

@@ -86,8 +86,7 @@ namespace No_lcd
 
             if (response.Length > 7 && response[7] != 0x00)
             {
-                byte cstat = response[8];
-                return Common.getIDGError(response[5], cstat);
+                return Common.getIDGError(response[5], response[8]);
             }
             return rt;
         }
