@@ -50,9 +50,9 @@ namespace No_lcd
 
         public static string DLL_Version()
         {
-            string veriosn_n = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductName;
-            string veriosn = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
-            return string.Format("{0} .NET v{1}{2}", veriosn_n, veriosn, "");
+            string productName = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductName;
+            string fileVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
+            return string.Format("{0} .NET v{1}{2}", productName, fileVersion, "");
         }
 
 
@@ -71,8 +71,7 @@ namespace No_lcd
             }
             if (response != null && response.Length > (7 + offset) && response[7 +offset] != 0x00) { return Common.getIDGError(response[5], response[8+ offset]); }
 
-            rt = RETURN_CODE.SV_OK;
-            return rt;
+            return RETURN_CODE.SV_OK;
         }
 
 
@@ -87,8 +86,7 @@ namespace No_lcd
 
             if (response.Length > 7 && response[7] != 0x00)
             {
-                byte cstat = response[8];
-                return Common.getIDGError(response[5], cstat);
+                return Common.getIDGError(response[5], response[8]);
             }
             return rt;
         }
@@ -100,14 +98,14 @@ namespace No_lcd
             byte[] cmd = new byte[] { 0x00, 0x00, 0x00, 0x00, timeout, 0x00 };
             byte[] pkt = new byte[6];
 
-            if (timeout < (byte)0x03) { timeout = 0x03; }
+            if (timeout < 0x03) { timeout = 0x03; }
 
             IDTechComm.possibleResponse("");
             IDTechComm.waitForAdditionalData((timeout == 0x00), "");
             if (pkt.Length < 6) { return RETURN_CODE.SV_OUT_OF_MEMORY; }
 
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(cmd, ref response, clearFlag, 1000, "");
-            if ((int)rt == 209)
+            if (rt == RETURN_CODE.RETURN_CODE_DO_TIMEOUT)
             {
                 rt = RETURN_CODE.SV_TIMEOUT;
             }
@@ -158,8 +156,7 @@ namespace No_lcd
             
             if (rt != RETURN_CODE.SV_OK) { return rt; }
 
-            rt = RETURN_CODE.SV_PENDING;
-            return rt;
+            return RETURN_CODE.SV_PENDING;
         }
 
         public static RETURN_CODE lcd_cloneScreen(string screenName, string cloneName, ref UInt16 cloneID, string ip)
@@ -194,8 +191,7 @@ namespace No_lcd
 
             if (response.Length > 10 + offset) { cloneID = (UInt16)(response[9 + offset]*256 + response[10 + offset]); }
 
-            rt = RETURN_CODE.SV_OK;
-            return rt;
+            return RETURN_CODE.SV_OK;
         }
 
         public static RETURN_CODE lcd_startScreenSaver(string name, string ip)

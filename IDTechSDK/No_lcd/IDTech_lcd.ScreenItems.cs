@@ -34,7 +34,7 @@ namespace No_lcd {
 
             int sbOffset = 0;
             if (outResp.Length > 10) {
-                if (outResp[IDTechSDK.Profile.currentConfigurationProfile.addressByte] == (byte)IDTechSDK.Common.CMD_PROTOCOL_ENCRYPT || outResp[IDTechSDK.Profile.currentConfigurationProfile.addressByte] == (byte)IDTechSDK.Common.CMD_PROTOCOL_ENCRYPT_DUKPT) {
+                if (outResp[IDTechSDK.Profile.currentConfigurationProfile.addressByte] == IDTechSDK.Common.CMD_PROTOCOL_ENCRYPT || outResp[IDTechSDK.Profile.currentConfigurationProfile.addressByte] == IDTechSDK.Common.CMD_PROTOCOL_ENCRYPT_DUKPT) {
                     sbOffset = 80;
                 }
             }
@@ -42,8 +42,7 @@ namespace No_lcd {
                 return IDTechSDK.Common.getIDGError(outResp[IDTechSDK.Common.DEVICE_RESP_ERROR_CODE], outResp[IDTechSDK.Common.DEVICE_RESP_ERROR_CODE_EXT + sbOffset]);
             }
 
-            retVal = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return retVal;
+            return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
         #endregion
         #region public methods
@@ -412,7 +411,7 @@ namespace No_lcd {
 
             int sbOffset = 0;
             if (outResp.Length > 10) {
-                if (outResp[IDTechSDK.Profile.currentConfigurationProfile.addressByte] == (byte)IDTechSDK.Common.CMD_PROTOCOL_ENCRYPT || outResp[IDTechSDK.Profile.currentConfigurationProfile.addressByte] == (byte)IDTechSDK.Common.CMD_PROTOCOL_ENCRYPT_DUKPT) {
+                if (outResp[IDTechSDK.Profile.currentConfigurationProfile.addressByte] == IDTechSDK.Common.CMD_PROTOCOL_ENCRYPT || outResp[IDTechSDK.Profile.currentConfigurationProfile.addressByte] == IDTechSDK.Common.CMD_PROTOCOL_ENCRYPT_DUKPT) {
                     sbOffset = 80;
                 }
             }
@@ -454,8 +453,7 @@ namespace No_lcd {
             if (callback2 != null) {
                 comm.addTenKeyToDict(screenName, callback2);
             }
-            retVal = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return retVal;
+            return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
         #endregion
     }

@@ -40,8 +40,7 @@ namespace No_lcd
             }
 
 
-            ret = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return ret;
+            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
 
@@ -86,8 +85,7 @@ namespace No_lcd
                 return Common.getIDGError(pReceive[3 + rIndex], pReceive[4 + rIndex]);
             }
 
-            ret = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return ret;
+            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
 
@@ -155,14 +153,13 @@ namespace No_lcd
                     byte[] textBytes = new byte[j - start];
                     Array.Copy(pReceive, start, textBytes, 0, textBytes.Length);
 
-                    string string1 = Encoding.UTF8.GetString(textBytes);
+                    string screenName = Encoding.UTF8.GetString(textBytes);
                     if (returnScreens.ContainsKey(screenId))
                         returnScreens.Remove(screenId);
-                    returnScreens.Add(screenId, string1);
+                    returnScreens.Add(screenId, screenName);
                 }
             }
-            ret = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return ret;
+            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
 
@@ -234,21 +231,20 @@ namespace No_lcd
                     total = pReceive.Length - 9 - rIndex;
                 for (int i = 7 + rIndex; i < 7 + rIndex + total; i++)
                 {
-                    ushort OjbectID = (ushort)(pReceive[i++] * 256 + pReceive[i++]);
+                    ushort objectID = (ushort)(pReceive[i++] * 256 + pReceive[i++]);
                     int start = i;
                     while (i < 7 + rIndex + total && pReceive[i] != 0)
                         i++;
                     byte[] textBytes = new byte[i - start];
                     Array.Copy(pReceive, start, textBytes, 0, textBytes.Length);
 
-                    string string1 = Encoding.UTF8.GetString(textBytes);
-                    if (returnObjects.ContainsKey(OjbectID))
-                        returnObjects.Remove(OjbectID);
-                    returnObjects.Add(OjbectID, string1);
+                    string objectName = Encoding.UTF8.GetString(textBytes);
+                    if (returnObjects.ContainsKey(objectID))
+                        returnObjects.Remove(objectID);
+                    returnObjects.Add(objectID, objectName);
                 }
             }
-            ret = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return ret;
+            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
 
@@ -308,8 +304,7 @@ namespace No_lcd
                 result = pReceive[4 + rIndex];
             }
 
-            ret = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return ret;
+            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
 
@@ -386,12 +381,11 @@ namespace No_lcd
                     byte[] textBytes = new byte[i - start];
                     Array.Copy(pReceive, start, textBytes, 0, textBytes.Length);
 
-                    string string1 = Encoding.UTF8.GetString(textBytes);
-                    returnItems.Add(string1);
+                    string objectName = Encoding.UTF8.GetString(textBytes);
+                    returnItems.Add(objectName);
                 }
             }
-            ret = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return ret;
+            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
 

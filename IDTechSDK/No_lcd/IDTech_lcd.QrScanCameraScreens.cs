@@ -226,7 +226,7 @@ namespace No_lcd
             // Convert c# string to null terminated c string
             byte[] data = new byte[c_string_data.Length + 1];
             System.Array.Copy(c_string_data, data, c_string_data.Length);
-            data[data.Length - 1] = (byte)0x00; // Null terminator ('\0') in hex format
+            data[data.Length - 1] = 0x00; // Null terminator ('\0') in hex format
 
             return data;
         }
@@ -266,13 +266,13 @@ namespace No_lcd
         }
         private IDTechSDK.RETURN_CODE lcd_createScreen(string screenName, ref ushort screenID, string ip, IDTechSDK.IDTechComm comm)
         {
-            byte[] screen_name = new byte[260];
+            byte[] command = new byte[260];
 
             byte[] resp = new byte[0];
-            if (screen_name.Length < 6)
+            if (command.Length < 6)
                 return (IDTechSDK.RETURN_CODE.RETURN_CODE_DO_FAIL);
 
-            IDTechSDK.RETURN_CODE returnCode = comm.executeCommand(screen_name, ref resp, (screen_name.Length > 1), (screen_name.Length));
+            IDTechSDK.RETURN_CODE returnCode = comm.executeCommand(command, ref resp, (command.Length > 1), (command.Length));
 
             if (returnCode != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return returnCode;
@@ -293,8 +293,7 @@ namespace No_lcd
             if (resp.Length > 7 + offset)
                 screenID = (ushort)((resp[6 + offset] << 8) + resp[7 + offset]);
 
-            returnCode = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return returnCode;
+            return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
         /// <summary>
@@ -330,13 +329,13 @@ namespace No_lcd
 
         private IDTechSDK.RETURN_CODE lcd_destroyScreen(string screenName, string ip, IDTechSDK.IDTechComm comm)
         {
-            byte[] screen_name = new byte[260];
+            byte[] command = new byte[260];
 
             byte[] resp = new byte[0];
-            if (screen_name.Length < 6)
+            if (command.Length < 6)
                 return (IDTechSDK.RETURN_CODE.RETURN_CODE_DO_FAIL);
 
-            IDTechSDK.RETURN_CODE returnCode = comm.executeCommand(screen_name, ref resp, (screen_name.Length > 1), (screen_name.Length));
+            IDTechSDK.RETURN_CODE returnCode = comm.executeCommand(command, ref resp, (command.Length > 1), (command.Length));
 
             if (returnCode != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return returnCode;
@@ -353,8 +352,7 @@ namespace No_lcd
                 if (resp[5 + offset] != 0x00)
                     return IDTechSDK.Common.getIDGError(resp[4], resp[5 + offset]);
             }
-            returnCode = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return returnCode;
+            return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
         /// <summary>
@@ -390,13 +388,13 @@ namespace No_lcd
 
         private IDTechSDK.RETURN_CODE lcd_getActiveScreen(ref string screenName, string ip, IDTechSDK.IDTechComm comm)
         {
-            byte[] screen_name = new byte[260];
+            byte[] command = new byte[260];
 
             byte[] resp = new byte[0];
-            if (screen_name.Length < 6)
+            if (command.Length < 6)
                 return (IDTechSDK.RETURN_CODE.RETURN_CODE_DO_FAIL);
 
-            IDTechSDK.RETURN_CODE returnCode = comm.executeCommand(screen_name, ref resp, (screen_name.Length > 1), (screen_name.Length));
+            IDTechSDK.RETURN_CODE returnCode = comm.executeCommand(command, ref resp, (command.Length > 1), (command.Length));
 
             if (returnCode != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return returnCode;
@@ -420,8 +418,7 @@ namespace No_lcd
                 Array.Copy(resp, 6 + offset, nameByte, 0, nameByte.Length);
                 screenName = Encoding.UTF8.GetString(nameByte);
             }
-            returnCode = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            return returnCode;
+            return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
         public static IDTechSDK.RETURN_CODE lcd_showScreen(string screenName, string ip)
