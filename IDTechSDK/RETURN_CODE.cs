@@ -41,7 +41,7 @@ namespace IDTechSDK
         SYSTEM_ERROR, TLV_PARSE_ERROR, UNSUPPORTED_DEVICE_CONNECTION_ERR, err_INVALID_DATA, err_INVALID_PARAMETERS,
         RETURN_CODE_DO_SUCCESS = 0, SUCCESS = 0, OK = 0, RETURN_CODE_OK = 0, RETURN_CODE_SUCCESS = 0, NO_ERROR = 0, noERROR = 0, SV_OK = 0, SC_OK = 0,
         RETURN_CODE_DO_FAIL = 1, RETURN_CODE_DEV_NOT_FOUND = 2,
-        RETURN_CODE_DO_TIMEOUT = 209, // the transport's timeout: IDTech_lcd.cs reads a raw 209 as a timeout
+        RETURN_CODE_DO_TIMEOUT = 209, // the transport's timeout
         ERROR_FAILURE_BASE = 0x1F00 // firmware-transfer failures are reported as ERROR_FAILURE_BASE + n
     }
 
