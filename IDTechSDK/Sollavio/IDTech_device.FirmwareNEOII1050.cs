@@ -11,12 +11,12 @@ namespace Sollavio
     {
         private void updateFirmwareNEOII1050(IDTechSDK.IDTechComm currentComm)
         {
-            bool flag = currentComm != null && (currentComm.getDeviceConnection() == IDTechSDK.DEVICE_INTERFACE_Types.INTERFACE_ETHERNET || currentComm.getDeviceConnection() == IDTechSDK.DEVICE_INTERFACE_Types.INTERFACE_WIFI) && currentComm.getDeviceProtocol() == IDTechSDK.DEVICE_PROTOCOL_Types.PROTOCOL_P2;
-            bool flag2 = false;
+            bool needDisconnect = currentComm != null && (currentComm.getDeviceConnection() == IDTechSDK.DEVICE_INTERFACE_Types.INTERFACE_ETHERNET || currentComm.getDeviceConnection() == IDTechSDK.DEVICE_INTERFACE_Types.INTERFACE_WIFI) && currentComm.getDeviceProtocol() == IDTechSDK.DEVICE_PROTOCOL_Types.PROTOCOL_P2;
+            bool waitForLongReboot = false;
             if (this.fwFile.Length > 7)
             {
                 bool flag3 = this.fwFile[5] == 170 && this.fwFile[6] == 1 && this.fwFile[7] == 18;
-                flag2 = (!flag3 || this.fwFile[4] == 3);
+                waitForLongReboot = (!flag3 || this.fwFile[4] == 3);
             }
             this.isSecure = currentComm.isSecure;
             IDTechSDK.IDT_Device.disableCallbackMonitoring = true;
@@ -24,8 +24,8 @@ namespace Sollavio
             {
                 currentComm.pauseListen(true);
             }
-            string iP = currentComm.IP;
-            byte[] array = new byte[256];
+            string ip = currentComm.IP;
+            byte[] startResponse = new byte[256];
             IDTechSDK.IDT_DEVICE_Types deviceType = IDTechSDK.IDT_Device.getDeviceType();
             if (deviceType != IDTechSDK.IDT_DEVICE_Types.idtUniPayII1050)
             {
@@ -33,72 +33,72 @@ namespace Sollavio
             }
             IDTechSDK.DEVICE_INTERFACE_Types connectionType = IDTechSDK.IDT_Device.getConnectionType();
             IDTechSDK.DEVICE_PROTOCOL_Types protocolType = IDTechSDK.IDT_Device.getProtocolType();
-            byte[] array2 = new byte[3];
-            IDTechSDK.RETURN_CODE rETURN_CODE = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            byte[] array3 = null;
+            byte[] progressData = new byte[3];
+            IDTechSDK.RETURN_CODE rc = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+            byte[] response = null;
             IDTechSDK.IDTechComm.commandTimeoutValue = 30000;
 
             if (currentComm != null)
             {
                 currentComm.infirmwareUpdate = true;
             }
-            int num = this.fwFile.Length;
-            byte b = (byte)((num >> 24) & 255);
-            byte b2 = (byte)((num & 16711680) >> 16);
-            byte b3 = (byte)((num & 65280) >> 8);
-            byte b4 = (byte)(num & 255);
-            byte[] array4 = new byte[256];
+            int fileLength = this.fwFile.Length;
+            byte lengthByte3 = (byte)((fileLength >> 24) & 255);
+            byte lengthByte2 = (byte)((fileLength & 16711680) >> 16);
+            byte lengthByte1 = (byte)((fileLength & 65280) >> 8);
+            byte lengthByte0 = (byte)(fileLength & 255);
+            byte[] command = new byte[256];
             int cmdP = 238;
             byte cmdP2 = this.fwByte;
 
-            byte[] array5 = new byte[6];
-            array5[0] = (byte)this.fwType;
-            array5[1] = b4;
-            array5[2] = b3;
-            array5[3] = b2;
-            array5[4] = b;
+            byte[] startData = new byte[6];
+            startData[0] = (byte)this.fwType;
+            startData[1] = lengthByte0;
+            startData[2] = lengthByte1;
+            startData[3] = lengthByte2;
+            startData[4] = lengthByte3;
 
-            array4 = IDTechSDK.Common.grsiP2Command((byte)cmdP, cmdP2, array5);
-            rETURN_CODE = currentComm.executeCommand(array4, ref array, false, IDTechSDK.IDTechComm.commandTimeoutValue);
+            command = IDTechSDK.Common.grsiP2Command((byte)cmdP, cmdP2, startData);
+            rc = currentComm.executeCommand(command, ref startResponse, false, IDTechSDK.IDTechComm.commandTimeoutValue);
             IDTechSDK.Common.pause(500);
             if (currentComm != null)
             {
                 currentComm.firmwareUpdate = true;
             }
-            int num2 = 128;
+            int blockSize = 128;
             if (this.fwType >= IDTechSDK.FIRMWARE_TYPE.FIRMWARE_TYPE_MAIN_FIRMWARE)
             {
-                num2 = 256;
+                blockSize = 256;
             }
-            int num3 = 0;
-            int num4 = 64;
+            int headerLength = 0;
+            int firstBlockNumber = 64;
             if (this.fwType == IDTechSDK.FIRMWARE_TYPE.FIRMWARE_TYPE_BOOT || this.fwType == IDTechSDK.FIRMWARE_TYPE.FIRMWARE_TYPE_BOOT_BOOTLOADER)
             {
-                num3 = 256;
-                num4 = 8192;
+                headerLength = 256;
+                firstBlockNumber = 8192;
             }
-            byte[] array6 = new byte[num2 + 4];
-            int num5 = (num - num3) / num2;
-            int num6 = (num - num3) % num2;
-            int num7 = 0;
+            byte[] blockData = new byte[blockSize + 4];
+            int blockCount = (fileLength - headerLength) / blockSize;
+            int lastBlockLength = (fileLength - headerLength) % blockSize;
+            int fileOffset = 0;
 
             if (this.fwType == IDTechSDK.FIRMWARE_TYPE.FIRMWARE_TYPE_BOOT || this.fwType == IDTechSDK.FIRMWARE_TYPE.FIRMWARE_TYPE_BOOT_BOOTLOADER)
             {
-                byte[] array7 = new byte[133];
+                byte[] headerData = new byte[133];
                 if (currentComm != null)
                 {
                     currentComm.firmwareUpdate = true;
                 }
-                array7[0] = (byte)this.fwType;
-                array7[1] = 7;
-                array7[2] = 0;
-                array7[3] = 0;
-                Array.Copy(this.fwFile, num7, array7, 4, 128);
-                array4 = IDTechSDK.Common.grsiP2Command(238, 2, array7);
-                rETURN_CODE = currentComm.executeCommand(array4, ref array3, false, IDTechSDK.IDTechComm.commandTimeoutValue);
-                if (rETURN_CODE != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                headerData[0] = (byte)this.fwType;
+                headerData[1] = 7;
+                headerData[2] = 0;
+                headerData[3] = 0;
+                Array.Copy(this.fwFile, fileOffset, headerData, 4, 128);
+                command = IDTechSDK.Common.grsiP2Command(238, 2, headerData);
+                rc = currentComm.executeCommand(command, ref response, false, IDTechSDK.IDTechComm.commandTimeoutValue);
+                if (rc != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
-                    IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, array2, rETURN_CODE, iP);
+                    IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, progressData, rc, ip);
                     if (currentComm != null)
                     {
                         currentComm.firmwareUpdate = false;
@@ -110,15 +110,15 @@ namespace Sollavio
                     IDTechSDK.IDT_Device.disableCallbackMonitoring = false;
                     return;
                 }
-                num7 += 128;
+                fileOffset += 128;
                 IDTechSDK.Common.pause(500);
-                array7[1] = 8;
-                Array.Copy(this.fwFile, num7, array7, 4, 128);
-                array4 = IDTechSDK.Common.grsiP2Command(238, 2, array7);
-                rETURN_CODE = currentComm.executeCommand(array4, ref array3, false, IDTechSDK.IDTechComm.commandTimeoutValue);
-                if (rETURN_CODE != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                headerData[1] = 8;
+                Array.Copy(this.fwFile, fileOffset, headerData, 4, 128);
+                command = IDTechSDK.Common.grsiP2Command(238, 2, headerData);
+                rc = currentComm.executeCommand(command, ref response, false, IDTechSDK.IDTechComm.commandTimeoutValue);
+                if (rc != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
-                    IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, array2, rETURN_CODE, iP);
+                    IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, progressData, rc, ip);
                     if (currentComm != null)
                     {
                         currentComm.firmwareUpdate = false;
@@ -130,42 +130,42 @@ namespace Sollavio
                     IDTechSDK.IDT_Device.disableCallbackMonitoring = false;
                     return;
                 }
-                num7 += 128;
+                fileOffset += 128;
                 IDTechSDK.Common.pause(500);
             }
-            int num8 = num5 / 200;
-            int num9 = 2000;
+            int blocksPerStep = blockCount / 200;
+            int blockTimeout = 2000;
             if (currentComm != null)
             {
                 currentComm.infirmwareUpdate = true;
             }
-            for (int i = 0; i < num5; i++)
+            for (int i = 0; i < blockCount; i++)
             {
-                if (num5 > 65535)
+                if (blockCount > 65535)
                 {
-                    array2[1] = byte.MaxValue;
-                    array2[2] = byte.MaxValue;
+                    progressData[1] = byte.MaxValue;
+                    progressData[2] = byte.MaxValue;
                 }
                 else
                 {
-                    array2[1] = (byte)((num5 & 65280) >> 8);
-                    array2[2] = (byte)(num5 & 255);
+                    progressData[1] = (byte)((blockCount & 65280) >> 8);
+                    progressData[2] = (byte)(blockCount & 255);
                 }
                 if (currentComm != null)
                 {
                     currentComm.firmwareUpdate = true;
                 }
-                array6[0] = (byte)this.fwType;
-                array6[1] = 170;
-                array6[2] = (byte)((i + num4) & 255);
-                array6[3] = (byte)((i + num4) >> 8 & 255);
-                Array.Copy(this.fwFile, num7, array6, 4, num2);
-                if (flag)
+                blockData[0] = (byte)this.fwType;
+                blockData[1] = 170;
+                blockData[2] = (byte)((i + firstBlockNumber) & 255);
+                blockData[3] = (byte)((i + firstBlockNumber) >> 8 & 255);
+                Array.Copy(this.fwFile, fileOffset, blockData, 4, blockSize);
+                if (needDisconnect)
                 {
-                    array4 = IDTechSDK.Common.grsiP2Command(238, 2, array6);
-                    if (!currentComm.serial_Write(array4, array4.Length))
+                    command = IDTechSDK.Common.grsiP2Command(238, 2, blockData);
+                    if (!currentComm.serial_Write(command, command.Length))
                     {
-                        IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, array2, IDTechSDK.RETURN_CODE.RETURN_CODE_ERROR, iP);
+                        IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, progressData, IDTechSDK.RETURN_CODE.RETURN_CODE_ERROR, ip);
                         if (currentComm != null)
                         {
                             currentComm.firmwareUpdate = false;
@@ -177,11 +177,11 @@ namespace Sollavio
                         IDTechSDK.IDT_Device.disableCallbackMonitoring = false;
                         return;
                     }
-                    byte[] array8 = null;
-                    uint num10 = currentComm.serial_Read(ref array8, 16);
-                    if (num10 == 0u)
+                    byte[] bufferReadBytes = null;
+                    uint readLength = currentComm.serial_Read(ref bufferReadBytes, 16);
+                    if (readLength == 0u)
                     {
-                        IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, array2, IDTechSDK.RETURN_CODE.RETURN_CODE_ERROR, iP);
+                        IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, progressData, IDTechSDK.RETURN_CODE.RETURN_CODE_ERROR, ip);
                         if (currentComm != null)
                         {
                             currentComm.firmwareUpdate = false;
@@ -193,24 +193,24 @@ namespace Sollavio
                         IDTechSDK.IDT_Device.disableCallbackMonitoring = false;
                         return;
                     }
-                    byte[] array9 = null;
-                    uint num11 = 0u;
-                    if (num10 < 5u)
+                    byte[] bufferReadBytes2 = null;
+                    uint readLength2 = 0u;
+                    if (readLength < 5u)
                     {
-                        num11 = currentComm.serial_Read(ref array9, 1);
+                        readLength2 = currentComm.serial_Read(ref bufferReadBytes2, 1);
                     }
-                    byte[] array10 = new byte[6];
-                    if (num10 > 0u)
+                    byte[] bufferRead = new byte[6];
+                    if (readLength > 0u)
                     {
-                        Array.Copy(array8, array10, (long)((ulong)num10));
-                        if (num11 > 0u)
+                        Array.Copy(bufferReadBytes, bufferRead, (long)((ulong)readLength));
+                        if (readLength2 > 0u)
                         {
-                            Array.Copy(array9, 0L, array10, (long)((ulong)num10), (long)((ulong)num11));
+                            Array.Copy(bufferReadBytes2, 0L, bufferRead, (long)((ulong)readLength), (long)((ulong)readLength2));
                         }
                     }
-                    if (array10 == null || array10.Length < 6 || (int)array10[5] != 0)
+                    if (bufferRead == null || bufferRead.Length < 6 || bufferRead[5] != 0)
                     {
-                        IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, array2, IDTechSDK.RETURN_CODE.RETURN_CODE_ERROR, iP);
+                        IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, progressData, IDTechSDK.RETURN_CODE.RETURN_CODE_ERROR, ip);
                         if (currentComm != null)
                         {
                             currentComm.firmwareUpdate = false;
@@ -225,28 +225,28 @@ namespace Sollavio
                 }
                 else
                 {
-                    array4 = IDTechSDK.Common.grsiP2Command(238, 2, array6);
-                    rETURN_CODE = currentComm.executeCommand(array4, ref array3, false, num9);
+                    command = IDTechSDK.Common.grsiP2Command(238, 2, blockData);
+                    rc = currentComm.executeCommand(command, ref response, false, blockTimeout);
                     if (currentComm != null)
                     {
                         currentComm.infirmwareUpdate = false;
                     }
-                    if (rETURN_CODE != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                    if (rc != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                     {
                         IDTechSDK.Common.pause(100);
                         if (currentComm != null)
                         {
                             currentComm.infirmwareUpdate = false;
                         }
-                        array4 = IDTechSDK.Common.grsiP2Command(238, 2, array6);
-                        rETURN_CODE = currentComm.executeCommand(array4, ref array3, false, num9);
+                        command = IDTechSDK.Common.grsiP2Command(238, 2, blockData);
+                        rc = currentComm.executeCommand(command, ref response, false, blockTimeout);
                         if (currentComm != null)
                         {
                             currentComm.infirmwareUpdate = false;
                         }
-                        if (rETURN_CODE != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                        if (rc != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                         {
-                            IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, array2, rETURN_CODE, iP);
+                            IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, progressData, rc, ip);
                             if (currentComm != null)
                             {
                                 currentComm.firmwareUpdate = false;
@@ -261,37 +261,37 @@ namespace Sollavio
                     }
                     IDTechSDK.Common.pause(10);
                 }
-                if (num9 == 2000)
+                if (blockTimeout == 2000)
                 {
-                    num9 = 30000;
+                    blockTimeout = 30000;
                 }
-                num7 += num2;
-                if (num5 > 200)
+                fileOffset += blockSize;
+                if (blockCount > 200)
                 {
-                    if (i % num8 == 0)
+                    if (i % blocksPerStep == 0)
                     {
-                        int num12 = i / num8 + 1;
-                        if (num12 > 199)
+                        int progressStep = i / blocksPerStep + 1;
+                        if (progressStep > 199)
                         {
-                            num12 = 199;
+                            progressStep = 199;
                         }
-                        array2[0] = 1;
-                        array2[1] = (byte)(num12 & 255);
-                        IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, array2, IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS, "");
+                        progressData[0] = 1;
+                        progressData[1] = (byte)(progressStep & 255);
+                        IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, progressData, IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS, "");
                     }
                 }
                 else
                 {
-                    array2[0] = (byte)((i + 1 & 65280) >> 8 & 255);
-                    array2[1] = (byte)((i + 1 & 255) >> 0 & 255);
-                    IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, array2, IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS, "");
+                    progressData[0] = (byte)((i + 1 & 65280) >> 8 & 255);
+                    progressData[1] = (byte)((i + 1 & 255) >> 0 & 255);
+                    IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, progressData, IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS, "");
                 }
             }
-            byte[] array11 = new byte[num6 + 1];
-            array11[0] = (byte)this.fwType;
-            Array.Copy(this.fwFile, num7, array11, 1, num6);
-            IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, array2, IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS, "");
-            if (!flag)
+            byte[] lastBlockData = new byte[lastBlockLength + 1];
+            lastBlockData[0] = (byte)this.fwType;
+            Array.Copy(this.fwFile, fileOffset, lastBlockData, 1, lastBlockLength);
+            IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, progressData, IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS, "");
+            if (!needDisconnect)
             {
                 IDTechSDK.Common.pause(200);
             }
@@ -299,15 +299,15 @@ namespace Sollavio
             {
                 currentComm.infirmwareUpdate = false;
             }
-            array4 = IDTechSDK.Common.grsiP2Command(238, 2, array11);
-            rETURN_CODE = currentComm.executeCommand(array4, ref array3, false, num9);
+            command = IDTechSDK.Common.grsiP2Command(238, 2, lastBlockData);
+            rc = currentComm.executeCommand(command, ref response, false, blockTimeout);
             if (currentComm != null)
             {
                 currentComm.infirmwareUpdate = false;
             }
-            if (rETURN_CODE != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS && rETURN_CODE != IDTechSDK.RETURN_CODE.RETURN_CODE_FW_UPDATE_FILE_INVALID)
+            if (rc != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS && rc != IDTechSDK.RETURN_CODE.RETURN_CODE_FW_UPDATE_FILE_INVALID)
             {
-                IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, array2, rETURN_CODE, iP);
+                IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, progressData, rc, ip);
                 if (currentComm != null)
                 {
                     currentComm.firmwareUpdate = false;
@@ -321,7 +321,7 @@ namespace Sollavio
             }
             if (IDTechSDK.IDT_Device._connectionType == IDTechSDK.DEVICE_INTERFACE_Types.ditUSB)
             {
-                if (flag2)
+                if (waitForLongReboot)
                 {
                     IDTechSDK.Common.pause(12000);
                 }
@@ -341,26 +341,26 @@ namespace Sollavio
                     }
                     IDTechSDK.Common.pause(2000);
                 }
-                IDTechSDK.IDT_Device.ip_closeSocket(iP, IDTechSDK.IDT_DEVICE_Types.idtUniPayII1050, IDTechSDK.DEVICE_PROTOCOL_Types.dsptGRSICustom);
-                if (flag2)
+                IDTechSDK.IDT_Device.ip_closeSocket(ip, IDTechSDK.IDT_DEVICE_Types.idtUniPayII1050, IDTechSDK.DEVICE_PROTOCOL_Types.dsptGRSICustom);
+                if (waitForLongReboot)
                 {
                     IDTechSDK.Common.pause(12000);
                 }
-                bool connected = IDTechSDK.IDT_Device.SharedController.ip_connectToSocket(iP, this.isSecure, 0, IDTechSDK.IDT_DEVICE_Types.idtUniPayII1050, IDTechSDK.DEVICE_PROTOCOL_Types.dsptGRSICustom);
-                IDTechSDK.IDT_Device.setDeviceType(deviceType, connectionType, protocolType, iP);
-                currentComm = IDTechSDK.Profile.getComm(deviceType, connectionType, iP);
+                bool connected = IDTechSDK.IDT_Device.SharedController.ip_connectToSocket(ip, this.isSecure, 0, IDTechSDK.IDT_DEVICE_Types.idtUniPayII1050, IDTechSDK.DEVICE_PROTOCOL_Types.dsptGRSICustom);
+                IDTechSDK.IDT_Device.setDeviceType(deviceType, connectionType, protocolType, ip);
+                currentComm = IDTechSDK.Profile.getComm(deviceType, connectionType, ip);
             }
             if (IDTechSDK.IDT_Device._connectionType == IDTechSDK.DEVICE_INTERFACE_Types.ditCOM)
             {
-                if (flag2)
+                if (waitForLongReboot)
                 {
                     IDTechSDK.Common.pause(12000);
                 }
                 IDTechSDK.Common.pause(4000);
                 currentComm.Close();
-                bool flag4 = currentComm.Open();
+                bool reopened = currentComm.Open();
             }
-            IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, array2, IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS, "");
+            IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, progressData, IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS, "");
             if (currentComm != null)
             {
                 currentComm.firmwareUpdate = false;
