@@ -23,37 +23,37 @@ namespace Sollavio
 	{
 		public static RETURN_CODE device_getSpectrumProKSN(int type, ref byte[] KSN)
 		{
-			byte[] array = new byte[255];
-			byte[] array2 = new byte[4];
-			if (array2.Length < 4)
+			byte[] reply = new byte[255];
+			byte[] command = new byte[4];
+			if (command.Length < 4)
 			{
 				return (RETURN_CODE)2;
 			}
-			RETURN_CODE return_CODE = IDTechSDK.IDTechComm.sendCommand(array2, ref array, BitConverter.IsLittleEndian, "");
-			if (return_CODE != 0)
+			RETURN_CODE returnCode = IDTechSDK.IDTechComm.sendCommand(command, ref reply, BitConverter.IsLittleEndian, "");
+			if (returnCode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
 			{
-				return return_CODE;
+				return returnCode;
 			}
 			// A success reply must start with 0xFF and hold at least three bytes. Otherwise a 9-
 			// or 11-byte frame whose byte 2 is zero yields its code from bytes 4 and 5, high byte
 			// first (0x01, 0x02 gives 258), and anything else gives code 5.
-			if (array[0] != byte.MaxValue || array.Length < 3)
+			if (reply[0] != byte.MaxValue || reply.Length < 3)
 			{
-				if (array.Length == 9 || array.Length == 11)
+				if (reply.Length == 9 || reply.Length == 11)
 				{
-					if (array[2] == 0)
+					if (reply[2] == 0)
 					{
-						return (RETURN_CODE)((int)(array[4] << 8) + array[5]);
+						return (RETURN_CODE)((reply[4] << 8) + reply[5]);
 					}
 				}
 				return (RETURN_CODE)5;
 			}
 			// Byte 1 holds the KSN length and the KSN starts at byte 2; a zero length leaves an
 			// empty array.
-			KSN = new byte[(int)array[1]];
+			KSN = new byte[reply[1]];
 			if (KSN.Length != 0)
 			{
-				Array.Copy(array, 2, KSN, 0, KSN.Length);
+				Array.Copy(reply, 2, KSN, 0, KSN.Length);
 				if (type == 1)
 				{
 					// The low 5 bits of byte 0 and all of bytes 1 and 2 form a 21-bit value that
@@ -66,82 +66,82 @@ namespace Sollavio
 					KSN[2] = (byte)(num & 255);
 				}
 			}
-			return return_CODE;
+			return returnCode;
 		}
 
 		public static RETURN_CODE device_getMAC_KSN(int type, int slot, ref byte[] KSN)
 		{
 			bool flag = BitConverter.IsLittleEndian;
-			byte[] array = new byte[255];
-			byte[] array2 = new byte[7];
-			if (array2.Length < 7)
+			byte[] reply = new byte[255];
+			byte[] command = new byte[7];
+			if (command.Length < 7)
 			{
 				return (RETURN_CODE)2;
 			}
-			RETURN_CODE return_CODE = IDTechSDK.IDTechComm.sendCommand(array2, ref array, flag, "");
-			return return_CODE != 0 ? return_CODE : readKeyReply(array, ref KSN);
+			RETURN_CODE returnCode = IDTechSDK.IDTechComm.sendCommand(command, ref reply, flag, "");
+			return returnCode != RETURN_CODE.RETURN_CODE_DO_SUCCESS ? returnCode : readKeyReply(reply, ref KSN);
 		}
 
 		public static RETURN_CODE device_getDRS(ref byte[] codeDRS)
 		{
 			bool flag = BitConverter.IsLittleEndian;
-			byte[] array = new byte[255];
-			byte[] array2 = new byte[3];
-			if (array2.Length < 3)
+			byte[] reply = new byte[255];
+			byte[] command = new byte[3];
+			if (command.Length < 3)
 			{
 				return (RETURN_CODE)2;
 			}
-			RETURN_CODE return_CODE = IDTechSDK.IDTechComm.sendCommand(array2, ref array, flag, "");
-			return return_CODE != 0 ? return_CODE : readKeyReply(array, ref codeDRS);
+			RETURN_CODE returnCode = IDTechSDK.IDTechComm.sendCommand(command, ref reply, flag, "");
+			return returnCode != RETURN_CODE.RETURN_CODE_DO_SUCCESS ? returnCode : readKeyReply(reply, ref codeDRS);
 		}
 
 		// The reply rule of device_getSpectrumProKSN: 0xFF, a length byte and the data from byte 2; a
 		// 9- or 11-byte frame whose byte 2 is zero carries its code in bytes 4 and 5; anything else is 5.
-		private static RETURN_CODE readKeyReply(byte[] array, ref byte[] data)
+		private static RETURN_CODE readKeyReply(byte[] reply, ref byte[] data)
 		{
-			if (array[0] != byte.MaxValue || array.Length < 3)
-				return (array.Length == 9 || array.Length == 11) && array[2] == 0 ? (RETURN_CODE)((array[4] << 8) + array[5]) : (RETURN_CODE)5;
-			data = Common.subBytes(array, 2, array[1]);
+			if (reply[0] != byte.MaxValue || reply.Length < 3)
+				return (reply.Length == 9 || reply.Length == 11) && reply[2] == 0 ? (RETURN_CODE)((reply[4] << 8) + reply[5]) : (RETURN_CODE)5;
+			data = Common.subBytes(reply, 2, reply[1]);
 			return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 		}
 
 		public static RETURN_CODE device_retrieveAIDList(ref byte[][] response)
 		{
-			byte[] array = new byte[255];
-			byte[] array2 = new byte[]
+			byte[] reply = new byte[255];
+			byte[] command = new byte[]
 			{
 				0
 			};
-			array2 = IDTechSDK.Common.grsiP2Command(239, 250);
-			if (array2.Length < 2)
+			command = IDTechSDK.Common.grsiP2Command(239, 250);
+			if (command.Length < 2)
 			{
 				return (RETURN_CODE)2;
 			}
-			RETURN_CODE return_CODE = IDTechSDK.IDTechComm.sendCommand(array2, ref array, BitConverter.IsLittleEndian, 0, "");
-			if (return_CODE != 0)
+			RETURN_CODE returnCode = IDTechSDK.IDTechComm.sendCommand(command, ref reply, BitConverter.IsLittleEndian, 0, "");
+			if (returnCode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
 			{
-				return return_CODE;
+				return returnCode;
 			}
 			// A two-byte reply with a zero second byte means the reader holds no AIDs.
-			if (array.Length == 2 && array[1] == 0)
+			if (reply.Length == 2 && reply[1] == 0)
 			{
 				return RETURN_CODE.AID_EMPTY;
 			}
 			// The header grows by one byte when byte 6 is 1 or 2, so every later offset depends on
 			// num.
 			int num = 5;
-			if (array.Length > 6 && (array[6] == 1 || array[6] == 2))
+			if (reply.Length > 6 && (reply[6] == 1 || reply[6] == 2))
 			{
 				num = 6;
 			}
-			if (array != null && array.Length > 5 && array[1 + num] != 0)
+			if (reply != null && reply.Length > 5 && reply[1 + num] != 0)
 			{
-				return IDTechSDK.Common.getIDGError(array[5], array[5 + num]);
+				return IDTechSDK.Common.getIDGError(reply[5], reply[5 + num]);
 			}
 			// The TLV payload starts at 8 + num and leaves out one trailing byte; with num 5 and a
 			// 30-byte reply it is bytes 13 to 28.
-			byte[] array3 = new byte[array.Length - (9 + num)];
-			Array.Copy(array, 8 + num, array3, 0, array3.Length);
+			byte[] array3 = new byte[reply.Length - (9 + num)];
+			Array.Copy(reply, 8 + num, array3, 0, array3.Length);
 			Dictionary<string, Dictionary<string, string>>[] array4 = IDTechSDK.Common.processTLVByFFE4(array3);
 			if (array4.Count<Dictionary<string, Dictionary<string, string>>>() > 0)
 			{
@@ -186,61 +186,59 @@ namespace Sollavio
 					response[k] = array5[k];
 				}
 			}
-			return return_CODE;
+			return returnCode;
 		}
 
 		public static RETURN_CODE device_selfCheck()
 		{
-			byte[] array = new byte[255];
-			byte[] array2 = new byte[3];
-			if (array2.Length < 3)
+			byte[] reply = new byte[255];
+			byte[] command = new byte[3];
+			if (command.Length < 3)
 			{
 				return (RETURN_CODE)2;
 			}
-			RETURN_CODE return_CODE = IDTechSDK.IDTechComm.sendCommand(array2, ref array, BitConverter.IsLittleEndian, 0, "");
-			return return_CODE;
+			return IDTechSDK.IDTechComm.sendCommand(command, ref reply, BitConverter.IsLittleEndian, 0, "");
 		}
 
 		public static RETURN_CODE device_verifyBackdoorKey()
 		{
-			byte[] array = new byte[255];
-			byte[] array2 = new byte[9];
-			if (array2.Length < 9)
+			byte[] reply = new byte[255];
+			byte[] command = new byte[9];
+			if (command.Length < 9)
 			{
 				return (RETURN_CODE)2;
 			}
-			RETURN_CODE return_CODE = IDTechSDK.IDTechComm.sendCommand(array2, ref array, BitConverter.IsLittleEndian, "");
-			return return_CODE;
+			return IDTechSDK.IDTechComm.sendCommand(command, ref reply, BitConverter.IsLittleEndian, "");
 		}
 
 		public static RETURN_CODE device_getNonce(byte[] hostnonce, ref byte[] devicenonce)
 		{
-			byte[] array = new byte[255];
-			byte[] array2 = new byte[21];
-			if (array2.Length < 21)
+			byte[] reply = new byte[255];
+			byte[] command = new byte[21];
+			if (command.Length < 21)
 			{
 				return (RETURN_CODE)2;
 			}
-			RETURN_CODE return_CODE = IDTechSDK.IDTechComm.sendCommand(array2, ref array, BitConverter.IsLittleEndian, "");
-			if (return_CODE != 0)
+			RETURN_CODE returnCode = IDTechSDK.IDTechComm.sendCommand(command, ref reply, BitConverter.IsLittleEndian, "");
+			if (returnCode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
 			{
-				return return_CODE;
+				return returnCode;
 			}
-			if (array[0] != byte.MaxValue || array.Length < 3)
+			if (reply[0] != byte.MaxValue || reply.Length < 3)
 			{
-				if (array.Length == 9 || array.Length == 11)
+				if (reply.Length == 9 || reply.Length == 11)
 				{
-					if (array[2] == 0)
+					if (reply[2] == 0)
 					{
-						return (RETURN_CODE)((int)(array[4] << 8) + array[5]);
+						return (RETURN_CODE)((reply[4] << 8) + reply[5]);
 					}
 				}
 				return (RETURN_CODE)5;
 			}
 			devicenonce = new byte[16];
 			// The 16-byte device nonce begins at byte 4 of the reply.
-			Array.Copy(array, 4, devicenonce, 0, 16);
-			return return_CODE;
+			Array.Copy(reply, 4, devicenonce, 0, 16);
+			return returnCode;
 		}
 
 		private static string postURL(string url)
@@ -286,12 +284,12 @@ namespace Sollavio
 			Task.Factory.StartNew(delegate()
 			{
 				RETURN_CODE result = IDTech_device.device_startRKI(false, ip);
-				if ((int)result != 0)
+				if (result != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
 				{
 					IDT_Device.sendRKICallback(IDT_Device.getDeviceType(), null, result, ip);
 				}
 			}, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
-			return 0;
+			return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 		}
 
 		public static void device_startRKI_PKI_Task(bool isTest, string ip = "")
