@@ -10,14 +10,13 @@ namespace Sollavio
             IDTechSDK.IDTechComm comm = IDTechSDK.IDTechComm.currentComm("");
 
             string ip = IDTechSDK.IDT_Device._ip;
-            int num2 = send.Length;
-            byte[] buffer = new byte[4];
-            buffer[1] = (byte)((num2 - 4 >> 8) & 0xff);
-            buffer[2] = (byte)((num2 - 4) & 0xff);
-            byte[] sendBytes = buffer;
+            int blockCount = send.Length;
+            byte[] sendBytes = new byte[4];
+            sendBytes[1] = (byte)((blockCount - 4 >> 8) & 0xff);
+            sendBytes[2] = (byte)((blockCount - 4) & 0xff);
             IDTechSDK.RETURN_CODE s = IDTechSDK.RETURN_CODE.RETURN_CODE_FIRMWARE_UPDATE_SUCCESS1;
             IDTechSDK.IDT_DEVICE_Types deviceType = IDTechSDK.IDT_Device._deviceType;
-            IDTechSDK.DEVICE_INTERFACE_Types Interface = IDTechSDK.IDT_Device._connectionType;
+            IDTechSDK.DEVICE_INTERFACE_Types connectionType = IDTechSDK.IDT_Device._connectionType;
 
             byte[] rspBuffer = null;
             if (send.Length > 0x10)
@@ -26,9 +25,9 @@ namespace Sollavio
                 {
                     comm.firmwareUpdate = true;
                 }
-                IDTechSDK.IDT_DEVICE_Types types2 = IDTechSDK.IDT_Device.getDeviceType();
-                IDTechSDK.DEVICE_INTERFACE_Types types3 = IDTechSDK.IDT_Device.getConnectionType();
-                IDTechSDK.DEVICE_PROTOCOL_Types types4 = IDTechSDK.IDT_Device.getProtocolType();
+                IDTechSDK.IDT_DEVICE_Types savedDeviceType = IDTechSDK.IDT_Device.getDeviceType();
+                IDTechSDK.DEVICE_INTERFACE_Types savedConnectionType = IDTechSDK.IDT_Device.getConnectionType();
+                IDTechSDK.DEVICE_PROTOCOL_Types savedProtocolType = IDTechSDK.IDT_Device.getProtocolType();
                 s = comm.executeCommand(IDTechSDK.Common.getByteArray("FF310300030201FF3103"), ref rspBuffer, true, 3);
                 if (((rspBuffer != null) && (rspBuffer.Length > 0x11)) && ((s == IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS) && (rspBuffer[2] != 0)))
                 {
@@ -83,8 +82,8 @@ namespace Sollavio
                 {
                     sendBytes[0] = (byte)((i >> 8) & 0xff);
                     sendBytes[1] = (byte)(i & 0xff);
-                    sendBytes[2] = (byte)((num2 - 4 >> 8) & 0xff);
-                    sendBytes[3] = (byte)((num2 - 4) & 0xff);
+                    sendBytes[2] = (byte)((blockCount - 4 >> 8) & 0xff);
+                    sendBytes[3] = (byte)((blockCount - 4) & 0xff);
                     s = comm.executeCommand(send[i], ref rspBuffer, true, 3);
                     if (((rspBuffer != null) && (rspBuffer.Length > 0x11)) && ((s == IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS) && (rspBuffer[2] != 0)))
                     {
@@ -129,8 +128,8 @@ namespace Sollavio
                             IDTechSDK.Profile.closeAllDevices();
                             IDTechSDK.Common.pause(300);
                             IDTechSDK.Profile.discoverDevice();
-                            IDTechSDK.Common.pause(0x7d0);
-                            IDTechSDK.IDT_Device.setDeviceType(types2, types3, types4, "");
+                            IDTechSDK.Common.pause(2000);
+                            IDTechSDK.IDT_Device.setDeviceType(savedDeviceType, savedConnectionType, savedProtocolType, "");
                         }
                         else
                         {
@@ -144,7 +143,7 @@ namespace Sollavio
                 }
                 IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(deviceType, sendBytes, IDTechSDK.RETURN_CODE.RETURN_CODE_FIRMWARE_UPDATE_SUCCESS2, ip);
                 IDTechSDK.Common.pause(300);
-                s = device_sendDataCommand_ext(IDTechSDK.Common.getHexStringFromBytes(send15), true, ref rspBuffer, 0xea60, true, "");
+                s = device_sendDataCommand_ext(IDTechSDK.Common.getHexStringFromBytes(send15), true, ref rspBuffer, 60000, true, "");
                 if (((rspBuffer != null) && (rspBuffer.Length > 0x11)) && ((s == IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS) && (rspBuffer[2] != 0)))
                 {
                     s = (IDTechSDK.RETURN_CODE)(rspBuffer[2] + 0x90);
@@ -161,8 +160,8 @@ namespace Sollavio
                         IDTechSDK.Profile.closeAllDevices();
                         IDTechSDK.Common.pause(300);
                         IDTechSDK.Profile.discoverDevice();
-                        IDTechSDK.Common.pause(0x7d0);
-                        IDTechSDK.IDT_Device.setDeviceType(types2, types3, types4, "");
+                        IDTechSDK.Common.pause(2000);
+                        IDTechSDK.IDT_Device.setDeviceType(savedDeviceType, savedConnectionType, savedProtocolType, "");
                     }
                     else
                     {
@@ -173,8 +172,8 @@ namespace Sollavio
                 }
                 IDTechSDK.Common.pause(500);
                 s = comm.executeCommand(IDTechSDK.Common.getByteArray("FF310200303101"), ref rspBuffer, true, 3);
-                IDTechSDK.Common.pause(0x3e8);
-                IDTechSDK.IDT_Device.setDeviceType(deviceType, Interface, IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_ENHANCED, "");
+                IDTechSDK.Common.pause(1000);
+                IDTechSDK.IDT_Device.setDeviceType(deviceType, connectionType, IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_ENHANCED, "");
                 if (comm != null)
                 {
                     comm.firmwareUpdate = false;
