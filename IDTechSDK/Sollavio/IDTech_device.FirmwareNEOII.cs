@@ -16,7 +16,7 @@ namespace Sollavio
                 currentComm.pauseListen(true);
             }
 
-            string setOption = currentComm.IP;
+            string ip = currentComm.IP;
             IDT_DEVICE_Types deviceType = IDT_Device.getDeviceType();
             if (deviceType != IDT_DEVICE_Types.IDT_DEVICE_NEO2 && deviceType != IDT_DEVICE_Types.IDT_DEVICE_NEO2_PRO)
             {
@@ -66,8 +66,8 @@ namespace Sollavio
                 {
                     if (connectionType == DEVICE_INTERFACE_Types.INTERFACE_ETHERNET)
                     {
-                        int dec = 0;
-                        while (dec < 10000)
+                        int waitedMs = 0;
+                        while (waitedMs < 10000)
                         {
 
                             if (!IDT_Device.simplePing(currentComm.IP))
@@ -75,12 +75,12 @@ namespace Sollavio
                                 break;
                             }
                             Common.pause(10000);
-                            dec += 10000;
+                            waitedMs += 10000;
                         }
-                        var closeSocket = IDT_Device.ip_closeSocket(setOption, IDT_DEVICE_Types.IDT_DEVICE_EDYNAMO, DEVICE_PROTOCOL_Types.PROTOCOL_P2);
-                        var connSocket = IDT_Device.SharedController.ip_connectToSocket(setOption, isSecure, 0, IDT_DEVICE_Types.IDT_DEVICE_EDYNAMO, DEVICE_PROTOCOL_Types.PROTOCOL_P2);
-                        IDT_Device.setDeviceType(IDT_DEVICE_Types.IDT_DEVICE_EDYNAMO, connectionType, protocolType, setOption);
-                        currentComm = Profile.getComm(IDT_DEVICE_Types.IDT_DEVICE_EDYNAMO, connectionType, setOption);
+                        var closeSocket = IDT_Device.ip_closeSocket(ip, IDT_DEVICE_Types.IDT_DEVICE_EDYNAMO, DEVICE_PROTOCOL_Types.PROTOCOL_P2);
+                        var connSocket = IDT_Device.SharedController.ip_connectToSocket(ip, isSecure, 0, IDT_DEVICE_Types.IDT_DEVICE_EDYNAMO, DEVICE_PROTOCOL_Types.PROTOCOL_P2);
+                        IDT_Device.setDeviceType(IDT_DEVICE_Types.IDT_DEVICE_EDYNAMO, connectionType, protocolType, ip);
+                        currentComm = Profile.getComm(IDT_DEVICE_Types.IDT_DEVICE_EDYNAMO, connectionType, ip);
                     }
                     else
                     {
@@ -92,7 +92,7 @@ namespace Sollavio
                         if (connectionType == DEVICE_INTERFACE_Types.INTERFACE_AUDIO_JACK)
                         {
                             Profile.discoverDevice();
-                            IDT_Device.setDeviceType(IDT_DEVICE_Types.IDT_DEVICE_EDYNAMO, connectionType, protocolType, setOption);
+                            IDT_Device.setDeviceType(IDT_DEVICE_Types.IDT_DEVICE_EDYNAMO, connectionType, protocolType, ip);
                         }
 
                         Common.pause(2000);
@@ -110,7 +110,7 @@ namespace Sollavio
                         currentComm.infirmwareUpdate = false;
                     }
 
-                    IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, rc, setOption);
+                    IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, rc, ip);
                     IDT_Device.disableCallbackMonitoring = false;
 
                     if (connectionType == DEVICE_INTERFACE_Types.INTERFACE_USB_KB)
@@ -141,7 +141,7 @@ namespace Sollavio
             rc = currentComm.executeCommand(dataToSend, ref outdata, (connectionType == DEVICE_INTERFACE_Types.INTERFACE_ETHERNET || connectionType == DEVICE_INTERFACE_Types.INTERFACE_WIFI), 1000);
             if (rc != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
-                IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, rc, setOption);
+                IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, rc, ip);
                 if (currentComm != null)
                 {
                     currentComm.firmwareUpdate = false;
@@ -174,7 +174,7 @@ namespace Sollavio
             rc = currentComm.executeCommand(dataToSend, ref outdata, (connectionType == DEVICE_INTERFACE_Types.INTERFACE_ETHERNET || connectionType == DEVICE_INTERFACE_Types.INTERFACE_WIFI), 1000);
             if (rc != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
-                IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, rc, setOption);
+                IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, rc, ip);
                 if (currentComm != null)
                 {
                     currentComm.firmwareUpdate = false;
@@ -237,7 +237,7 @@ namespace Sollavio
                     bool result = currentComm.serial_Write(dataToSend, dataToSend.Length);
                     if (!result)
                     {
-                        IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, RETURN_CODE.RETURN_CODE_DO_FAIL, setOption);
+                        IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, RETURN_CODE.RETURN_CODE_DO_FAIL, ip);
                         if (currentComm != null)
                         {
                             currentComm.firmwareUpdate = false;
@@ -261,7 +261,7 @@ namespace Sollavio
                         var readLength = currentComm.serial_Read(ref bufferReadBytes, 1000);
                         if (readLength == 0)
                         {
-                            IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, RETURN_CODE.RETURN_CODE_DO_FAIL, setOption);
+                            IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, RETURN_CODE.RETURN_CODE_DO_FAIL, ip);
                             if (currentComm != null)
                             {
                                 currentComm.firmwareUpdate = false;
@@ -301,7 +301,7 @@ namespace Sollavio
                             bool result2 = currentComm.serial_Write(dataToSend, dataToSend.Length);
                             if (!result2)
                             {
-                                IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, RETURN_CODE.RETURN_CODE_DO_FAIL, setOption);
+                                IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, RETURN_CODE.RETURN_CODE_DO_FAIL, ip);
                                 if (currentComm != null)
                                 {
                                     currentComm.firmwareUpdate = false;
@@ -325,7 +325,7 @@ namespace Sollavio
                                 readLength = currentComm.serial_Read(ref bufferReadBytes, 1000);
                                 if (readLength == 0)
                                 {
-                                    IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, RETURN_CODE.RETURN_CODE_DO_FAIL, setOption);
+                                    IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, RETURN_CODE.RETURN_CODE_DO_FAIL, ip);
                                     if (currentComm != null)
                                     {
                                         currentComm.firmwareUpdate = false;
@@ -364,7 +364,7 @@ namespace Sollavio
 
                                     if (bufferRead == null || readLength + readLength2 < 7 || bufferRead[6] != 0)
                                     {
-                                        IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, RETURN_CODE.RETURN_CODE_DO_FAIL, setOption);
+                                        IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, RETURN_CODE.RETURN_CODE_DO_FAIL, ip);
                                         if (currentComm != null)
                                         {
                                             currentComm.firmwareUpdate = false;
@@ -408,7 +408,7 @@ namespace Sollavio
 
                         if (rc != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                         {
-                            IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, rc, setOption);
+                            IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, rc, ip);
                             if (currentComm != null)
                             {
                                 currentComm.firmwareUpdate = false;
@@ -486,7 +486,7 @@ namespace Sollavio
 
             if (rc != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
-                IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, rc, setOption);
+                IDT_Device.sendFirmwareUpdateCallback(deviceType, firmwareVersionData, rc, ip);
                 if (currentComm != null)
                 {
                     currentComm.firmwareUpdate = false;
@@ -546,22 +546,22 @@ namespace Sollavio
 
             if (IDT_Device._connectionType == DEVICE_INTERFACE_Types.INTERFACE_ETHERNET)
             {
-                int dec2 = 0;
-                while (dec2 < 15000)
+                int waitedMs = 0;
+                while (waitedMs < 15000)
                 {
                     if (!IDT_Device.simplePing(currentComm.IP))
                     {
                         break;
                     }
 
-                    dec2 += 6000;
+                    waitedMs += 6000;
                     Common.pause(6000);
                 }
 
-                var closeSocket2 = IDT_Device.ip_closeSocket(setOption, IDT_DEVICE_Types.IDT_DEVICE_EDYNAMO, DEVICE_PROTOCOL_Types.PROTOCOL_P2);
-                var connSocket2 = IDT_Device.SharedController.ip_connectToSocket(setOption, isSecure, 0, IDT_DEVICE_Types.IDT_DEVICE_EDYNAMO, DEVICE_PROTOCOL_Types.PROTOCOL_P2);
-                IDT_Device.setDeviceType(deviceType, connectionType, protocolType, setOption);
-                currentComm = Profile.getComm(deviceType, connectionType, setOption);
+                var closeSocket2 = IDT_Device.ip_closeSocket(ip, IDT_DEVICE_Types.IDT_DEVICE_EDYNAMO, DEVICE_PROTOCOL_Types.PROTOCOL_P2);
+                var connSocket2 = IDT_Device.SharedController.ip_connectToSocket(ip, isSecure, 0, IDT_DEVICE_Types.IDT_DEVICE_EDYNAMO, DEVICE_PROTOCOL_Types.PROTOCOL_P2);
+                IDT_Device.setDeviceType(deviceType, connectionType, protocolType, ip);
+                currentComm = Profile.getComm(deviceType, connectionType, ip);
             }
 
             if (connectionType == DEVICE_INTERFACE_Types.INTERFACE_USB_KB)
