@@ -204,36 +204,36 @@ namespace Sollavio
 			}
 			// Looks up the connection object for the current device and connection type. When it
 			// is null, the flag is left alone and the reader's code is returned.
-			IDTechSDK.IDTechComm li = IDTechSDK.Profile.getComm(IDTechSDK.IDT_Device.getDeviceType(),
+			IDTechSDK.IDTechComm comm = IDTechSDK.Profile.getComm(IDTechSDK.IDT_Device.getDeviceType(),
 				IDTechSDK.IDT_Device.getConnectionType(), "");
-			if (li != null)
+			if (comm != null)
 			{
 				// With autoPoll on, the flag moves against the plain rule below: mode 0 with
 				// burstMode set clears it, and mode 1 with burstMode clear sets it. Each write
 				// happens between pauseListen and resumeListen.
-				if (li.burstMode == true && li.autoPoll == true && mode == 0)//Enter Burst Mode
+				if (comm.burstMode == true && comm.autoPoll == true && mode == 0)//Enter Burst Mode
 				{
-					IDTechSDK.Profile.pauseListen(li);
-					li.burstMode = false;
-					IDTechSDK.Profile.resumeListen(li);
+					IDTechSDK.Profile.pauseListen(comm);
+					comm.burstMode = false;
+					IDTechSDK.Profile.resumeListen(comm);
 					return retCode;
 				}
-				else if (li.burstMode == false && li.autoPoll == true && mode == 0x01) //Advance from First for Page 2
+				else if (comm.burstMode == false && comm.autoPoll == true && mode == 0x01) //Advance from First for Page 2
 				{
-					IDTechSDK.Profile.pauseListen(li);
-					li.burstMode = true;
-					IDTechSDK.Profile.resumeListen(li);
+					IDTechSDK.Profile.pauseListen(comm);
+					comm.burstMode = true;
+					IDTechSDK.Profile.resumeListen(comm);
 					return retCode;
 				}
 				// In all other cases mode 0 sets burstMode, and any other mode, not only 1, clears
 				// it.
 				if (mode == 0) //Enter Burst Mode
 				{
-					li.burstMode = true;
+					comm.burstMode = true;
 				}
 				else //Advance from First for Page 2
 				{
-					li.burstMode = false;
+					comm.burstMode = false;
 				}
 			}
 			return retCode;
