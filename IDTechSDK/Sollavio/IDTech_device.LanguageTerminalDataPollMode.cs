@@ -35,7 +35,7 @@ namespace Sollavio
                 return RETURN_CODE.COMMAND_ERROR;
             }
 
-            RETURN_CODE errorCode = IDTechComm.sendCommand(command, ref response, (IDTech_device.debug) ? true : false, "");
+            RETURN_CODE errorCode = IDTechComm.sendCommand(command, ref response, IDTech_device.debug, "");
             if (errorCode != RETURN_CODE.OK)
             {
                 return errorCode;
@@ -80,7 +80,7 @@ namespace Sollavio
                 return RETURN_CODE.COMMAND_ERROR;
             }
 
-            RETURN_CODE errorCode = IDTechComm.sendCommand(command, ref response, (IDTech_device.debug) ? true : false, "");
+            RETURN_CODE errorCode = IDTechComm.sendCommand(command, ref response, IDTech_device.debug, "");
             if (errorCode != RETURN_CODE.OK)
             {
                 return errorCode;
@@ -133,7 +133,7 @@ namespace Sollavio
             var response = new byte[5];
             byte[] command = new byte[2048];
 
-            Dictionary<string, string> tagsFound = IDTechSDK.Common.processTLVUnencrypted(tlv, (IDTech_device.debug) ? true : false);
+            Dictionary<string, string> tagsFound = IDTechSDK.Common.processTLVUnencrypted(tlv, IDTech_device.debug);
 
             if (tagsFound == null)
             {
@@ -150,7 +150,7 @@ namespace Sollavio
                 return RETURN_CODE.COMMAND_ERROR;
             }
 
-            RETURN_CODE errorCode = IDTechComm.sendCommand(command, ref response, (IDTech_device.debug) ? true : false, "");
+            RETURN_CODE errorCode = IDTechComm.sendCommand(command, ref response, IDTech_device.debug, "");
             if (errorCode != RETURN_CODE.OK)
             {
                 return errorCode;
@@ -196,7 +196,7 @@ namespace Sollavio
                 return RETURN_CODE.COMMAND_ERROR;
             }
 
-            RETURN_CODE errorCode = IDTechComm.sendCommand(command, ref response, (IDTech_device.debug) ? true : false, "");
+            RETURN_CODE errorCode = IDTechComm.sendCommand(command, ref response, IDTech_device.debug, "");
             if (errorCode != RETURN_CODE.OK)
             {
                 return errorCode;
@@ -263,7 +263,7 @@ namespace Sollavio
                 return RETURN_CODE.COMMAND_ERROR;
             }
 
-            RETURN_CODE errorCode = IDTechComm.sendCommand(command, ref response, (IDTech_device.debug) ? true : false, "");
+            RETURN_CODE errorCode = IDTechComm.sendCommand(command, ref response, IDTech_device.debug, "");
             int responseOffset = 0;
 
             // test for device error
@@ -347,7 +347,7 @@ namespace Sollavio
                 return RETURN_CODE.COMMAND_ERROR;
             }
 
-            RETURN_CODE errorCode = IDTechComm.sendCommand(command, ref response, (IDTech_device.debug) ? true : false, "");
+            RETURN_CODE errorCode = IDTechComm.sendCommand(command, ref response, IDTech_device.debug, "");
             if (errorCode != RETURN_CODE.OK)
             {
                 return errorCode;
@@ -376,7 +376,7 @@ namespace Sollavio
 
             byte[] responseBytes = new byte[(int)response[8 + responseOffset] + (int)response[7 + responseOffset] * 256];
             Array.Copy(response, 9 + responseOffset, responseBytes, 0, responseBytes.Length);
-            Dictionary<string, string> tagsFound = IDTechSDK.Common.processTLVUnencrypted(responseBytes, (IDTech_device.debug) ? true : false);
+            Dictionary<string, string> tagsFound = IDTechSDK.Common.processTLVUnencrypted(responseBytes, IDTech_device.debug);
             if (!tagsFound.ContainsKey(CommandData.TAG_POLL_MODE))
             {
                 return RETURN_CODE.TLV_PARSE_ERROR;
