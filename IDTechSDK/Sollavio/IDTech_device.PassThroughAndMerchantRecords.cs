@@ -84,14 +84,14 @@ namespace Sollavio
 
             // The payload length is a two-byte count with the high byte first: high byte times 256
             // plus low byte, so 0x01 and 0x2C give 300.
-            byte[] CallbakReply = new byte[rdata[GRSI.Reply.CMDLEN + modOffset] * 256 + rdata[GRSI.Reply.OFFSET_LEN2 + modOffset]];
+            byte[] versionBytes = new byte[rdata[GRSI.Reply.CMDLEN + modOffset] * 256 + rdata[GRSI.Reply.OFFSET_LEN2 + modOffset]];
             try
             {
                 // Any copy that falls outside rdata or the new buffer throws, and the catch turns
                 // that into RETURN_CODE_INVALID_RESPONSE, leaving version untouched.
-                Array.Copy(rdata, Constants.G90_RET_CMDDATA_P2 + modOffset, CallbakReply, 0, CallbakReply.Length);
+                Array.Copy(rdata, Constants.G90_RET_CMDDATA_P2 + modOffset, versionBytes, 0, versionBytes.Length);
 
-                version = Encoding.ASCII.GetString(CallbakReply);
+                version = Encoding.ASCII.GetString(versionBytes);
             }
             catch
             {

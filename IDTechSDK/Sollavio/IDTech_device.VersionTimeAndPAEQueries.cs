@@ -58,19 +58,19 @@ namespace Sollavio
                 return RETURN_CODE.FAIL;
             }
 
-            IDTechComm comm2 = Profile.getComm(IDT_DEVICE_Types.IDT_DEVICE_KIOSK_III, IDT_Device.getConnectionType(), "");
-            if (comm2 != null)
+            IDTechComm comm = Profile.getComm(IDT_DEVICE_Types.IDT_DEVICE_KIOSK_III, IDT_Device.getConnectionType(), "");
+            if (comm != null)
             {
-                comm2.hasNotifications = enable;
-                comm2.captureMSR = captureMSR;
+                comm.hasNotifications = enable;
+                comm.captureMSR = captureMSR;
 
                 if (enable)
                 {
-                    comm2.resumeListen();
+                    comm.resumeListen();
                 }
                 else
                 {
-                    comm2.pauseListen(true);
+                    comm.pauseListen(true);
                 }
             }
 
@@ -232,9 +232,9 @@ namespace Sollavio
                 return Common.getIDGError(outData1[1], outData1[2 + offset]);
             }
             // else valid result
-            byte[] tmp = new byte[outData1[2 + offset] * 256 + outData1[3 + offset]];
-            Array.Copy(outData1, 4 + offset, tmp, 0, tmp.Length);
-            version = System.Text.Encoding.ASCII.GetString(tmp);
+            byte[] versionBytes = new byte[outData1[2 + offset] * 256 + outData1[3 + offset]];
+            Array.Copy(outData1, 4 + offset, versionBytes, 0, versionBytes.Length);
+            version = System.Text.Encoding.ASCII.GetString(versionBytes);
             return return_code;
         }
 
@@ -292,12 +292,12 @@ namespace Sollavio
                 return Common.getIDGError(outData1[1], outData1[2 + offset]);
             }
             // else valid result
-            byte[] tmp = new byte[outData1[2 + offset] * 256 + outData1[3 + offset]];
+            byte[] versionBytes = new byte[outData1[2 + offset] * 256 + outData1[3 + offset]];
             try
             {
-                Array.Copy(outData1, 4 + offset, tmp, 0, tmp.Length);
+                Array.Copy(outData1, 4 + offset, versionBytes, 0, versionBytes.Length);
 
-                version = Encoding.ASCII.GetString(tmp);
+                version = Encoding.ASCII.GetString(versionBytes);
             }
             catch
             {
@@ -362,10 +362,10 @@ namespace Sollavio
                 return Common.getIDGError(outData1[1], outData1[2 + offset]);
             }
             // else valid result
-            byte[] tmp = new byte[outData1[2 + offset] * 256 + outData1[3 + offset]];
-            Array.Copy(outData1, 4 + offset, tmp, 0, tmp.Length);
+            byte[] timeBytes = new byte[outData1[2 + offset] * 256 + outData1[3 + offset]];
+            Array.Copy(outData1, 4 + offset, timeBytes, 0, timeBytes.Length);
 
-            string dateTest = Common.getHexStringFromBytes(tmp);
+            string dateTest = Common.getHexStringFromBytes(timeBytes);
             if (string.IsNullOrEmpty(dateTest))
             {
                 time = DateTime.MinValue;
