@@ -597,7 +597,7 @@ namespace Sollavio
 
 
             //reboot
-            if ((int)IDTechSDK.IDT_Device._connectionType == (int)IDTechSDK.DEVICE_INTERFACE_Types.DEVICE_INTERFACE_SERIAL_PORT)
+            if (IDTechSDK.IDT_Device._connectionType == IDTechSDK.DEVICE_INTERFACE_Types.DEVICE_INTERFACE_SERIAL_PORT)
             {
                 // The reboot wait only happens on a serial port without passthrough. The code
                 // waits 20 s, closes all devices, runs discovery, waits 1 s, and then reselects

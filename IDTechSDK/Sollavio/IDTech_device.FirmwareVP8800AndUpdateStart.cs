@@ -184,7 +184,7 @@ namespace Sollavio
             byte[] cmdByteArray = null;
             // Waits up to 12000 for a USB reply, then sends the commands 0x06 0x03 and 0x06 0x01.
             // A reply that never comes is reported as a timeout.
-            bool done = comm.usbDevice.ReadUSB(ref cmdByteArray, 12000, false || true);
+            bool done = comm.usbDevice.ReadUSB(ref cmdByteArray, 12000, true);
             IDTechSDK.RETURN_CODE retCode = device_sendVivoCommandP2(0x06, 0x03, null, ref outStatus, "");
 
             IDTechSDK.IDT_Device.sendFirmwareUpdateCallback(IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_VP8800, parseOutData, done ? retCode : IDTechSDK.RETURN_CODE.RETURN_CODE_DO_TIMEOUT, localIP);
@@ -314,7 +314,7 @@ namespace Sollavio
 
             // Sends the 64-byte zero buffer and waits up to 5000 for status; a transport error
             // returns before the image is touched.
-            IDTechSDK.RETURN_CODE retCode = comm.executeCommand(cmdByteArr, ref outStatus, false || true, 5000);
+            IDTechSDK.RETURN_CODE retCode = comm.executeCommand(cmdByteArr, ref outStatus, true, 5000);
             if (retCode != IDTechSDK.RETURN_CODE.noERROR)
             {
                 return retCode;
