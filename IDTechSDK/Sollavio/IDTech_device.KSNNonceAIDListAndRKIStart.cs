@@ -152,22 +152,22 @@ namespace Sollavio
 					Dictionary<string, string> dictionary2 = null;
 					if (dictionary.TryGetValue("E1", out dictionary2))
 					{
-						string text = null;
-						string text2 = null;
-						if (dictionary2.TryGetValue("9F06", out text2))
+						string aidLength = null;
+						string aid = null;
+						if (dictionary2.TryGetValue("9F06", out aid))
 						{
-							dictionary2.TryGetValue("AIDLength", out text);
+							dictionary2.TryGetValue("AIDLength", out aidLength);
 							// Builds a length byte, the AIDLength text, two zero bytes and the
 							// AID, then overwrites byte 0 with the AID byte count
 							// ("A0000000031010" has 14 hex digits, giving 7).
 							byte[] byteArray = IDTechSDK.Common.getByteArray(string.Concat(new string[]
 							{
 								"0 ",
-								text,
+								aidLength,
 								" 00 00 ",
-								text2
+								aid
 							}));
-							byteArray[0] = (byte)(text2.Length / 2);
+							byteArray[0] = (byte)(aid.Length / 2);
 							response[num2++] = byteArray;
 						}
 					}
