@@ -107,7 +107,7 @@ namespace Sollavio
                 return IDTechSDK.Common.getIDGError(response[5], response[6 + responseOffset]);
             }
 
-            byte[] responseBytes = new byte[(int)response[8 + responseOffset] * 256 + response[9 + responseOffset]];
+            byte[] responseBytes = new byte[response[8 + responseOffset] * 256 + response[9 + responseOffset]];
             Array.Copy(response, 10 + responseOffset, responseBytes, 0, responseBytes.Length);
 
             TID = System.Text.Encoding.ASCII.GetString(responseBytes);
@@ -374,7 +374,7 @@ namespace Sollavio
                 return IDTechSDK.Common.getIDGError(response[5], response[6 + responseOffset]);
             }
 
-            byte[] responseBytes = new byte[(int)response[8 + responseOffset] + (int)response[7 + responseOffset] * 256];
+            byte[] responseBytes = new byte[response[8 + responseOffset] + response[7 + responseOffset] * 256];
             Array.Copy(response, 9 + responseOffset, responseBytes, 0, responseBytes.Length);
             Dictionary<string, string> tagsFound = IDTechSDK.Common.processTLVUnencrypted(responseBytes, IDTech_device.debug);
             if (!tagsFound.ContainsKey(CommandData.TAG_POLL_MODE))
