@@ -33,7 +33,7 @@ namespace IDTechSDK
         public const DEVICE_INTERFACE_Types DEVICE_COMM_SCRA = (DEVICE_INTERFACE_Types)8;
     }
 
-    // IDG (P2, ViVOpay frames) is 2 and NGA 3 (IDTech_parse.cs); IDTech_device.24.cs keeps VP3300 and IDGPro apart.
+    // IDG (P2, ViVOpay frames) is 2 and NGA 3 (IDTech_parse.cs); IDTech_device.RkiCertificatesAndKeys.cs keeps VP3300 and IDGPro apart.
     internal enum DEVICE_PROTOCOL_Types
     {
         DEVICE_PROTOCOL_UNKNOWN = 0, DEVICE_PROTOCOL_IDTECH = 1, PROTOCOL_P2 = 2, VIVOPAY = 2, VP3300 = 2, dsptGRSICustom = 2,
