@@ -8,8 +8,8 @@ namespace Sollavio
     public static IDTechSDK.RETURN_CODE device_getMsrSecurePar(bool b0, bool b1, bool b2, bool b3, ref byte[] tlv)
     {
       IDTechSDK.IDTechComm currentComm = IDTechSDK.IDTechComm.currentComm("");
-      byte[] array = new byte[5];
-      byte[] array2 = new byte[255];
+      byte[] command = new byte[5];
+      byte[] response = new byte[255];
       byte b = 240;
       if (b0)
         b = 241;
@@ -19,18 +19,18 @@ namespace Sollavio
         b |= 4;
       if (b3)
         b |= 8;
-      if (array.Length < 5)
+      if (command.Length < 5)
         return IDTechSDK.RETURN_CODE.RETURN_CODE_INCORRECT_PARAM_LEN;
-      IDTechSDK.RETURN_CODE result = IDTechSDK.IDTechComm.sendCommand(array, ref array2, 0 != 0, "");
-      if (array2.Length == 2 && array2[0] == 0)
+      IDTechSDK.RETURN_CODE result = IDTechSDK.IDTechComm.sendCommand(command, ref response, false, "");
+      if (response.Length == 2 && response[0] == 0)
         return IDTechSDK.RETURN_CODE.RETURN_CODE_INCORRECT_PARAM_LEN;
-      int num = 0;
-      if (array2.Length > 0 && (array2[0] == 117 || array2[0] == 118))
-        num = 1;
-      if (array2[0 + num] != 0)
-        return IDTechSDK.Common.getIDGError(array2[1], array2[1 + num]);
-      tlv = new byte[(int)array2[1] + (int)array2[2] * 256];
-      Array.Copy(array2, 3, tlv, 0, tlv.Length);
+      int statusOffset = 0;
+      if (response.Length > 0 && (response[0] == 117 || response[0] == 118))
+        statusOffset = 1;
+      if (response[0 + statusOffset] != 0)
+        return IDTechSDK.Common.getIDGError(response[1], response[1 + statusOffset]);
+      tlv = new byte[response[1] + response[2] * 256];
+      Array.Copy(response, 3, tlv, 0, tlv.Length);
       return result;
     }
 
@@ -46,74 +46,74 @@ namespace Sollavio
         return IDTechSDK.RETURN_CODE.RETURN_CODE_ERROR_INIT;
       if (comm.isSMKB)
       {
-        uint num = comm.usb_com_Write(IDTechSDK.Common.getByteArray("01 21"));
+        comm.usb_com_Write(IDTechSDK.Common.getByteArray("01 21"));
         IDTechSDK.Profile.closeDevice(comm.getDeviceType(), comm.getDeviceConnection(), "");
         IDTechSDK.Common.pause(3000);
         IDTechSDK.Profile.initSecureMag();
         IDTechSDK.IDT_Device.setDeviceType(IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_AUTO, connectionType, IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDTECH, "");
       }
-      comm.useSecureMag = (1 != 0);
+      comm.useSecureMag = true;
       comm = IDTechSDK.Profile.getComm(IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_KB, connectionType, "");
       if (comm != null)
       {
-        comm.useSecureMag = (1 != 0);
+        comm.useSecureMag = true;
       }
       return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
     }
 
     public static IDTechSDK.RETURN_CODE device_getPanLength(ref byte prePan, ref byte postPan)
     {
-      byte[] array = new byte[255];
-      byte[] array2 = new byte[5];
-      if (array2.Length < 5)
+      byte[] response = new byte[255];
+      byte[] command = new byte[5];
+      if (command.Length < 5)
         return IDTechSDK.RETURN_CODE.RETURN_CODE_INCORRECT_PARAM_LEN;
       IDTechSDK.RETURN_CODE result = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-      result = IDTechSDK.IDTechComm.sendCommand(array2, ref array, 0 != 0, "");
+      result = IDTechSDK.IDTechComm.sendCommand(command, ref response, false, "");
       if (result != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
         return result;
-      if (array[0] != 0 || array.Length < 3)
+      if (response[0] != 0 || response.Length < 3)
       {
-        if (array.Length == 131 || array.Length == 19)
+        if (response.Length == 131 || response.Length == 19)
         {
-          if (array[3] == 16)
+          if (response[3] == 16)
           {
-            return (IDTechSDK.RETURN_CODE)((int)array[4] << 8) + array[5];
+            return (IDTechSDK.RETURN_CODE)(response[4] << 8) + response[5];
           }
         }
         return IDTechSDK.RETURN_CODE.RETURN_CODE_HID_RESPONSE_FAIL;
       }
-      prePan = array[array.Length - 2];
-      postPan = array[array.Length - 1];
+      prePan = response[response.Length - 2];
+      postPan = response[response.Length - 1];
       return result;
     }
 
     public static IDTechSDK.RETURN_CODE icc_getICCReaderStatus(ref byte status, IDTechSDK.IDTechComm comm)
     {
-      byte[] array = new byte[255];
-      byte[] array2 = new byte[6];
-      if (array2.Length < 6)
+      byte[] response = new byte[255];
+      byte[] command = new byte[6];
+      if (command.Length < 6)
         return IDTechSDK.RETURN_CODE.RETURN_CODE_INCORRECT_PARAM_LEN;
       IDTechSDK.RETURN_CODE result = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-      result = comm.executeCommand(array2, ref array, 0 != 0, 3000);
+      result = comm.executeCommand(command, ref response, false, 3000);
       if (result != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
         return result;
-      if (array[0] != 0 || array.Length < 3)
+      if (response[0] != 0 || response.Length < 3)
       {
-        if (array.Length == 131 || array.Length == 19)
+        if (response.Length == 131 || response.Length == 19)
         {
-          if (array[3] == 16)
+          if (response[3] == 16)
           {
-            return (IDTechSDK.RETURN_CODE)((int)array[4] << 8) + array[5];
+            return (IDTechSDK.RETURN_CODE)(response[4] << 8) + response[5];
           }
         }
         return IDTechSDK.RETURN_CODE.RETURN_CODE_ICC_RESPONSE_FAIL;
       }
-      byte[] array3 = new byte[array.Length - 4];
-      for (int i = 0; i < array.Length - 4; i += 1)
+      byte[] data = new byte[response.Length - 4];
+      for (int i = 0; i < response.Length - 4; i += 1)
       {
-        array3[i] = array[i + 4];
+        data[i] = response[i + 4];
       }
-      status = array3[8];
+      status = data[8];
       return result;
     }
 
@@ -131,11 +131,11 @@ namespace Sollavio
       while (comm.cardSwiped)
       {
         IDTechSDK.Common.pause(100);
-        byte b = 0;
-        if (IDTech_device.icc_getICCReaderStatus(ref b, comm) == IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS && (b & 8) == 8)
+        byte status = 0;
+        if (IDTech_device.icc_getICCReaderStatus(ref status, comm) == IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS && (status & 8) == 8)
         {
-          comm.cardSwiped = 0 != 0;
-          comm.emvEvent = (1 != 0);
+          comm.cardSwiped = false;
+          comm.emvEvent = true;
           comm = IDTechSDK.Profile.getComm(IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_AUTO, IDTechSDK.DEVICE_INTERFACE_Types.DEVICE_INTERFACE_USB, "");
           if (comm == null)
           {
@@ -145,7 +145,7 @@ namespace Sollavio
           {
             comm.usb_com_Write(IDTechSDK.Common.getByteArray("01 20"));
           }
-          IDTechSDK.RETURN_CODE result = IDTechSDK.IDT_Device.SharedController.emv_startTransaction(IDTech_device._amount, IDTech_device._amtOther, IDTech_device._exponent, IDTech_device._type, IDTech_device._timeout, IDTech_device._tags, 0 != 0, isFastEMV);
+          IDTechSDK.IDT_Device.SharedController.emv_startTransaction(IDTech_device._amount, IDTech_device._amtOther, IDTech_device._exponent, IDTech_device._type, IDTech_device._timeout, IDTech_device._tags, false, isFastEMV);
           break;
         }
       }
@@ -179,12 +179,8 @@ namespace Sollavio
       {
         return IDTechSDK.RETURN_CODE.RETURN_CODE_INCORRECT_PARAM_LEN;
       }
-      bool encrypt = false;
-      byte[] array = new byte[1];
-      byte[] buff = new byte[255];
-      bool calledFromInternal = 0 != 0;
       IDTechSDK.IDTechComm.setFastEMV(isFastEMV, "");
-      IDTechSDK.IDTechComm.setSetEMV(1 != 0, "");
+      IDTechSDK.IDTechComm.setSetEMV(true, "");
       IDTechSDK.IDT_Device._cancelEMV = false;
       comm.clearAllCallbacks();
       if (comm != null)
@@ -193,7 +189,7 @@ namespace Sollavio
         comm.msrDecodeErrorCallback = null;
         comm.msrTimeoutCallback = null;
       }
-      return IDTechSDK.IDT_Device.SharedController.ctls_startTransaction(amount, amtOther, exponent, type, timeout, tags, 1 != 0, isFastEMV);
+      return IDTechSDK.IDT_Device.SharedController.ctls_startTransaction(amount, amtOther, exponent, type, timeout, tags, true, isFastEMV);
     }
 
     public static IDTechSDK.RETURN_CODE device_calibrateParameters(byte delta)
@@ -204,43 +200,43 @@ namespace Sollavio
         0,
         delta
       };
-      bool calledFromInternal = 0 != 0;
+      bool calledFromInternal = false;
       IDTechSDK.RETURN_CODE result = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
       if (array.Length < 2)
       {
         return IDTechSDK.RETURN_CODE.RETURN_CODE_INCORRECT_PARAM_LEN;
       }
       result = IDTechSDK.IDTechComm.sendCommand(tx_data, ref tx_data, calledFromInternal, 5000, "");
-      int num = 0;
+      int statusOffset = 0;
       if (tx_data.Length > 0 && (tx_data[0] == 117 || tx_data[0] == 118))
       {
-        num = 1;
+        statusOffset = 1;
       }
-      if (tx_data.Length > (int)(1 + num) && tx_data[1 + num] != 0)
+      if (tx_data.Length > 1 + statusOffset && tx_data[1 + statusOffset] != 0)
       {
-        return IDTechSDK.Common.getIDGError(tx_data[0], tx_data[1 + num]);
+        return IDTechSDK.Common.getIDGError(tx_data[0], tx_data[1 + statusOffset]);
       }
       return result;
     }
 
     public static IDTechSDK.RETURN_CODE device_disBlueLED()
     {
-      byte[] array = new byte[255];
-      byte[] array2 = new byte[5];
+      byte[] command = new byte[255];
+      byte[] response = new byte[5];
       IDTechSDK.RETURN_CODE result = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-      if (array.Length < 5)
+      if (command.Length < 5)
       {
         return IDTechSDK.RETURN_CODE.RETURN_CODE_INCORRECT_PARAM_LEN;
       }
-      result = IDTechSDK.IDTechComm.sendCommand(array, ref array2, 0 != 0, "");
-      int num = 0;
-      if (array2.Length > 0 && (array2[0] == 117 || array2[0] == 118))
+      result = IDTechSDK.IDTechComm.sendCommand(command, ref response, false, "");
+      int statusOffset = 0;
+      if (response.Length > 0 && (response[0] == 117 || response[0] == 118))
       {
-        num = 1;
+        statusOffset = 1;
       }
-      if (array2.Length > (int)(1 + num) && array2[1 + num] != 0)
+      if (response.Length > 1 + statusOffset && response[1 + statusOffset] != 0)
       {
-        return IDTechSDK.Common.getIDGError(array2[0], array2[1 + num]);
+        return IDTechSDK.Common.getIDGError(response[0], response[1 + statusOffset]);
       }
       return result;
     }
@@ -248,21 +244,21 @@ namespace Sollavio
     public static IDTechSDK.RETURN_CODE device_enaBlueLED(byte[] dataCmd)
     {
       byte[] array = new byte[255];
-      byte[] tx_data = new byte[1];
+      byte[] response = new byte[1];
       IDTechSDK.RETURN_CODE result = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
       if (array.Length < 1)
       {
         return IDTechSDK.RETURN_CODE.RETURN_CODE_INCORRECT_PARAM_LEN;
       }
-      result = IDTechSDK.IDTechComm.sendCommand(dataCmd, ref tx_data, 0 != 0, "");
-      int num = 0;
-      if (tx_data.Length > 0 && (tx_data[0] == 117 || tx_data[0] == 118))
+      result = IDTechSDK.IDTechComm.sendCommand(dataCmd, ref response, false, "");
+      int statusOffset = 0;
+      if (response.Length > 0 && (response[0] == 117 || response[0] == 118))
       {
-        num = 1;
+        statusOffset = 1;
       }
-      if (tx_data.Length > (int)(1 + num) && tx_data[1 + num] != 0)
+      if (response.Length > 1 + statusOffset && response[1 + statusOffset] != 0)
       {
-        return IDTechSDK.Common.getIDGError(tx_data[0], tx_data[1 + num]);
+        return IDTechSDK.Common.getIDGError(response[0], response[1 + statusOffset]);
       }
       return result;
     }
