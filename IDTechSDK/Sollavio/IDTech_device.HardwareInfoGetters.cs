@@ -30,7 +30,7 @@ namespace Sollavio
             }
             // rsp is passed by ref, so sendCommand may hand back a different array; the length
             // checks that follow test the returned array, not the 300-byte one.
-            RETURN_CODE retStatus = IDTechComm.sendCommand(cmd, ref rsp, 0 != 0, "");
+            RETURN_CODE retStatus = IDTechComm.sendCommand(cmd, ref rsp, false, "");
             // A 289-byte reply whose first byte is zero counts as success straight away, leaving
             // type untouched.
             if ((289 == rsp.Length) && (00 == rsp[0]))
@@ -70,7 +70,7 @@ namespace Sollavio
                 return RETURN_CODE.RETURN_CODE_LIB_PARAMETER_ERR;
             }
 
-            RETURN_CODE retStatus = IDTechComm.sendCommand(cmd, ref rsp, 0 != 0, "");
+            RETURN_CODE retStatus = IDTechComm.sendCommand(cmd, ref rsp, false, "");
             if ((289 == rsp.Length) && (00 == rsp[0]))
             {
                 return RETURN_CODE.RETURN_CODE_SUCCESS;
@@ -97,14 +97,14 @@ namespace Sollavio
             foreach (byte b in hardwareInfo)
                 sb.AppendFormat("{0:x2}", b);
 
-            String sTemp = sb.ToString();
+            String hexText = sb.ToString();
             ascii = string.Empty;
             // Each hex pair is parsed back to a number and cast to a char, so every byte maps to
             // the character with the same code; for example, bytes 0x56 0x32 become "5632" and
             // then "V2".
-            for (int i = 0; i < sTemp.Length; i += 2)
+            for (int i = 0; i < hexText.Length; i += 2)
             {
-                char t = Convert.ToChar(Convert.ToUInt32(sTemp.Substring(i, 2), 16));
+                char t = Convert.ToChar(Convert.ToUInt32(hexText.Substring(i, 2), 16));
                 ascii += t.ToString();
             }
             return retStatus;
@@ -119,7 +119,7 @@ namespace Sollavio
                 return RETURN_CODE.RETURN_CODE_LIB_PARAMETER_ERR;
             }
 
-            RETURN_CODE retStatus = IDTechComm.sendCommand(cmd, ref rsp, 0 != 0, "");
+            RETURN_CODE retStatus = IDTechComm.sendCommand(cmd, ref rsp, false, "");
             if ((289 == rsp.Length) && (00 == rsp[0]))
             {
                 return RETURN_CODE.RETURN_CODE_SUCCESS;
@@ -155,7 +155,7 @@ namespace Sollavio
                 return RETURN_CODE.RETURN_CODE_LIB_PARAMETER_ERR;
             }
 
-            RETURN_CODE retStatus = IDTechComm.sendCommand(cmd, ref rsp, 0 != 0, "");
+            RETURN_CODE retStatus = IDTechComm.sendCommand(cmd, ref rsp, false, "");
             if ((289 == rsp.Length) && (00 == rsp[0]))
             {
                 return RETURN_CODE.RETURN_CODE_SUCCESS;
@@ -179,12 +179,12 @@ namespace Sollavio
             foreach (byte b in modulever)
                 sb.AppendFormat("{0:x2}", b);
 
-            String sTemp = sb.ToString();
+            String hexText = sb.ToString();
             // moduleVer is reset before the loop, so a zero-length payload yields an empty string.
             moduleVer = string.Empty;
-            for (int i = 0; i < sTemp.Length; i += 2)
+            for (int i = 0; i < hexText.Length; i += 2)
             {
-                char t = Convert.ToChar(Convert.ToUInt32(sTemp.Substring(i, 2), 16));
+                char t = Convert.ToChar(Convert.ToUInt32(hexText.Substring(i, 2), 16));
                 moduleVer += t.ToString();
             }
             return retStatus;
@@ -199,7 +199,7 @@ namespace Sollavio
                 return RETURN_CODE.RETURN_CODE_LIB_PARAMETER_ERR;
             }
 
-            RETURN_CODE retStatus = IDTechComm.sendCommand(cmd, ref rsp, 0 != 0, "");
+            RETURN_CODE retStatus = IDTechComm.sendCommand(cmd, ref rsp, false, "");
             // This getter's early-success shape differs from the ones above: it is a 258-byte
             // reply with byte 7 zero, not byte 0.
             if ((258 == rsp.Length) && (0 == rsp[7]))
@@ -237,7 +237,7 @@ namespace Sollavio
                 return RETURN_CODE.RETURN_CODE_LIB_PARAMETER_ERR;
             }
 
-            RETURN_CODE retStatus = IDTechComm.sendCommand(cmd, ref rsp, 0 != 0, "");
+            RETURN_CODE retStatus = IDTechComm.sendCommand(cmd, ref rsp, false, "");
             // The method returns success for a 258-byte reply whose byte 7 is zero, and otherwise
             // reads the reply the way the getters above do and returns the code that sendCommand gave.
             if ((258 == rsp.Length) && (0 == rsp[7]))
@@ -263,7 +263,7 @@ namespace Sollavio
             {
                 return RETURN_CODE.RETURN_CODE_LIB_PARAMETER_ERR;
             }
-            RETURN_CODE retStatus = IDTechComm.sendCommand(cmd, ref rsp, 0 != 0, "");
+            RETURN_CODE retStatus = IDTechComm.sendCommand(cmd, ref rsp, false, "");
             // A 12-byte reply that starts with zero is reported as success before any parsing.
             if ((12 == rsp.Length) && (00 == rsp[0]))
             {
@@ -303,7 +303,7 @@ namespace Sollavio
             {
                 return RETURN_CODE.RETURN_CODE_LIB_PARAMETER_ERR;
             }
-            RETURN_CODE retStatus = IDTechComm.sendCommand(cmd, ref rsp, 0 != 0, "");
+            RETURN_CODE retStatus = IDTechComm.sendCommand(cmd, ref rsp, false, "");
             // Here the early success is a 267-byte reply with byte 7 zero.
             if ((267 == rsp.Length) && (0 == rsp[7]))
             {
