@@ -220,29 +220,25 @@ namespace Sollavio
         public static RETURN_CODE GetDeviceCert(ref byte[] certCSK)
         {
             //certCSK certificate CSK-T-KME usc
-            byte[] csk = new byte[256];
             byte[] dat = null;
-            int cmd = 0x0201;
+            int timeout = 0x0201;
             if (IDT_Device.getProtocolType() == DEVICE_PROTOCOL_Types.VIVOPAY)
             {
-                RETURN_CODE rt = device_sendVivoCommandP2_ext(Common.getByteArray(EnumHelper.GetDescription((IDT_VP3300_DEVICE_SECURE_COMMANDS)(enumIndex + IDTechSDK.IDTechComm.e2eStartIndex)))[0],
+                return device_sendVivoCommandP2_ext(Common.getByteArray(EnumHelper.GetDescription((IDT_VP3300_DEVICE_SECURE_COMMANDS)(enumIndex + IDTechSDK.IDTechComm.e2eStartIndex)))[0],
                                                               Common.getByteArray(EnumHelper.GetDescription((IDT_VP3300_DEVICE_SECURE_COMMANDS)(enumIndex + IDTechSDK.IDTechComm.e2eStartIndex)))[1],
-                                                               dat, ref certCSK, cmd, Common.isSecureTransport());
-                return rt;
+                                                               dat, ref certCSK, timeout, Common.isSecureTransport());
 
             }
 
             // RKI
             RETURN_CODE rtx = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] resp = new byte[1024];
-            byte[] param = new byte[1024];
-            byte[] send = new byte[1024];
             // for whatever reason this alwyas works with type string
             RKIUtility.RKI rki = new RKIUtility.RKI();
-            string param1 = "";
+            string hexCommand = "";
             string[] commandString = new string[100];
-            bool tv = rki.createCommandString(commandString, EnumHelper.GetDescription((DEVICE_KEY_OPERATIONS)3), EnumHelper.GetDescription((IDT_RKI_COMMAND_OPERATION)3), ref param1);
-            rtx = IDTechComm.sendCommand(Common.getByteArray(param1), ref resp, Common.isSecureTransport(), IDT_Device._guiSleep);
+            rki.createCommandString(commandString, EnumHelper.GetDescription(DEVICE_KEY_OPERATIONS.RKI_BRIDGE), EnumHelper.GetDescription(IDT_RKI_COMMAND_OPERATION.REVISION_B), ref hexCommand);
+            rtx = IDTechComm.sendCommand(Common.getByteArray(hexCommand), ref resp, Common.isSecureTransport(), IDT_Device._guiSleep);
             if (resp == null || resp.Length < 9 || resp[0] != 0)
             {
                 if (resp != null && (resp.Length == 5 || resp.Length == 6 || resp.Length == 8))
