@@ -32,7 +32,7 @@ namespace Sollavio
         /// </summary>
         public static IDTechSDK.RETURN_CODE GetDeviceCert2(ref byte[] certCSK, ref byte[] certCEK)
         {
-            byte[] tmpbytes = null;
+            byte[] payload = null;
 
             // 20 seconds by default; the UniPayII branch of case 1 lowers this to 2000 ms.
             int timeoutInMilliseconds = 20000;
@@ -63,7 +63,7 @@ namespace Sollavio
                     // A null payload is sent, so only the two header bytes identify the request.
                     igpsStatus = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(IDTechSDK.Common.getByteArray("27")[0],  //02 Byte Sub Class
                     IDTechSDK.Common.getByteArray("42")[0], //Revision of RKI Bridge 42 =B
-                    tmpbytes, ref szResponse, timeoutInMilliseconds, false, "");
+                    payload, ref szResponse, timeoutInMilliseconds, false, "");
 
 
                     string szResponseAscii = IDTechSDK.Common.getHexStringFromBytes(szResponse).ToUpper();
@@ -84,7 +84,6 @@ namespace Sollavio
                     }
                     else if (szResponseLen > 34)
                     {
-                        string test1 = IDTechSDK.Common.getHexStringFromBytes(szResponse);
                         int len = szResponse.Length;
                         // The length is little-endian at bytes 2–3 and the certificate follows it
                         // at byte 4; bytes 0x20,0x00 give a 32-byte certCSK spanning bytes 4–35.
@@ -93,23 +92,17 @@ namespace Sollavio
                         int certCSKlen = certCSK.Length;
                         System.Array.Copy(szResponse, 4, certCSK, 0, certCSK.Length);
 
-                        string test2 = IDTechSDK.Common.getHexStringFromBytes(certCSK);
-
                         // There Could be a second cert CEK:
                         int iCSKend = certCSKlen + 4;
 
                         if (len > iCSKend)
                         {
 
-                            string CSKend1 = szResponse[iCSKend].ToString();
-                            string CSKend2 = szResponse[iCSKend + 1].ToString();
                             // This length is read high byte first, unlike the CSK length; bytes
                             // 0x01,0x08 give 256 + 8 = 264, copied from iCSKend + 2.
                             certCEK = new byte[szResponse[iCSKend + 1] + szResponse[iCSKend] * 256];
 
                             System.Array.Copy(szResponse, iCSKend + 2, certCEK, 0, certCEK.Length);
-
-                            string test3 = IDTechSDK.Common.getHexStringFromBytes(certCEK);
 
                         }
 
@@ -132,7 +125,7 @@ namespace Sollavio
                     }
                     else
                     {
-                        bool bres = rki.createCommandString(scommand, "9C", "B", ref sCommand);
+                        rki.createCommandString(scommand, "9C", "B", ref sCommand);
                     }
                     // The RKI-built hex string is converted to bytes and sent as a raw command.
                     igpsStatus = IDTechSDK.IDTechComm.sendCommand(IDTechSDK.Common.getByteArray(sCommand), ref szResponse, false, timeoutInMilliseconds, "");
@@ -188,12 +181,12 @@ namespace Sollavio
 
             // 0x1024 is 4132 bytes, not 4 KB.
             Byte[] szResponse = new Byte[0x1024];
-            byte[] InputString = new byte[0x1024];
+            byte[] payload = new byte[0x1024];
 
             // Used only on the IDGPro path; the P2 path passes its own timeout as the text
             // "25000".
             int timeoutInMilliseconds = 40000;
-            RKI MyRKI = new RKI();
+            RKI rki = new RKI();
             // Returned unchanged when the P2 command string is empty, when RunCommand fails, or
             // when parseSetKeys rejects the reply.
             IDTechSDK.RETURN_CODE igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
@@ -206,13 +199,13 @@ namespace Sollavio
             {
                 // When the builder returns false, nothing is sent and responselog holds only what
                 // the builder wrote.
-                if (MyRKI.cmdStringSetKeyIDG(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rmksNonce, rkmsSC, ref commandstring, ref responselog))
+                if (rki.cmdStringSetKeyIDG(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rmksNonce, rkmsSC, ref commandstring, ref responselog))
                 {
-                    InputString = IDTechSDK.Common.getByteArray(commandstring);
+                    payload = IDTechSDK.Common.getByteArray(commandstring);
                     // On this path the SDK status is returned exactly as received.
                     igpsStatus = device_sendVivoCommandP2_ext(IDTechSDK.Common.getByteArray("27")[0],    //02 Byte Sub Class
                         Common.getByteArray("B2")[0],   //Revision of RKI Bridge
-                        InputString, ref szResponse,                                        //User Input and Device Ouput 
+                        payload, ref szResponse,                                        //User Input and Device Ouput 
                         timeoutInMilliseconds, false, "");
 
                     if (igpsStatus == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
@@ -232,7 +225,7 @@ namespace Sollavio
             else
             {
                 // The P2 builder writes no log, so this method supplies the error text.
-                if (!MyRKI.cmdStringSetKey(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rmksNonce, rkmsSC, ref commandstring))
+                if (!rki.cmdStringSetKey(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rmksNonce, rkmsSC, ref commandstring))
                 {
                     responselog = "ERROR:Command String Build FAILED\n";
                     return IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
@@ -248,7 +241,7 @@ namespace Sollavio
                         // busy is returned.
                         if (RunCommand(commandstring, ref szResponse, "25000", ref responselog))
                         {
-                            if (MyRKI.parseSetKeys(szResponse))
+                            if (rki.parseSetKeys(szResponse))
                             {
                                 responselog = "SetKeys successful\n";
                                 // Success is returned here explicitly because igpsStatus is never
@@ -284,7 +277,7 @@ namespace Sollavio
             int timeoutInMilliseconds = 40000;
 
             string sCommand = "";
-            RKI MyRKI = new RKI();
+            RKI rki = new RKI();
             IDTechSDK.RETURN_CODE igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
             IDTechSDK.DEVICE_PROTOCOL_Types protocolType = IDTechSDK.IDT_Device.getProtocolType();
 
@@ -294,7 +287,7 @@ namespace Sollavio
             {
                 
                 // When the builder fails, responselog keeps only what the builder wrote.
-                if (!MyRKI.cmdStringKeyVerificationIDG(rmksNonce, ref sCommand, ref responselog))
+                if (!rki.cmdStringKeyVerificationIDG(rmksNonce, ref sCommand, ref responselog))
                 {
                     return IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
                 }
@@ -399,7 +392,7 @@ namespace Sollavio
             else
             {
                 
-                if (!MyRKI.cmdStringKeyVerification(rmksNonce, ref sCommand))
+                if (!rki.cmdStringKeyVerification(rmksNonce, ref sCommand))
                 {
                     responselog = "RKI Failure during KeyVerification\n";
                     return IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
@@ -423,7 +416,7 @@ namespace Sollavio
                             outputlog = outputlog + testhex + "\n";
 
                             //Response Back from Device
-                            if (MyRKI.parseKeyVerification(szResponse, ref nonce1, ref nonce2, ref InputString))
+                            if (rki.parseKeyVerification(szResponse, ref nonce1, ref nonce2, ref InputString))
                             {
 
                                 pedkKV = Common.getHexStringFromBytes(nonce1);
