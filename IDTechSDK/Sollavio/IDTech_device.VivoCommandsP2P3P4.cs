@@ -7,40 +7,40 @@ namespace Sollavio
     {
         public static IDTechSDK.RETURN_CODE device_lowPowerMode(bool stopMode, bool wakeOnTrans)
         {
-            byte[] rspBuf = new byte[512];
-            byte[] stream = new byte[2];
+            byte[] response = new byte[512];
+            byte[] command = new byte[2];
 
-            if (stream.Length < 2)
+            if (command.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.COMMAND_PARAMETER_ERROR;
             }
 
             IDTechSDK.RETURN_CODE rt = new IDTechSDK.RETURN_CODE();
 
-            rt = IDTechSDK.IDTechComm.sendCommand(stream, ref rspBuf, false, "");
+            rt = IDTechSDK.IDTechComm.sendCommand(command, ref response, false, "");
             if (rt != IDTechSDK.RETURN_CODE.SUCCESS)
             {
                 return rt;
             }
 
-            if ((rspBuf.Length == 1) && (rspBuf[0] == 0))
+            if ((response.Length == 1) && (response[0] == 0))
             {
                 return IDTechSDK.RETURN_CODE.SUCCESS;
             }
 
-            int byte_num = 0;
+            int statusOffset = 0;
 
-            if (rspBuf.Length > 0)
+            if (response.Length > 0)
             {
-                if ((rspBuf[0] == (byte)0x84) || (rspBuf[0] == (byte)0x83))
+                if ((response[0] == 0x84) || (response[0] == 0x83))
                 {
-                    byte_num = 0x03;
+                    statusOffset = 0x03;
                 }
             }
 
-            if ((rspBuf != null) && (rspBuf.Length > 0) && (rspBuf[0 + byte_num] != 0))
+            if ((response != null) && (response.Length > 0) && (response[0 + statusOffset] != 0))
             {
-                return IDTechSDK.Common.getIDGError(rspBuf[1], (byte)(rspBuf[0 + byte_num]));
+                return IDTechSDK.Common.getIDGError(response[1], response[0 + statusOffset]);
             }
 
             return rt;
@@ -63,36 +63,36 @@ namespace Sollavio
         public static IDTechSDK.RETURN_CODE device_controlUserInterface(byte[] values)
         {
             byte[] response = new byte[512];
-            byte[] stream = new byte[2];
+            byte[] command = new byte[2];
 
-            stream = IDTechSDK.Common.grsiP2Command((byte)0x53, (byte)0x00, values);
+            command = IDTechSDK.Common.grsiP2Command((byte)0x53, (byte)0x00, values);
 
-            if (stream.Length < 2)
+            if (command.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.COMMAND_PARAMETER_ERROR;
             }
 
             IDTechSDK.RETURN_CODE rt = new IDTechSDK.RETURN_CODE();
 
-            rt = IDTechSDK.IDTechComm.sendCommand(stream, ref response, false, 0, "");
+            rt = IDTechSDK.IDTechComm.sendCommand(command, ref response, false, 0, "");
             if (rt != IDTechSDK.RETURN_CODE.SUCCESS)
             {
                 return rt;
             }
 
-            int byte_num = 0;
+            int statusOffset = 0;
 
             if (response.Length > 0)
             {
                 if ((response[0] == (byte)0x84) || (response[0] == (byte)0x83))
                 {
-                    byte_num = 0x03;
+                    statusOffset = 0x03;
                 }
             }
 
-            if ((response != null) && (response.Length > 0) && (response[0 + byte_num] != 0))
+            if ((response != null) && (response.Length > 0) && (response[0 + statusOffset] != 0))
             {
-                return IDTechSDK.Common.getIDGError(response[1], (byte)(response[0 + byte_num]));
+                return IDTechSDK.Common.getIDGError(response[1], response[0 + statusOffset]);
             }
 
             rt = IDTechSDK.RETURN_CODE.SUCCESS;
@@ -213,24 +213,24 @@ namespace Sollavio
                 return IDTechSDK.RETURN_CODE.SUCCESS;
             }
 
-            int byte_num = 0;
+            int statusOffset = 0;
             if (data.Length > 0)
             {
                 if ((data[0] == (byte)0x84) || (data[0] == (byte)0x83))
                 {
-                    byte_num = 0x03;
+                    statusOffset = 0x03;
                 }
             }
 
-            if ((data != null) && (data.Length > 0) && (data[0 + byte_num] != 0))
+            if ((data != null) && (data.Length > 0) && (data[0 + statusOffset] != 0))
             {
-                return IDTechSDK.Common.getIDGError(data[1], (byte)(data[0 + byte_num]));
+                return IDTechSDK.Common.getIDGError(data[1], data[0 + statusOffset]);
             }
 
             if (data.Length > 0)
             {
-                response = new byte[data.Length - (2 + byte_num)];
-                Array.Copy(data, 2 + byte_num, response, 0, response.Length);
+                response = new byte[data.Length - (2 + statusOffset)];
+                Array.Copy(data, 2 + statusOffset, response, 0, response.Length);
             }
             return returncode;
         }
@@ -323,21 +323,21 @@ namespace Sollavio
                 return IDTechSDK.RETURN_CODE.SUCCESS;
             }
 
-            int byte_num = 0;
+            int statusOffset = 0;
             if (data.Length > 0)
             {
                 if ((data[0] == (byte)0x84) || (data[0] == (byte)0x83))
                 {
-                    byte_num = 0x03;
+                    statusOffset = 0x03;
                 }
             }
 
-            if ((data != null) && (data.Length > 0) && (data[0 + byte_num] != 0))
+            if ((data != null) && (data.Length > 0) && (data[0 + statusOffset] != 0))
             {
-                return IDTechSDK.Common.getIDGError(data[1], (byte)(data[0 + byte_num]));
+                return IDTechSDK.Common.getIDGError(data[1], data[0 + statusOffset]);
             }
-            response = new byte[data.Length - (2 + byte_num)];
-            Array.Copy(data, 2 + byte_num, response, 0, response.Length);
+            response = new byte[data.Length - (2 + statusOffset)];
+            Array.Copy(data, 2 + statusOffset, response, 0, response.Length);
             return returncode;
         }
 
@@ -474,22 +474,22 @@ namespace Sollavio
                 return IDTechSDK.RETURN_CODE.SUCCESS;
             }
 
-            int byte_num = 0;
+            int statusOffset = 0;
             if (data.Length > 0)
             {
                 if ((data[0] == (byte)0x84) || (data[0] == (byte)0x83))
                 {
-                    byte_num = 0x03;
+                    statusOffset = 0x03;
                 }
             }
 
-            if ((data != null) && (data.Length > 0) && (data[0 + byte_num] != 0))
+            if ((data != null) && (data.Length > 0) && (data[0 + statusOffset] != 0))
             {
-                return IDTechSDK.Common.getIDGError(data[1], (byte)(data[0 + byte_num]));
+                return IDTechSDK.Common.getIDGError(data[1], data[0 + statusOffset]);
             }
 
-            response = new byte[data.Length - (2 + byte_num)];
-            Array.Copy(data, 2 + byte_num, response, 0, response.Length);
+            response = new byte[data.Length - (2 + statusOffset)];
+            Array.Copy(data, 2 + statusOffset, response, 0, response.Length);
             return returncode;
         }
     }
