@@ -261,15 +261,11 @@ namespace Sollavio {
 				}
 			}
 
-			IDTechSDK.IDT_DEVICE_Types devType = comm.getDeviceType();
-			IDTechSDK.DEVICE_INTERFACE_Types devConn = comm.getDeviceConnection();
-			IDTechSDK.DEVICE_PROTOCOL_Types devPro = comm.getDeviceProtocol();
-
 			// For a networked reader, the socket is closed and reopened as an Augusta SA using
 			// TinyTLV. The result then depends only on whether reconnecting succeeds, not on
 			// device_return.
 			if (ip != null && ip.Length > 0) {
-				bool found2 = IDTechSDK.IDT_Device.ip_closeSocket(ip, IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_AUGUSTA_SA, IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_TINYTLV);
+				IDTechSDK.IDT_Device.ip_closeSocket(ip, IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_AUGUSTA_SA, IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_TINYTLV);
 
                 // The two pauses wait three seconds in total between closing the socket and
                 // reconnecting.
@@ -306,7 +302,6 @@ namespace Sollavio {
 		}
 		
 		IDTechSDK.RETURN_CODE _device_getSelfCheckTime(ref byte hours, ref byte minutes, string ip, IDTechSDK.IDTechComm comm) {
-			bool isSecure = comm.isSecure;
 			byte[] device_req = new byte[128];
 			byte[] device_rsp = new byte[128];
 			
