@@ -94,9 +94,7 @@ namespace Sollavio
                 return RETURN_CODE.RETURN_CODE_DEVICE_NOT_CONNECTED;
             }
 
-            IDTech_device d = classDict(ip);
-
-            return d.device_sendDataCommand(cmd, calcLRC, ref response, ip, comm);
+            return classDict(ip).device_sendDataCommand(cmd, calcLRC, ref response, ip, comm);
         }
 
         private RETURN_CODE device_sendDataCommand(String cmd, bool calcLRC, ref byte[] response, string ip, IDTechComm comm)
@@ -145,8 +143,7 @@ namespace Sollavio
                 return RETURN_CODE.RETURN_CODE_DEVICE_NOT_CONNECTED;
             }
 
-            IDTech_device d = classDict(ip);
-            return d.device_sendDataCommand_ext(cmd, calcLRC, ref response, timeout, noResponse, ip, comm);
+            return classDict(ip).device_sendDataCommand_ext(cmd, calcLRC, ref response, timeout, noResponse, ip, comm);
 
         }
         private RETURN_CODE device_sendDataCommand_ext(String cmd, bool calcLRC, ref byte[] response, int timeout, bool noResponse, string ip, IDTechComm comm)
@@ -154,7 +151,6 @@ namespace Sollavio
 
             byte[] flipResponse = new byte[0];
             byte[] command = new byte[0];
-            bool lrc = calcLRC;
 
 
             //get byte array for the command string
@@ -173,9 +169,9 @@ namespace Sollavio
                 IDTechComm.noResponse("");
             RETURN_CODE rt = RETURN_CODE.RETURN_CODE_DO_FAIL;
             if (timeout > DEVICE_RESPONSE_DEFAULT)
-                rt = comm.executeCommand(command, ref flipResponse, lrc, timeout);
+                rt = comm.executeCommand(command, ref flipResponse, calcLRC, timeout);
             else
-                rt = comm.executeCommand(command, ref flipResponse, lrc, DEVICE_RESPONSE_DEFAULT);
+                rt = comm.executeCommand(command, ref flipResponse, calcLRC, DEVICE_RESPONSE_DEFAULT);
 
             if (noResponse)
             {
@@ -347,10 +343,7 @@ namespace Sollavio
                 return RETURN_CODE.RETURN_CODE_INCORRECT_TIMEOUT_SPECIFIED;
             }
 
-            bool mode_std = false;
             bool setRSATagFlag = false;
-            byte[] flipResponse = new byte[0];
-            byte[] command = new byte[0];
 
             IDTechComm.setFastEMV(isFastEMV, "");
            return IDT_Device.SharedController.ctls_activateTransaction(timeout, tags, setRSATagFlag, isFastEMV);
