@@ -92,15 +92,15 @@ namespace Sollavio
 			{
 				do
 				{
-					String isPacketSent = "0001";
+					String lastPacketFlag = "0001";
 					if (_file.Length - fileOffset > maxPacketSize)
 					{
-						isPacketSent = "0000";
+						lastPacketFlag = "0000";
 						last = false;
 					}
 					else
 					{
-						isPacketSent = "0001";
+						lastPacketFlag = "0001";
 						last = true;
 					}
 					fileNameOffsetFilesize =
@@ -108,7 +108,7 @@ namespace Sollavio
 						"," +
 						System.Convert.ToString(_file.Length) +
 						"," +
-						isPacketSent +
+						lastPacketFlag +
 						",";
 
 					pData = IDTechSDK.Common.EncodeStringToBytes(fileNameOffsetFilesize);
@@ -252,21 +252,21 @@ namespace Sollavio
 			}
 			status = IDTechSDK.RETURN_CODE.OK;
 
-			byte[] temp = new byte[(int)responseData[9 + responsePositionOffset] * 256 + (int)responseData[10 + responsePositionOffset]];
-			Array.Copy(responseData, 11 + responsePositionOffset, temp, 0, temp.Length);
+			byte[] payload = new byte[responseData[9 + responsePositionOffset] * 256 + responseData[10 + responsePositionOffset]];
+			Array.Copy(responseData, 11 + responsePositionOffset, payload, 0, payload.Length);
 			String charValue = "";
 			int found = 0;
-			for (int i = 0; i < temp.Length && temp[i] != 0x00; i += 1)
+			for (int i = 0; i < payload.Length && payload[i] != 0x00; i += 1)
 			{
-				charValue += ((char)temp[i]).ToString();
+				charValue += ((char)payload[i]).ToString();
 				found = i;
 			}
 			free = Convert.ToInt32(charValue);
 			found += 2;
 			charValue = "";
-			for (int i = found; i < temp.Length && temp[i] != 0x00; i += 1)
+			for (int i = found; i < payload.Length && payload[i] != 0x00; i += 1)
 			{
-				charValue += ((char)temp[i]).ToString();
+				charValue += ((char)payload[i]).ToString();
 			}
 			used = Convert.ToInt32(charValue);
 			return status;
