@@ -186,7 +186,7 @@ namespace Sollavio
             IDTechComm currentComm = IDTechComm.currentComm("");
 
             String serialNumber = null;
-            Byte[] cmdStr = null;
+            Byte[] response = null;
             RETURN_CODE rt = IDT_Device.SharedController.config_getSerialNumber(ref serialNumber, "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
@@ -220,10 +220,10 @@ namespace Sollavio
             {
                 hexCmd = hexCmd.Substring(2);
             }
-            rt = currentComm.executeCommand(Common.getByteArray(hexCmd), ref cmdStr, isTest, IDT_Device._ip);
+            rt = currentComm.executeCommand(Common.getByteArray(hexCmd), ref response, isTest, IDT_Device._ip);
             IDTechComm.inRKI = false;
 
-            if (cmdStr != null && cmdStr.Length != 0 && cmdStr[0] == 0xE0)
+            if (response != null && response.Length != 0 && response[0] == 0xE0)
             {
                 return RETURN_CODE.RKI_VIVO_IN_SRED_MODE;
             }
@@ -249,10 +249,10 @@ namespace Sollavio
             {
                 hexCmd = hexCmd.Substring(2);
             }
-            rt = currentComm.executeCommand(Common.getByteArray(hexCmd), ref cmdStr, isTest, IDT_Device._ip);
+            rt = currentComm.executeCommand(Common.getByteArray(hexCmd), ref response, isTest, IDT_Device._ip);
             IDTechComm.inRKI = false;
 
-            if (cmdStr != null && cmdStr.Length != 0 && cmdStr[0] == 0xE0)
+            if (response != null && response.Length != 0 && response[0] == 0xE0)
             {
                 return RETURN_CODE.RKI_VIVO_IN_SRED_MODE;
             }
@@ -278,10 +278,10 @@ namespace Sollavio
             {
                 hexCmd = hexCmd.Substring(2);
             }
-            rt = currentComm.executeCommand(Common.getByteArray(hexCmd), ref cmdStr, isTest, IDT_Device._ip);
+            rt = currentComm.executeCommand(Common.getByteArray(hexCmd), ref response, isTest, IDT_Device._ip);
             IDTechComm.inRKI = false;
 
-            if (cmdStr != null && cmdStr.Length != 0 && cmdStr[0] == 0xE0)
+            if (response != null && response.Length != 0 && response[0] == 0xE0)
             {
                 return RETURN_CODE.RKI_VIVO_IN_SRED_MODE;
             }
