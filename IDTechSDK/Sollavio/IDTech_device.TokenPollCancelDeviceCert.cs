@@ -29,14 +29,14 @@ namespace Sollavio
                 return RETURN_CODE.BAD_HOST_PARAMETER;
             }
 
-            byte[] sRespBuf = new byte[6];
+            byte[] response = new byte[6];
             byte[] packet = new byte[6];
-            int deviceOffset = 0;
-            int dataOffset = 5;
+            int command = 0;
+            int subCommand = 5;
             byte[] param = new byte[1];
             param[0] = seconds;
 
-            packet = Common.grsiP2Command((byte)deviceOffset, (byte)dataOffset, param);
+            packet = Common.grsiP2Command((byte)command, (byte)subCommand, param);
             if (packet.Length < 6)
             {
                 return RETURN_CODE.ERROR_BUILDING_COMMAND;
@@ -44,34 +44,34 @@ namespace Sollavio
 
             Common.pause(100);
             int timeOut = (seconds + 3) * 1000;
-            RETURN_CODE rt = IDTechComm.sendCommand(packet, ref sRespBuf, Common.isSecureTransport(), timeOut);
+            RETURN_CODE rt = IDTechComm.sendCommand(packet, ref response, Common.isSecureTransport(), timeOut);
 
             // Reply: [3] length from the status on, [4] status, [5] card type, [6..] serial number; two lead bytes E1/E0 02 shift it by 2.
             int responseOffset = 0;
-            if (sRespBuf.Length > 2)
+            if (response.Length > 2)
             {
-                if (sRespBuf[0] == Common.grsiP2SecureHeader[0] || sRespBuf[0] == Common.idtHeader[0])
+                if (response[0] == Common.grsiP2SecureHeader[0] || response[0] == Common.idtHeader[0])
                 {
                     responseOffset = 2;
                 }
 
             }
 
-            if (sRespBuf.Length > 4 + responseOffset && sRespBuf.Length > sRespBuf[3 + responseOffset] + responseOffset && sRespBuf[4 + responseOffset] != 0)
+            if (response.Length > 4 + responseOffset && response.Length > response[3 + responseOffset] + responseOffset && response[4 + responseOffset] != 0)
             {
-                return Common.getIDGError(sRespBuf[2], sRespBuf[4 + responseOffset]);
+                return Common.getIDGError(response[2], response[4 + responseOffset]);
             }
-            if (sRespBuf.Length > 5 + responseOffset)
+            if (response.Length > 5 + responseOffset)
             {
-                card = sRespBuf[5 + responseOffset];
+                card = response[5 + responseOffset];
             }
-            if (sRespBuf.Length > 6 + responseOffset)
+            if (response.Length > 6 + responseOffset)
             {
-                int serialLength = sRespBuf[3 + responseOffset] - 2;
-                if (serialLength >= 0 && serialLength <= sRespBuf.Length - 6 - responseOffset)
+                int serialLength = response[3 + responseOffset] - 2;
+                if (serialLength >= 0 && serialLength <= response.Length - 6 - responseOffset)
                 {
                     serialNumber = new byte[serialLength];
-                    Array.Copy(sRespBuf, 6 + responseOffset, serialNumber, 0, serialLength);
+                    Array.Copy(response, 6 + responseOffset, serialNumber, 0, serialLength);
                 }
             }
             return rt;
@@ -89,7 +89,7 @@ namespace Sollavio
         {
             // only calling to make sure it still connected.
             IDTechSDK.Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType);
-            byte[] sRespBuf = new byte[6];
+            byte[] response = new byte[6];
             byte[] packet = new byte[6];
             packet = Common.grsiP2Command(0x20, 0x10);
             if (packet.Length < 6)
@@ -98,7 +98,7 @@ namespace Sollavio
             }
 
             Common.pause(100);
-            IDTechSDK.RETURN_CODE rt = IDTechComm.sendCommand(packet, ref sRespBuf, Common.isSecureTransport());
+            IDTechComm.sendCommand(packet, ref response, Common.isSecureTransport());
 
             return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
@@ -147,7 +147,7 @@ namespace Sollavio
             }
             IDTechSDK.Profile.pauseListen(currentComm);
 
-            byte[] sRespBuf = new byte[6];
+            byte[] response = new byte[6];
             byte[] packet = new byte[6];
             packet = Common.grsiP2Command(0x20, 0x10);
             if (packet.Length < 6)
@@ -156,10 +156,10 @@ namespace Sollavio
             }
 
             Common.pause(100);
-            IDTechSDK.RETURN_CODE rt = currentComm.executeCommand(packet, ref sRespBuf, Common.isSecureTransport(), 3000);
+            IDTechSDK.RETURN_CODE rt = currentComm.executeCommand(packet, ref response, Common.isSecureTransport(), 3000);
             if (rt == RETURN_CODE.SYSTEM_ERROR)
             {
-                rt = RETURN_CODE.LOST_COMMUNICATION_WITH_DEVICE; ;
+                rt = RETURN_CODE.LOST_COMMUNICATION_WITH_DEVICE;
             }
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
@@ -168,21 +168,21 @@ namespace Sollavio
             }
 
             int responseOffset = 0;
-            if (sRespBuf.Length > 2)
+            if (response.Length > 2)
             {
-                if (sRespBuf[0] == Common.grsiP2SecureHeader[0] || sRespBuf[0] == Common.idtHeader[0])
+                if (response[0] == Common.grsiP2SecureHeader[0] || response[0] == Common.idtHeader[0])
                 {
                     responseOffset = 2;
                 }
 
             }
             
-            if (sRespBuf.Length > 4 + responseOffset && sRespBuf.Length > sRespBuf[3 + responseOffset] + responseOffset && sRespBuf[4+ responseOffset] != 0)
+            if (response.Length > 4 + responseOffset && response.Length > response[3 + responseOffset] + responseOffset && response[4+ responseOffset] != 0)
             {
                 IDTechSDK.IDTechComm.cancelWaitForAdditionalData();
                 IDTechSDK.Common.pause(IDTechSDK.IDT_Device._guiSleep);
                 IDTechSDK.Profile.resumeListen(currentComm);
-                return IDTechSDK.Common.getIDGError(sRespBuf[2], sRespBuf[4 + responseOffset]);
+                return IDTechSDK.Common.getIDGError(response[2], response[4 + responseOffset]);
             }
 
             // tell the app about the cancelled token from the device
