@@ -86,7 +86,7 @@ namespace Sollavio
 
       if (IDTechSDK.IDT_Device._ledStatus == 1)
       {
-        IDTechSDK.RETURN_CODE rc = device_controlLED_ICC(0x02, 0x40);
+        device_controlLED_ICC(0x02, 0x40);
         IDTechSDK.IDT_Device._ledStatus = 2;
       }
 
@@ -95,7 +95,7 @@ namespace Sollavio
         IDTechSDK.IDT_Device.SharedController.icc_getICCReaderStatus(ref status);
         if (status == 0)
         {
-          IDTechSDK.RETURN_CODE rc = device_controlLED_ICC(0x01, 0x40);
+          device_controlLED_ICC(0x01, 0x40);
           IDTechSDK.IDT_Device._ledStatus = 0;
 
           IDTechSDK.IDTTransactionData transData = new IDTechSDK.IDTTransactionData(null);
@@ -266,7 +266,7 @@ namespace Sollavio
       }
 
       IDTechSDK.RETURN_CODE rc = comm.executeCommand(cmdPckt, ref respPckt, (IDTechSDK.IDT_Device._debugMessageStatus != 0), "Device Log");
-      if (rc != RETURN_CODE.RETURN_CODE_DO_SUCCESS && (int)rc != 0x01)
+      if (rc != RETURN_CODE.RETURN_CODE_DO_SUCCESS && rc != RETURN_CODE.RETURN_CODE_DO_FAIL)
       {
         IDTechSDK.IDT_Device.deviceLogCallback = null;
         return rc;
@@ -288,7 +288,7 @@ namespace Sollavio
       
       if (comm.getDeviceConnection() == IDTechSDK.DeviceConnectionType.DEVICE_COMM_SCRA)
       {
-          IDTechSDK.RETURN_CODE rc2 = comm.executeCommand(null, ref respPckt, (IDTechSDK.IDT_Device._debugMessageStatus != 0), "Device Log2");
+          comm.executeCommand(null, ref respPckt, (IDTechSDK.IDT_Device._debugMessageStatus != 0), "Device Log2");
       }
 
       return rc;
