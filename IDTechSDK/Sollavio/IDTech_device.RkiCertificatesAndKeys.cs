@@ -37,7 +37,7 @@ namespace Sollavio
             // 20 seconds by default; the UniPayII branch of case 1 lowers this to 2000 ms.
             int timeoutInMilliseconds = 20000;
             // Preset to busy; every case replaces it with the status of its send.
-            IDTechSDK.RETURN_CODE igpsStatus = RETURN_CODE.DEVICE_BUSY_ERR;
+            IDTechSDK.RETURN_CODE status = RETURN_CODE.DEVICE_BUSY_ERR;
             // Lengths below are taken from szResponse after the send call, so they depend on what
             // that call leaves in the buffer passed by ref.
             Byte[] szResponse = new Byte[0x1000];
@@ -61,7 +61,7 @@ namespace Sollavio
             {
                 case 0:
                     // A null payload is sent, so only the two header bytes identify the request.
-                    igpsStatus = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(IDTechSDK.Common.getByteArray("27")[0],  //02 Byte Sub Class
+                    status = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(IDTechSDK.Common.getByteArray("27")[0],  //02 Byte Sub Class
                     IDTechSDK.Common.getByteArray("42")[0], //Revision of RKI Bridge 42 =B
                     payload, ref szResponse, timeoutInMilliseconds, false, "");
 
@@ -110,7 +110,7 @@ namespace Sollavio
                     break;
 
                 case 1:  //X-Pad sends IDTech VP3300 or VP6300 devices
-                    igpsStatus = RETURN_CODE.DEVICE_BUSY_ERR;
+                    status = RETURN_CODE.DEVICE_BUSY_ERR;
 
                     RKI rki = new RKI();
                     string sCommand = "";
@@ -128,7 +128,7 @@ namespace Sollavio
                         rki.createCommandString(scommand, "9C", "B", ref sCommand);
                     }
                     // The RKI-built hex string is converted to bytes and sent as a raw command.
-                    igpsStatus = IDTechSDK.IDTechComm.sendCommand(IDTechSDK.Common.getByteArray(sCommand), ref szResponse, false, timeoutInMilliseconds, "");
+                    status = IDTechSDK.IDTechComm.sendCommand(IDTechSDK.Common.getByteArray(sCommand), ref szResponse, false, timeoutInMilliseconds, "");
                     // A reply that does not start with 0x90 holds no certificates and its status is
                     // returned: a code when it is 8, 19 or 23 bytes long and byte 2 is zero (bytes
                     // 3–4 read big-endian, so 0x01,0x02 gives 258), else the status of the send.
@@ -138,10 +138,10 @@ namespace Sollavio
                         {
                             if (szResponse[2] == 0x00)
                             {
-                                igpsStatus = (RETURN_CODE)((szResponse[3] << 8) + (szResponse[4]));
+                                status = (RETURN_CODE)((szResponse[3] << 8) + (szResponse[4]));
                             }
                         }
-                        return igpsStatus;
+                        return status;
                     }
                     // Both branches read the certificate lengths from the same positions; each
                     // certificate follows its length.
@@ -170,7 +170,7 @@ namespace Sollavio
 
             }
 
-            return igpsStatus;
+            return status;
 
         }
 
@@ -189,7 +189,7 @@ namespace Sollavio
             RKI rki = new RKI();
             // Returned unchanged when the P2 command string is empty, when RunCommand fails, or
             // when parseSetKeys rejects the reply.
-            IDTechSDK.RETURN_CODE igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
+            IDTechSDK.RETURN_CODE status = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
 
             IDTechSDK.DEVICE_PROTOCOL_Types protocolType = IDTechSDK.IDT_Device.getProtocolType();
 
@@ -203,12 +203,12 @@ namespace Sollavio
                 {
                     payload = IDTechSDK.Common.getByteArray(commandstring);
                     // On this path the SDK status is returned exactly as received.
-                    igpsStatus = device_sendVivoCommandP2_ext(IDTechSDK.Common.getByteArray("27")[0],    //02 Byte Sub Class
+                    status = device_sendVivoCommandP2_ext(IDTechSDK.Common.getByteArray("27")[0],    //02 Byte Sub Class
                         Common.getByteArray("B2")[0],   //Revision of RKI Bridge
                         payload, ref szResponse,                                        //User Input and Device Ouput 
                         timeoutInMilliseconds, false, "");
 
-                    if (igpsStatus == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                    if (status == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                     {
                         responselog = "SetKeys successful\n";
                     }
@@ -217,7 +217,7 @@ namespace Sollavio
                         responselog = "ERROR: SetKeys failure\n";
                         // The numeric code and the SDK's text for it are both logged, so the
                         // operator can match the code to its meaning.
-                        responselog = responselog + "     Command FAILED. Return Code =" + (ushort)igpsStatus + ":" + IDTechSDK.errorCode.getErrorString(igpsStatus) + "\n";
+                        responselog = responselog + "     Command FAILED. Return Code =" + (ushort)status + ":" + IDTechSDK.errorCode.getErrorString(status) + "\n";
                     }
                 }
             }
@@ -244,7 +244,7 @@ namespace Sollavio
                             if (rki.parseSetKeys(szResponse))
                             {
                                 responselog = "SetKeys successful\n";
-                                // Success is returned here explicitly because igpsStatus is never
+                                // Success is returned here explicitly because status is never
                                 // updated on the P2 path.
                                 return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
                             }
@@ -259,7 +259,7 @@ namespace Sollavio
                 }
             }
 
-            return igpsStatus;
+            return status;
         }
 
         //RKI
@@ -278,7 +278,7 @@ namespace Sollavio
 
             string sCommand = "";
             RKI rki = new RKI();
-            IDTechSDK.RETURN_CODE igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
+            IDTechSDK.RETURN_CODE status = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
             IDTechSDK.DEVICE_PROTOCOL_Types protocolType = IDTechSDK.IDT_Device.getProtocolType();
 
             responselog = "";
@@ -295,7 +295,7 @@ namespace Sollavio
                 {
                     InputString = IDTechSDK.Common.getByteArray(sCommand);
 
-                    igpsStatus = device_sendVivoCommandP2_ext(IDTechSDK.Common.getByteArray("27")[0],   //02 Byte Sub Class
+                    status = device_sendVivoCommandP2_ext(IDTechSDK.Common.getByteArray("27")[0],   //02 Byte Sub Class
                     Common.getByteArray("C8")[0],   //Revision of RKI Bridge
                     InputString, ref szResponse,                                        //User Input and Device Ouput
                     timeoutInMilliseconds, false, "");
@@ -306,14 +306,14 @@ namespace Sollavio
                     // only the empty-KV case appends to it.
                     responselog = "{c8}" + testhex + "\n";
                     //Response Back from Device
-                    if (igpsStatus == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                    if (status == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                     {
                         if (szResponse.Length == 0)
                         {
                             // A zero-length reply is treated as busy even though the device
                             // reported success.
                             responselog = "{Key Verification response length is zero}" + "\n";
-                            igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
+                            status = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
                         }
                         else
                         {
@@ -345,9 +345,9 @@ namespace Sollavio
                                 {
                                     responselog = responselog + "{Invalid Device Response}";
 
-                                    igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
+                                    status = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
 
-                                    return igpsStatus;
+                                    return status;
                                 }
 
                                 // Each field is then copied from just after its length: with the
@@ -410,7 +410,7 @@ namespace Sollavio
                         {
                             // Once RunCommand succeeds, this is the status returned unless the
                             // reply parses.
-                            igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_RESPONSE_ERR;
+                            status = IDTechSDK.RETURN_CODE.DEVICE_RESPONSE_ERR;
 
                             string testhex = Common.getHexStringFromBytes(szResponse);
                             outputlog = outputlog + testhex + "\n";
@@ -429,7 +429,7 @@ namespace Sollavio
                                 outputlog = outputlog + "pedNonce:" + pedknonce.ToUpper() + "\n";
 
                                 responselog = "Key verification successful\n";
-                                igpsStatus = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+                                status = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
                             }
                             else
                             {
@@ -444,7 +444,7 @@ namespace Sollavio
                 }
             }
 
-            return igpsStatus;
+            return status;
         }
 
 
