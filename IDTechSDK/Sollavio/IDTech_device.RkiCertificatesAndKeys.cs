@@ -32,12 +32,12 @@ namespace Sollavio
         /// </summary>
         public static IDTechSDK.RETURN_CODE GetDeviceCert2(ref byte[] certCSK, ref byte[] certCEK)
         {
-            byte[] tmpbytes = null;
+            byte[] payload = null;
 
             // 20 seconds by default; the UniPayII branch of case 1 lowers this to 2000 ms.
             int timeoutInMilliseconds = 20000;
             // Preset to busy; every case replaces it with the status of its send.
-            IDTechSDK.RETURN_CODE igpsStatus = RETURN_CODE.DEVICE_BUSY_ERR;
+            IDTechSDK.RETURN_CODE status = RETURN_CODE.DEVICE_BUSY_ERR;
             // Lengths below are taken from szResponse after the send call, so they depend on what
             // that call leaves in the buffer passed by ref.
             Byte[] szResponse = new Byte[0x1000];
@@ -61,9 +61,9 @@ namespace Sollavio
             {
                 case 0:
                     // A null payload is sent, so only the two header bytes identify the request.
-                    igpsStatus = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(IDTechSDK.Common.getByteArray("27")[0],  //02 Byte Sub Class
+                    status = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(IDTechSDK.Common.getByteArray("27")[0],  //02 Byte Sub Class
                     IDTechSDK.Common.getByteArray("42")[0], //Revision of RKI Bridge 42 =B
-                    tmpbytes, ref szResponse, timeoutInMilliseconds, false, "");
+                    payload, ref szResponse, timeoutInMilliseconds, false, "");
 
 
                     string szResponseAscii = IDTechSDK.Common.getHexStringFromBytes(szResponse).ToUpper();
@@ -84,7 +84,6 @@ namespace Sollavio
                     }
                     else if (szResponseLen > 34)
                     {
-                        string test1 = IDTechSDK.Common.getHexStringFromBytes(szResponse);
                         int len = szResponse.Length;
                         // The length is little-endian at bytes 2–3 and the certificate follows it
                         // at byte 4; bytes 0x20,0x00 give a 32-byte certCSK spanning bytes 4–35.
@@ -93,23 +92,17 @@ namespace Sollavio
                         int certCSKlen = certCSK.Length;
                         System.Array.Copy(szResponse, 4, certCSK, 0, certCSK.Length);
 
-                        string test2 = IDTechSDK.Common.getHexStringFromBytes(certCSK);
-
                         // There Could be a second cert CEK:
                         int iCSKend = certCSKlen + 4;
 
                         if (len > iCSKend)
                         {
 
-                            string CSKend1 = szResponse[iCSKend].ToString();
-                            string CSKend2 = szResponse[iCSKend + 1].ToString();
                             // This length is read high byte first, unlike the CSK length; bytes
                             // 0x01,0x08 give 256 + 8 = 264, copied from iCSKend + 2.
                             certCEK = new byte[szResponse[iCSKend + 1] + szResponse[iCSKend] * 256];
 
                             System.Array.Copy(szResponse, iCSKend + 2, certCEK, 0, certCEK.Length);
-
-                            string test3 = IDTechSDK.Common.getHexStringFromBytes(certCEK);
 
                         }
 
@@ -117,7 +110,7 @@ namespace Sollavio
                     break;
 
                 case 1:  //X-Pad sends IDTech VP3300 or VP6300 devices
-                    igpsStatus = RETURN_CODE.DEVICE_BUSY_ERR;
+                    status = RETURN_CODE.DEVICE_BUSY_ERR;
 
                     RKI rki = new RKI();
                     string sCommand = "";
@@ -132,10 +125,10 @@ namespace Sollavio
                     }
                     else
                     {
-                        bool bres = rki.createCommandString(scommand, "9C", "B", ref sCommand);
+                        rki.createCommandString(scommand, "9C", "B", ref sCommand);
                     }
                     // The RKI-built hex string is converted to bytes and sent as a raw command.
-                    igpsStatus = IDTechSDK.IDTechComm.sendCommand(IDTechSDK.Common.getByteArray(sCommand), ref szResponse, false, timeoutInMilliseconds, "");
+                    status = IDTechSDK.IDTechComm.sendCommand(IDTechSDK.Common.getByteArray(sCommand), ref szResponse, false, timeoutInMilliseconds, "");
                     // A reply that does not start with 0x90 holds no certificates and its status is
                     // returned: a code when it is 8, 19 or 23 bytes long and byte 2 is zero (bytes
                     // 3–4 read big-endian, so 0x01,0x02 gives 258), else the status of the send.
@@ -145,10 +138,10 @@ namespace Sollavio
                         {
                             if (szResponse[2] == 0x00)
                             {
-                                igpsStatus = (RETURN_CODE)((szResponse[3] << 8) + (szResponse[4]));
+                                status = (RETURN_CODE)((szResponse[3] << 8) + (szResponse[4]));
                             }
                         }
-                        return igpsStatus;
+                        return status;
                     }
                     // Both branches read the certificate lengths from the same positions; each
                     // certificate follows its length.
@@ -177,7 +170,7 @@ namespace Sollavio
 
             }
 
-            return igpsStatus;
+            return status;
 
         }
 
@@ -188,15 +181,15 @@ namespace Sollavio
 
             // 0x1024 is 4132 bytes, not 4 KB.
             Byte[] szResponse = new Byte[0x1024];
-            byte[] InputString = new byte[0x1024];
+            byte[] payload = new byte[0x1024];
 
             // Used only on the IDGPro path; the P2 path passes its own timeout as the text
             // "25000".
             int timeoutInMilliseconds = 40000;
-            RKI MyRKI = new RKI();
+            RKI rki = new RKI();
             // Returned unchanged when the P2 command string is empty, when RunCommand fails, or
             // when parseSetKeys rejects the reply.
-            IDTechSDK.RETURN_CODE igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
+            IDTechSDK.RETURN_CODE status = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
 
             IDTechSDK.DEVICE_PROTOCOL_Types protocolType = IDTechSDK.IDT_Device.getProtocolType();
 
@@ -206,16 +199,16 @@ namespace Sollavio
             {
                 // When the builder returns false, nothing is sent and responselog holds only what
                 // the builder wrote.
-                if (MyRKI.cmdStringSetKeyIDG(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rmksNonce, rkmsSC, ref commandstring, ref responselog))
+                if (rki.cmdStringSetKeyIDG(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rmksNonce, rkmsSC, ref commandstring, ref responselog))
                 {
-                    InputString = IDTechSDK.Common.getByteArray(commandstring);
+                    payload = IDTechSDK.Common.getByteArray(commandstring);
                     // On this path the SDK status is returned exactly as received.
-                    igpsStatus = device_sendVivoCommandP2_ext(IDTechSDK.Common.getByteArray("27")[0],    //02 Byte Sub Class
+                    status = device_sendVivoCommandP2_ext(IDTechSDK.Common.getByteArray("27")[0],    //02 Byte Sub Class
                         Common.getByteArray("B2")[0],   //Revision of RKI Bridge
-                        InputString, ref szResponse,                                        //User Input and Device Ouput 
+                        payload, ref szResponse,                                        //User Input and Device Ouput 
                         timeoutInMilliseconds, false, "");
 
-                    if (igpsStatus == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                    if (status == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                     {
                         responselog = "SetKeys successful\n";
                     }
@@ -224,7 +217,7 @@ namespace Sollavio
                         responselog = "ERROR: SetKeys failure\n";
                         // The numeric code and the SDK's text for it are both logged, so the
                         // operator can match the code to its meaning.
-                        responselog = responselog + "     Command FAILED. Return Code =" + (ushort)igpsStatus + ":" + IDTechSDK.errorCode.getErrorString(igpsStatus) + "\n";
+                        responselog = responselog + "     Command FAILED. Return Code =" + (ushort)status + ":" + IDTechSDK.errorCode.getErrorString(status) + "\n";
                     }
                 }
             }
@@ -232,7 +225,7 @@ namespace Sollavio
             else
             {
                 // The P2 builder writes no log, so this method supplies the error text.
-                if (!MyRKI.cmdStringSetKey(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rmksNonce, rkmsSC, ref commandstring))
+                if (!rki.cmdStringSetKey(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rmksNonce, rkmsSC, ref commandstring))
                 {
                     responselog = "ERROR:Command String Build FAILED\n";
                     return IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
@@ -248,10 +241,10 @@ namespace Sollavio
                         // busy is returned.
                         if (RunCommand(commandstring, ref szResponse, "25000", ref responselog))
                         {
-                            if (MyRKI.parseSetKeys(szResponse))
+                            if (rki.parseSetKeys(szResponse))
                             {
                                 responselog = "SetKeys successful\n";
-                                // Success is returned here explicitly because igpsStatus is never
+                                // Success is returned here explicitly because status is never
                                 // updated on the P2 path.
                                 return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
                             }
@@ -266,7 +259,7 @@ namespace Sollavio
                 }
             }
 
-            return igpsStatus;
+            return status;
         }
 
         //RKI
@@ -284,8 +277,8 @@ namespace Sollavio
             int timeoutInMilliseconds = 40000;
 
             string sCommand = "";
-            RKI MyRKI = new RKI();
-            IDTechSDK.RETURN_CODE igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
+            RKI rki = new RKI();
+            IDTechSDK.RETURN_CODE status = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
             IDTechSDK.DEVICE_PROTOCOL_Types protocolType = IDTechSDK.IDT_Device.getProtocolType();
 
             responselog = "";
@@ -294,7 +287,7 @@ namespace Sollavio
             {
                 
                 // When the builder fails, responselog keeps only what the builder wrote.
-                if (!MyRKI.cmdStringKeyVerificationIDG(rmksNonce, ref sCommand, ref responselog))
+                if (!rki.cmdStringKeyVerificationIDG(rmksNonce, ref sCommand, ref responselog))
                 {
                     return IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
                 }
@@ -302,7 +295,7 @@ namespace Sollavio
                 {
                     InputString = IDTechSDK.Common.getByteArray(sCommand);
 
-                    igpsStatus = device_sendVivoCommandP2_ext(IDTechSDK.Common.getByteArray("27")[0],   //02 Byte Sub Class
+                    status = device_sendVivoCommandP2_ext(IDTechSDK.Common.getByteArray("27")[0],   //02 Byte Sub Class
                     Common.getByteArray("C8")[0],   //Revision of RKI Bridge
                     InputString, ref szResponse,                                        //User Input and Device Ouput
                     timeoutInMilliseconds, false, "");
@@ -313,14 +306,14 @@ namespace Sollavio
                     // only the empty-KV case appends to it.
                     responselog = "{c8}" + testhex + "\n";
                     //Response Back from Device
-                    if (igpsStatus == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                    if (status == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                     {
                         if (szResponse.Length == 0)
                         {
                             // A zero-length reply is treated as busy even though the device
                             // reported success.
                             responselog = "{Key Verification response length is zero}" + "\n";
-                            igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
+                            status = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
                         }
                         else
                         {
@@ -352,9 +345,9 @@ namespace Sollavio
                                 {
                                     responselog = responselog + "{Invalid Device Response}";
 
-                                    igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
+                                    status = IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
 
-                                    return igpsStatus;
+                                    return status;
                                 }
 
                                 // Each field is then copied from just after its length: with the
@@ -399,7 +392,7 @@ namespace Sollavio
             else
             {
                 
-                if (!MyRKI.cmdStringKeyVerification(rmksNonce, ref sCommand))
+                if (!rki.cmdStringKeyVerification(rmksNonce, ref sCommand))
                 {
                     responselog = "RKI Failure during KeyVerification\n";
                     return IDTechSDK.RETURN_CODE.DEVICE_BUSY_ERR;
@@ -417,13 +410,13 @@ namespace Sollavio
                         {
                             // Once RunCommand succeeds, this is the status returned unless the
                             // reply parses.
-                            igpsStatus = IDTechSDK.RETURN_CODE.DEVICE_RESPONSE_ERR;
+                            status = IDTechSDK.RETURN_CODE.DEVICE_RESPONSE_ERR;
 
                             string testhex = Common.getHexStringFromBytes(szResponse);
                             outputlog = outputlog + testhex + "\n";
 
                             //Response Back from Device
-                            if (MyRKI.parseKeyVerification(szResponse, ref nonce1, ref nonce2, ref InputString))
+                            if (rki.parseKeyVerification(szResponse, ref nonce1, ref nonce2, ref InputString))
                             {
 
                                 pedkKV = Common.getHexStringFromBytes(nonce1);
@@ -436,7 +429,7 @@ namespace Sollavio
                                 outputlog = outputlog + "pedNonce:" + pedknonce.ToUpper() + "\n";
 
                                 responselog = "Key verification successful\n";
-                                igpsStatus = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+                                status = IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS;
                             }
                             else
                             {
@@ -451,7 +444,7 @@ namespace Sollavio
                 }
             }
 
-            return igpsStatus;
+            return status;
         }
 
 
