@@ -11,7 +11,7 @@ namespace IDTechSDK
         IDT_DEVICE_UDYNAMO, IDT_DEVICE_UNIMAG_ANDROID, IDT_DEVICE_VP3000, IDT_Device_IDG, IDT_Device_UniPayII, idtUniPayII1050
     }
 
-    // USB is 2 (IDTech_parse.cs); Ethernet 3 and WiFi 4 (IDTech_device.9.cs:14 tests 3/4 where IDTech_device.8.cs:10 tests these names).
+    // USB is 2 (IDTech_parse.cs); Ethernet 3 and WiFi 4.
     internal enum DEVICE_INTERFACE_Types
     {
         DEVICE_INTERFACE_UNKNOWN = 0, INTERFACE_AUTO = 0, DEVICE_INTERFACE_SERIAL_PORT = 1, ditCOM = 1, DEVICE_INTERFACE_USB = 2, ditUSB = 2,

@@ -126,7 +126,7 @@ public class EmvTests : ReaderTest
         Assert.Empty(Reader.Received);
     }
 
-    // emv.3.cs frames: a nonzero first byte makes the error pair [6],[7] count, or [9],[10] after a 0xFF
+    // IDTech_emv.ExceptionsCRLAndLogRecords.cs frames: a nonzero first byte makes the error pair [6],[7] count, or [9],[10] after a 0xFF
     // at [7] or [8]; the retrievals also turn a nonzero [5] into an error.
     [Fact]
     public void FramedRepliesGiveTheErrorPairOrTheRetrievalStatus()
@@ -141,7 +141,7 @@ public class EmvTests : ReaderTest
         Assert.Equal(OK, IDTech_emv.emv_removeAllExceptions());   // shifted pair cut off: no error byte to read
     }
 
-    // emv.4.cs replies: status at [2] (error code at [3]), both two later after an E0/E1 at [2]; a
+    // IDTech_emv.LogStatusCAPKAndApplicationData.cs replies: status at [2] (error code at [3]), both two later after an E0/E1 at [2]; a
     // two-byte zero reply is success without data; the log clear has its own IDG error form.
     [Fact]
     public void StatusRepliesFollowTheTagShiftAndTheErrorForms()
@@ -159,7 +159,7 @@ public class EmvTests : ReaderTest
         Assert.Equal(OK, IDTech_emv.emv_clearTransactionLog());
     }
 
-    // emv.5.cs replies: status at [5], or [7] when [2] is the WR marker; a lone success byte is OK.
+    // IDTech_emv.CAPKListTerminalDataAndCV.cs replies: status at [5], or [7] when [2] is the WR marker; a lone success byte is OK.
     [Fact]
     public void AdminRepliesFollowTheWriteMarkerShift()
     {
