@@ -58,12 +58,12 @@ namespace Sollavio
 				{
 					// The low 5 bits of byte 0 and all of bytes 1 and 2 form a 21-bit value that
 					// is written back while the top 3 bits of byte 0 stay as they were. For 0xE5
-					// 0x12 0x34, num is 0x051234 and byte 0 becomes 0xE0 | 0x05 = 0xE5.
-					int num = (int)KSN[2] | (int)KSN[1] << 8 | (int)((KSN[0] & 31) << 16);
+					// 0x12 0x34, counter is 0x051234 and byte 0 becomes 0xE0 | 0x05 = 0xE5.
+					int counter = KSN[2] | KSN[1] << 8 | (KSN[0] & 31) << 16;
 					KSN[0] = (byte)(224 & KSN[0]);
-					KSN[0] = (byte)(KSN[0] | (byte)(num >> 16 & 31));
-					KSN[1] = (byte)(num >> 8 & 255);
-					KSN[2] = (byte)(num & 255);
+					KSN[0] = (byte)(KSN[0] | (byte)(counter >> 16 & 31));
+					KSN[1] = (byte)(counter >> 8 & 255);
+					KSN[2] = (byte)(counter & 255);
 				}
 			}
 			return returnCode;
@@ -127,36 +127,36 @@ namespace Sollavio
 			{
 				return RETURN_CODE.AID_EMPTY;
 			}
-			// The header grows by one byte when byte 6 is 1 or 2, so every later offset depends on
-			// num.
-			int num = 5;
+			// The header grows by one byte when byte 6 is 1 or 2, so every later position depends on
+			// offset.
+			int offset = 5;
 			if (reply.Length > 6 && (reply[6] == 1 || reply[6] == 2))
 			{
-				num = 6;
+				offset = 6;
 			}
-			if (reply != null && reply.Length > 5 && reply[1 + num] != 0)
+			if (reply != null && reply.Length > 5 && reply[1 + offset] != 0)
 			{
-				return IDTechSDK.Common.getIDGError(reply[5], reply[5 + num]);
+				return IDTechSDK.Common.getIDGError(reply[5], reply[5 + offset]);
 			}
-			// The TLV payload starts at 8 + num and leaves out one trailing byte; with num 5 and a
+			// The TLV payload starts at 8 + offset and leaves out one trailing byte; with offset 5 and a
 			// 30-byte reply it is bytes 13 to 28.
-			byte[] array3 = new byte[reply.Length - (9 + num)];
-			Array.Copy(reply, 8 + num, array3, 0, array3.Length);
-			Dictionary<string, Dictionary<string, string>>[] array4 = IDTechSDK.Common.processTLVByFFE4(array3);
-			if (array4.Count<Dictionary<string, Dictionary<string, string>>>() > 0)
+			byte[] tlvData = new byte[reply.Length - (9 + offset)];
+			Array.Copy(reply, 8 + offset, tlvData, 0, tlvData.Length);
+			Dictionary<string, Dictionary<string, string>>[] processedTLVData = IDTechSDK.Common.processTLVByFFE4(tlvData);
+			if (processedTLVData.Count<Dictionary<string, Dictionary<string, string>>>() > 0)
 			{
-				response = new byte[array4.Count<Dictionary<string, Dictionary<string, string>>>()][];
-				int num2 = 0;
-				foreach (Dictionary<string, Dictionary<string, string>> dictionary in array4)
+				response = new byte[processedTLVData.Count<Dictionary<string, Dictionary<string, string>>>()][];
+				int count = 0;
+				foreach (Dictionary<string, Dictionary<string, string>> group in processedTLVData)
 				{
-					Dictionary<string, string> dictionary2 = null;
-					if (dictionary.TryGetValue("E1", out dictionary2))
+					Dictionary<string, string> fields = null;
+					if (group.TryGetValue("E1", out fields))
 					{
 						string aidLength = null;
 						string aid = null;
-						if (dictionary2.TryGetValue("9F06", out aid))
+						if (fields.TryGetValue("9F06", out aid))
 						{
-							dictionary2.TryGetValue("AIDLength", out aidLength);
+							fields.TryGetValue("AIDLength", out aidLength);
 							// Builds a length byte, the AIDLength text, two zero bytes and the
 							// AID, then overwrites byte 0 with the AID byte count
 							// ("A0000000031010" has 14 hex digits, giving 7).
@@ -168,22 +168,22 @@ namespace Sollavio
 								aid
 							}));
 							byteArray[0] = (byte)(aid.Length / 2);
-							response[num2++] = byteArray;
+							response[count++] = byteArray;
 						}
 					}
 				}
 				// Entries without E1 or 9F06 leave trailing null slots, so the array is
-				// rebuilt to hold exactly num2 entries. If the TLV parse finds nothing, response
+				// rebuilt to hold exactly count entries. If the TLV parse finds nothing, response
 				// is left as the caller passed it.
-				byte[][] array5 = new byte[num2][];
-				for (int j = 0; j < num2; j++)
+				byte[][] found = new byte[count][];
+				for (int j = 0; j < count; j++)
 				{
-					array5[j] = response[j];
+					found[j] = response[j];
 				}
-				response = new byte[num2][];
-				for (int k = 0; k < num2; k++)
+				response = new byte[count][];
+				for (int k = 0; k < count; k++)
 				{
-					response[k] = array5[k];
+					response[k] = found[k];
 				}
 			}
 			return returnCode;
