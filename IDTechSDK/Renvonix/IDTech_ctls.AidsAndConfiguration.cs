@@ -116,9 +116,9 @@ namespace Renvonix
                                 if (inner_dict1.TryGetValue("DF01", out DF01))
                                 {
                                     inner_dict1.TryGetValue("9F06", out tagValue);
-                                    byte[] temp1 = Common.getByteArray("320000000000" + tagValue + "80" + DF01);
-                                    temp1[11] = (byte)(DF01.Length / 2);
-                                    response[count++] = temp1;
+                                    byte[] entry = Common.getByteArray("320000000000" + tagValue + "80" + DF01);
+                                    entry[11] = (byte)(DF01.Length / 2);
+                                    response[count++] = entry;
                                 }
 
                             }
@@ -133,9 +133,9 @@ namespace Renvonix
                             if (inner_dict1.TryGetValue("DF01", out DF01) && DFEE17val != 0)
                             {
                                 inner_dict1.TryGetValue("9F06", out tagValue);
-                                byte[] temp1 = Common.getByteArray("320000000000" + tagValue + "80" + DF01);
-                                temp1[11] = (byte)(DF01.Length / 2);
-                                response[count++] = temp1;
+                                byte[] entry = Common.getByteArray("320000000000" + tagValue + "80" + DF01);
+                                entry[11] = (byte)(DF01.Length / 2);
+                                response[count++] = entry;
 
                             }
                         }
